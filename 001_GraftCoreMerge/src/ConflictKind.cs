@@ -1,0 +1,20 @@
+using Graft.Core.Diff;
+using Graft.Core.Model;
+
+namespace Graft.Core.Merge;
+
+/// <summary>The detection families of conflict (docs §4).</summary>
+public enum ConflictKind
+{
+    /// <summary>
+    /// Both sides edited the same value differently relative to Base.
+    /// </summary>
+    BothChanged,
+    ChangedAndRemoved,
+    AddedDifferently,
+    NameClash,
+    /// <summary>
+    /// Changed in a file that could not be analyzed.
+    /// </summary>
+    UnanalyzedChanged,
+}

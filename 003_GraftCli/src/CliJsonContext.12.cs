@@ -1,0 +1,42 @@
+using System.Text.Json.Serialization;
+using Graft.Application.Reports;
+
+namespace Graft.Cli;
+
+// Source-generated JSON contexts for the CLI's stdout and the report schema.
+
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
+[JsonSerializable(typeof(StatusReport))]
+[JsonSerializable(typeof(BranchesReport))]
+[JsonSerializable(typeof(LocksReport))]
+[JsonSerializable(typeof(DiffReport))]
+[JsonSerializable(typeof(ConflictsReport))]
+[JsonSerializable(typeof(ShowReport))]
+[JsonSerializable(typeof(MergeReport))]
+[JsonSerializable(typeof(VersionReport))]
+[JsonSerializable(typeof(CloneReport))]
+[JsonSerializable(typeof(GitInstancesReport))]
+[JsonSerializable(typeof(AccountListReport))]
+[JsonSerializable(typeof(AccountReport))]
+[JsonSerializable(typeof(AccountTestReport))]
+[JsonSerializable(typeof(OperationReport))]
+[JsonSerializable(typeof(StashListReport))]
+[JsonSerializable(typeof(StashShowReport))]
+[JsonSerializable(typeof(TagListReport))]
+[JsonSerializable(typeof(ReflogReport))]
+[JsonSerializable(typeof(BlameReport))]
+[JsonSerializable(typeof(LogReport))]
+[JsonSerializable(typeof(UndoReport))]
+[JsonSerializable(typeof(ErrorReport))]
+[JsonSerializable(typeof(FeatureOperationReport))]
+[JsonSerializable(typeof(RebasePlanReport))]
+[JsonSerializable(typeof(RebaseReport))]
+[JsonSerializable(typeof(BisectReport))]
+[JsonSerializable(typeof(SubmodulesReport))]
+[JsonSerializable(typeof(PatchSourceReport))]
+[JsonSerializable(typeof(CommitReport))]
+[JsonSerializable(typeof(BranchReport))]
+[JsonSerializable(typeof(SwitchReport))]
+[JsonSerializable(typeof(SyncReport))]
+[JsonSerializable(typeof(ValueDto))]
+internal sealed partial class CliJsonContext : JsonSerializerContext;

@@ -1,0 +1,47 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using Graft.Application.Features;
+using Graft.Application.Reports;
+
+namespace Graft.Cli;
+
+// Source-generated JSON metadata for every report the CLI can print. A report type missing from
+// this list has no generated metadata here, so serializing it through this context fails at
+// runtime. ValueDto is listed separately so it gets its own metadata too. The camel-case policy
+// applies to every listed type, so renaming a C# property changes the JSON field name that scripts
+// read.
+[JsonSerializable(typeof(StatusReport))]
+[JsonSerializable(typeof(BranchesReport))]
+[JsonSerializable(typeof(LocksReport))]
+[JsonSerializable(typeof(DiffReport))]
+[JsonSerializable(typeof(ConflictsReport))]
+[JsonSerializable(typeof(ShowReport))]
+[JsonSerializable(typeof(MergeReport))]
+[JsonSerializable(typeof(VersionReport))]
+[JsonSerializable(typeof(CloneReport))]
+[JsonSerializable(typeof(GitInstancesReport))]
+[JsonSerializable(typeof(AccountListReport))]
+[JsonSerializable(typeof(AccountReport))]
+[JsonSerializable(typeof(AccountTestReport))]
+[JsonSerializable(typeof(OperationReport))]
+[JsonSerializable(typeof(StashListReport))]
+[JsonSerializable(typeof(StashShowReport))]
+[JsonSerializable(typeof(TagListReport))]
+[JsonSerializable(typeof(ReflogReport))]
+[JsonSerializable(typeof(BlameReport))]
+[JsonSerializable(typeof(LogReport))]
+[JsonSerializable(typeof(UndoReport))]
+[JsonSerializable(typeof(ErrorReport))]
+[JsonSerializable(typeof(FeatureOperationReport))]
+[JsonSerializable(typeof(RebasePlanReport))]
+[JsonSerializable(typeof(RebaseReport))]
+[JsonSerializable(typeof(BisectReport))]
+[JsonSerializable(typeof(SubmodulesReport))]
+[JsonSerializable(typeof(PatchSourceReport))]
+[JsonSerializable(typeof(CommitReport))]
+[JsonSerializable(typeof(BranchReport))]
+[JsonSerializable(typeof(SwitchReport))]
+[JsonSerializable(typeof(SyncReport))]
+[JsonSerializable(typeof(ValueDto))]
+[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
+internal sealed partial class CliJsonContext : JsonSerializerContext;

@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+
+namespace Graft.Gui;
+
+public sealed partial class DiffWindow : Window
+{
+    public DiffWindow()
+    {
+        // Loads the markup; compiled bindings expect a DiffViewModel as DataContext.
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,172 @@
+using System;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Graft.Gui.Localization;
+using Graft.Sdk.Ui.Controls;
+
+namespace Graft.Gui;
+
+public sealed partial class SettingsWindow : Window
+{
+    private partial class XamlClosure_5
+    {
+        public static object Build_6(IServiceProvider serviceProvider)
+        {
+            var card = new FrameBorder
+            {
+                Padding = new Thickness(16, 12, 16, 12),
+                Margin = new Thickness(0, 0, 0, 10)
+            };
+            card.Classes.Add("card");
+
+            var grid = new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto")
+            };
+            card.Child = grid;
+
+            var avatar = new Border
+            {
+                Width = 36,
+                Height = 36,
+                CornerRadius = new CornerRadius(18),
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            // The brush comes from a resource observable rather than a one-time lookup, so the
+            // avatar follows theme or resource changes while the window is open.
+            avatar.Bind(Border.BackgroundProperty, avatar.GetResourceObservable("Brush.AccentSoft"));
+            grid.Children.Add(avatar);
+
+            var initials = new TextBlock
+            {
+                HorizontalAlignment = HorizontalAlignment.Center,
+                VerticalAlignment = VerticalAlignment.Center,
+                FontWeight = FontWeight.Bold
+            };
+            // Uses the same resource-observable approach as the avatar background, so the initials
+            // colour stays paired with it.
+            initials.Bind(TextBlock.ForegroundProperty, initials.GetResourceObservable("Brush.Accent"));
+            // Binding paths resolve against the inherited DataContext. nameof only keeps the path
+            // text in step with the SettingsWindow member names.
+            initials.Bind(TextBlock.TextProperty, new Binding(nameof(SettingsWindow.InitialsText)));
+            avatar.Child = initials;
+
+            var details = new StackPanel
+            {
+                Margin = new Thickness(14, 0, 0, 0),
+                Spacing = 3,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            Grid.SetColumn(details, 1);
+            grid.Children.Add(details);
+
+            var header = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Spacing = 10
+            };
+            details.Children.Add(header);
+
+            var displayName = new TextBlock
+            {
+                FontWeight = FontWeight.SemiBold
+            };
+            displayName.Bind(TextBlock.TextProperty, new Binding(nameof(SettingsWindow.ProfileDisplayName)));
+            header.Children.Add(displayName);
+
+            var modeChip = new Border();
+            modeChip.Classes.Add("chip");
+            header.Children.Add(modeChip);
+
+            var modeLabel = new TextBlock();
+            modeLabel.Bind(TextBlock.TextProperty, new Binding(nameof(SettingsWindow.ProfileModeLabel)));
+            modeChip.Child = modeLabel;
+
+            var identity = new TextBlock
+            {
+                FontSize = 12
+            };
+            identity.Classes.Add("dim");
+            identity.Bind(TextBlock.TextProperty, new Binding(nameof(SettingsWindow.ProfileIdentityText)));
+            details.Children.Add(identity);
+
+            var signOut = new Button
+            {
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            signOut.Classes.Add("outline");
+            Grid.SetColumn(signOut, 2);
+            signOut.Bind(Button.CommandProperty, new Binding(nameof(SettingsWindow.SignOutCommand)));
+            // The localized value goes through ApplyLocalized because ProvideValue's result may or
+            // may not be a binding.
+            ApplyLocalized(signOut, ContentControl.ContentProperty,
+                new T("Accounts.SignOut").ProvideValue(serviceProvider));
+            grid.Children.Add(signOut);
+
+            return card;
+        }
+
+        public static object Build_7(IServiceProvider serviceProvider)
+        {
+            var grid = new Grid
+            {
+                ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto")
+            };
+
+            var account = new TextBlock
+            {
+                FontSize = 12,
+                VerticalAlignment = VerticalAlignment.Center,
+                TextTrimming = TextTrimming.PrefixCharacterEllipsis
+            };
+            account.Bind(TextBlock.FontFamilyProperty, account.GetResourceObservable("Font.Mono"));
+            account.Bind(TextBlock.TextProperty, new Binding(nameof(SettingsWindow.AccountLine)));
+            account.Bind(ToolTip.TipProperty, new Binding(nameof(SettingsWindow.AccountLine)));
+            grid.Children.Add(account);
+
+            var capabilities = new TextBlock
+            {
+                Margin = new Thickness(12, 0, 12, 0),
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            capabilities.Classes.Add("dim");
+            Grid.SetColumn(capabilities, 1);
+            capabilities.Bind(TextBlock.TextProperty, new Binding(nameof(SettingsWindow.CapabilitySummary)));
+            grid.Children.Add(capabilities);
+
+            var gitTooOld = new TextBlock
+            {
+                FontSize = 12,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+            gitTooOld.Classes.Add("dim");
+            Grid.SetColumn(gitTooOld, 2);
+            ApplyLocalized(gitTooOld, TextBlock.TextProperty,
+                new T("Settings.GitTooOld").ProvideValue(serviceProvider));
+            // The "!" prefix negates the bound value, so this warning shows only while
+            // GitVersionSufficient is false.
+            gitTooOld.Bind(Visual.IsVisibleProperty, new Binding("!" + nameof(SettingsWindow.GitVersionSufficient)));
+            grid.Children.Add(gitTooOld);
+
+            return grid;
+        }
+
+        private static void ApplyLocalized(AvaloniaObject target, AvaloniaProperty property, object value)
+        {
+            // ProvideValue can return either a binding or a plain value, so both shapes must be
+            // handled here; calling SetValue with a binding object would not apply it as a
+            // binding.
+            if (value is BindingBase binding)
+            {
+                target.Bind(property, binding);
+            }
+            else
+            {
+                target.SetValue(property, value);
+            }
+        }
+    }
+}

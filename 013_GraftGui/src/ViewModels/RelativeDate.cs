@@ -1,0 +1,43 @@
+using System;
+using System.Globalization;
+using Graft.Gui.Localization;
+
+namespace Graft.Gui.ViewModels;
+
+/// <summary>相対日付の表示。卓上 GitHub クライアント流 — リストは一行に収める短い形 (§1.1 / GO1 §6.9.1)、
+/// 詳細は絶対日時で出す。文言の形・言語はローカライザー (GO8 §6.4) に置き、ここでは日付の分解だけ行う。</summary>
+public static class RelativeDate
+{
+    /// <summary>
+    /// Today and yesterday show only the time. Older dates show day and month, plus the year when
+    /// it differs from now's year, e.g. "3 Jan 2025 09:15". Both sides are compared in local time.
+    /// </summary>
+    public static string ForList(DateTimeOffset date, DateTimeOffset now)
+    {
+        var local = date.ToLocalTime();
+        var clock = local.ToString("HH:mm", CultureInfo.InvariantCulture);
+        if (local.Date == now.ToLocalTime().Date)
+            return Localizer.Current.Format("Date.Today", clock);
+        if (local.Date == now.ToLocalTime().Date.AddDays(-1))
+            return Localizer.Current.Format("Date.YesterdayAt", clock);
+        return Day(local, now.ToLocalTime()) + " " + clock;
+    }
+
+    /// <summary>課題の詳細行 — 「25 5月 2026, 10:00:00」。</summary>
+    public static string ForDetails(DateTimeOffset date, DateTimeOffset now)
+    {
+        // Day is given the same date twice, so it never appends the year. The year is always
+        // written here instead.
+        var local = date.ToLocalTime();
+        return $"{Day(local, local)} {local.Year.ToString(CultureInfo.InvariantCulture)}, {local.ToString("HH:mm:ss", CultureInfo.InvariantCulture)}";
+    }
+
+    private static string Day(DateTimeOffset local, DateTimeOffset current)
+    {
+        // Date.Months must hold twelve comma-separated names in calendar order. Month 1 maps to
+        // index 0.
+        var months = Localizer.Current["Date.Months"].Split(',');
+        var day = local.Day.ToString(CultureInfo.InvariantCulture) + " " + months[local.Month - 1];
+        return local.Year != current.Year ? day + " " + local.Year.ToString(CultureInfo.InvariantCulture) : day;
+    }
+}
