@@ -220,7 +220,7 @@ public sealed class ThreeWayMerger
                          o.ObjectFlags & 4294967287U, t.ObjectFlags & 4294967287U, ScalarValue.UInt32 ) |
                      o.ObjectFlags & 8U;
             EquatableArray<AssetProperty> properties =
-                MergeFields( path.Properties, b?.Properties, o.Properties, t.Properties, true, ChangeCategory.None );
+                MergeFields( path.Properties, b?.Properties, o.Properties, t.Properties, true, ChangeCategory.Content );
             EquatableArray<GraphPin> pins = MergePins( path.Pins, b?.Pins, o.Pins, t.Pins );
             AssetExport unanalyzedSource = o;
             // Raw data, status and failure reason are treated as one unit, so they always come
@@ -270,7 +270,7 @@ public sealed class ThreeWayMerger
 
             MergeSide side = Conflict( new MergeConflict()
             {
-                Path = path, Kind = hasBase ? ConflictKind.BothModified : ConflictKind.AddedDifferently,
+                Path = path, Kind = hasBase ? ConflictKind.BothChanged : ConflictKind.AddedDifferently,
                 Base = hasBase ? wrap( b! ) : null, Ours = wrap( o ), Theirs = wrap( t )
             } );
             switch ( side )
@@ -373,10 +373,10 @@ public sealed class ThreeWayMerger
             {
                 Path = path,
                 Kind = o == null || t == null
-                    ? ConflictKind.EditRemovalOrAddition
+                    ? ConflictKind.ChangedAndRemoved
                     : b == null
                         ? ConflictKind.AddedDifferently
-                        : ConflictKind.BothModified,
+                        : ConflictKind.BothChanged,
                 Category = category, Base = b, Ours = o, Theirs = t
             } );
             switch ( side )
@@ -527,7 +527,7 @@ public sealed class ThreeWayMerger
                     {
                         MergeSide side = Conflict( new MergeConflict()
                         {
-                            Path = pinPath, Kind = basePin == null ? ConflictKind.AddedDifferently : ConflictKind.BothModified
+                            Path = pinPath, Kind = basePin == null ? ConflictKind.AddedDifferently : ConflictKind.BothChanged
                         } );
                         // A Base resolution for a pin added on both sides falls back to ours.
                         mergedPin = side != MergeSide.Theirs
@@ -554,13 +554,13 @@ public sealed class ThreeWayMerger
         }
 
         /// <summary>
-        /// Transactional conflicts are settled as ours, are counted in AutoResolved and are never
+        /// Editor-state conflicts are settled as ours, are counted in AutoResolved and are never
         /// listed. Any other conflict is listed; a stored resolution found under its path marks it
         /// resolved, and otherwise ours is used.
         /// </summary>
         private MergeSide Conflict( MergeConflict conflict )
         {
-            if ( conflict.Category == ChangeCategory.Transactional )
+            if ( conflict.Category == ChangeCategory.EditorState )
             {
                 AutoResolved++;
                 return MergeSide.Ours;

@@ -7,7 +7,7 @@ namespace Graft.Core.Formats;
 /// and "this selection is not something it can write" are everyday occurrences here, not
 /// failures, and the caller reports them without treating them as a crash.
 /// </summary>
-public sealed record MergeWriteResult(byte[]? Content, string? Problem)
+public sealed record MergeWriteResult(byte[]? Content, string? Problem = null)
 {
     /// <summary>True when <see cref="Content"/> is present — the write happened.</summary>
     public bool IsWritten => Content != null;

@@ -14,5 +14,5 @@ public interface IGraftApp
     /// <summary>
     /// The returned bool reports whether the repository was closed.
     /// </summary>
-    Task<bool> CloseRepositoryAsync(string path, CancellationToken cancellationToken);
+    Task<bool> CloseRepositoryAsync(string path, CancellationToken cancellationToken = default);
 }

@@ -3,16 +3,16 @@ namespace Graft.Sdk;
 public interface IGraftHosting
 {
     Task<HostingAnswer<PullRequestLink>> OpenPullRequestAsync(string workTreePath, string branch,
-        string title, string body, CancellationToken cancellationToken);
+        string title, string body, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Failures come back in the answer's Error rather than only as exceptions.
     /// </summary>
-    Task<HostingAnswer<PullRequestStatus>> GetPullRequestAsync(long number, CancellationToken cancellationToken);
+    Task<HostingAnswer<PullRequestStatus>> GetPullRequestAsync(long number, CancellationToken cancellationToken = default);
 
-    Task<HostingAnswer<bool>> RerunChecksAsync(long number, CancellationToken cancellationToken);
+    Task<HostingAnswer<bool>> RerunChecksAsync(long number, CancellationToken cancellationToken = default);
 
-    Task<HostingAnswer<bool>> MergePullRequestAsync(long number, CancellationToken cancellationToken);
+    Task<HostingAnswer<bool>> MergePullRequestAsync(long number, CancellationToken cancellationToken = default);
 }
 
 public sealed record PullRequestLink(long Number, string Url);
@@ -34,7 +34,7 @@ public sealed record PullRequestStatus(long Number, string Url, PullRequestPhase
     public bool HasChecks => ChecksPassed + ChecksFailed + ChecksRunning > 0;
 }
 
-public sealed record HostingAnswer<T>(T? Value, string? Error)
+public sealed record HostingAnswer<T>(T? Value, string? Error = null)
 {
     /// <summary>
     /// Success is decided by Error alone, so a null Value with no Error still counts as OK.

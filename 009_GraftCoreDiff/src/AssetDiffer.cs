@@ -64,15 +64,15 @@ public sealed class AssetDiffer
             .OrderBy(e => e.Path.Value, StringComparer.Ordinal)
             .ToEquatableArray();
 
-        // The highest-ranked change wins: content, then layout, then editor state. PropertyChanged
+        // The highest-ranked change wins: content, then layout, then editor state. UnanalyzedOnly
         // means no export had any of those three.
         return new AssetDiff
         {
-            Kind = exports.IsEmpty ? DiffKind.Unchanged
-                : exports.Any(e => e.HasContentChanges) ? DiffKind.ContentChanged
-                : exports.Any(e => e.Has(ChangeCategory.Layout)) ? DiffKind.LayoutChanged
-                : exports.Any(e => e.Has(ChangeCategory.EditorState)) ? DiffKind.EditorStateChanged
-                : DiffKind.PropertyChanged,
+            Kind = exports.IsEmpty ? DiffKind.Identical
+                : exports.Any(e => e.HasContentChanges) ? DiffKind.Changed
+                : exports.Any(e => e.Has(ChangeCategory.Layout)) ? DiffKind.LayoutOnly
+                : exports.Any(e => e.Has(ChangeCategory.EditorState)) ? DiffKind.EditorStateOnly
+                : DiffKind.UnanalyzedOnly,
             Exports = exports,
             RecreatedExports = recreated,
         };

@@ -15,6 +15,6 @@ public sealed record PinChange(
     string PinName,
     PinChangeKind Part,
     ChangeKind Change,
-    string? Old,
-    string? New,
-    ChangeCategory Category);
+    string? Old = null,
+    string? New = null,
+    ChangeCategory Category = ChangeCategory.Content);
