@@ -14,6 +14,9 @@ public enum CloneStatus
     //The target path does not exist and its parent folder could not be found.
     InvalidTarget,
 
+    //The target path is a file or a folder that is not empty; git clones only into an empty or new folder.
+    DestinationNotEmpty,
+
     /// <summary>
     /// No Git executable was found to run the clone.
     /// </summary>

@@ -109,6 +109,135 @@ public sealed partial class GitProcessRunner
         };
     }
 
+    /// <summary>
+    /// The limit for commands that feed git input and wait on its answer (<see cref="GitCommand.StandardInput"/>).
+    /// </summary>
+    public TimeSpan ReadTimeout { get; init; } = GitCommand.DefaultTimeout;
+
+    /// <summary>
+    /// Runs the command and hands its standard output to <paramref name="readOutput"/> as it
+    /// arrives. Output the reader leaves unread is drained before git is awaited. An exception from
+    /// the reader ends git and reaches the caller; the command's own timeout ends git and comes back
+    /// as a result with <see cref="GitResult.TimedOut"/> set; the caller's cancellation throws.
+    /// </summary>
+    public async Task<GitResult> RunAsync(
+        GitCommand command,
+        Func<Stream, CancellationToken, ValueTask> readOutput,
+        CancellationToken cancellationToken
+    )
+    {
+        ArgumentNullException.ThrowIfNull(command);
+        ArgumentNullException.ThrowIfNull(readOutput);
+        cancellationToken.ThrowIfCancellationRequested();
+
+        using var timeout = new CancellationTokenSource();
+        if (command.Timeout != Timeout.InfiniteTimeSpan)
+        {
+            timeout.CancelAfter(command.Timeout);
+        }
+
+        using var stop = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeout.Token);
+        var process = Start(command);
+        var handedOff = false;
+        try
+        {
+            command.OnProcessCreated?.Invoke(process);
+            // Input is written alongside the read, so neither pipe can fill while git waits on the
+            // other.
+            var input = WriteInputAsync(process, command.StandardInput, stop.Token);
+            try
+            {
+                await readOutput(process.StandardOutput, stop.Token).ConfigureAwait(false);
+                await process.StandardOutput.CopyToAsync(Stream.Null, stop.Token).ConfigureAwait(false);
+                await input.ConfigureAwait(false);
+                return await process.WaitForExitAsync(stop.Token).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException exception) when (stop.IsCancellationRequested)
+            {
+                LogStoppedEarly(exception, process.DisplayArguments);
+                if (!cancellationToken.IsCancellationRequested)
+                {
+                    process.Kill("timeout");
+                    var killed = await process.WaitForExitAfterKillAsync().ConfigureAwait(false);
+                    LogTimedOut(process.DisplayArguments, command.Timeout.TotalMilliseconds, killed.Elapsed.TotalMilliseconds);
+                    return killed with { TimedOut = true };
+                }
+
+                if (command.KillOnCancellation || command.IsBackgroundRead)
+                {
+                    process.Kill("cancelled");
+                }
+                else
+                {
+                    handedOff = true;
+                    _ = FinishInBackgroundAsync(process, command.Timeout);
+                }
+
+                throw;
+            }
+        }
+        finally
+        {
+            if (!handedOff)
+            {
+                await process.DisposeAsync().ConfigureAwait(false);
+            }
+        }
+    }
+
+    private static async Task WriteInputAsync(GitProcess process, ReadOnlyMemory<byte>? input, CancellationToken cancellationToken)
+    {
+        if (input is not { } bytes)
+        {
+            return;
+        }
+
+        try
+        {
+            await process.StandardInput.WriteAsync(bytes, cancellationToken).ConfigureAwait(false);
+            await process.StandardInput.FlushAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception exception) when (exception is IOException or OperationCanceledException or ObjectDisposedException)
+        {
+            // git may stop reading early (or be stopped); its exit code tells the rest.
+        }
+        finally
+        {
+            try
+            {
+                process.CloseStandardInput();
+            }
+            catch (IOException)
+            {
+                // A pipe git has already closed.
+            }
+        }
+    }
+
+    /// <summary>A cancelled write the caller no longer waits on runs on, drained, within its own limit.</summary>
+    private static async Task FinishInBackgroundAsync(GitProcess process, TimeSpan limit)
+    {
+        try
+        {
+            using var timeout = new CancellationTokenSource();
+            if (limit != Timeout.InfiniteTimeSpan)
+            {
+                timeout.CancelAfter(limit);
+            }
+
+            await process.StandardOutput.CopyToAsync(Stream.Null, timeout.Token).ConfigureAwait(false);
+            await process.WaitForExitAsync(timeout.Token).ConfigureAwait(false);
+        }
+        catch (Exception exception) when (exception is OperationCanceledException or IOException or ObjectDisposedException)
+        {
+            // Disposal below kills what is still running.
+        }
+        finally
+        {
+            await process.DisposeAsync().ConfigureAwait(false);
+        }
+    }
+
     private void ReportCompleted(GitCommand command, GitProcess process, GitResult result)
     {
         // A local copy means a subscriber removed after the null check cannot cause a null
@@ -192,10 +321,11 @@ public sealed partial class GitProcessRunner
         return startInfo;
     }
 
-    private static void ApplyEnvironment(
+    private static void ApplyEnvironment<TValue>(
         ProcessStartInfo startInfo,
-        IReadOnlyDictionary<string, string>? environment
+        IReadOnlyDictionary<string, TValue>? environment
     )
+        where TValue : class?
     {
         if (environment is null)
         {
@@ -212,7 +342,7 @@ public sealed partial class GitProcessRunner
             }
             else
             {
-                startInfo.Environment[key] = value;
+                startInfo.Environment[key] = value as string;
             }
         }
     }

@@ -1,5 +1,3 @@
-using Graft.Core.Git.Process;
-
 using Microsoft.Extensions.Logging;
 
 namespace Graft.Core.Git.Status;
