@@ -68,9 +68,9 @@ public sealed class UnrealAssetFormat : IMergeWritingFormat
             Few: Texts.Get("Unreal.Terms.Few"),
             Many: Texts.Get("Unreal.Terms.Many"),
             Plural: Texts.Get("Unreal.Terms.Plural"),
-            CosmeticOnly: Texts.Get("Unreal.Terms.LayoutOnly"),
-            EditorOnly: Texts.Get("Unreal.Terms.EditorStateOnly"),
-            ContainerProperty: "Exports");
+            LayoutOnly: Texts.Get("Unreal.Terms.LayoutOnly"),
+            EditorStateOnly: Texts.Get("Unreal.Terms.EditorStateOnly"),
+            CardNoun: "Exports");
     }
 
     private FormatParseResult Parse(ReadOnlyMemory<byte> content, CancellationToken cancellationToken)

@@ -14,15 +14,15 @@ public static class UnrealCategories
     /// wherever it appears.
     /// </summary>
     public static PropertyCategories Value { get; } = new(
-        cosmetic: [
+        layout: [
             // Node/graph editor layout.
             "NodePosX", "NodePosY", "NodeWidth", "NodeHeight", "CommentColor",
             "bColorCommentBubble", "bCommentBubbleVisible", "bCommentBubblePinned"],
-        editor: [
+        editorState: [
             // Editor session state: open documents, category order, node
             // ids, compiler messages. Not game content.
             "LastEditedDocuments", "CategorySorting", "NodeGuid", "ErrorMsg",
             "ErrorType", "bHasCompilerMessage",
         ],
-        containers: ["Nodes"]);
+        unordered: ["Nodes"]);
 }

@@ -77,7 +77,7 @@ public static class UnrealMergeWriter
         // The same categories as the format, so layout or editor-state drift from the round trip
         // does not refuse a merge.
         var differences = new AssetDiffer(new ModelNormalizer(), UnrealCategories.Value).Diff(merged, readBack);
-        return differences.Kind is DiffKind.Identical or DiffKind.CosmeticOnly or DiffKind.EditorOnly
+        return differences.Kind is DiffKind.Identical or DiffKind.LayoutOnly or DiffKind.EditorStateOnly
             ? new MergeWriteResult(written)
             : MergeWriteResult.Refused(Texts.Get("Readers.UnrealMergeWriter.13") + string.Join(", ", differences.Exports.Take(3).Select(e => e.Path.Value)) + ").");
     }

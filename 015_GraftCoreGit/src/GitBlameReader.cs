@@ -90,7 +90,7 @@ public sealed partial class GitBlameReader
             // Whether the file exists at that revision tells a missing file from a git failure.
             bool exists = await GitRepositoryProbe.ExistsAsync(_runner, repositoryPath,
                 (hash ?? "HEAD") + ":" + path, cancellationToken).ConfigureAwait(false);
-            return Done(path, new GitBlameResult(exists ? GitOperationStatus.GitError : GitOperationStatus.NotFound,
+            return Done(path, new GitBlameResult(exists ? GitOperationStatus.Failed : GitOperationStatus.NotFound,
                 Array.Empty<GitBlameLine>(), false));
         }
 

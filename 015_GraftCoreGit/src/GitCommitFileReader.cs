@@ -162,7 +162,7 @@ public sealed partial class GitCommitFileReader(GitProcessRunner runner, ILogger
                     // A copy leaves the origin in place, so the
                     // commit resolves the new path like an addition.
                     files.Add(status[0] == 'R'
-                        ? new GitCommitFile(GitChangeKind.Renamed, FromPath: fields[i], Path: fields[i + 1])
+                        ? new GitCommitFile(GitChangeKind.Renamed, OldPath: fields[i], Path: fields[i + 1])
                         : new GitCommitFile(GitChangeKind.Added, Path: fields[i + 1]));
                     // Skips the destination path of the rename or copy; the loop's own increment
                     // then moves past it.

@@ -171,7 +171,7 @@ public sealed partial class GitHistorySession : IAsyncDisposable
                 failed.Throw();
             }
 
-            var page = new GitHistoryPage(commits, hasMore: _peeked is not null);
+            var page = new GitHistoryPage(commits, HasMore: _peeked is not null);
             // The counters advance only on a successful page, so failed or cancelled reads are not
             // counted.
             _pages++;

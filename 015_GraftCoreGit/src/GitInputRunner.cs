@@ -32,16 +32,15 @@ internal static class GitInputRunner
             GitResult result = await runner.RunAsync(input_command, timeout.Token).ConfigureAwait(false);
             // The runner may report a timeout in its result instead of throwing, so both that path
             // and the cancellation catch below turn a timeout into the same GitTimeoutException.
-            return result.TimedOut ? throw new GitTimeoutException(FormattableString.Invariant(
-                $"git input command '{string.Join(' ', command.Arguments)}' in '{command.WorkingDirectory}' " +
-                $"timed out after {runner.ReadTimeout.TotalSeconds:0.#} seconds and was killed")) : result;
+            return result.TimedOut ? throw new GitTimeoutException(TimedOutMessage(runner, command)) : result;
         }
         catch (OperationCanceledException exception) when (!cancellationToken.IsCancellationRequested &&
                                                             timeout.IsCancellationRequested)
         {
-            throw new GitTimeoutException(FormattableString.Invariant(
-                $"git input command '{string.Join(' ', command.Arguments)}' in '{command.WorkingDirectory}' " +
-                $"timed out after {runner.ReadTimeout.TotalSeconds:0.#} seconds and was killed"), exception);
+            throw new GitTimeoutException(TimedOutMessage(runner, command), exception);
         }
     }
+
+    private static string TimedOutMessage(GitProcessRunner runner, GitCommand command) => FormattableString.Invariant(
+        $"git input command '{string.Join(' ', command.Arguments)}' in '{command.WorkingDirectory}' timed out after {runner.ReadTimeout.TotalSeconds:0.#} seconds and was killed");
 }

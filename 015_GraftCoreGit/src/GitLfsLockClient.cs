@@ -88,7 +88,7 @@ public sealed partial class GitLfsLockClient : ILfsLockClient
         if (verified.Locks is { } ownedOrNot)
         {
             LogListed(ownedOrNot.Count, verified: true);
-            return new LockListResult(LockStatus.Ok, ownedOrNot, OwnersVerified: true);
+            return new LockListResult(LockStatus.Ok, ownedOrNot, OwnershipKnown: true);
         }
 
         // A timeout on the verified list ends the call at once instead of trying the plain list,
@@ -109,7 +109,7 @@ public sealed partial class GitLfsLockClient : ILfsLockClient
         if (plain.Locks is { } everyone)
         {
             LogListed(everyone.Count, verified: false);
-            return new LockListResult(LockStatus.Ok, everyone, OwnersVerified: false);
+            return new LockListResult(LockStatus.Ok, everyone, OwnershipKnown: false);
         }
 
         if (plain.TimedOut)

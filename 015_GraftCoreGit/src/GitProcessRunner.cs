@@ -74,13 +74,13 @@ public sealed partial class GitProcessRunner
             exception is Win32Exception or InvalidOperationException or PlatformNotSupportedException
         )
         {
-            LogStartFailed(exception, _gitExecutablePath, arguments, command.WorkingDirectory);
+            LogStartFailed(exception, _gitExecutablePath, arguments, command.WorkingDirectory ?? string.Empty);
             // Only start failures of these kinds are logged here; the original exception still
             // reaches the caller.
             throw;
         }
 
-        LogStarted(arguments, command.WorkingDirectory, process.ProcessId, command.IsBackgroundRead);
+        LogStarted(arguments, command.WorkingDirectory ?? string.Empty, process.ProcessId, command.IsBackgroundRead);
         // The handler holds this command and process until completion, so the completion report
         // describes this run.
         process.Completed += result => ReportCompleted(command, process, result);

@@ -61,7 +61,7 @@ public sealed partial class GitReflogReader
             ["log", "-g", "-z", "--no-show-signature", "--date=unix",
              "--skip=" + skip.ToString(System.Globalization.CultureInfo.InvariantCulture),
              "--max-count=" + count.ToString(System.Globalization.CultureInfo.InvariantCulture),
-             "--format=%H%x1f%gd%x1f%gs", fullRef, "--"], cancellationToken, expectBinary: true).ConfigureAwait(false);
+             "--format=%H%x1f%gd%x1f%gs", fullRef, "--"], cancellationToken, background: true).ConfigureAwait(false);
         if (!result.Succeeded)
         {
             LogFailed(fullRef, result.ExitCode);

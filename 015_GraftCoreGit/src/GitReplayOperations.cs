@@ -10,7 +10,7 @@ public sealed partial class GitReplayOperations
     /// GIT_EDITOR set to "true" makes any editor Git would open exit at once with success, so no
     /// step waits for input.
     /// </summary>
-    private static readonly IReadOnlyDictionary<string, string> _noEditor = new Dictionary<string, string>
+    private static readonly IReadOnlyDictionary<string, string?> _noEditor = new Dictionary<string, string?>
     {
         ["GIT_EDITOR"] = "true",
     };
@@ -204,7 +204,7 @@ public sealed partial class GitReplayOperations
             // An unchanged HEAD after success means the revision was already contained.
             return FinishMerge(after == before
                 ? new GitApplyResult(GitApplyStatus.NothingToDo, Graft.Core.Text.Texts.Get("Git.ReplayOperations.49"))
-                : new GitApplyResult(GitApplyStatus.Done, After: after));
+                : new GitApplyResult(GitApplyStatus.Done, NewHead: after));
         }
 
         var unmerged = await GitRepositoryProbe.ReadUnmergedPathsAsync(_runner, repositoryPath, cancellationToken).ConfigureAwait(false);
@@ -235,7 +235,7 @@ public sealed partial class GitReplayOperations
     {
         var after = await GitRepositoryProbe.ReadHashAsync(_runner, repositoryPath, "HEAD", cancellationToken).ConfigureAwait(false);
         return after is not null && after != before
-            ? new GitApplyResult(GitApplyStatus.Done, After: after)
+            ? new GitApplyResult(GitApplyStatus.Done, NewHead: after)
             : new GitApplyResult(GitApplyStatus.NothingToDo, Graft.Core.Text.Texts.Get("Git.ReplayOperations.41"));
     }
 
@@ -243,7 +243,7 @@ public sealed partial class GitReplayOperations
     private async Task<int> CountParentsAsync(string repositoryPath, string hash, CancellationToken cancellationToken)
     {
         var result = await GitRepositoryProbe.RunAsync(_runner, repositoryPath,
-            ["rev-list", "--no-walk", "--parents", hash], cancellationToken, expectBinary: true).ConfigureAwait(false);
+            ["rev-list", "--no-walk", "--parents", hash], cancellationToken, background: true).ConfigureAwait(false);
         // rev-list --parents prints the commit followed by its parents, so the count is fields
         // minus one: "a b c" gives 2. A failed run counts as 0.
         return result.Succeeded

@@ -106,9 +106,9 @@ public sealed partial class GitRepositoryOpener
         var location = new RepositoryLocation(
             // --show-toplevel already reports an absolute path and never fails while inside a repository, even when the
             // toplevel is the volume root (C:\). Normalizing here ordinarily only makes its separators canonical.
-            workTreeRoot: Path.GetFullPath(lines[0].TrimEnd('\r')),
-            gitDirectory: Path.GetFullPath(lines[1].TrimEnd('\r')),
-            commonDirectory: Path.GetFullPath(Path.Combine(directory, lines[2].TrimEnd('\r'))));
+            WorkTreeRoot: Path.GetFullPath(lines[0].TrimEnd('\r')),
+            GitDirectory: Path.GetFullPath(lines[1].TrimEnd('\r')),
+            CommonDirectory: Path.GetFullPath(Path.Combine(directory, lines[2].TrimEnd('\r'))));
 
         LogOpened(location.WorkTreeRoot, location.GitDirectory, location.CommonDirectory, result.Elapsed.TotalMilliseconds);
         return Result(RepositoryOpenStatus.Opened, location, version, location.WorkTreeRoot);

@@ -91,7 +91,7 @@ public sealed partial class GitStashReader
         }
 
         var files = GitCommitFileReader.Parse(result.StandardOutput.Span)
-            .Select(f => new GitStashFile(f, untracked: false))
+            .Select(f => new GitStashFile(f, IsUntracked: false))
             .ToList();
 
         // Only a stash kept with -u/--all has an untracked-files commit, as
@@ -112,7 +112,7 @@ public sealed partial class GitStashReader
             // no base to diff against.
             files.AddRange(Encoding.UTF8.GetString(untracked.StandardOutput.Span)
                 .Split('\0', StringSplitOptions.RemoveEmptyEntries)
-                .Select(p => new GitStashFile(new GitCommitFile(GitChangeKind.Added, p, null), untracked: true)));
+                .Select(p => new GitStashFile(new GitCommitFile(GitChangeKind.Added, p, null), IsUntracked: true)));
         }
 
         LogFilesRead(files.Count);

@@ -106,7 +106,7 @@ public sealed partial class GitUndoOperations
 
         // The plan is read again here rather than taken from the caller, so the reset targets the
         // reflog as it is now, even if it moved since the user was asked.
-        GitOperationResult result = await _head.ResetAsync(repositoryPath, plan.ToHash, plan.Mode, hard: false, cancellationToken).ConfigureAwait(false);
+        GitOperationResult result = await _head.ResetAsync(repositoryPath, plan.ToHash, plan.Mode, confirmed: false, cancellationToken).ConfigureAwait(false);
         LogUndo(plan.Branch, plan.Mode, result.Status);
         return new GitUndoResult(result.Status, plan, result.Message, result.Details);
     }

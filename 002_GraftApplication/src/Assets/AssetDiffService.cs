@@ -99,12 +99,18 @@ public sealed partial class AssetDiffService
 	/// </summary>
 	/// <param name="headPath">The asset's path in the <c>HEAD</c> tree.</param>
 	/// <param name="workPath">The asset's path in the working copy.</param>
-	public async Task<AssetDiffResult> DiffWorkingCopyAsync(string headPath, string workPath, CancellationToken cancellationToken)
+	public Task<AssetDiffResult> DiffWorkingCopyAsync(string headPath, string workPath, CancellationToken cancellationToken) =>
+		DiffWorkingCopyAsync("HEAD", headPath, workPath, cancellationToken);
+
+	/// <summary>
+	/// Diffs the asset's working copy (read from disk) against <paramref name="oldRevision"/>.
+	/// </summary>
+	public async Task<AssetDiffResult> DiffWorkingCopyAsync(string oldRevision, string headPath, string workPath, CancellationToken cancellationToken)
 	{
 		ArgumentException.ThrowIfNullOrEmpty(headPath);
 		ArgumentException.ThrowIfNullOrEmpty(workPath);
 
-		var oldSide = await ReadRevisionAsync("HEAD", headPath, cancellationToken).ConfigureAwait(false);
+		var oldSide = await ReadRevisionAsync(oldRevision, headPath, cancellationToken).ConfigureAwait(false);
 		var newSide = await ReadWorkingCopyAsync(workPath, cancellationToken).ConfigureAwait(false);
 		return await CompareAsync(oldSide, newSide, workPath, Texts.Get("App.AssetDiffService.1"), cancellationToken).ConfigureAwait(false);
 	}
@@ -262,13 +268,13 @@ public sealed partial class AssetDiffService
 		// All three sides parse concurrently at current priority. Task.WhenAll keeps input order,
 		// so the indexes stay aligned.
 		var parsed = await Task.WhenAll(sides.Select(s => ParseAsync(format, s, path, ParsePriority.Current, cancellationToken))).ConfigureAwait(false);
-		// Any parse that didn't succeed stops the merge. Only NotSupported is reported as such;
+		// Any parse that didn't succeed stops the merge. Only Unsupported is reported as such;
 		// every other status is reported as Failed.
-		var failed = parsed.FirstOrDefault(p => p.Status != FormatParseStatus.Read);
+		var failed = parsed.FirstOrDefault(p => p.Status != FormatParseStatus.Parsed);
 		if (failed is not null)
 		{
 			return AssetMergeResult.Without(
-				failed.Status == FormatParseStatus.NotSupported ? AssetDiffStatus.NotSupported : AssetDiffStatus.Failed,
+				failed.Status == FormatParseStatus.Unsupported ? AssetDiffStatus.Unsupported : AssetDiffStatus.Failed,
 				failed.Reason);
 		}
 
@@ -313,7 +319,7 @@ public sealed partial class AssetDiffService
 		// Byte-identical content is a fast, unambiguous "no changes" — and the only safe
 		// way to compare two empty files without a parser's judgment call.
 		if (!oldSide.IsAbsent && !newSide.IsAbsent && oldSide.Content.Span.SequenceEqual(newSide.Content.Span))
-			return new AssetDiffResult { Status = AssetDiffStatus.Diffed, Diff = new AssetDiff { Kind = DiffKind.Unchanged } };
+			return new AssetDiffResult { Status = AssetDiffStatus.Diffed, Diff = new AssetDiff { Kind = DiffKind.Identical } };
 
 		var result = await DiffAsync(format, oldSide, newSide, displayPath, cancellationToken).ConfigureAwait(false);
 
@@ -334,10 +340,10 @@ public sealed partial class AssetDiffService
 		// The old side's failure is reported first when both sides fail.
 		foreach (var parsed in new[] { oldRead, newRead })
 		{
-			if (parsed.Status != FormatParseStatus.Read)
+			if (parsed.Status != FormatParseStatus.Parsed)
 			{
 				return AssetDiffResult.Without(
-					parsed.Status == FormatParseStatus.NotSupported ? AssetDiffStatus.NotSupported : AssetDiffStatus.Failed,
+					parsed.Status == FormatParseStatus.Unsupported ? AssetDiffStatus.Unsupported : AssetDiffStatus.Failed,
 					parsed.Reason);
 			}
 		}
@@ -458,7 +464,7 @@ public sealed partial class AssetDiffService
 		var lfsResult = await _lfs.ReadAsync(pointer, maxBytes, cancellationToken).ConfigureAwait(false);
 		return lfsResult.Status switch
 		{
-			LfsObjectStatus.Success => Side.Present(lfsResult.Content, contentId),
+			LfsObjectStatus.Found => Side.Present(lfsResult.Content, contentId),
 			LfsObjectStatus.NotDownloaded => Side.Fail(AssetDiffStatus.NotDownloaded, Texts.Format("App.AssetDiffService.10", where, pointer.Oid[..12])),
 			LfsObjectStatus.TooLarge => Side.Fail(AssetDiffStatus.TooLarge, TooLargeMessage(pointer.Size)),
 			_ => Side.Fail(AssetDiffStatus.Failed, Texts.Format("App.AssetDiffService.11", where)),

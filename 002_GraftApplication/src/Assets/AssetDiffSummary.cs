@@ -18,7 +18,7 @@ public static class AssetDiffSummary
 
         // A status of OK without a diff is handled like a failure, falling back to a generic text
         // when no message is given.
-        if (result.Status != AssetDiffStatus.Ok || result.Diff is null)
+        if (result.Status != AssetDiffStatus.Diffed || result.Diff is null)
         {
             return result.Message ?? Texts.Get("App.AssetDiffSummary.13");
         }
@@ -28,17 +28,15 @@ public static class AssetDiffSummary
 
         var lead = diff.Kind switch
         {
-            DiffKind.Created => Texts.Get("App.AssetDiffSummary.14"),
-            DiffKind.Deleted => Texts.Get("App.AssetDiffSummary.15"),
             DiffKind.Unparsed => Texts.Get("App.AssetDiffSummary.16") + diff.UnparsedReason,
-            DiffKind.MetadataOnly => Texts.Get("App.AssetDiffSummary.17"),
+            DiffKind.UnanalyzedOnly => Texts.Get("App.AssetDiffSummary.17"),
             DiffKind.EditorStateOnly => terms.EditorStateOnly,
             DiffKind.LayoutOnly => terms.LayoutOnly,
             _ => DescribeContent(diff, terms),
         };
 
-        // A created, deleted or unparsed asset is described by its lead alone.
-        return diff.Kind is DiffKind.Created or DiffKind.Deleted or DiffKind.Unparsed
+        // An unparsed asset is described by its lead alone.
+        return diff.Kind is DiffKind.Unparsed
             ? lead
             : lead + DescribeRest(diff);
     }
@@ -54,12 +52,12 @@ public static class AssetDiffSummary
         // set of nodes.
         var changed = diff.Exports.Where(e => e.HasContentChanges).ToList();
         var added = changed.Count(e => e.Change == ChangeKind.Added);
-        var modified = changed.Count(e => e.Change == ChangeKind.Modified);
-        var propsModified = changed.Sum(e => e.Properties.Count(p => p.Category == ChangeCategory.Modified));
+        var modified = changed.Count(e => e.Change == ChangeKind.Changed);
+        var propsModified = changed.Sum(e => e.Properties.Count(p => p.Category == ChangeCategory.Content));
         // Only pin edits in the modified category are counted; added pins are kept apart from
         // every other kind of pin edit so each gets its own clause.
-        var pinsAdded = changed.Sum(e => e.Pins.Count(p => p.Category == ChangeCategory.Modified && p.Part == PinChangeKind.PinAdded));
-        var pinsOther = changed.Sum(e => e.Pins.Count(p => p.Category == ChangeCategory.Modified && p.Part != PinChangeKind.PinAdded));
+        var pinsAdded = changed.Sum(e => e.Pins.Count(p => p.Category == ChangeCategory.Content && p.Part == PinChangeKind.Pin && p.Change == ChangeKind.Added));
+        var pinsOther = changed.Sum(e => e.Pins.Count(p => p.Category == ChangeCategory.Content && !(p.Part == PinChangeKind.Pin && p.Change == ChangeKind.Added)));
 
         var head = Texts.FormatInvariant("App.AssetDiffSummary.18", terms.Many, changed.Count, added, modified, propsModified);
 
@@ -87,7 +85,7 @@ public static class AssetDiffSummary
     {
         var sb = new StringBuilder();
 
-        var moved = diff.Exports.Count(e => e.Has(ChangeCategory.Moved));
+        var moved = diff.Exports.Count(e => e.Has(ChangeCategory.Layout));
         // A layout-only diff already says as much in its lead, so the move count would repeat it;
         // every other kind still reports moves.
         if (moved > 0 && diff.Kind != DiffKind.LayoutOnly)
@@ -108,7 +106,7 @@ public static class AssetDiffSummary
 
         // A metadata-only diff skips the unanalysed count, which would otherwise qualify its own
         // lead.
-        if (unanalyzed > 0 && diff.Kind != DiffKind.MetadataOnly)
+        if (unanalyzed > 0 && diff.Kind != DiffKind.UnanalyzedOnly)
         {
             details.Add(Texts.FormatInvariant("App.AssetDiffSummary.23", unanalyzed));
         }

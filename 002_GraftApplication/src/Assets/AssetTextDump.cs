@@ -58,7 +58,7 @@ public static class AssetTextDump
     {
         // An import with no outer is written by its bare name; otherwise the outer's names are
         // joined with '/' before it.
-        string outer = import.Outer.Kind == ObjectReferenceKind.None ? import.ObjectName : string.Join('/', import.Outer.Names) + "/" + import.ObjectName;
+        string outer = import.Outer.Kind == ObjectReferenceKind.Null ? import.ObjectName : string.Join('/', import.Outer.Names) + "/" + import.ObjectName;
         return $"import {outer} class={import.ClassPackage}.{import.ClassName}";
     }
 
@@ -137,7 +137,7 @@ public static class AssetTextDump
 
     private static string Reference(ObjectReference reference)
     {
-        return reference.Kind == ObjectReferenceKind.None ? "None" : $"{reference.Kind.ToString().ToLowerInvariant()}:{string.Join('/', reference.Names)}";
+        return reference.Kind == ObjectReferenceKind.Null ? "None" : $"{reference.Kind.ToString().ToLowerInvariant()}:{string.Join('/', reference.Names)}";
     }
 
     /// <summary>

@@ -14,19 +14,15 @@ public static class MergeTerms
     /// <summary>A conflict kind's short name as the panel states it.</summary>
     public static string Kind(ConflictKind kind) => kind switch
     {
-        ConflictKind.BothModified => Texts.Get("App.MergeTerms.40"),
-        ConflictKind.ModifyDelete => Texts.Get("App.MergeTerms.41"),
-        ConflictKind.BothAdded => Texts.Get("App.MergeTerms.42"),
-        ConflictKind.MigratedBothModified => Texts.Get("App.MergeTerms.43"),
-        ConflictKind.MigratedModifyDelete => Texts.Get("App.MergeTerms.44"),
+        ConflictKind.BothChanged => Texts.Get("App.MergeTerms.40"),
+        ConflictKind.ChangedAndRemoved => Texts.Get("App.MergeTerms.41"),
+        ConflictKind.AddedDifferently => Texts.Get("App.MergeTerms.42"),
         _ => kind.ToString()
     };
 
     /// <summary>The one-line reason a migrated conflict exists; null for other kinds.</summary>
     public static string? Explanation(ConflictKind kind) => kind switch
     {
-        ConflictKind.MigratedBothModified => Texts.Get("App.MergeTerms.45"),
-        ConflictKind.MigratedModifyDelete => Texts.Get("App.MergeTerms.46"),
         _ => null
     };
 
@@ -54,8 +50,6 @@ public static class MergeTerms
     /// <summary>A change category in the merge panel's voice; null for categories it does not name.</summary>
     public static string? Category(ChangeCategory category) => category switch
     {
-        ChangeCategory.AssetDefaults => Texts.Get("App.MergeTerms.53"),
-        ChangeCategory.AssetWiring => Texts.Get("App.MergeTerms.54"),
         _ => null
     };
 

@@ -115,7 +115,7 @@ public sealed partial class StandaloneFileService
         // Identical bytes need no parse: the answer is that nothing changed.
         if (!oldRead.IsAbsent && !newRead.IsAbsent && oldRead.Content.Span.SequenceEqual(newRead.Content.Span))
         {
-            return Asset(new AssetDiffResult { Status = AssetDiffStatus.Diffed, Diff = new AssetDiff { Kind = DiffKind.Unchanged } });
+            return Asset(new AssetDiffResult { Status = AssetDiffStatus.Diffed, Diff = new AssetDiff { Kind = DiffKind.Identical } });
         }
 
         var oldParse = oldRead.IsAbsent

@@ -69,7 +69,7 @@ public sealed partial class RepositoryHosting
             // Distinguishes several candidate accounts, where the user must choose, from none at
             // all, where the user must enroll one.
             var status = selection.NeedsChoice
-                ? HostingConnectionStatus.AmbiguousAccount
+                ? HostingConnectionStatus.ChooseAccount
                 : HostingConnectionStatus.NoAccount;
             LogConnected(status, remote.Key);
             // The remote is returned even without an account so the caller can still show where

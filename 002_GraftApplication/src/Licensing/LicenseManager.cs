@@ -77,11 +77,11 @@ public sealed partial class LicenseManager : IDisposable
     public bool IsEnforced => _publicKey is not null && _server is not null;
 
     /// <summary>
-    /// Without a server or key nothing is checked and the app runs as Release; with them but no
+    /// Without a server or key nothing is checked and the app runs as Full; with them but no
     /// device, the licence reads as locked rather than evaluated.
     /// </summary>
     public LicenseStatus Status => !IsEnforced
-        ? new LicenseStatus(LicenseMode.Release, LockReason.None, null)
+        ? new LicenseStatus(LicenseMode.Full, LockReason.None, null)
         : _deviceId is null
             ? new LicenseStatus(LicenseMode.Locked, LockReason.NoLicense, null)
             : LicenseStatus.Evaluate(_claims, _time.GetUtcNow(), _buildDate);

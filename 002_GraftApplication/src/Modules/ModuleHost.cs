@@ -331,7 +331,7 @@ public sealed partial class ModuleHost
 		var clash = Modules.FirstOrDefault(m =>
 			string.Equals(m.Id, id, StringComparison.OrdinalIgnoreCase)
 			|| m.Formats.Any(f => formatIds.Contains(f.Id)));
-		if (clash != null) return new(ModuleAddStatus.Duplicate, Name: clash.Name);
+		if (clash != null) return new(ModuleAddStatus.Duplicate, Detail: clash.Name);
 
 		UserSettings settings = _store.Load();
 		// Re-adding a folder that is already recorded saves the settings unchanged and just

@@ -106,7 +106,7 @@ public static class AssetChangeReport {
                     int PrefixLength = Export.Path.Properties.Value.Length;
 
                     foreach (PropertyChange Property in Export.Properties
-                                                              .Where((PropertyChange) => PropertyChange.Category is ChangeCategory.Structural)) {
+                                                              .Where((PropertyChange) => PropertyChange.Category is ChangeCategory.Content)) {
                         // Property paths extend the export path, so skipping its length plus the
                         // separator leaves the field name, e.g. prefix "A.B" (3) on "A.B.Color"
                         // gives "Color".
@@ -120,8 +120,8 @@ public static class AssetChangeReport {
                     }
 
                     List<PinChange> ValueEdits = [.. Export.Pins.Where(
-                        (PinChange) => PinChange.Category is ChangeCategory.Structural
-                                       && PinChange.Part is PinChangeKind.Value)];
+                        (PinChange) => PinChange.Category is ChangeCategory.Content
+                                       && PinChange.Part is PinChangeKind.Link)];
 
                     // Value-part pin edits are reported as link changes, all other pin parts as
                     // pin changes, each as one counted line rather than per pin.
@@ -130,8 +130,8 @@ public static class AssetChangeReport {
                     }
 
                     int PinEdits = Export.Pins.Count(
-                        (PinChange) => PinChange.Category is ChangeCategory.Structural
-                                       && PinChange.Part is not PinChangeKind.Value);
+                        (PinChange) => PinChange.Category is ChangeCategory.Content
+                                       && PinChange.Part is not PinChangeKind.Link);
 
                     if (PinEdits > 0) {
                         lines.Add($"- {Name}: pins changed ({PinEdits})");
@@ -162,7 +162,7 @@ public static class AssetChangeReport {
     }
 
     private static bool IsQuiet(DiffKind kind) =>
-        kind is DiffKind.NoChanges or DiffKind.TimestampsOnly or DiffKind.EditorCosmeticOnly;
+        kind is DiffKind.Identical or DiffKind.ResavedOnly or DiffKind.EditorStateOnly;
 
     private static string Value(Core.Model.PropertyValue value) =>
         Code(PropertyValueFormatter.Format(value, 120));

@@ -47,21 +47,21 @@ public static class DiffReportMapper
         // only a non-Ok status surfaces its enum name.
         var status = view.Kind switch
         {
-            FileDiffViewKind.Asset when asset is not null && asset.Status != AssetDiffStatus.Ok => EnumNames.Of(asset.Status),
+            FileDiffViewKind.Asset when asset is not null && asset.Status != AssetDiffStatus.Diffed => EnumNames.Of(asset.Status),
             FileDiffViewKind.TooLarge => "tooLarge",
             FileDiffViewKind.Failed => "failed",
             _ => "ok",
         };
         // Both Ok status and a non-null Diff are required, which is what makes the null-forgiving
         // asset!.Diff! uses below hold.
-        var hasAssetDiff = view.Kind == FileDiffViewKind.Asset && asset is { Status: AssetDiffStatus.Ok, Diff: not null };
+        var hasAssetDiff = view.Kind == FileDiffViewKind.Asset && asset is { Status: AssetDiffStatus.Diffed, Diff: not null };
         var hunks = view.Kind == FileDiffViewKind.Text && view.Hunks.Count > 0 ? view.Hunks.Select(MapHunk).ToList() : null;
         // Unchanged and Equivalent asset diffs count as no difference. Every other case counts as
         // differing, including TooLarge, Failed and an Asset view without a completed diff.
         var hasDifferences = view.Kind switch
         {
             FileDiffViewKind.Text => view.Hunks.Count > 0,
-            FileDiffViewKind.Asset when hasAssetDiff => asset!.Diff!.Kind is not (Graft.Core.Diff.DiffKind.Unchanged or Graft.Core.Diff.DiffKind.Equivalent),
+            FileDiffViewKind.Asset when hasAssetDiff => asset!.Diff!.Kind is not (Graft.Core.Diff.DiffKind.Identical or Graft.Core.Diff.DiffKind.ResavedOnly),
             _ => true,
         };
         // The view's own message wins; only when it is null does an Asset view with an asset fall

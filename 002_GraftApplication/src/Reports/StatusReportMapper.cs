@@ -47,13 +47,13 @@ public static class StatusReportMapper
         {
             StatusEntryKind.Untracked => "untracked",
             StatusEntryKind.Ignored => "ignored",
-            StatusEntryKind.Conflict => "conflict",
+            StatusEntryKind.Unmerged => "conflict",
             StatusEntryKind.Renamed => "renamed",
             StatusEntryKind.Copied => "copied",
             _ =>
-                entry.Index == StatusChange.Add || entry.Worktree == StatusChange.Add ? "added" :
-                entry.Index == StatusChange.Delete || entry.Worktree == StatusChange.Delete ? "deleted" :
-                entry.Index == StatusChange.TypeChange || entry.Worktree == StatusChange.TypeChange ? "typeChanged" :
+                entry.Index == StatusChange.Added || entry.Worktree == StatusChange.Added ? "added" :
+                entry.Index == StatusChange.Deleted || entry.Worktree == StatusChange.Deleted ? "deleted" :
+                entry.Index == StatusChange.TypeChanged || entry.Worktree == StatusChange.TypeChanged ? "typeChanged" :
                 "modified",
         };
     }

@@ -27,3 +27,9 @@ public sealed record ConflictDiffView(
     string? Message,
     AssetDiffResult? BaseToOurs,
     AssetDiffResult? BaseToTheirs);
+
+/// <summary>One side of a conflicted file, verbatim; <see cref="None"/> when that side has no file.</summary>
+public sealed record ConflictSideContent(bool Exists, ReadOnlyMemory<byte> Content)
+{
+    public static ConflictSideContent None { get; } = new(false, ReadOnlyMemory<byte>.Empty);
+}

@@ -1,3 +1,4 @@
+using Graft.Application.Assets;
 using Graft.Core.Git;
 
 namespace Graft.Application.Repositories;
@@ -38,4 +39,23 @@ public interface ILockLookup
     /// Returns null when no lock is known for the path.
     /// </summary>
     LockInfo? Find(string relativePath);
+}
+
+/// <summary>What a file's diff is, as the viewers show it: text hunks, or an asset's structural diff.</summary>
+public sealed record FileDiffView(
+    FileDiffViewKind Kind,
+    string? Message,
+    IReadOnlyList<GitDiffHunk> Hunks,
+    AssetDiffResult? Asset = null)
+{
+    /// <summary>The view of a diff git produced.</summary>
+    public static FileDiffView FromText(GitFileDiff diff) => new(
+        diff.Kind switch
+        {
+            GitFileDiffKind.Binary => FileDiffViewKind.Binary,
+            GitFileDiffKind.TooLarge => FileDiffViewKind.TooLarge,
+            _ => FileDiffViewKind.Text,
+        },
+        null,
+        diff.Hunks);
 }

@@ -63,6 +63,8 @@ public sealed partial class LockService : ILockLookup, IDisposable
         }
     }
 
+    public Task<LockActionResult> LockAsync(string relativePath, CancellationToken cancellationToken) => ChangeAsync(relativePath, _client.LockAsync, cancellationToken);
+
     public Task<LockActionResult> UnlockAsync(string relativePath, bool force, CancellationToken cancellationToken) => ChangeAsync(relativePath, (repository, path, ct) => _client.UnlockAsync(repository, path, force, ct), cancellationToken);
 
     public Task<bool> IsLockableAsync(string relativePath, CancellationToken cancellationToken) => _attributes.IsLockableAsync(_repositoryPath, relativePath, cancellationToken);
@@ -91,7 +93,7 @@ public sealed partial class LockService : ILockLookup, IDisposable
 
         // Skips files that already have any lock, mine or another user's, so only unlocked tracked
         // entries are tried.
-        foreach (StatusEntry entry in entries.Where(e => e.Kind == StatusEntryKind.Tracked && Find(e.Path) is null))
+        foreach (StatusEntry entry in entries.Where(e => e.Kind == StatusEntryKind.Ordinary && Find(e.Path) is null))
         {
             if (await IsLockableAsync(entry.Path, cancellationToken).ConfigureAwait(false))
             {
@@ -118,7 +120,7 @@ public sealed partial class LockService : ILockLookup, IDisposable
             LogChanged(relativePath, result.Status);
 
             // Resync whatever the server said: a conflict means the cache was stale.
-            if (result.Status is LockStatus.Succeeded or LockStatus.Conflict)
+            if (result.Status is LockStatus.Ok or LockStatus.ServerError)
             {
                 // Called without the gate because this method already holds it; going through
                 // RefreshAsync here would wait on itself forever.
@@ -144,7 +146,7 @@ public sealed partial class LockService : ILockLookup, IDisposable
         Changed?.Invoke(this, EventArgs.Empty);
 
         // Only a real success proves a lock is gone. A failed refresh isn't "all released".
-        if (result.Status is LockStatus.Succeeded && previous.Result?.Status is LockStatus.Succeeded)
+        if (result.Status is LockStatus.Ok && previous.Result?.Status is LockStatus.Ok)
         {
             // Find reads the snapshot just stored, so this keeps others' locks that were in the
             // previous list but are missing from the new one, under the platform's path

@@ -518,7 +518,7 @@ public sealed partial class Workspace : IAsyncDisposable
         }
 
         // Outside the gate: discovery is the slow part.
-        RepositoryOpenResult result = await _opener.OpenAsync(requestedKey, cancellationToken)
+        Repositories.RepositoryOpenResult result = await _opener.OpenAsync(requestedKey, cancellationToken)
             .ConfigureAwait(false);
 
         RepositoryLocation? location = result.Location;
@@ -554,7 +554,7 @@ public sealed partial class Workspace : IAsyncDisposable
                 }
 
                 LogAlreadyOpen(key);
-                return new WorkspaceOpenResult(WorkspaceOpenStatus.AlreadyOpen, already, error: null);
+                return new WorkspaceOpenResult(WorkspaceOpenStatus.AlreadyOpen, already, Error: null);
             }
 
             // The session is created only once the path is known to be new, so a duplicate never
@@ -577,7 +577,7 @@ public sealed partial class Workspace : IAsyncDisposable
                 _recent.Add(key);
             }
 
-            return new WorkspaceOpenResult(WorkspaceOpenStatus.Opened, repository, error: null);
+            return new WorkspaceOpenResult(WorkspaceOpenStatus.Opened, repository, Error: null);
         }
         finally
         {
@@ -604,7 +604,7 @@ public sealed partial class Workspace : IAsyncDisposable
             // changed.
             Persist();
             LogAlreadyOpen(key);
-            return new WorkspaceOpenResult(WorkspaceOpenStatus.AlreadyOpen, existing, error: null);
+            return new WorkspaceOpenResult(WorkspaceOpenStatus.AlreadyOpen, existing, Error: null);
         }
         finally
         {

@@ -15,7 +15,7 @@ public sealed record DeviceCodeInfo(
     string DeviceCode,
     string UserCode,
     Uri VerificationUri,
-    Uri VerificationUriComplete,
+    Uri? VerificationUriComplete,
     TimeSpan Interval,
     TimeSpan ExpiresIn
 )

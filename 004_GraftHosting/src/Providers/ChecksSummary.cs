@@ -48,7 +48,7 @@ public sealed record ChecksSummary(int Passed, int Failed, int Running)
                 // Cancelled checks count as failed, so a run with one cancelled check shows Failed
                 // = 1.
                 case PipelineStatus.Failed:
-                case PipelineStatus.Cancelled:
+                case PipelineStatus.Canceled:
                     failed++;
                     break;
 

@@ -295,7 +295,7 @@ public sealed class GitHubProvider : IHostingProvider
 
         // Conversation comments come first, and a failure there returns at once without the inline
         // request.
-        var conversation = await _client.SendAsync(
+        var conversation = await _client.SendAsync<IReadOnlyList<PullRequestComment>>(
             CreateRequest(HttpMethod.Get, $"/repos/{repoPath}/issues/{number}/comments?per_page=100", token),
             list => list.EnumerateArray().Select(c => MapComment(c, inline: false)).ToArray(),
             cancellationToken).ConfigureAwait(false);
@@ -306,7 +306,7 @@ public sealed class GitHubProvider : IHostingProvider
 
         // Inline review comments live on a separate endpoint and carry a file path and line, which
         // conversation comments do not.
-        var inline = await _client.SendAsync(
+        var inline = await _client.SendAsync<IReadOnlyList<PullRequestComment>>(
             CreateRequest(HttpMethod.Get, $"/repos/{repoPath}/pulls/{number}/comments?per_page=100", token),
             list => list.EnumerateArray().Select(c => MapComment(c, inline: true)).ToArray(),
             cancellationToken).ConfigureAwait(false);
@@ -363,9 +363,9 @@ public sealed class GitHubProvider : IHostingProvider
 
         var request = CreateRequest(HttpMethod.Get, $"/repos/{repoPath}/pulls/{number}/files?per_page=100", token);
         // A missing filename throws and fails the whole list, not just the entry.
-        return _client.SendAsync(request, list => list.EnumerateArray().Select(file => new PullRequestFile(
-            Filename: JsonValues.String(file, "filename") ?? throw new KeyNotFoundException("filename"),
-            PreviousFilename: JsonValues.String(file, "previous_filename"),
+        return _client.SendAsync<IReadOnlyList<PullRequestFile>>(request, list => list.EnumerateArray().Select(file => new PullRequestFile(
+            Path: JsonValues.String(file, "filename") ?? throw new KeyNotFoundException("filename"),
+            OldPath: JsonValues.String(file, "previous_filename"),
             Change: JsonValues.String(file, "status") switch
             {
                 "added" => PullRequestFileChange.Added,
@@ -396,7 +396,7 @@ public sealed class GitHubProvider : IHostingProvider
             HttpMethod.Get,
             $"/repos/{repoPath}/actions/runs/{Uri.EscapeDataString(run.Id)}/jobs?per_page=100",
             token);
-        return _client.SendAsync(request, root => JsonValues.Array(root, "jobs").Select(job =>
+        return _client.SendAsync<IReadOnlyList<PipelineJob>>(request, root => JsonValues.Array(root, "jobs").Select(job =>
             {
                 var started = JsonValues.Date(job, "started_at");
                 var completed = JsonValues.Date(job, "completed_at");
@@ -405,10 +405,10 @@ public sealed class GitHubProvider : IHostingProvider
                         ? id.ToString(System.Globalization.CultureInfo.InvariantCulture)
                         : throw new KeyNotFoundException("id"),
                     Name: JsonValues.String(job, "name") ?? "Job",
-                    StageName: null,
+                    Stage: null,
                     Status: MapStatus(JsonValues.String(job, "status"), JsonValues.String(job, "conclusion")),
                     Duration: JsonValues.Span(started, completed),
-                    WebUrl: JsonValues.String(job, "html_url"));
+                    Url: JsonValues.String(job, "html_url"));
             }).ToArray(), cancellationToken);
     }
 
@@ -541,17 +541,16 @@ public sealed class GitHubProvider : IHostingProvider
                 ?? throw new KeyNotFoundException("number"),
             Title: JsonValues.String(pull, "title") ?? string.Empty,
             State: merged ? PullRequestState.Merged : state == "open" ? PullRequestState.Open : PullRequestState.Closed,
-            Draft: JsonValues.Bool(pull, "draft"),
+            IsDraft: JsonValues.Bool(pull, "draft"),
             Author: JsonValues.String(pull, "user", "login"),
-            Head: JsonValues.String(pull, "head", "ref")
+            SourceBranch: JsonValues.String(pull, "head", "ref")
                 ?? throw new KeyNotFoundException("head.ref"),
-            Base: JsonValues.String(pull, "base", "ref")
+            TargetBranch: JsonValues.String(pull, "base", "ref")
                 ?? throw new KeyNotFoundException("base.ref"),
-            WebUrl: JsonValues.String(pull, "html_url"),
-            Updated: JsonValues.Date(pull, "updated_at"),
+            Url: JsonValues.String(pull, "html_url"),
+            UpdatedAt: JsonValues.Date(pull, "updated_at"),
             HeadSha: JsonValues.String(pull, "head", "sha"),
-            BodyLength: null,
-            Body: body is { Length: > 0 } ? body : null);
+            Description: body is { Length: > 0 } ? body : null);
     }
 
     private static PullRequestComment MapComment(JsonElement comment, bool inline) =>
@@ -594,8 +593,8 @@ public sealed class GitHubProvider : IHostingProvider
             Status: state,
             Branch: JsonValues.String(run, "head_branch"),
             CommitSha: JsonValues.String(run, "head_sha"),
-            WebUrl: JsonValues.String(run, "html_url"),
-            Created: started,
+            Url: JsonValues.String(run, "html_url"),
+            StartedAt: started,
             Duration: JsonValues.Span(started, finished));
     }
 }

@@ -46,7 +46,7 @@ public sealed class GitLabProvider : IHostingProvider
         string token, RemoteRepositoryRef repository, CancellationToken cancellationToken)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(token);
-        return _client.SendAsync(
+        return _client.SendAsync<IReadOnlyList<PullRequestInfo>>(
             CreateRequest(HttpMethod.Get, $"/projects/{ProjectId(repository)}/merge_requests?state=opened&per_page=50", token),
             list => list.EnumerateArray().Select(MapMergeRequest).ToArray(), cancellationToken);
     }
@@ -89,7 +89,7 @@ public sealed class GitLabProvider : IHostingProvider
         // Empty values are left out of the query.
         if (!string.IsNullOrEmpty(branch)) query += "&ref=" + Uri.EscapeDataString(branch);
         if (!string.IsNullOrEmpty(commitSha)) query += "&sha=" + Uri.EscapeDataString(commitSha);
-        return _client.SendAsync(
+        return _client.SendAsync<IReadOnlyList<PipelineRunInfo>>(
             CreateRequest(HttpMethod.Get, $"/projects/{ProjectId(repository)}/pipelines?{query}", token),
             list => list.EnumerateArray().Select(MapPipeline).ToArray(), cancellationToken);
     }
@@ -151,7 +151,7 @@ public sealed class GitLabProvider : IHostingProvider
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(token);
         // "simple" keeps the payload small; membership = the token's user is a member.
-        return _client.SendAsync(
+        return _client.SendAsync<IReadOnlyList<HostedRepository>>(
             CreateRequest(HttpMethod.Get, "/projects?membership=true&simple=true&per_page=100&order_by=last_activity_at", token),
             list => list.EnumerateArray()
                 .Select(r => new HostedRepository(
@@ -170,7 +170,7 @@ public sealed class GitLabProvider : IHostingProvider
         string token, RemoteRepositoryRef repository, long number, CancellationToken cancellationToken)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(token);
-        return _client.SendAsync(
+        return _client.SendAsync<IReadOnlyList<PullRequestComment>>(
             CreateRequest(HttpMethod.Get, $"/projects/{ProjectId(repository)}/merge_requests/{number}/notes?sort=asc&order_by=created_at&per_page=100", token),
             list => list.EnumerateArray()
                 .Where(note => !JsonValues.Bool(note, "system"))
@@ -207,7 +207,7 @@ public sealed class GitLabProvider : IHostingProvider
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(token);
         // The diffs endpoint carries patch + stats; large MRs page at 100 files.
-        return _client.SendAsync(
+        return _client.SendAsync<IReadOnlyList<PullRequestFile>>(
             CreateRequest(HttpMethod.Get, $"/projects/{ProjectId(repository)}/merge_requests/{number}/diffs?per_page=100", token),
             list => list.EnumerateArray().Select(MapDiff).ToArray(), cancellationToken);
     }
@@ -218,7 +218,7 @@ public sealed class GitLabProvider : IHostingProvider
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(token);
         ArgumentNullException.ThrowIfNull(run);
-        return _client.SendAsync(
+        return _client.SendAsync<IReadOnlyList<PipelineJob>>(
             CreateRequest(HttpMethod.Get, $"/projects/{ProjectId(repository)}/pipelines/{Uri.EscapeDataString(run.Id)}/jobs?per_page=100", token),
             list => list.EnumerateArray().Select(job => new PipelineJob(
                 (JsonValues.Number(job, "id") ?? throw new KeyNotFoundException("id")).ToString(System.Globalization.CultureInfo.InvariantCulture),
@@ -326,22 +326,22 @@ public sealed class GitLabProvider : IHostingProvider
             State: state,
             IsDraft: draft,
             Author: JsonValues.String(mr, "author", "username"),
-            Head: JsonValues.String(mr, "source_branch") ?? throw new KeyNotFoundException("source_branch"),
-            Base: JsonValues.String(mr, "target_branch") ?? throw new KeyNotFoundException("target_branch"),
+            SourceBranch: JsonValues.String(mr, "source_branch") ?? throw new KeyNotFoundException("source_branch"),
+            TargetBranch: JsonValues.String(mr, "target_branch") ?? throw new KeyNotFoundException("target_branch"),
             Url: JsonValues.String(mr, "web_url"),
             UpdatedAt: JsonValues.Date(mr, "updated_at"),
             HeadSha: JsonValues.String(mr, "sha"),
             CommentCount: JsonValues.Number(mr, "user_notes_count") is { } notes ? (int)notes : null,
-            Body: JsonValues.String(mr, "description") is { Length: > 0 } body ? body : null);
+            Description: JsonValues.String(mr, "description") is { Length: > 0 } body ? body : null);
     }
 
     private static PullRequestFile MapDiff(JsonElement diff)
     {
         var patch = JsonValues.String(diff, "diff");
         // The flags are checked in this order, so an entry flagged both new and renamed maps to
-        // Added. Only Renamed keeps old_path as PreviousFilename.
+        // Added. Only Renamed keeps old_path as OldPath.
         var change = JsonValues.Bool(diff, "new_file") ? PullRequestFileChange.Added
-            : JsonValues.Bool(diff, "deleted_file") ? PullRequestFileChange.Deleted
+            : JsonValues.Bool(diff, "deleted_file") ? PullRequestFileChange.Removed
             : JsonValues.Bool(diff, "renamed_file") ? PullRequestFileChange.Renamed
             : PullRequestFileChange.Modified;
         // Stats are not in the GitLab payload — derive them from the unified-diff lines,
@@ -359,8 +359,8 @@ public sealed class GitLabProvider : IHostingProvider
             deletions = lines.Count(l => l.StartsWith('-') && !l.StartsWith("---", StringComparison.Ordinal));
         }
         return new PullRequestFile(
-            Filename: JsonValues.String(diff, "new_path") ?? throw new KeyNotFoundException("new_path"),
-            PreviousFilename: change == PullRequestFileChange.Renamed ? JsonValues.String(diff, "old_path") : null,
+            Path: JsonValues.String(diff, "new_path") ?? throw new KeyNotFoundException("new_path"),
+            OldPath: change == PullRequestFileChange.Renamed ? JsonValues.String(diff, "old_path") : null,
             Change: change,
             Additions: additions,
             Deletions: deletions,
@@ -407,7 +407,7 @@ public sealed class GitLabProvider : IHostingProvider
             Branch: JsonValues.String(pipeline, "ref"),
             CommitSha: JsonValues.String(pipeline, "sha"),
             Url: JsonValues.String(pipeline, "web_url"),
-            CreatedAt: created,
+            StartedAt: created,
             Duration: JsonValues.Span(created, finished));
     }
 }

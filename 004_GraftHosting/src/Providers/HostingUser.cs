@@ -11,7 +11,7 @@ public sealed record HostingUser(string Login, string DisplayName);
 /// </summary>
 internal static class JsonValues
 {
-    public static string? String(JsonElement element, params string[] path)
+    public static string? String(this JsonElement element, params string[] path)
     {
         var cur = element;
         foreach (var step in path)
@@ -25,7 +25,7 @@ internal static class JsonValues
         return cur.ValueKind == JsonValueKind.String ? cur.GetString() : null;
     }
 
-    public static long? Number(JsonElement element, params string[] path)
+    public static long? Number(this JsonElement element, params string[] path)
     {
         var cur = element;
         foreach (var step in path)
@@ -40,7 +40,7 @@ internal static class JsonValues
         return cur.ValueKind == JsonValueKind.Number && cur.TryGetInt64(out var value) ? value : null;
     }
 
-    public static DateTimeOffset? Date(JsonElement element, params string[] path)
+    public static DateTimeOffset? Date(this JsonElement element, params string[] path)
     {
         var text = String(element, path);
         return text is not null && DateTimeOffset.TryParse(text, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind, out var parsed)
@@ -54,7 +54,7 @@ internal static class JsonValues
     public static TimeSpan? Span(DateTimeOffset? start, DateTimeOffset? end) =>
         start is { } a && end is { } b && b >= a ? b - a : null;
 
-    public static bool Bool(JsonElement element, params string[] path)
+    public static bool Bool(this JsonElement element, params string[] path)
     {
         var cur = element;
         foreach (var step in path)
@@ -69,7 +69,7 @@ internal static class JsonValues
         return cur.ValueKind == JsonValueKind.True;
     }
 
-    public static IEnumerable<JsonElement> Array(JsonElement element, params string[] path)
+    public static IEnumerable<JsonElement> Array(this JsonElement element, params string[] path)
     {
         var cur = element;
         foreach (var step in path)

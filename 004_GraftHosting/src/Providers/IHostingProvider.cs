@@ -15,8 +15,8 @@ public interface IHostingProvider
         string token,
         CancellationToken cancellationToken);
 
-    // The avatar of the author of the given commit.
-    Task<HostingResult<string>> GetAuthorAvatarUrlAsync(
+    // The avatar of the author of the given commit; null when the host knows none.
+    Task<HostingResult<string?>> GetAuthorAvatarUrlAsync(
         string token,
         RemoteRepositoryRef repository,
         string commitSha,

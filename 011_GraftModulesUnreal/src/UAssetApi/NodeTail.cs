@@ -4,7 +4,6 @@ using Graft.Core.Model;
 using Graft.Core.Text;
 using UAssetAPI;
 using UAssetAPI.ExportTypes;
-using UAssetAPI.FieldTypes;
 using UAssetAPI.PropertyTypes.Objects;
 using UAssetAPI.UnrealTypes;
 
@@ -14,4 +13,4 @@ namespace Graft.Modules.Unreal.UAssetApi;
 /// What was read from a node's serialized tail: its pins, its user-defined
 /// pins and the number of bytes consumed.
 /// </summary>
-internal sealed record NodeTail(IReadOnlyList<RawPin> Pins, IReadOnlyList<RawUserPin> UserPins, int Consumed);
+internal sealed record NodeTail(IReadOnlyList<RawPin> Pins, IReadOnlyList<RawUserPin>? UserPins, int Consumed);

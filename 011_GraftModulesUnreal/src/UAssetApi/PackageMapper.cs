@@ -94,7 +94,7 @@ internal sealed class PackageMapper
             Category = pin.Type.Category,
             SubCategory = pin.Type.SubCategory,
             SubCategoryObject = Resolve(pin.Type.SubCategoryObject),
-            ContainerType = (int)pin.Type.Container,
+            ContainerType = (ContainerType)pin.Type.Container,
             ValueCategory = pin.Type.ValueCategory,
             ValueSubCategory = pin.Type.ValueSubCategory,
             ValueSubCategoryObject = Resolve(pin.Type.ValueSubCategoryObject),
@@ -107,7 +107,7 @@ internal sealed class PackageMapper
             DefaultValue = pin.DefaultValue,
             DefaultObject = Resolve(pin.DefaultObject),
             DefaultText = pin.DefaultText,
-            LinkedTo = pin.Links.Select(l => new PinLink(Resolve(l.Export),
+            LinkedTo = pin.Links.Select(l => new PinLink(Resolve(l.OwningNode),
                 pinNames.TryGetValue(l, out string? name)
                     // A link can name a pin that is not in the record.
                     // Fall back to the UUID rather than losing the link.
@@ -126,7 +126,7 @@ internal sealed class PackageMapper
         {
             if (!IsTableIndex(pin.DefaultObject) ||
                 !pin.Type.Indices.All(IsTableIndex) ||
-                !pin.Links.All(l => IsExportIndex(l.Export)))
+                !pin.Links.All(l => IsExportIndex(l.OwningNode)))
             {
                 return false;
             }
@@ -197,7 +197,7 @@ internal sealed class PackageMapper
                 ? raw.ParseError : "The export was not parsed.";
             return model with
             {
-                Status = ParseStatus.Raw,
+                Status = ParseStatus.Unparsed,
                 RawData = Bytes(export.SerialOffset, export.SerialSize).ToArray().ToEquatableArray(),
                 FailureReason = reason,
             };
@@ -249,7 +249,7 @@ internal sealed class PackageMapper
         AssetExport parsed = model with
         {
             Properties = properties,
-            Status = ParseStatus.Partial,
+            Status = ParseStatus.PartiallyParsed,
             RawData = trailing.ToArray().ToEquatableArray(),
         };
         return parsed with

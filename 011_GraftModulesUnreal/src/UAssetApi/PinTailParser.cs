@@ -193,7 +193,7 @@ internal ref struct PinTailParser
         var uObjectWrapper = ReadBool();
         ReadBool(); // bSerializeAsSinglePrecisionFloat
         return new RawPinType(category, subCategory, subCategoryObject, container, valueCategory, valueSubCategory,
-            valueSubCategoryObject, reference, isConst, memberParent, memberName, memberGuid, weakPointer, uObjectWrapper);
+            valueSubCategoryObject, reference, weakPointer, memberParent, memberName, memberGuid, isConst, uObjectWrapper);
     }
 
     (int Node, Guid Pin)? ReadPinRef()

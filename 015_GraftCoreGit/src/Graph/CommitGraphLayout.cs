@@ -116,7 +116,7 @@ public sealed class CommitGraphLayout
         {
             // Casts to short cannot overflow because TakeFreeLane refuses any lane outside the
             // short range.
-            _edgeBuffer.Add(new GraphEdge(GraphEdgeKind.Inbound, (short)src, (short)slotHere, (short)_lanes[src].Color, _lanes[src].IsDashed));
+            _edgeBuffer.Add(new GraphEdge(GraphEdgeKind.Incoming, (short)src, (short)slotHere, (short)_lanes[src].Color, _lanes[src].IsDashed));
             _lanes.Remove(src);
             if (src != slotHere)
             {

@@ -137,17 +137,17 @@ public sealed partial class GitRebaseOperations
             List<GitRebaseTodoLine> pending = ReadTodo(Path.Combine(merge, "git-rebase-todo"));
             bool amending = File.Exists(Path.Combine(merge, "amend"));
 
-            // A conflict outranks the amend marker, and with neither the stop is reported as a
-            // checkpoint.
+            // A conflict outranks the amend marker, and with neither the stop is reported as
+            // paused.
             return new GitRebaseState(true,
-                conflicts.Count > 0 ? GitRebaseStopReason.Conflict : amending ? GitRebaseStopReason.Edit : GitRebaseStopReason.Checkpoint,
+                conflicts.Count > 0 ? GitRebaseStopReason.Conflict : amending ? GitRebaseStopReason.Edit : GitRebaseStopReason.Paused,
                 ReadNumber(Path.Combine(merge, "msgnum")), ReadNumber(Path.Combine(merge, "end")),
                 ReadLine(Path.Combine(merge, "head-name")), ReadLine(Path.Combine(merge, "onto")),
                 ReadLine(Path.Combine(merge, "stopped-sha")), pending, conflicts);
         }
 
         return apply is not null && Directory.Exists(apply)
-            ? new GitRebaseState(true, conflicts.Count > 0 ? GitRebaseStopReason.Conflict : GitRebaseStopReason.Checkpoint,
+            ? new GitRebaseState(true, conflicts.Count > 0 ? GitRebaseStopReason.Conflict : GitRebaseStopReason.Paused,
                 0, 0, null, null, null, Array.Empty<GitRebaseTodoLine>(), conflicts)
             : GitRebaseState.None;
     }
@@ -484,7 +484,7 @@ public sealed partial class GitRebaseOperations
     {
         // The helpers' directory reaches the editors git spawns through the environment; without helpers both
         // editors are `:`, which leaves the todo and every message as git proposes them.
-        Dictionary<string, string> environment = new()
+        Dictionary<string, string?> environment = new()
         {
             ["GIT_SEQUENCE_EDITOR"] = withHelpers ? SequenceEditor : ":",
             ["GIT_EDITOR"] = withHelpers ? MessageEditor : ":",

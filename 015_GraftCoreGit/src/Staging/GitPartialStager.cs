@@ -152,7 +152,7 @@ public sealed partial class GitPartialStager
     }
 
     var parsed = GitDiffParser.Parse(diff.StandardOutput.Span);
-    if (parsed.Kind != GitPatchFileKind.Modified)
+    if (parsed.Kind != GitFileDiffKind.Text)
     {
       // A standalone rename or a whole-binary diff slipping through the flags.
       return Refuse(
