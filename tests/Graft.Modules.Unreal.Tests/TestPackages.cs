@@ -1,6 +1,6 @@
+using Graft.Application.Modules;
+using Graft.Application.Settings;
 using Graft.Core.Formats;
-using Graft.Sdk;
-using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using UAssetAPI;
 using UAssetAPI.ExportTypes;
@@ -11,20 +11,16 @@ using UAssetAPI.UnrealTypes;
 namespace Graft.Modules.Unreal.Tests;
 
 /// <summary>The module registered the way the host does it: Configure on a builder, its formats in a FormatRegistry.</summary>
-internal sealed class TestModuleBuilder : IModuleBuilder
+/// <summary>The Unreal format as the programs get it: the built-in module loaded by a <see cref="ModuleHost"/>.</summary>
+internal static class TestModuleBuilder
 {
-    public List<IFileFormat> Formats { get; } = [];
-    public ILoggerFactory LoggerFactory => NullLoggerFactory.Instance;
-    public IGraftApp App => null!;
-    public void AddFormat(IFileFormat format) => Formats.Add(format);
-    public void AddBranchGroup(BranchGroupContribution group) { }
-    public void AddCommand(CommandContribution command) { }
-
     public static IMergeWritingFormat UnrealFormat()
     {
-        var builder = new TestModuleBuilder();
-        new UnrealModule().Configure(builder);
-        return (IMergeWritingFormat)new FormatRegistry(builder.Formats).Find("Content/BP_Test.uasset")!;
+        var data = Directory.CreateTempSubdirectory("graft-unreal-").FullName;
+        var host = new ModuleHost(new FormatRegistry([], null), [new UnrealModule()], data,
+            new UserSettingsStore(data, NullLogger<UserSettingsStore>.Instance), NullLoggerFactory.Instance);
+        host.Reload();
+        return (IMergeWritingFormat)host.Registry.Find("Content/BP_Test.uasset")!;
     }
 }
 
