@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Graft.Application.Accounts;
 using Graft.Hosting.Accounts;
 
 namespace Graft.Cli;

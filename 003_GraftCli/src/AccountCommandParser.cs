@@ -132,7 +132,7 @@ internal static class AccountCommandParser
             {
                 // One positional: an id and a host look alike from here, so the same single slot
                 // serves both. Any other count stays an error below.
-                return Success(new AccountRequest(action.Value, Selector: positional[1]), json, pretty);
+                return Success(new AccountRequest(action.Value, AccountId: positional[1]), json, pretty);
             }
 
             return Fail(Texts.Format("Cli.AccountCommandParser.10", positional[0]));
@@ -184,13 +184,10 @@ internal static class AccountCommandParser
     private static CliParseResult Success(AccountRequest request, bool json, bool pretty) =>
         CliParseResult.Success(new CliCommand(
             CliCommandKind.Account,
-            WriteJson: json,
-            PartialAccept: false,
-            OurPath: null, TheirPath: null, FixturePath: null, ResolutionPath: null,
-            PrettyPrint: pretty,
-            OurContent: null, TheirContent: null,
-            NameOverrides: null,
-            DryRun: false,
-            OutputPath: null,
+            Json: json,
+            ShowAll: false,
+            Repository: null,
+            Path: null,
+            Pretty: pretty,
             Account: request));
 }

@@ -1,3 +1,5 @@
+using System.Text.Encodings.Web;
+using System.Text.Json;
 using System.Text.Json.Serialization;
 using Graft.Application.Reports;
 
@@ -44,6 +46,22 @@ namespace Graft.Cli;
 [JsonSerializable(typeof(Graft.Application.Reports.SyncReport))]
 [JsonSerializable(typeof(Graft.Application.Reports.ValueDto))]
 internal sealed partial class CliJsonContext : JsonSerializerContext {
+    /// <summary>Compact output: camelCase names, relaxed escaping, no indentation.</summary>
+    private static readonly CliJsonContext _output = new(new JsonSerializerOptions
+    {
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+        Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
+    });
+
+    /// <summary>Indented output: camelCase names, relaxed escaping, <c>\n</c> line endings on every platform.</summary>
+    private static readonly CliJsonContext _pretty = new(new JsonSerializerOptions
+    {
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+        Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
+        WriteIndented = true,
+        NewLine = "\n",
+    });
+
     // Returns the same shared instance on every call, so its options and generated type metadata
     // are built once and reused for each report rather than per command. Any report type passed to
     // this context must appear in a JsonSerializable attribute on the class, or no metadata exists

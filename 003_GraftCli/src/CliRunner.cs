@@ -221,7 +221,7 @@ internal sealed partial class CliRunner
         if (endpoints is null)
         {
             return Graft.Hosting.HostingResult.Fail<string>(
-                Graft.Hosting.HostingFailureKind.Unsupported,
+                Graft.Hosting.HostingFailureKind.NotSupported,
                 Texts.Format(
                     "Cli.CliRunner.Account.29", ProviderName(provider)));
         }
@@ -233,7 +233,7 @@ internal sealed partial class CliRunner
         if (clientId is null)
         {
             return Graft.Hosting.HostingResult.Fail<string>(
-                Graft.Hosting.HostingFailureKind.Unsupported,
+                Graft.Hosting.HostingFailureKind.NotSupported,
                 Texts.Format(
                     "Cli.CliRunner.Account.30", server.Value!));
         }
@@ -261,7 +261,7 @@ internal sealed partial class CliRunner
         // Any status other than Approved becomes Unauthorized.
         var signIn = await services.DeviceFlow.PollAsync(
             endpoints, clientId, device, cancellationToken).ConfigureAwait(false);
-        return signIn.Status == Graft.Hosting.OAuth.DeviceFlowStatus.Approved
+        return signIn.Status == Graft.Hosting.OAuth.DeviceFlowStatus.Authorized
             ? Graft.Hosting.HostingResult.Ok(signIn.Token!)
             : Graft.Hosting.HostingResult.Fail<string>(
                 Graft.Hosting.HostingFailureKind.Unauthorized,
@@ -274,8 +274,8 @@ internal sealed partial class CliRunner
     /// </summary>
     private int FailHosting(Graft.Hosting.HostingFailure failure, bool json)
     {
-        var code = failure.Kind is Graft.Hosting.HostingFailureKind.InvalidForm or
-            Graft.Hosting.HostingFailureKind.Unsupported
+        var code = failure.Kind is Graft.Hosting.HostingFailureKind.InvalidInput or
+            Graft.Hosting.HostingFailureKind.NotSupported
             ? "usage"
             : "hosting";
         var exit = code == "usage" ? UsageError : HostingError;
@@ -622,14 +622,14 @@ internal sealed partial class CliRunner
 
     private async Task<int> CloneAsync(CliCommand command, CancellationToken cancellationToken)
     {
-        // The callback resolves each clone destination against the invocation directory, not the
-        // process default.
+        // The clone destination is resolved against the invocation directory, not the process
+        // default.
         var cloner = _cloner?.Invoke() ?? throw new InvalidOperationException(
             "The clone service is not configured.");
 
         var result = await cloner.CloneAsync(
             command.Url!,
-            path => Path.GetFullPath(path, CurrentDirectory),
+            Path.GetFullPath(command.Path!, CurrentDirectory),
             new StderrCloneProgress(_error),
             cancellationToken).ConfigureAwait(false);
 
@@ -643,8 +643,8 @@ internal sealed partial class CliRunner
 
             // Argument failures are the caller's mistake; everything else is git's,
             // and exits 3 like every other repository failure
-            return result.Status is CloneStatus.DestinationNotEmpty
-                or CloneStatus.FilterUnsupported
+            return result.Status is CloneStatus.InvalidUrl
+                or CloneStatus.InvalidTarget or CloneStatus.DestinationNotEmpty
                 ? Fail("usage", UsageError, result.Message!, command.Json)
                 : Fail("repository", RepositoryError, result.Message!, command.Json);
         }
@@ -1422,7 +1422,7 @@ internal sealed partial class CliRunner
                     OperationExit(removed),
                     Texts.Get(
                         "Cli.CliRunner.Client.45"),
-                    removed.Status == GitOperationStatus.ConfirmationRequired
+                    removed.Status == GitOperationStatus.NotAllowed
                         ? Texts.Get("Cli.CliRunner.Client.46")
                         : null);
         }
@@ -1515,7 +1515,7 @@ internal sealed partial class CliRunner
                     OperationExit(deleted),
                     Texts.Format(
                         "Cli.CliRunner.Client.48", request.Name!),
-                    deleted.Status == GitOperationStatus.ConfirmationRequired
+                    deleted.Status == GitOperationStatus.NotAllowed
                         ? Texts.Get("Cli.CliRunner.Client.49")
                         : null);
 
@@ -1637,7 +1637,7 @@ internal sealed partial class CliRunner
         var exitCode = result.Status switch
         {
             GitOperationStatus.Succeeded or GitOperationStatus.NoChanges => Success,
-            GitOperationStatus.ConfirmationRequired => UsageError,
+            GitOperationStatus.NotAllowed => UsageError,
             _ => RepositoryError,
         };
 
@@ -1653,7 +1653,7 @@ internal sealed partial class CliRunner
         {
             _error.WriteLine(Texts.Get(
                 "Cli.CliRunner.Bisect.35") + result.Message);
-            if (result.Status == GitOperationStatus.ConfirmationRequired)
+            if (result.Status == GitOperationStatus.NotAllowed)
             {
                 _error.WriteLine(Texts.Get(
                     "Cli.CliRunner.Client.56"));
@@ -1822,7 +1822,7 @@ internal sealed partial class CliRunner
             static c => c.OperationReport,
             () =>
             {
-                if (result.Status == GitApplyStatus.Paused)
+                if (result.Status == GitApplyStatus.NothingToDo)
                 {
                     _output.WriteLine(result.Message);
                 }
@@ -1837,8 +1837,8 @@ internal sealed partial class CliRunner
                 }
             });
 
-        // Paused is not an error, so it adds no stderr line.
-        if (!result.Succeeded && result.Status != GitApplyStatus.Paused)
+        // NothingToDo is not an error, so it adds no stderr line.
+        if (!result.Succeeded && result.Status != GitApplyStatus.NothingToDo)
         {
             _error.WriteLine(Texts.Get(
                 "Cli.CliRunner.Bisect.35") + (result.Message ?? report.Status));
@@ -1849,7 +1849,7 @@ internal sealed partial class CliRunner
 
     /// <summary>
     /// Shared mapping: success or no change exits 0; a refusal the user can resolve (confirmation,
-    /// dirty tree, hook rejection) exits 2; anything else exits 3.
+    /// dirty tree) exits 2; anything else exits 3.
     /// </summary>
     internal static int OperationExit(GitOperationResult result)
     {
@@ -1857,25 +1857,25 @@ internal sealed partial class CliRunner
         return result.Status switch
         {
             GitOperationStatus.Succeeded or GitOperationStatus.NoChanges => Success,
-            GitOperationStatus.ConfirmationRequired
-                or GitOperationStatus.DirtyWorkTree
-                or GitOperationStatus.RejectedHooksPermitted => UsageError,
+            GitOperationStatus.NotAllowed
+                or GitOperationStatus.BlockedByLocalChanges => UsageError,
             _ => RepositoryError,
         };
     }
 
     /// <summary>
-    /// Conflicts exit 1 like other "needs attention" results; Paused exits 0 because the operation
-    /// stopped as intended.
+    /// Conflicts exit 1 like other "needs attention" results; NothingToDo exits 0 because the
+    /// operation stopped as intended; a missing or wrong --mainline exits 2.
     /// </summary>
     internal static int ApplyExit(GitApplyResult result)
     {
         ArgumentNullException.ThrowIfNull(result);
         return result.Status switch
         {
-            GitApplyStatus.Succeeded or GitApplyStatus.Paused => Success,
-            GitApplyStatus.Conflicted => GenericFailure,
-            GitApplyStatus.NoActiveOperation or GitApplyStatus.NotApplicable => UsageError,
+            GitApplyStatus.Done or GitApplyStatus.NothingToDo => Success,
+            GitApplyStatus.Conflicts => GenericFailure,
+            GitApplyStatus.NotInProgress or GitApplyStatus.MainlineRequired
+                or GitApplyStatus.InvalidMainline => UsageError,
             _ => RepositoryError,
         };
     }
@@ -1887,7 +1887,7 @@ internal sealed partial class CliRunner
         var report = LocksReportMapper.Map(result);
 
         // Every lock failure exits 3; the status only picks the message.
-        if (result.Status != LockStatus.Succeeded)
+        if (result.Status != LockStatus.Ok)
         {
             if (command.Json)
             {
@@ -1911,11 +1911,11 @@ internal sealed partial class CliRunner
 
     private static string LockProblem(LockStatus status) => status switch
     {
-        LockStatus.NoTrackableSource => Texts.Get(
+        LockStatus.NoRemote => Texts.Get(
             "Cli.CliRunner.Locks.189"),
-        LockStatus.NoCredentialBroker => Texts.Get(
+        LockStatus.LfsNotInstalled => Texts.Get(
             "Cli.CliRunner.Locks.190"),
-        LockStatus.QueryFailed => Texts.Get(
+        LockStatus.ServerError => Texts.Get(
             "Cli.CliRunner.Locks.192"),
         _ => Texts.Get(
             "Cli.CliRunner.Locks.191"),
@@ -1981,7 +1981,7 @@ internal sealed partial class CliRunner
                     () => RebaseTextFormatter.Write(_output, report));
 
                 if (result.Outcome is Graft.Core.Git.Rebase.GitRebaseOutcome.Failed
-                    or Graft.Core.Git.Rebase.GitRebaseOutcome.InvalidPlan)
+                    or Graft.Core.Git.Rebase.GitRebaseOutcome.Refused)
                 {
                     _error.WriteLine(Texts.Get(
                         "Cli.CliRunner.Bisect.35") + (result.Message ?? Texts.Get(
@@ -1993,14 +1993,14 @@ internal sealed partial class CliRunner
     }
 
     /// <summary>
-    /// Succeeded and Skipped exit 0, Conflicted exits 1 so a script can resolve and continue, and
+    /// Completed and Aborted exit 0, Stopped exits 1 so a script can resolve and continue, and
     /// every other outcome exits 3.
     /// </summary>
     internal static int RebaseExitCode(Graft.Core.Git.Rebase.GitRebaseOutcome outcome) => outcome switch
     {
-        Graft.Core.Git.Rebase.GitRebaseOutcome.Succeeded
-            or Graft.Core.Git.Rebase.GitRebaseOutcome.Skipped => Success,
-        Graft.Core.Git.Rebase.GitRebaseOutcome.Conflicted => GenericFailure,
+        Graft.Core.Git.Rebase.GitRebaseOutcome.Completed
+            or Graft.Core.Git.Rebase.GitRebaseOutcome.Aborted => Success,
+        Graft.Core.Git.Rebase.GitRebaseOutcome.Stopped => GenericFailure,
         _ => RepositoryError,
     };
 
@@ -2061,10 +2061,10 @@ internal sealed partial class CliRunner
             return null;
         }
 
-        var message = (string?)null;
+        string? message = null;
         // A JSON null literal deserializes to null and counts as an unusable plan; ToPlan may set
-        // a specific message through the ref argument.
-        var plan = report is null ? null : Application.Reports.RebaseReportMapper.ToPlan(report, ref message);
+        // a specific message through the out argument.
+        var plan = report is null ? null : Application.Reports.RebaseReportMapper.ToPlan(report, out message);
         if (plan is null)
         {
             Fail("usage", UsageError, message ?? Texts.Format(
@@ -2165,21 +2165,18 @@ internal sealed partial class CliRunner
         // Every refusal names what to do about it rather than handing git's output over bare
         var hint = result.Status switch
         {
-            GitCommitStatus.Succeeded => null,
-            GitCommitStatus.NothingStaged => Texts.Get(
+            GitCommitStatus.Committed => null,
+            GitCommitStatus.NothingToCommit => Texts.Get(
                 "Cli.CliRunner.Write.204"),
-            GitCommitStatus.RejectedHooksPermitted => Texts.Get(
-                "Cli.CliRunner.Write.214"),
             _ => Texts.Get(
                 "Cli.CliRunner.Write.205"),
         };
 
-        // Nothing staged exits 1, like other "nothing to do" answers; a hook rejection exits 2.
+        // Nothing staged exits 1, like other "nothing to do" answers.
         var exit = result.Status switch
         {
-            GitCommitStatus.Succeeded => Success,
-            GitCommitStatus.RejectedHooksPermitted => UsageError,
-            GitCommitStatus.NothingStaged => GenericFailure,
+            GitCommitStatus.Committed => Success,
+            GitCommitStatus.NothingToCommit => GenericFailure,
             _ => RepositoryError,
         };
 
@@ -2201,7 +2198,7 @@ internal sealed partial class CliRunner
         if (hint is not null)
         {
             _error.WriteLine(
-                (result.Status == GitCommitStatus.NothingStaged ? string.Empty : Texts.Get(
+                (result.Status == GitCommitStatus.NothingToCommit ? string.Empty : Texts.Get(
                     "Cli.CliRunner.Bisect.35")) + hint);
         }
 

@@ -193,7 +193,7 @@ internal static class CommandLineParser
         // plain text.
         if (pretty && !json)
         {
-            return CliParseResult.Failure(Texts.Get("Cli.AccountCommandParser.4"), jsonOutput: false, pretty: true);
+            return CliParseResult.Failure(Texts.Get("Cli.AccountCommandParser.4"), jsonRequested: false, prettyRequested: true);
         }
 
         return Resolve(
@@ -271,7 +271,7 @@ internal static class CommandLineParser
                 Texts.Format("Cli.CommandLineParser.84", seen.Key));
         }
 
-        return CliParseResult.Success(new CliCommand(CliCommandKind.Merge, json, all, repository, target, null, null, pretty, Take: takes, Save: save));
+        return CliParseResult.Success(new CliCommand(CliCommandKind.Merge, json, all, repository, target, null, null, pretty, Takes: takes, Save: save));
     }
 
     /// <summary>
@@ -418,7 +418,7 @@ internal static class CommandLineParser
             // positional form exists.
             return positional.Count == 3
                 ? CliParseResult.Success(new CliCommand(
-                    CliCommandKind.Difftool, json, all, repository, positional[1], null, null, pretty, MergedSource: positional[2]))
+                    CliCommandKind.Difftool, json, all, repository, positional[1], null, null, pretty, Other: positional[2]))
                 : Fail(Texts.Get("Cli.CommandLineParser.92"));
         }
 
@@ -431,7 +431,7 @@ internal static class CommandLineParser
                 : positional[1].StartsWith('-')
                     ? Fail(Texts.Get("Cli.CommandLineParser.94"))
                     : CliParseResult.Success(new CliCommand(
-                        CliCommandKind.Clone, json, all, null, positional[2], null, null, pretty, CloneUrl: positional[1]));
+                        CliCommandKind.Clone, json, all, null, positional[2], null, null, pretty, Url: positional[1]));
         }
 
         if (validCommand != CliCommandKind.Diff)

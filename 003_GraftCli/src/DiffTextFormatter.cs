@@ -84,7 +84,7 @@ internal static class DiffTextFormatter
         writer.WriteLine(summary);
 
         // These kinds have no per-export detail to list, so only the summary line is written.
-        if (diff.Kind is DiffKind.Identical or DiffKind.BinaryAsset or DiffKind.Unknown)
+        if (diff.Kind is DiffKind.Identical or DiffKind.Unparsed)
         {
             return;
         }
@@ -102,19 +102,19 @@ internal static class DiffTextFormatter
             }
         }
 
-        WriteCategory(writer, diff, ChangeCategory.Link, Texts.Get("Cli.DiffTextFormatter.102"));
+        WriteCategory(writer, diff, ChangeCategory.Layout, Texts.Get("Cli.DiffTextFormatter.102"));
 
-        int quietByClass = diff.Exports.Count(static e => e.Has(ChangeCategory.Class));
+        int quietByEditorState = diff.Exports.Count(static e => e.Has(ChangeCategory.EditorState));
         // Exports with no analyzed change are counted or listed separately, since their change is
         // not explained by any category.
         List<ExportDiff> quietly = diff.Exports.Where(static e => e.HasAnalyzedChanges == false).ToList();
 
         if (showAll == false)
         {
-            // Without showAll, class changes, recreated exports and unexplained exports collapse
-            // into one total; an export with a class change that is also unexplained counts in
+            // Without showAll, editor-state changes, recreated exports and unexplained exports collapse
+            // into one total; an export with an editor-state change that is also unexplained counts in
             // both terms.
-            int quiet = quietByClass + diff.RecreatedExports.Count + quietly.Count;
+            int quiet = quietByEditorState + diff.RecreatedExports.Count + quietly.Count;
 
             if (quiet > 0)
             {
@@ -125,9 +125,9 @@ internal static class DiffTextFormatter
             return;
         }
 
-        // Class changes, recreations and unexplained exports are listed in full only when showAll
+        // Editor-state changes, recreations and unexplained exports are listed in full only when showAll
         // is set.
-        WriteCategory(writer, diff, ChangeCategory.Class, Texts.Get("Cli.DiffTextFormatter.104"));
+        WriteCategory(writer, diff, ChangeCategory.EditorState, Texts.Get("Cli.DiffTextFormatter.104"));
 
         if (diff.RecreatedExports.IsEmpty == false)
         {

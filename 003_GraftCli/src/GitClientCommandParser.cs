@@ -194,7 +194,7 @@ internal static class GitClientCommandParser
 
         var request = Build(command, positional, values, flags, afterDash, out var error);
         return request is not null
-            ? CliParseResult.Success(new CliCommand(CliCommandKind.GitClient, json, false, repo, null, null, null, pretty, GitClient: request))
+            ? CliParseResult.Success(new CliCommand(CliCommandKind.GitClient, json, false, repo, null, null, null, pretty, Client: request))
             : Fail(error!);
     }
 

@@ -50,7 +50,7 @@ internal static class GitFeatureCommandParser
         // reports in the requested output mode.
         bool json = args.Contains("--json");
         bool pretty = args.Contains("--pretty");
-        CliParseResult Fail(string message) => CliParseResult.Failure(message, Json: json, Pretty: pretty);
+        CliParseResult Fail(string message) => CliParseResult.Failure(message, jsonRequested: json, prettyRequested: pretty);
 
         List<string> positional = new();
         List<KeyValuePair<string, string>> values = new();
@@ -122,7 +122,7 @@ internal static class GitFeatureCommandParser
         // reported as non-JSON.
         if (pretty && !json)
         {
-            return CliParseResult.Failure(Texts.Get("Cli.AccountCommandParser.4"), Json: false, Pretty: true);
+            return CliParseResult.Failure(Texts.Get("Cli.AccountCommandParser.4"), jsonRequested: false, prettyRequested: true);
         }
 
         Options bag = new(positional, values, flags, json, pretty, Fail);

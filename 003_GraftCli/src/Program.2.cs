@@ -70,14 +70,6 @@ internal static class WriteTextFormatter
         message.Split('\n', 2)[0].TrimEnd('\r');
 }
 
-internal enum AccountAction
-{
-    List,
-    Add,
-    Remove,
-    Test
-}
-
 internal enum CliCommandKind
 {
     Help,

@@ -90,14 +90,13 @@ internal static partial class Program
             error,
             ProgramVersion(),
             loggerFactory.CreateLogger<CliRunner>(),
-            terminalKeys: null,
-            createStandaloneFiles: () => new StandaloneFileService(formats.Value,
+            files: () => new StandaloneFileService(formats.Value,
                 new GitDiffReader(provider.GetRequiredService<GitProcessRunner>(),
                     loggerFactory.CreateLogger<GitDiffReader>()), loggerFactory.CreateLogger<StandaloneFileService>()),
-            createCloner: () => new GitCloner(provider.GetRequiredService<GitProcessRunner>(),
+            cloner: () => new GitCloner(provider.GetRequiredService<GitProcessRunner>(),
                 loggerFactory.CreateLogger<GitCloner>()),
-            createDiscovery: () => new GitInstanceDiscovery(loggerFactory),
-            accounts: new AccountCommandServices(accountService,
+            discovery: () => new GitInstanceDiscovery(loggerFactory),
+            accountServices: new AccountCommandServices(accountService,
                 new DeviceFlowClient(http, loggerFactory.CreateLogger<DeviceFlowClient>()),
                 () => settingsStore.Load().OAuthClientIds, input));
         // The process exit code is whatever the runner returns for the parsed command.

@@ -128,7 +128,7 @@ internal static partial class GraftLogging
         ILoggerFactory bootstrapFactory;
         // An explicit command-line or environment level of None silences even the settings store's
         // own load messages; with no explicit level, store messages still appear at Information.
-        if (preliminary.Source != LogLevelSource.Default && preliminary.Level >= LogLevel.None)
+        if (preliminary.Source != LogLevelSource.Settings && preliminary.Level >= LogLevel.None)
         {
             bootstrapFactory = NullLoggerFactory.Instance;
         }
@@ -136,7 +136,7 @@ internal static partial class GraftLogging
         {
             // Raises the bootstrap floor only when an explicit level is stricter than Information,
             // so an explicit Debug or Trace never makes settings loading noisier than Information.
-            LogLevel storeLevel = preliminary.Source != LogLevelSource.Default && preliminary.Level > LogLevel.Information
+            LogLevel storeLevel = preliminary.Source != LogLevelSource.Settings && preliminary.Level > LogLevel.Information
                 ? preliminary.Level
                 : LogLevel.Information;
             Logger bootstrap = new LoggerConfiguration()
