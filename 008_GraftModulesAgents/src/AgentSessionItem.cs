@@ -34,8 +34,8 @@ public sealed class AgentSessionItem : INotifyPropertyChanged
 
         // Start is blocked only while running, not while starting; IsStarting does not refresh any
         // command's CanExecute.
-        StartCommand = new AgentCommand(() => Start(new AgentStartRequest(Continue: false)), canExecute: () => !_isRunning);
-        ContinueCommand = new AgentCommand(() => Start(new AgentStartRequest(Continue: true)),
+        StartCommand = new AgentCommand(() => Start(new AgentStartRequest(Resume: false)), canExecute: () => !_isRunning);
+        ContinueCommand = new AgentCommand(() => Start(new AgentStartRequest(Resume: true)),
             canExecute: () => !_isRunning && Profile.ResumeCommand is not null);
         StopCommand = new AgentCommand(() => StopRequested?.Invoke(this, EventArgs.Empty), canExecute: () => _isRunning);
         // This only opens the confirmation; no removal happens until ConfirmRemoveCommand runs.
@@ -271,7 +271,7 @@ public sealed class AgentSessionItem : INotifyPropertyChanged
     {
         // A plain request always starts fresh, never continues; the prompt travels with the
         // request, including one held for a later listener.
-        Start(new AgentStartRequest(Continue: false, Prompt: prompt));
+        Start(new AgentStartRequest(Resume: false, Prompt: prompt));
     }
 
     /// <summary>Takes away a start that has been held until a listener asked for it.</summary>

@@ -111,7 +111,7 @@ public sealed partial class AgentWorkspace
 
             var branch = $"{BranchPrefix}{name}";
             var added = await _worktrees
-                .AddAsync(repositoryPath, new GitWorktreeAddRequest(path, branch, CreateBranch: true), cancellationToken)
+                .AddAsync(repositoryPath, GitWorktreeAddRequest.NewBranch(path, branch), cancellationToken)
                 .ConfigureAwait(false);
 
             if (added.Succeeded)
@@ -160,9 +160,9 @@ public sealed partial class AgentWorkspace
                 removed = await _worktrees.RemoveAsync(session.RepositoryPath, session.WorktreePath, force, cancellationToken).ConfigureAwait(false);
             }
 
-            // Conflict is handled by deleting the folder directly, and the store entry is then
-            // dropped as for a successful removal.
-            if (removed.Status == GitOperationStatus.Conflict)
+            // A folder git no longer lists as a work tree is deleted directly, and the store entry
+            // is then dropped as for a successful removal.
+            if (removed.Status == GitOperationStatus.NotFound)
             {
                 // delete the leftover folder directly, within the worktrees root only
                 if (!await DeleteLeftoverAsync(session.WorktreePath, cancellationToken).ConfigureAwait(false))
@@ -184,7 +184,7 @@ public sealed partial class AgentWorkspace
         using (_gate.EnterScope())
         {
             // Filtering by Id removes only this session even if another one shares its name.
-            _store.Save(_store.Load().Where(s => s.Id != session.Id));
+            _store.Save([.. _store.Load().Where(s => s.Id != session.Id)]);
         }
 
         LogRemoved(session.Name);

@@ -111,7 +111,6 @@ public sealed class AgentsModule : IGraftModule, IGraftUiModule
                 ShellArguments = _shellArguments,
                 DataContext = new AgentsViewModel(app, workspace, taskFolders, _loggers),
             },
-            () => Texts.Get("Agents.SectionTip"),
-            installed: true));
+            () => Texts.Get("Agents.SectionTip")));
     }
 }

@@ -9,25 +9,25 @@ public partial class AgentsView : UserControl
 {
     /// <summary>
     /// Builds one session row; every binding resolves against the row's DataContext, so that object
-    /// must expose the SessionRow properties named here.
+    /// is the session tile, an <see cref="AgentSessionItem"/>.
     /// </summary>
     private static Control BuildSessionRow()
     {
-        // TileBackground goes to Tag, not Background; Tag paints nothing itself, so the colour
+        // The profile colour goes to Tag, not Background; Tag paints nothing itself, so the colour
         // only shows through styling that reads Tag on the agenttile class.
         var tile = new Border
         {
             Classes = { "agenttile" },
-            [!Control.TagProperty] = new Binding { Path = nameof(SessionRow.TileBackground) },
+            [!Control.TagProperty] = new Binding { Path = "Profile.Color" },
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Top,
             Child = new TextBlock
             {
-                [!TextBlock.TextProperty] = new Binding { Path = nameof(SessionRow.Glyph) },
+                [!TextBlock.TextProperty] = new Binding { Path = nameof(AgentSessionItem.Monogram) },
             },
         };
         // Toggles the "stopped" class while IsStopped is true, so the tile's look is left to
         // styles keyed on that class.
-        tile.BindClass("stopped", new Binding { Path = nameof(SessionRow.IsStopped) }, null);
+        tile.BindClass("stopped", new Binding { Path = nameof(AgentSessionItem.IsStopped) }, null);
 
         var stateChip = new Border
         {
@@ -40,13 +40,13 @@ public partial class AgentsView : UserControl
                 Children =
                 {
                     new Avalonia.Controls.Shapes.Ellipse(),
-                    new TextBlock { [!TextBlock.TextProperty] = new Binding { Path = nameof(SessionRow.StateText) } },
+                    new TextBlock { [!TextBlock.TextProperty] = new Binding { Path = nameof(AgentSessionItem.StateText) } },
                 },
             },
         };
         // The "running" class follows IsRunning; the ellipsis has no fill of its own and relies on
         // that class's styling.
-        stateChip.BindClass("running", new Binding { Path = nameof(SessionRow.IsRunning) }, null);
+        stateChip.BindClass("running", new Binding { Path = nameof(AgentSessionItem.IsRunning) }, null);
 
         // The tile sits in the Auto column at its own width and is top-aligned, so it stays put
         // when the task bar makes the row taller.
@@ -77,7 +77,7 @@ public partial class AgentsView : UserControl
                                     new TextBlock
                                     {
                                         FontWeight = FontWeight.SemiBold,
-                                        [!TextBlock.TextProperty] = new Binding { Path = nameof(SessionRow.Title) },
+                                        [!TextBlock.TextProperty] = new Binding { Path = nameof(AgentSessionItem.Name) },
                                         TextTrimming = TextTrimming.CharacterEllipsis,
                                         VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
                                     },
@@ -88,24 +88,24 @@ public partial class AgentsView : UserControl
                             {
                                 Classes = { "dim" },
                                 FontSize = 12,
-                                [!TextBlock.TextProperty] = new Binding { Path = nameof(SessionRow.Activity) },
+                                [!TextBlock.TextProperty] = new Binding { Path = nameof(AgentSessionItem.BranchText) },
                             },
                             new TextBlock
                             {
                                 Classes = { "faint", "mono" },
                                 FontSize = 11,
-                                [!TextBlock.TextProperty] = new Binding { Path = nameof(SessionRow.Path) },
+                                [!TextBlock.TextProperty] = new Binding { Path = nameof(AgentSessionItem.WorktreePath) },
                                 TextTrimming = TextTrimming.CharacterEllipsis,
                             },
                             new Border
                             {
                                 Classes = { "taskbar" },
-                                [!Border.IsVisibleProperty] = new Binding { Path = nameof(SessionRow.HasTask) },
+                                [!Border.IsVisibleProperty] = new Binding { Path = nameof(AgentSessionItem.HasTask) },
                                 Margin = new Avalonia.Thickness(0, 3, 0, 0),
                                 Child = new TextBlock
                                 {
                                     FontSize = 12,
-                                    [!TextBlock.TextProperty] = new Binding { Path = nameof(SessionRow.TaskImage) },
+                                    [!TextBlock.TextProperty] = new Binding { Path = nameof(AgentSessionItem.TaskTitle) },
                                     TextTrimming = TextTrimming.CharacterEllipsis,
                                 },
                             },

@@ -272,7 +272,7 @@ public sealed class AgentsViewModel : INotifyPropertyChanged
         Message = null;
         try
         {
-            (AgentSession? created, string failure) = await _workspace.CreateAsync(repository, profile);
+            (AgentSession? created, string failure) = await _workspace.CreateAsync(repository, profile, CancellationToken.None);
             if (created is null)
             {
                 Message = Graft.Core.Text.Texts.Format("Agents.CreateFailed", failure);
@@ -321,7 +321,7 @@ public sealed class AgentsViewModel : INotifyPropertyChanged
         {
             // The repository window over the folder closes before the folder goes.
             await _app.CloseRepositoryAsync(item.WorktreePath);
-            result = await _workspace.RemoveAsync(item.Session, force);
+            result = await _workspace.RemoveAsync(item.Session, force, CancellationToken.None);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
         {
@@ -332,7 +332,7 @@ public sealed class AgentsViewModel : INotifyPropertyChanged
         // An unsafe state without force leaves the session in place and flags it, so the user can
         // confirm a forced removal. With force, the same status falls through to the general
         // failure handling below.
-        if (result.Status == GitOperationStatus.UnsafeState && !force)
+        if (result.Status == GitOperationStatus.BlockedByLocalChanges && !force)
         {
             item.RemoveNeedsForce = true;
             return false;

@@ -87,6 +87,9 @@ public sealed partial class AgentHandInViewModel : INotifyPropertyChanged
     /// <summary>The number the hand-in acts on, or <c>null</c> before there is one.</summary>
     public long? PullRequestNumber => ParseNumber(_task().PullRequest);
 
+    /// <summary>Whether the task names a pull request the hand-in can act on.</summary>
+    public bool HasPullRequest => PullRequestNumber is not null;
+
     public bool HasHosting => _hosting is not null;
     public bool NoHosting => _hosting is null;
 

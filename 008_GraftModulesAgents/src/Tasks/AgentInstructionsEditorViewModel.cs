@@ -54,6 +54,7 @@ public sealed class AgentInstructionsEditorViewModel : INotifyPropertyChanged
         SaveAndCloseCommand = new AgentCommand(SaveAndClose);
         CloseWithoutSavingCommand = new AgentCommand(Close);
         CancelCloseCommand = new AgentCommand(() => IsCloseConfirmOpen = false);
+        DismissExternalChangeCommand = new AgentCommand(() => IsExternalChange = false);
     }
 
     public event PropertyChangedEventHandler? PropertyChanged;
@@ -123,6 +124,9 @@ public sealed class AgentInstructionsEditorViewModel : INotifyPropertyChanged
     public AgentCommand SaveAndCloseCommand { get; }
     public AgentCommand CloseWithoutSavingCommand { get; }
     public AgentCommand CancelCloseCommand { get; }
+
+    /// <summary>Keeps this editor's text over the other writer's without saving yet.</summary>
+    public AgentCommand DismissExternalChangeCommand { get; }
 
     public bool Save()
     {

@@ -16,13 +16,17 @@ public partial class AgentTaskWindow : Window
 {
     private void InitializeComponent()
     {
-        Bind(TitleProperty, new Binding("Title"));
+        Bind(TitleProperty, new Binding("WindowTitle"));
         Width = 900;
         Height = 720;
         MinWidth = 640;
         MinHeight = 520;
         Bind(BackgroundProperty, this.GetResourceObservable("Brush.Bg"));
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        Styles.Add(new Avalonia.Markup.Xaml.Styling.StyleInclude(new Uri("avares://Graft.Modules.Agents/"))
+        {
+            Source = new Uri("/Styles/AgentStyles.axaml", UriKind.Relative),
+        });
 
         var root = new DockPanel { Margin = new Thickness(16) };
         root.Children.Add(BuildFooter());
@@ -53,29 +57,29 @@ public partial class AgentTaskWindow : Window
         DockPanel.SetDock(footer, Dock.Bottom);
 
         // Column 0 is the Grid default, so delete needs no SetColumn.
-        var delete = CreateButton("DeleteCommand", "outline", "danger");
-        delete.Content = CreateIconLabel(CreateIcon("Icon.Trash", 13), CreateText("Strings.Delete"));
+        var delete = CreateButton("AskDeleteCommand", "outline", "danger");
+        delete.Content = CreateIconLabel(CreateIcon("Icon.Trash", 13), CreateText("Strings[Delete]"));
 
-        var revert = CreateButton("RevertCommand", "outline");
+        var revert = CreateButton("BackToWaitingCommand", "outline");
         Grid.SetColumn(revert, 1);
-        revert.Content = CreateIconLabel(CreateIcon("Agents.Icon.Undo", 13), CreateText("Strings.Revert"));
+        revert.Content = CreateIconLabel(CreateIcon("Agents.Icon.Undo", 13), CreateText("Strings[BackToWaiting]"));
 
-        var status = CreateText("StatusMessage");
+        var status = CreateText("Message");
         Grid.SetColumn(status, 2);
         status.Classes.Add("dim");
         status.FontSize = 12;
         status.Margin = new Thickness(8, 0, 8, 0);
         status.VerticalAlignment = VerticalAlignment.Center;
         status.TextTrimming = TextTrimming.CharacterEllipsis;
-        status.Bind(IsVisibleProperty, new Binding("HasStatusMessage"));
+        status.Bind(IsVisibleProperty, new Binding("HasMessage"));
 
         var profiles = new ItemsControl
         {
             Width = 200,
             Margin = new Thickness(4),
-            ItemTemplate = new FuncDataTemplate<AgentProfile>((profile, _) => CreateProfileItem(profile))
+            ItemTemplate = new FuncDataTemplate<AgentProfile>((_, _) => BuildExecutorOption())
         };
-        profiles.Bind(ItemsControl.ItemsSourceProperty, new Binding("Profiles"));
+        profiles.Bind(ItemsControl.ItemsSourceProperty, new Binding("Executors"));
 
         // Opens above the button, aligned to its right edge, because the footer sits at the bottom
         // of the window.
@@ -85,13 +89,13 @@ public partial class AgentTaskWindow : Window
         var runWith = new Button { Classes = { "outline" } };
         Grid.SetColumn(runWith, 3);
         // Hidden when there are no profiles, so the flyout never opens on an empty list.
-        runWith.Bind(IsVisibleProperty, new Binding("HasProfiles"));
+        runWith.Bind(IsVisibleProperty, new Binding("CanAssign"));
         runWith.Flyout = flyout;
-        runWith.Content = CreateIconLabel(CreateText("Strings.RunWith"), CreateIcon("Icon.Chevron", 12));
+        runWith.Content = CreateIconLabel(CreateText("Strings[RunWith]"), CreateIcon("Icon.Chevron", 12));
 
         var save = CreateButton("SaveCommand", "primary");
         Grid.SetColumn(save, 4);
-        save.Content = CreateIconLabel(CreateIcon("Icon.Check", 13, accent: true), CreateText("Strings.Save"));
+        save.Content = CreateIconLabel(CreateIcon("Icon.Check", 13, accent: true), CreateText("Strings[Save]"));
 
         footer.Children.AddRange(new Control[] { delete, revert, status, runWith, save });
         return footer;
@@ -99,17 +103,17 @@ public partial class AgentTaskWindow : Window
 
     private Border BuildDeleteConfirmation()
     {
-        var message = CreateText("DeleteConfirmation");
+        var message = CreateText("DeleteQuestion");
         message.VerticalAlignment = VerticalAlignment.Center;
         message.TextWrapping = TextWrapping.Wrap;
 
         var confirm = CreateButton("ConfirmDeleteCommand", "outline", "danger");
         Grid.SetColumn(confirm, 1);
-        confirm.Bind(ContentControl.ContentProperty, new Binding("Strings.Delete"));
+        confirm.Bind(ContentControl.ContentProperty, new Binding("Strings[Delete]"));
 
         var cancel = CreateButton("CancelDeleteCommand", "ghost");
         Grid.SetColumn(cancel, 2);
-        cancel.Bind(ContentControl.ContentProperty, new Binding("Strings.Cancel"));
+        cancel.Bind(ContentControl.ContentProperty, new Binding("Strings[Cancel]"));
 
         var box = new Border
         {
@@ -124,22 +128,22 @@ public partial class AgentTaskWindow : Window
         };
         // Docks to the bottom after the footer, so it appears directly above it.
         DockPanel.SetDock(box, Dock.Bottom);
-        box.Bind(IsVisibleProperty, new Binding("IsConfirmingDelete"));
+        box.Bind(IsVisibleProperty, new Binding("IsDeleteConfirmOpen"));
         return box;
     }
 
     private Control BuildDetailsCard()
     {
         var title = new TextBox { FontSize = 18, FontWeight = FontWeight.SemiBold };
-        title.Bind(TextBox.TextProperty, new Binding("TaskTitle"));
-        title.Bind(AutomationProperties.NameProperty, new Binding("Strings.Title"));
+        title.Bind(TextBox.TextProperty, new Binding("Title"));
+        title.Bind(AutomationProperties.NameProperty, new Binding("Strings[Title]"));
 
         var status = new ComboBox
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
-            ItemTemplate = new FuncDataTemplate<AgentTaskStatusOption>((option, _) => CreateStatusOptionItem(option))
+            ItemTemplate = new FuncDataTemplate<AgentTaskStatusOption>((_, _) => BuildStatusEntry())
         };
-        status.Bind(ItemsControl.ItemsSourceProperty, new Binding("StatusOptions"));
+        status.Bind(ItemsControl.ItemsSourceProperty, new Binding("Statuses"));
         status.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedStatus"));
 
         var fields = new Grid
@@ -147,10 +151,10 @@ public partial class AgentTaskWindow : Window
             ColumnDefinitions = new ColumnDefinitions("*,*,*,*"),
             ColumnSpacing = 12
         };
-        fields.Children.Add(CreateField(0, "Strings.Status", status));
-        fields.Children.Add(CreateField(1, "Strings.Owner", CreateFieldBox("Owner", mono: false)));
-        fields.Children.Add(CreateField(2, "Strings.Branch", CreateFieldBox("Branch", mono: true)));
-        fields.Children.Add(CreateField(3, "Strings.Labels", CreateFieldBox("Labels", mono: false)));
+        fields.Children.Add(CreateField(0, "Strings[Status]", status));
+        fields.Children.Add(CreateField(1, "Strings[Owner]", CreateFieldBox("Assignee", mono: false)));
+        fields.Children.Add(CreateField(2, "Strings[Branch]", CreateFieldBox("Branch", mono: true)));
+        fields.Children.Add(CreateField(3, "Strings[PullRequest]", CreateFieldBox("PullRequest", mono: false)));
 
         return CreateCard(new StackPanel { Spacing = 14, Children = { title, fields } });
     }
@@ -158,14 +162,14 @@ public partial class AgentTaskWindow : Window
     private Control BuildAgentCard()
     {
         var header = new TextBlock { FontWeight = FontWeight.SemiBold, VerticalAlignment = VerticalAlignment.Center };
-        // Uses FromWindow because this card's DataContext is Agent, where the window's strings are
+        // Uses FromWindow because this card's DataContext is HandIn, where the window's strings are
         // not available.
-        header.Bind(TextBlock.TextProperty, FromWindow("Strings.AgentHeader"));
+        header.Bind(TextBlock.TextProperty, FromWindow("Strings[AgentHeader]"));
 
         var dot = new Border { Classes = { "cidot" } };
         Grid.SetColumn(dot, 1);
         // The state value goes into Tag rather than into any visible content.
-        dot.Bind(TagProperty, new Binding("State"));
+        dot.Bind(TagProperty, new Binding("ChecksKey"));
         dot.VerticalAlignment = VerticalAlignment.Center;
 
         var state = CreateText("StatusText");
@@ -182,9 +186,9 @@ public partial class AgentTaskWindow : Window
         };
 
         var idleHint = new TextBlock { Classes = { "dim" }, TextWrapping = TextWrapping.Wrap };
-        idleHint.Bind(IsVisibleProperty, new Binding("IsIdle"));
+        idleHint.Bind(IsVisibleProperty, new Binding("NoHosting"));
         // Uses FromWindow for the same reason as the header.
-        idleHint.Bind(TextBlock.TextProperty, FromWindow("Strings.AgentIdleHint"));
+        idleHint.Bind(TextBlock.TextProperty, FromWindow("Strings[AgentIdleHint]"));
 
         var progress = new ProgressBar { Classes = { "thin" }, IsIndeterminate = true };
         progress.Bind(IsVisibleProperty, new Binding("IsBusy"));
@@ -194,28 +198,28 @@ public partial class AgentTaskWindow : Window
             Orientation = Orientation.Horizontal,
             Children =
             {
-                CreateAgentAction("StartCommand", "CanStart", "Strings.Start", "primary", spaced: true),
-                CreateAgentAction("OpenTerminalCommand", "IsRunning", "Strings.OpenTerminal", "outline", spaced: true),
-                CreateAgentAction("ShowChangesCommand", "IsRunning", "Strings.ShowChanges", "outline", spaced: true),
-                CreateAgentAction("StopCommand", "IsRunning", "Strings.Stop", "outline", spaced: true),
-                CreateAgentAction("FinishCommand", "IsRunning", "Strings.Finish", "primary", spaced: false)
+                CreateAgentAction("OpenPullRequestCommand", "CanOpenPullRequest", "Strings[OpenPullRequest]", "primary", spaced: true),
+                CreateAgentAction("RefreshCommand", "HasPullRequest", "Strings[Refresh]", "outline", spaced: true),
+                CreateAgentAction("OpenPageCommand", "HasPullRequest", "Strings[OpenPage]", "outline", spaced: true),
+                CreateAgentAction("RerunCommand", "HasPullRequest", "Strings[Rerun]", "outline", spaced: true),
+                CreateAgentAction("AskAcceptCommand", "HasPullRequest", "Strings[Accept]", "primary", spaced: false)
             }
         };
-        actions.Bind(IsVisibleProperty, new Binding("ShowActions"));
+        actions.Bind(IsVisibleProperty, new Binding("HasHosting"));
 
-        var finishMessage = CreateText("FinishConfirmation");
+        var finishMessage = CreateText("AcceptQuestion");
         finishMessage.VerticalAlignment = VerticalAlignment.Center;
         finishMessage.TextWrapping = TextWrapping.Wrap;
 
-        var confirmFinish = CreateButton("ConfirmFinishCommand", "primary");
+        var confirmFinish = CreateButton("ConfirmAcceptCommand", "primary");
         Grid.SetColumn(confirmFinish, 1);
         // The labels inside the agent card use FromWindow; the footer and delete box do not need
         // it because they keep the window's DataContext.
-        confirmFinish.Bind(ContentControl.ContentProperty, FromWindow("Strings.Finish"));
+        confirmFinish.Bind(ContentControl.ContentProperty, FromWindow("Strings[Accept]"));
 
-        var cancelFinish = CreateButton("CancelFinishCommand", "ghost");
+        var cancelFinish = CreateButton("CancelAcceptCommand", "ghost");
         Grid.SetColumn(cancelFinish, 2);
-        cancelFinish.Bind(ContentControl.ContentProperty, FromWindow("Strings.Cancel"));
+        cancelFinish.Bind(ContentControl.ContentProperty, FromWindow("Strings[Cancel]"));
 
         var finishBox = new Border
         {
@@ -227,28 +231,28 @@ public partial class AgentTaskWindow : Window
                 Children = { finishMessage, confirmFinish, cancelFinish }
             }
         };
-        finishBox.Bind(IsVisibleProperty, new Binding("IsConfirmingFinish"));
+        finishBox.Bind(IsVisibleProperty, new Binding("IsAcceptConfirmOpen"));
 
-        var hint = CreateText("Hint");
+        var hint = CreateText("Message");
         hint.Classes.Add("hint");
         hint.TextWrapping = TextWrapping.Wrap;
-        hint.Bind(IsVisibleProperty, new Binding("HasHint"));
+        hint.Bind(IsVisibleProperty, new Binding("HasMessage"));
 
         var card = CreateCard(new StackPanel
         {
             Spacing = 10,
             Children = { headerRow, idleHint, progress, actions, finishBox, hint }
         });
-        // From here down, every plain Binding inside this card resolves against Agent. That is why
+        // From here down, every plain Binding inside this card resolves against HandIn. That is why
         // the labels in this card use FromWindow while StatusText, State and the commands bind
         // directly.
-        card.Bind(DataContextProperty, new Binding("Agent"));
+        card.Bind(DataContextProperty, new Binding("HandIn"));
         return card;
     }
 
     private Control BuildPromptCard()
     {
-        var header = CreateText("Strings.Prompt");
+        var header = CreateText("Strings[Prompt]");
         header.FontWeight = FontWeight.SemiBold;
 
         // Grows with the text between 140 and 320 pixels; beyond that the TextBox scrolls instead
@@ -261,19 +265,19 @@ public partial class AgentTaskWindow : Window
             MaxHeight = 320,
             FontSize = 13
         };
-        prompt.Bind(TextBox.TextProperty, new Binding("Prompt"));
+        prompt.Bind(TextBox.TextProperty, new Binding("Description"));
         prompt.Bind(TemplatedControl.FontFamilyProperty, prompt.GetResourceObservable("Font.Mono"));
-        prompt.Bind(TextBox.PlaceholderTextProperty, new Binding("Strings.PromptPlaceholder"));
+        prompt.Bind(TextBox.PlaceholderTextProperty, new Binding("Strings[PromptPlaceholder]"));
 
         return CreateCard(new StackPanel { Spacing = 10, Children = { header, prompt } });
     }
 
     private Control BuildConversationCard()
     {
-        var title = CreateText("Strings.Conversation");
+        var title = CreateText("Strings[Conversation]");
         title.FontWeight = FontWeight.SemiBold;
 
-        var subtitle = CreateText("Strings.ConversationHint");
+        var subtitle = CreateText("Strings[ConversationHint]");
         Grid.SetColumn(subtitle, 1);
         subtitle.Classes.Add("faint");
         subtitle.FontSize = 12;
@@ -282,8 +286,8 @@ public partial class AgentTaskWindow : Window
 
         var questionChip = new Border { Classes = { "agentchip", "question" } };
         Grid.SetColumn(questionChip, 2);
-        questionChip.Bind(IsVisibleProperty, new Binding("HasQuestion"));
-        questionChip.Child = CreateText("Strings.Question");
+        questionChip.Bind(IsVisibleProperty, new Binding("IsQuestion"));
+        questionChip.Child = CreateText("Strings[Question]");
 
         var headerRow = new Grid
         {
@@ -291,13 +295,13 @@ public partial class AgentTaskWindow : Window
             Children = { title, subtitle, questionChip }
         };
 
-        var noReply = CreateText("Strings.NoReplyYet");
+        var noReply = CreateText("Strings[NoReplyYet]");
         noReply.Classes.Add("dim");
-        noReply.Bind(IsVisibleProperty, new Binding("HasNoReply"));
+        noReply.Bind(IsVisibleProperty, new Binding("NoReport"));
 
         // MaxHeight 260 caps how far a long reply can stretch the conversation card.
         var reply = new SelectableTextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 13, MaxHeight = 260 };
-        reply.Bind(TextBlock.TextProperty, new Binding("Reply"));
+        reply.Bind(TextBlock.TextProperty, new Binding("Report"));
 
         var replyBox = new Border
         {
@@ -306,22 +310,22 @@ public partial class AgentTaskWindow : Window
             Child = reply
         };
         replyBox.Bind(Border.BackgroundProperty, replyBox.GetResourceObservable("Brush.Sunken"));
-        // The reply box and the "no reply yet" text use separate flags, HasReply and HasNoReply,
+        // The report box and the "no report yet" text use separate flags, HasReport and NoReport,
         // so both stay correct only if the view model keeps them opposite.
-        replyBox.Bind(IsVisibleProperty, new Binding("HasReply"));
+        replyBox.Bind(IsVisibleProperty, new Binding("HasReport"));
 
-        var question = CreateText("PendingQuestion");
+        var question = CreateText("AnswerLabel");
         question.FontWeight = FontWeight.SemiBold;
 
         var answer = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, MinHeight = 64 };
         answer.Bind(TextBox.TextProperty, new Binding("Answer"));
-        answer.Bind(TextBox.PlaceholderTextProperty, new Binding("Strings.AnswerPlaceholder"));
+        answer.Bind(TextBox.PlaceholderTextProperty, new Binding("Strings[AnswerPlaceholder]"));
 
         var send = CreateButton("SendAnswerCommand", "primary");
         Grid.SetColumn(send, 1);
         // Stretches to match the height of the multi-line answer box beside it.
         send.VerticalAlignment = VerticalAlignment.Stretch;
-        send.Content = CreateIconLabel(CreateIcon("Agents.Icon.Send", 13, accent: true), CreateText("SendLabel"));
+        send.Content = CreateIconLabel(CreateIcon("Agents.Icon.Send", 13, accent: true), CreateText("AnswerButtonText"));
 
         var answerPanel = new StackPanel
         {
@@ -337,7 +341,7 @@ public partial class AgentTaskWindow : Window
                 }
             }
         };
-        answerPanel.Bind(IsVisibleProperty, new Binding("IsAwaitingAnswer"));
+        answerPanel.Bind(IsVisibleProperty, new Binding("CanAnswer"));
 
         return CreateCard(new StackPanel
         {
@@ -442,9 +446,9 @@ public partial class AgentTaskWindow : Window
 
     /// <summary>
     /// Builds a binding that climbs to the enclosing Window and reads from its DataContext. The
-    /// agent card swaps its own DataContext for "Agent", so a plain path there would resolve
-    /// against the agent instead. For example, "Strings.Finish" becomes
-    /// "DataContext.Strings.Finish" on the Window.
+    /// hand-in card swaps its own DataContext for "HandIn", so a plain path there would resolve
+    /// against the hand-in instead. For example, "Strings[Accept]" becomes
+    /// "DataContext.Strings[Accept]" on the Window.
     /// </summary>
     private static Binding FromWindow(string path)
     {

@@ -60,13 +60,13 @@ public partial class AgentTaskWindow : Window
         var dot = new Border();
         panel.Children.Add(dot);
         dot.Classes.Add("statusdot");
-        // The dot's color comes from styles that match the bound State value held in Tag.
-        dot.Bind(Control.TagProperty, new Binding("State"));
+        // The dot's color comes from styles that match the bound status key held in Tag.
+        dot.Bind(Control.TagProperty, new Binding("Key"));
         dot.VerticalAlignment = VerticalAlignment.Center;
 
         var label = new TextBlock();
         panel.Children.Add(label);
-        label.Bind(TextBlock.TextProperty, new Binding("Label"));
+        label.Bind(TextBlock.TextProperty, new Binding("Name"));
 
         return panel;
     }

@@ -36,7 +36,7 @@ public partial class AgentTasksView : UserControl
         stripe.Classes.Add("stripe");
         // Status goes into Tag so styles on the stripe class can select on it. Nothing else reads
         // it here.
-        stripe.Bind(TagProperty, new Binding("Status"));
+        stripe.Bind(TagProperty, new Binding("StatusKey"));
         layout.Children.Add(stripe);
 
         var content = new StackPanel
@@ -58,14 +58,14 @@ public partial class AgentTasksView : UserControl
         var subtitle = new TextBlock { FontSize = 11 };
         subtitle.Classes.Add("mono");
         subtitle.Classes.Add("faint");
-        subtitle.Bind(TextBlock.TextProperty, new Binding("ShortId"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("Id"));
         subtitle.TextTrimming = TextTrimming.CharacterEllipsis;
         content.Children.Add(subtitle);
 
         var meta = new WrapPanel();
         // This hides the whole agent and branch area. The branch row has its own visibility inside
         // it.
-        meta.Bind(IsVisibleProperty, new Binding("HasMeta"));
+        meta.Bind(IsVisibleProperty, new Binding("HasAssignee"));
         content.Children.Add(meta);
 
         var agentRow = new StackPanel
@@ -87,7 +87,7 @@ public partial class AgentTasksView : UserControl
             FontSize = 12,
             FontWeight = FontWeight.SemiBold,
         };
-        agentName.Bind(TextBlock.TextProperty, new Binding("AgentName"));
+        agentName.Bind(TextBlock.TextProperty, new Binding("Assignee"));
         agentRow.Children.Add(agentName);
 
         var branchRow = new StackPanel
@@ -157,17 +157,17 @@ public partial class AgentTasksView : UserControl
         pullRequestRow.Children.Add(pullRequestIcon);
 
         var pullRequestLabel = new TextBlock();
-        pullRequestLabel.Bind(TextBlock.TextProperty, new Binding("PullRequestLabel"));
+        pullRequestLabel.Bind(TextBlock.TextProperty, new Binding("PullRequestText"));
         pullRequestRow.Children.Add(pullRequestLabel);
 
         var ciDot = new Border();
         ciDot.Classes.Add("cidot");
-        // Tag carries the CI state for the cidot styles. The separate HasCiStatus binding hides
-        // the dot when there is no state.
-        ciDot.Bind(TagProperty, new Binding("CiStatus"));
-        ciDot.Bind(IsVisibleProperty, new Binding("HasCiStatus"));
+        // Tag carries the CI state for the cidot styles. The dot shows only for a task whose pull
+        // request has a number to ask about.
+        ciDot.Bind(TagProperty, new Binding("ChecksKey"));
+        ciDot.Bind(IsVisibleProperty, new Binding("PullRequestNumber") { Converter = Avalonia.Data.Converters.ObjectConverters.IsNotNull });
         ciDot.VerticalAlignment = VerticalAlignment.Center;
-        ciDot.Bind(ToolTip.TipProperty, new Binding("CiStatusText"));
+        ciDot.Bind(ToolTip.TipProperty, new Binding("ChecksTip"));
         pullRequestRow.Children.Add(ciDot);
 
         var reportChip = new Border();
@@ -192,7 +192,7 @@ public partial class AgentTasksView : UserControl
         var profileButton = new Button();
         profileButton.Classes.Add("tonal");
         profileButton.HorizontalAlignment = HorizontalAlignment.Stretch;
-        profileButton.Bind(IsVisibleProperty, new Binding("CanStart"));
+        profileButton.Bind(IsVisibleProperty, new Binding("CanAssign"));
         content.Children.Add(profileButton);
 
         var profileFlyout = new Flyout { Placement = PlacementMode.BottomEdgeAlignedLeft };
@@ -201,7 +201,7 @@ public partial class AgentTasksView : UserControl
         var profileList = new ItemsControl();
         // The profile list comes from the view's DataContext, not from the task item, so every
         // card offers the same profiles.
-        profileList.Bind(ItemsControl.ItemsSourceProperty, FromView("DataContext.Profiles"));
+        profileList.Bind(ItemsControl.ItemsSourceProperty, FromView("DataContext.Executors"));
         profileList.Width = 210;
         profileList.Margin = new Thickness(4);
         // The template ignores the item it is given. Each profile row gets its AgentProfile as
@@ -220,8 +220,8 @@ public partial class AgentTasksView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             FontWeight = FontWeight.SemiBold,
         };
-        // Shows the view-level SelectedProfile, so every card's button shows the same name.
-        profileName.Bind(TextBlock.TextProperty, FromView("DataContext.SelectedProfile.Name"));
+        // The same label on every card; the flyout below lists the agents to pick from.
+        profileName.Bind(TextBlock.TextProperty, FromView("DataContext.Strings[Assign]"));
         buttonContent.Children.Add(profileName);
 
         var chevron = new Path();

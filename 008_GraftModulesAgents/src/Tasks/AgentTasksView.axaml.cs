@@ -10,13 +10,14 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Graft.Sdk.Ui.Controls;
 using Graft.Sdk.Ui.Icons;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Graft.Modules.Agents.Tasks;
 
 /// <summary>
-/// Agent-tasks panel scoped to a single agent profile: a per-profile tasks
-/// folder (with a recursive watcher) and its own columns. When no (or a
-/// missing) profile/path is set it shows a configure form instead.
+/// The repository's task board: its columns, one per task status, with the toolbar, the folder
+/// editor and the composer above them. While the repository has no task folder it shows the setup
+/// form instead.
 /// </summary>
 public partial class AgentTasksView : UserControl
 {
@@ -31,10 +32,20 @@ public partial class AgentTasksView : UserControl
     public AgentTasksView()
     {
         InitializeComponent();
-        // Watch the per-profile tasks folder recursively once the control is
-        // in the tree (by then the ViewModel has been assigned).
-        AttachedToVisualTree += (_, _) => Vm.AttachWatcher();
-        DetachedFromVisualTree += (_, _) => Vm.DetachWatcher();
+        // The board reads pull request checks only while it is on screen.
+        // A board kept in the tree behind another tab is switched by its owner.
+        AttachedToVisualTree += (_, _) => ShowBoard(IsEffectivelyVisible);
+        DetachedFromVisualTree += (_, _) => ShowBoard(false);
+    }
+
+    private AgentTasksViewModel? Vm => DataContext as AgentTasksViewModel;
+
+    private void ShowBoard(bool shown)
+    {
+        if (Vm is { } vm)
+        {
+            vm.IsVisible = shown;
+        }
     }
 
     /// <summary>
@@ -56,8 +67,8 @@ public partial class AgentTasksView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        BindTo(noProfile, TextBlock.TextProperty, "Loc.NoProfile");
-        BindTo(noProfile, Visual.IsVisibleProperty, "ShowNoProfile");
+        BindTo(noProfile, TextBlock.TextProperty, "Strings[NoRepository]");
+        BindTo(noProfile, Visual.IsVisibleProperty, "NoRepository");
         Root.Children.Add(noProfile);
 
         Root.Children.Add(BuildSetupCard());
@@ -87,7 +98,7 @@ public partial class AgentTasksView : UserControl
         };
         // Visibility is bound rather than set, so switching between the setup form and the board
         // is driven by the view model alone.
-        BindTo(card, Visual.IsVisibleProperty, "ShowSetup");
+        BindTo(card, Visual.IsVisibleProperty, "NeedsSetup");
 
         var body = new StackPanel { Spacing = 14 };
         card.Child = body;
@@ -115,7 +126,7 @@ public partial class AgentTasksView : UserControl
             FontSize = 18,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        BindTo(title, TextBlock.TextProperty, "Loc.SetupTitle");
+        BindTo(title, TextBlock.TextProperty, "Strings[SetupTitle]");
 
         body.Children.Add(new StackPanel
         {
@@ -125,29 +136,29 @@ public partial class AgentTasksView : UserControl
         });
 
         var intro = new TextBlock { Classes = { "dim" }, TextWrapping = TextWrapping.Wrap };
-        BindTo(intro, TextBlock.TextProperty, "Loc.SetupIntro");
+        BindTo(intro, TextBlock.TextProperty, "Strings[SetupIntro]");
         body.Children.Add(intro);
 
         // Tasks folder field.
         var folderLabel = new TextBlock { Classes = { "caps" } };
-        BindTo(folderLabel, TextBlock.TextProperty, "Loc.TasksFolderLabel");
+        BindTo(folderLabel, TextBlock.TextProperty, "Strings[TasksFolderLabel]");
         var folderBox = new TextBox { PlaceholderText = "docs/tasks" };
         // The setup form edits SetupTasksPath, which is kept separate from TasksPath used by the
         // path editor on the board.
-        BindTo(folderBox, TextBox.TextProperty, "SetupTasksPath");
+        BindTo(folderBox, TextBox.TextProperty, "NewFolderText");
         BindResource(folderBox, TextBox.FontFamilyProperty, "Font.Mono");
         body.Children.Add(new StackPanel { Spacing = 4, Children = { folderLabel, folderBox } });
 
         var createFolder = new CheckBox();
-        BindTo(createFolder, CheckBox.IsCheckedProperty, "SetupCreateFolder");
-        BindTo(createFolder, ContentControl.ContentProperty, "Loc.CreateFolderIfMissing");
+        BindTo(createFolder, CheckBox.IsCheckedProperty, "IgnoreFolder");
+        BindTo(createFolder, ContentControl.ContentProperty, "Strings[IgnoreFolder]");
         body.Children.Add(createFolder);
 
         // The setup card and the board each bind their own error line to the same ErrorText and
         // HasError.
         var error = new TextBlock { Classes = { "hint", "bad" }, TextWrapping = TextWrapping.Wrap };
-        BindTo(error, TextBlock.TextProperty, "ErrorText");
-        BindTo(error, Visual.IsVisibleProperty, "HasError");
+        BindTo(error, TextBlock.TextProperty, "Message");
+        BindTo(error, Visual.IsVisibleProperty, "HasMessage");
         body.Children.Add(error);
 
         var setupButton = new Button
@@ -160,7 +171,7 @@ public partial class AgentTasksView : UserControl
         BindResource(setupIcon, Path.DataProperty, "Icon.Folder");
         BindResource(setupIcon, Shape.StrokeProperty, "Brush.AccentFg");
         var setupLabel = new TextBlock();
-        BindTo(setupLabel, TextBlock.TextProperty, "Loc.UseTasksFolder");
+        BindTo(setupLabel, TextBlock.TextProperty, "Strings[UseTasksFolder]");
         setupButton.Content = new StackPanel
         {
             Orientation = Orientation.Horizontal,
@@ -179,7 +190,7 @@ public partial class AgentTasksView : UserControl
     private Control BuildBoard(NameScope nameScope)
     {
         var board = new DockPanel();
-        BindTo(board, Visual.IsVisibleProperty, "IsConfigured");
+        BindTo(board, Visual.IsVisibleProperty, "HasBoard");
 
         board.Children.Add(BuildSettingsStrip());
 
@@ -190,10 +201,11 @@ public partial class AgentTasksView : UserControl
             TextWrapping = TextWrapping.Wrap,
         };
         DockPanel.SetDock(error, Dock.Top);
-        BindTo(error, TextBlock.TextProperty, "ErrorText");
-        BindTo(error, Visual.IsVisibleProperty, "HasError");
+        BindTo(error, TextBlock.TextProperty, "Message");
+        BindTo(error, Visual.IsVisibleProperty, "HasMessage");
         board.Children.Add(error);
 
+        board.Children.Add(BuildToolbar());
         board.Children.Add(BuildPathEditor());
         board.Children.Add(BuildMissingFolderWarning());
         board.Children.Add(BuildNewTaskCard());
@@ -246,8 +258,8 @@ public partial class AgentTasksView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             MinWidth = 0,
         };
-        BindTo(autostart, ToggleSwitch.IsCheckedProperty, "AutostartEnabled");
-        BindTo(autostart, ToolTip.TipProperty, "Loc.AutostartTip");
+        BindTo(autostart, ToggleSwitch.IsCheckedProperty, "AutoAssign");
+        BindTo(autostart, ToolTip.TipProperty, "Strings[AutostartTip]");
         grid.Children.Add(autostart);
 
         var autostartCaption = new TextBlock
@@ -256,7 +268,7 @@ public partial class AgentTasksView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         Grid.SetColumn(autostartCaption, 1);
-        BindTo(autostartCaption, TextBlock.TextProperty, "Loc.Autostart");
+        BindTo(autostartCaption, TextBlock.TextProperty, "Strings[Autostart]");
         grid.Children.Add(autostartCaption);
 
         var separator = new Border { Classes = { "vsep" } };
@@ -270,7 +282,7 @@ public partial class AgentTasksView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         Grid.SetColumn(reviewerLabel, 3);
-        BindTo(reviewerLabel, TextBlock.TextProperty, "Loc.Reviewer");
+        BindTo(reviewerLabel, TextBlock.TextProperty, "Strings[Reviewer]");
         grid.Children.Add(reviewerLabel);
 
         var reviewers = new ComboBox
@@ -280,8 +292,8 @@ public partial class AgentTasksView : UserControl
             ItemTemplate = new FuncDataTemplate<AgentProfile>((_, _) => BuildReviewerItem()),
         };
         Grid.SetColumn(reviewers, 4);
-        BindTo(reviewers, ItemsControl.ItemsSourceProperty, "Reviewers");
-        BindTo(reviewers, ComboBox.SelectedItemProperty, "SelectedReviewer");
+        BindTo(reviewers, ItemsControl.ItemsSourceProperty, "Executors");
+        BindTo(reviewers, ComboBox.SelectedItemProperty, "AutoProfile");
         grid.Children.Add(reviewers);
 
         var reviewerHint = new TextBlock
@@ -291,12 +303,12 @@ public partial class AgentTasksView : UserControl
             Margin = new Thickness(8, 0, 0, 0),
         };
         Grid.SetColumn(reviewerHint, 5);
-        BindTo(reviewerHint, TextBlock.TextProperty, "Loc.ReviewerHint");
+        BindTo(reviewerHint, TextBlock.TextProperty, "Strings[ReviewerHint]");
         grid.Children.Add(reviewerHint);
 
         // Column count stepper.
         var decrease = new Button { Classes = { "ghost", "icon" } };
-        BindTo(decrease, Button.CommandProperty, "DecreaseColumnsCommand");
+        BindTo(decrease, Button.CommandProperty, "FewerSessionsCommand");
         var minusIcon = new Path { Classes = { "icon" } };
         BindResource(minusIcon, Path.DataProperty, "Icon.Minus");
         decrease.Content = minusIcon;
@@ -309,10 +321,10 @@ public partial class AgentTasksView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             FontWeight = FontWeight.SemiBold,
         };
-        BindTo(columnCount, TextBlock.TextProperty, "ColumnCountLabel");
+        BindTo(columnCount, TextBlock.TextProperty, "MaxSessions");
 
         var increase = new Button { Classes = { "ghost", "icon" } };
-        BindTo(increase, Button.CommandProperty, "IncreaseColumnsCommand");
+        BindTo(increase, Button.CommandProperty, "MoreSessionsCommand");
         var plusIcon = new Path { Classes = { "icon" } };
         BindResource(plusIcon, Path.DataProperty, "Icon.Plus");
         increase.Content = plusIcon;
@@ -336,8 +348,8 @@ public partial class AgentTasksView : UserControl
         };
         // Column 8 follows the empty star column 7 that acts as a spacer.
         Grid.SetColumn(openFolder, 8);
-        BindTo(openFolder, Button.CommandProperty, "OpenTasksFolderCommand");
-        BindTo(openFolder, ToolTip.TipProperty, "Loc.OpenTasksFolderTip");
+        BindTo(openFolder, Button.CommandProperty, "OpenFolderEditorCommand");
+        BindTo(openFolder, ToolTip.TipProperty, "Strings[OpenTasksFolderTip]");
         var folderIcon = new Path { Classes = { "icon" }, Width = 13, Height = 13 };
         BindResource(folderIcon, Path.DataProperty, "Icon.Folder");
         var pathLabel = new TextBlock
@@ -346,7 +358,7 @@ public partial class AgentTasksView : UserControl
             FontSize = 12,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        BindTo(pathLabel, TextBlock.TextProperty, "TasksPathDisplay");
+        BindTo(pathLabel, TextBlock.TextProperty, "FolderText");
         openFolder.Content = new StackPanel
         {
             Orientation = Orientation.Horizontal,
@@ -361,9 +373,9 @@ public partial class AgentTasksView : UserControl
 
         var showHints = new CheckBox { VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(showHints, 10);
-        BindTo(showHints, CheckBox.IsCheckedProperty, "ShowHoverTips");
-        BindTo(showHints, ContentControl.ContentProperty, "Loc.ShowHints");
-        BindTo(showHints, ToolTip.TipProperty, "Loc.ShowHintsTip");
+        BindTo(showHints, CheckBox.IsCheckedProperty, "IsIgnored");
+        BindTo(showHints, ContentControl.ContentProperty, "Strings[IgnoreFolder]");
+        BindTo(showHints, ToolTip.TipProperty, "Strings[ShowHintsTip]");
         grid.Children.Add(showHints);
 
         return strip;
@@ -382,13 +394,13 @@ public partial class AgentTasksView : UserControl
             Padding = new Thickness(14, 12, 14, 12),
         };
         DockPanel.SetDock(card, Dock.Top);
-        BindTo(card, Visual.IsVisibleProperty, "IsEditingPath");
+        BindTo(card, Visual.IsVisibleProperty, "IsFolderEditorOpen");
 
         var body = new StackPanel { Spacing = 10 };
         card.Child = body;
 
         var heading = new TextBlock { FontWeight = FontWeight.SemiBold };
-        BindTo(heading, TextBlock.TextProperty, "Loc.TasksFolder");
+        BindTo(heading, TextBlock.TextProperty, "Strings[TasksFolder]");
         body.Children.Add(heading);
 
         var pathRow = new Grid
@@ -397,12 +409,12 @@ public partial class AgentTasksView : UserControl
             ColumnSpacing = 8,
         };
         var pathBox = new TextBox { Classes = { "mono" }, PlaceholderText = "docs/tasks" };
-        BindTo(pathBox, TextBox.TextProperty, "TasksPath");
+        BindTo(pathBox, TextBox.TextProperty, "MoveFolderText");
         pathRow.Children.Add(pathBox);
 
         var browse = new Button { Classes = { "outline" } };
         Grid.SetColumn(browse, 1);
-        BindTo(browse, ContentControl.ContentProperty, "Loc.Browse");
+        BindTo(browse, ContentControl.ContentProperty, "Strings[Browse]");
         // Browse is a click handler rather than a command because it needs this control's TopLevel
         // for the picker.
         browse.Click += OnBrowseFolderAsync;
@@ -410,17 +422,17 @@ public partial class AgentTasksView : UserControl
         body.Children.Add(pathRow);
 
         var createFolder = new CheckBox();
-        BindTo(createFolder, CheckBox.IsCheckedProperty, "CreateFolder");
-        BindTo(createFolder, ContentControl.ContentProperty, "Loc.CreateFolderOption");
+        BindTo(createFolder, CheckBox.IsCheckedProperty, "MoveFiles");
+        BindTo(createFolder, ContentControl.ContentProperty, "Strings[MoveFiles]");
         body.Children.Add(createFolder);
 
         var save = new Button { Classes = { "primary" } };
-        BindTo(save, Button.CommandProperty, "SavePathCommand");
-        BindTo(save, ContentControl.ContentProperty, "Loc.Save");
+        BindTo(save, Button.CommandProperty, "ApplyFolderCommand");
+        BindTo(save, ContentControl.ContentProperty, "Strings[Save]");
 
         var cancel = new Button { Classes = { "ghost" } };
-        BindTo(cancel, Button.CommandProperty, "CancelEditPathCommand");
-        BindTo(cancel, ContentControl.ContentProperty, "Loc.Cancel");
+        BindTo(cancel, Button.CommandProperty, "CancelFolderEditorCommand");
+        BindTo(cancel, ContentControl.ContentProperty, "Strings[Cancel]");
 
         body.Children.Add(new StackPanel
         {
@@ -444,7 +456,7 @@ public partial class AgentTasksView : UserControl
             Margin = new Thickness(0, 0, 0, 10),
         };
         DockPanel.SetDock(warning, Dock.Top);
-        BindTo(warning, Visual.IsVisibleProperty, "ShowMissingFolder");
+        BindTo(warning, Visual.IsVisibleProperty, "IsRemoveConfirmOpen");
 
         // The message takes the star column so it wraps while the three buttons keep their natural
         // width.
@@ -460,25 +472,25 @@ public partial class AgentTasksView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             TextWrapping = TextWrapping.Wrap,
         };
-        BindTo(message, TextBlock.TextProperty, "Loc.MissingFolder");
+        BindTo(message, TextBlock.TextProperty, "Strings[RemoveTrackingConfirm]");
         grid.Children.Add(message);
 
         var create = new Button { Classes = { "outline" } };
         Grid.SetColumn(create, 1);
-        BindTo(create, Button.CommandProperty, "CreateMissingFolderCommand");
-        BindTo(create, ContentControl.ContentProperty, "Loc.CreateFolder");
+        BindTo(create, Button.CommandProperty, "ForgetTrackingCommand");
+        BindTo(create, ContentControl.ContentProperty, "Strings[ForgetTracking]");
         grid.Children.Add(create);
 
         var forget = new Button { Classes = { "outline", "danger" } };
         Grid.SetColumn(forget, 2);
-        BindTo(forget, Button.CommandProperty, "ForgetFolderCommand");
-        BindTo(forget, ContentControl.ContentProperty, "Loc.Forget");
+        BindTo(forget, Button.CommandProperty, "DeleteTrackingCommand");
+        BindTo(forget, ContentControl.ContentProperty, "Strings[DeleteTracking]");
         grid.Children.Add(forget);
 
         var dismiss = new Button { Classes = { "ghost" } };
         Grid.SetColumn(dismiss, 3);
-        BindTo(dismiss, Button.CommandProperty, "DismissMissingFolderCommand");
-        BindTo(dismiss, ContentControl.ContentProperty, "Loc.Cancel");
+        BindTo(dismiss, Button.CommandProperty, "CancelRemoveTrackingCommand");
+        BindTo(dismiss, ContentControl.ContentProperty, "Strings[Cancel]");
         grid.Children.Add(dismiss);
 
         return warning;
@@ -497,14 +509,14 @@ public partial class AgentTasksView : UserControl
             Padding = new Thickness(14, 14, 14, 14),
         };
         DockPanel.SetDock(card, Dock.Top);
-        BindTo(card, Visual.IsVisibleProperty, "IsAddingTask");
+        BindTo(card, Visual.IsVisibleProperty, "IsComposerOpen");
 
         var body = new StackPanel { Spacing = 8 };
         card.Child = body;
 
         var titleBox = new TextBox { FontWeight = FontWeight.SemiBold };
-        BindTo(titleBox, TextBox.TextProperty, "NewTaskTitle");
-        BindTo(titleBox, TextBox.PlaceholderTextProperty, "Loc.NewTaskTitlePlaceholder");
+        BindTo(titleBox, TextBox.TextProperty, "NewTitle");
+        BindTo(titleBox, TextBox.PlaceholderTextProperty, "Strings[NewTaskTitlePlaceholder]");
         body.Children.Add(titleBox);
 
         // The body accepts new lines and grows from 90 to 220 pixels tall.
@@ -515,18 +527,18 @@ public partial class AgentTasksView : UserControl
             MinHeight = 90,
             MaxHeight = 220,
         };
-        BindTo(bodyBox, TextBox.TextProperty, "NewTaskBody");
-        BindTo(bodyBox, TextBox.PlaceholderTextProperty, "Loc.NewTaskBodyPlaceholder");
+        BindTo(bodyBox, TextBox.TextProperty, "NewDescription");
+        BindTo(bodyBox, TextBox.PlaceholderTextProperty, "Strings[NewTaskBodyPlaceholder]");
         BindResource(bodyBox, TextBox.FontFamilyProperty, "Font.Mono");
         body.Children.Add(bodyBox);
 
         var create = new Button { Classes = { "primary" } };
-        BindTo(create, Button.CommandProperty, "CreateTaskCommand");
-        BindTo(create, ContentControl.ContentProperty, "Loc.CreateTask");
+        BindTo(create, Button.CommandProperty, "CreateCommand");
+        BindTo(create, ContentControl.ContentProperty, "Strings[CreateTask]");
 
         var cancel = new Button { Classes = { "ghost" } };
-        BindTo(cancel, Button.CommandProperty, "CancelNewTaskCommand");
-        BindTo(cancel, ContentControl.ContentProperty, "Loc.Cancel");
+        BindTo(cancel, Button.CommandProperty, "CancelComposerCommand");
+        BindTo(cancel, ContentControl.ContentProperty, "Strings[Cancel]");
 
         body.Children.Add(new StackPanel
         {
@@ -544,9 +556,6 @@ public partial class AgentTasksView : UserControl
     /// </summary>
     private static void BindTo(AvaloniaObject target, AvaloniaProperty property, string path) =>
         target.Bind(property, new Binding(path));
-
-    private static void BindResource(Control control, AvaloniaProperty property, string key) =>
-        control.Bind(property, control.GetResourceObservable(key));
 
     /// <summary>
     /// Returns null when there is no application, the key is not found for the current theme
@@ -570,8 +579,8 @@ public partial class AgentTasksView : UserControl
             if (await FileBrowserCapability.BrowseFolderAsync(TopLevel.GetTopLevel(this))
                 is { } path)
             {
-                // A null result means the browse was cancelled, and TasksPath is left unchanged.
-                Vm.TasksPath = path;
+                // A null result means the browse was cancelled, and the folder field is left unchanged.
+                Vm?.PickFolder(path);
             }
 
             return;
@@ -598,8 +607,8 @@ public partial class AgentTasksView : UserControl
         // folder is used.
         if (folders.Count > 0)
         {
-            // LocalPath turns the picker's URI into a file-system path for TasksPath.
-            Vm.TasksPath = folders[0].Path.LocalPath;
+            // LocalPath turns the picker's URI into a file-system path for the folder field.
+            Vm?.PickFolder(folders[0].Path.LocalPath);
         }
     }
 }

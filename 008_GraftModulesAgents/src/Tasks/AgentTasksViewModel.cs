@@ -348,7 +348,7 @@ public sealed partial class AgentTasksViewModel : INotifyPropertyChanged, IDispo
                 column.Tasks.Add(new AgentTaskItem(
                     task,
                     QuestionOf(task),
-                    canAssign: _app.Hosting is not null,
+                    hasHosting: _app.Hosting is not null,
                     checks: ChecksOf(task),
                     (item, profile) => AssignAsync(item, profile),
                     item => OpenRequested?.Invoke(this, item)));
@@ -539,7 +539,7 @@ public sealed partial class AgentTasksViewModel : INotifyPropertyChanged, IDispo
                 var all = board.List();
                 var running = all.Count(t => t.Status == AgentTaskStatus.InProgress);
 
-                var next = all.Where(t => t.Status == AgentTaskStatus.Todo && !_autoTried.Contains(t.FolderPath))
+                var next = all.Where(t => t.Status == AgentTaskStatus.Waiting && !_autoTried.Contains(t.FolderPath))
                     .OrderBy(CreatedAt)
                     .FirstOrDefault();
                 // The board comparison stops the loop if a repository switch or folder change
