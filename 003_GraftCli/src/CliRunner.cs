@@ -636,7 +636,7 @@ internal sealed partial class CliRunner
         if (!result.Succeeded)
         {
             // git's own explanation helps
-            if (result.RawOutput.Length > 0)
+            if (result.RawOutput is { Length: > 0 })
             {
                 _error.WriteLine(result.RawOutput.TrimEnd());
             }
@@ -1026,7 +1026,7 @@ internal sealed partial class CliRunner
 
         // Show and stash present stored changes, so differences there are the expected answer and
         // exit 0; plain diff and difftool exit 1 on differences as diff tools do.
-        var exitCode = reportCommand is "show" or "stash" && report.Status == "ok"
+        var exitCode = reportCommand is "show" or "stash" && report.Status == "ok" && report.Asset?.Kind != "unparsed"
             ? Success
             : DiffExitCode(report);
 
@@ -1066,6 +1066,12 @@ internal sealed partial class CliRunner
         if (report.Status != "ok")
         {
             return report.Type == "failed" ? RepositoryError : RestoreFailed;
+        }
+
+        // A side that is not a package (read as unparsed) cannot be compared structurally.
+        if (report.Asset?.Kind == "unparsed")
+        {
+            return RestoreFailed;
         }
 
         return report.HasDifferences ? GenericFailure : Success;

@@ -28,6 +28,11 @@ internal static class Graft
             RedirectStandardError = true,
             RedirectStandardInput = true,
         };
+        // The test project's runtime config: with the in-process stand-in server it takes the
+        // ASP.NET framework, whose Microsoft.Extensions assemblies then are not copied beside graft.dll.
+        start.ArgumentList.Add("exec");
+        start.ArgumentList.Add("--runtimeconfig");
+        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Graft.Cli.Tests.runtimeconfig.json"));
         start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "graft.dll"));
         foreach (var argument in args)
         {
