@@ -6,12 +6,18 @@ namespace Graft.Gui;
 
 public sealed partial class LicenseWindow : Window
 {
-    public LicenseWindow(LicenseViewModel license)
+    /// <summary>For the XAML loader (and the previewer); the app passes the licence model.</summary>
+    public LicenseWindow()
     {
         InitializeComponent();
         // Attach after InitializeComponent, since the TitleBar field is only set once the XAML is
         // loaded.
         WindowChrome.Attach(this, TitleBar);
+    }
+
+    public LicenseWindow(LicenseViewModel license)
+        : this()
+    {
         DataContext = license;
     }
 

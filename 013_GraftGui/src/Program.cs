@@ -64,7 +64,7 @@ internal static partial class Program
         var command = LaunchCommand.Parse(args);
 
         // Informational switches must not start the UI.
-        if (command.Mode is LaunchMode.Help or LaunchMode.Error)
+        if (command.Mode is LaunchMode.Help or LaunchMode.Invalid)
         {
             return PrintAndExit(command);
         }
@@ -326,7 +326,7 @@ internal static partial class Program
             var license = sp.GetRequiredService<LicenseManager>();
             // This is a delegate, not a copied value, so every check reads the license status
             // current at that moment.
-            modules.ModulesAllowed = () => license.Status.Mode == LicenseMode.Studio;
+            modules.ModulesAllowed = () => license.Status.Mode == LicenseMode.Full;
 
             // A verdict arrives from the network and can change the program's
             // features without anything being opened, so the facets are re-read

@@ -5,6 +5,7 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Graft.Gui.Localization;
+using Graft.Gui.ViewModels;
 using Graft.Sdk.Ui.Controls;
 
 namespace Graft.Gui;
@@ -51,7 +52,7 @@ public sealed partial class SettingsWindow : Window
             initials.Bind(TextBlock.ForegroundProperty, initials.GetResourceObservable("Brush.Accent"));
             // Binding paths resolve against the inherited DataContext. nameof only keeps the path
             // text in step with the SettingsWindow member names.
-            initials.Bind(TextBlock.TextProperty, new Binding(nameof(SettingsWindow.InitialsText)));
+            initials.Bind(TextBlock.TextProperty, new Binding(nameof(AccountItem.Initial)));
             avatar.Child = initials;
 
             var details = new StackPanel
@@ -74,7 +75,7 @@ public sealed partial class SettingsWindow : Window
             {
                 FontWeight = FontWeight.SemiBold
             };
-            displayName.Bind(TextBlock.TextProperty, new Binding(nameof(SettingsWindow.ProfileDisplayName)));
+            displayName.Bind(TextBlock.TextProperty, new Binding(nameof(AccountItem.Login)));
             header.Children.Add(displayName);
 
             var modeChip = new Border();
@@ -82,7 +83,7 @@ public sealed partial class SettingsWindow : Window
             header.Children.Add(modeChip);
 
             var modeLabel = new TextBlock();
-            modeLabel.Bind(TextBlock.TextProperty, new Binding(nameof(SettingsWindow.ProfileModeLabel)));
+            modeLabel.Bind(TextBlock.TextProperty, new Binding(nameof(AccountItem.Host)));
             modeChip.Child = modeLabel;
 
             var identity = new TextBlock
@@ -90,7 +91,7 @@ public sealed partial class SettingsWindow : Window
                 FontSize = 12
             };
             identity.Classes.Add("dim");
-            identity.Bind(TextBlock.TextProperty, new Binding(nameof(SettingsWindow.ProfileIdentityText)));
+            identity.Bind(TextBlock.TextProperty, new Binding(nameof(AccountItem.Details)));
             details.Children.Add(identity);
 
             var signOut = new Button
@@ -99,7 +100,7 @@ public sealed partial class SettingsWindow : Window
             };
             signOut.Classes.Add("outline");
             Grid.SetColumn(signOut, 2);
-            signOut.Bind(Button.CommandProperty, new Binding(nameof(SettingsWindow.SignOutCommand)));
+            signOut.Bind(Button.CommandProperty, new Binding(nameof(AccountItem.SignOutCommand)));
             // The localized value goes through ApplyLocalized because ProvideValue's result may or
             // may not be a binding.
             ApplyLocalized(signOut, ContentControl.ContentProperty,
@@ -123,8 +124,8 @@ public sealed partial class SettingsWindow : Window
                 TextTrimming = TextTrimming.PrefixCharacterEllipsis
             };
             account.Bind(TextBlock.FontFamilyProperty, account.GetResourceObservable("Font.Mono"));
-            account.Bind(TextBlock.TextProperty, new Binding(nameof(SettingsWindow.AccountLine)));
-            account.Bind(ToolTip.TipProperty, new Binding(nameof(SettingsWindow.AccountLine)));
+            account.Bind(TextBlock.TextProperty, new Binding(nameof(GitInstanceItem.Path)));
+            account.Bind(ToolTip.TipProperty, new Binding(nameof(GitInstanceItem.Path)));
             grid.Children.Add(account);
 
             var capabilities = new TextBlock
@@ -134,7 +135,7 @@ public sealed partial class SettingsWindow : Window
             };
             capabilities.Classes.Add("dim");
             Grid.SetColumn(capabilities, 1);
-            capabilities.Bind(TextBlock.TextProperty, new Binding(nameof(SettingsWindow.CapabilitySummary)));
+            capabilities.Bind(TextBlock.TextProperty, new Binding(nameof(GitInstanceItem.Version)));
             grid.Children.Add(capabilities);
 
             var gitTooOld = new TextBlock
@@ -148,7 +149,7 @@ public sealed partial class SettingsWindow : Window
                 new T("Settings.GitTooOld").ProvideValue(serviceProvider));
             // The "!" prefix negates the bound value, so this warning shows only while
             // GitVersionSufficient is false.
-            gitTooOld.Bind(Visual.IsVisibleProperty, new Binding("!" + nameof(SettingsWindow.GitVersionSufficient)));
+            gitTooOld.Bind(Visual.IsVisibleProperty, new Binding("!" + nameof(GitInstanceItem.IsSupported)));
             grid.Children.Add(gitTooOld);
 
             return grid;

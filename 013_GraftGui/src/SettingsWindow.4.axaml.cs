@@ -5,12 +5,14 @@ using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.VisualTree;
 using Graft.Core.Model;
+using Graft.Gui.Controls;
 using Graft.Gui.Localization;
 
 namespace Graft.Gui;
@@ -18,14 +20,6 @@ namespace Graft.Gui;
 /// <summary>Settings dialog.</summary>
 public sealed partial class SettingsWindow : Window
 {
-    public SettingsWindow()
-    {
-        InitializeComponent();
-        // Must run after InitializeComponent, since the buttons it walks exist only once the
-        // markup has been loaded.
-        HookTooltips();
-    }
-
     /// <summary>
     /// Keep the IconButton tooltip content in sync with its accessible name.
     /// Uses direct PropertyChanged subscription.

@@ -1,7 +1,6 @@
 using Graft.Core.Git;
 using Graft.Core.Text;
 using Graft.Gui.Services;
-using Graft.Gui.Sessions;
 using Graft.Gui.ViewModels;
 using Avalonia.Controls;
 using Avalonia.Data;
@@ -12,7 +11,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using System.Text.Json;
 using Avalonia;
-using Graft.Gui.Terminals;
 using Avalonia.Markup.Xaml;
 
 namespace Graft.Gui;

@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using Graft.Gui.Localization;
 using Graft.Gui.ViewModels;
 using Graft.Sdk.Ui.Controls;
@@ -17,6 +18,9 @@ public sealed partial class SettingsWindow : Window
         // Any change of section resets the scroll offset to the top, so a newly chosen section
         // never opens partway down because of the previous section's position.
         SectionList.SelectionChanged += (_, _) => SectionScroller.Offset = default;
+        // Must run after InitializeComponent, since the buttons it walks exist only once the
+        // markup has been loaded.
+        HookTooltips();
     }
 
     private async void OnBrowseGitAsync(object? sender, RoutedEventArgs e)

@@ -195,13 +195,13 @@ public sealed class GlyphProgress : Control
 
   private IBrush? Resource(string key)
   {
-    return TryFindResource(key, ActualThemeVariant, out var value) && value is IBrush resource ? resource : null;
+    return this.TryFindResource(key, ActualThemeVariant, out var value) && value is IBrush resource ? resource : null;
   }
 
   private FormattedText Text(string text, IBrush brush)
   {
     return new FormattedText(text, CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
-      new Typeface(TryFindResource("Font.Mono", ActualThemeVariant, out var value) && value is FontFamily family ? family : FontFamily.Default),
+      new Typeface(this.TryFindResource("Font.Mono", ActualThemeVariant, out var value) && value is FontFamily family ? family : FontFamily.Default),
       FontSize, brush);
   }
 }

@@ -90,7 +90,7 @@ public sealed class NodeGraphControl : Control
 
   private void DrawLink(DrawingContext context, NodeGraphLink link, NodeGraphNode from, NodeGraphNode to, IBrush dim)
   {
-    var start = new Point(from.X + NodeGraphItem.NodeWidth, PinY(from, from.Outputs, link.FromPin));
+    var start = new Point(from.X + NodeGraphNode.Width, PinY(from, from.Outputs, link.FromPin));
     var end = new Point(to.X, PinY(to, to.Inputs, link.ToPin));
     // Horizontal tangents are at least 40 wide, so short or backward links still curve out of and
     // into their pins.
@@ -118,7 +118,7 @@ public sealed class NodeGraphControl : Control
 
   private void DrawNode(DrawingContext context, NodeGraphNode node, IBrush dim)
   {
-    var rect = new Rect(node.X, node.Y, NodeGraphItem.NodeWidth, node.Height);
+    var rect = new Rect(node.X, node.Y, NodeGraphNode.Width, node.Height);
     var header = node.Change switch
     {
       ChangeKind.Added => Brush("Brush.Added", Brushes.Green),
@@ -130,7 +130,7 @@ public sealed class NodeGraphControl : Control
     {
       ChangeKind.Added => new Pen(Brush("Brush.Added", Brushes.Green), 1.5),
       ChangeKind.Removed => new Pen(Brush("Brush.Removed", Brushes.Red), 1.5, _dash),
-      ChangeKind.Modified => new Pen(Brush("Brush.Changed", Brushes.Orange), 1.5),
+      ChangeKind.Changed => new Pen(Brush("Brush.Changed", Brushes.Orange), 1.5),
       _ => new Pen(Brush("Brush.BorderStrong", Brushes.DimGray)),
     };
 
@@ -138,7 +138,7 @@ public sealed class NodeGraphControl : Control
 
     // The header fill is clipped to the rounded node shape so its top corners match the outline.
     using (context.PushClip(new RoundedRect(rect, Corner)))
-      context.FillRectangle(header, new Rect(rect.X, rect.Y, rect.Width, NodeGraphItem.HeaderHeight));
+      context.FillRectangle(header, new Rect(rect.X, rect.Y, rect.Width, NodeGraphNode.HeaderHeight));
 
     context.DrawRectangle(null, ring, rect, Corner, Corner);
     // The header text brush is fixed and does not follow the theme.
@@ -184,14 +184,14 @@ public sealed class NodeGraphControl : Control
         return RowY(node, index);
     }
 
-    return node.Y + NodeGraphItem.HeaderHeight / 2; // unknown pin name: attach to the header rather than nowhere
+    return node.Y + NodeGraphNode.HeaderHeight / 2; // unknown pin name: attach to the header rather than nowhere
   }
 
   private static double RowY(NodeGraphNode node, int index)
   {
-    // Row centres sit below the header. With HeaderHeight 24, RowHeight 20 and index 1, this is Y
-    // + 24 + 20 + 10 + 2.
-    return node.Y + NodeGraphItem.HeaderHeight + index * NodeGraphItem.RowHeight + NodeGraphItem.RowHeight / 2 + 2;
+    // Row centres sit below the header. With HeaderHeight 22, PinHeight 18 and index 1, this is Y
+    // + 22 + 18 + 9 + 2.
+    return node.Y + NodeGraphNode.HeaderHeight + index * NodeGraphNode.PinHeight + NodeGraphNode.PinHeight / 2 + 2;
   }
 
   private IBrush KindBrush(NodeGraphKind kind)
@@ -212,7 +212,7 @@ public sealed class NodeGraphControl : Control
   private IBrush Brush(string key, IBrush fallback)
   {
     object? resource;
-    return TryFindResource(key, ActualThemeVariant, out resource)
+    return this.TryFindResource(key, ActualThemeVariant, out resource)
       ? resource switch
       {
         IBrush brush => brush,

@@ -18,7 +18,7 @@ public sealed class LaneBrushConverter : IValueConverter
   public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
   {
     // UnsetValue makes the binding use its fallback instead of a null brush.
-    if (value is not int lane || Application.Current is not { } app)
+    if (value is not int lane || Avalonia.Application.Current is not { } app)
       return AvaloniaProperty.UnsetValue;
 
     // Lanes wrap every 7, so lane 9 uses Graph.Lane2. A negative lane gives a negative suffix that

@@ -145,7 +145,7 @@ internal sealed class UiBenchmark
         await Task.Delay(1500);
         // Forward slashes keep the path usable in shells that treat backslashes as escapes; \r is
         // the Enter keypress.
-        await panel.SendInputAsync($"git --version > \"{proof.Replace('\\', '/')}\"\r");
+        await panel.SendInputAsync($"git --version > \"{proof.Replace('\\', '/')}\"\r", CancellationToken.None);
         // Length above zero waits for output; the file may exist empty for a moment while the
         // shell redirection opens it.
         if (!await WaitAsync(() => File.Exists(proof) && new FileInfo(proof).Length > 0, TimeSpan.FromSeconds(10)))

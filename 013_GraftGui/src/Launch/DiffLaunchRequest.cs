@@ -6,7 +6,7 @@ namespace Graft.Gui.Launch;
 /// defaults to <c>HEAD</c>. Paths are kept as the user wrote them; they are resolved against the
 /// repository's work tree once the repository is opened.
 /// </summary>
-public sealed record DiffLaunchRequest(string Repository, string File, string Base = DefaultBase, string? Head = null)
+public sealed record DiffLaunchRequest(string Repository, string File, string Base = DiffLaunchRequest.DefaultBase, string? Head = null)
 {
     /// <summary>The revision diffed against when <c>--base</c> is not given.</summary>
     public const string DefaultBase = "HEAD";

@@ -143,15 +143,15 @@ public sealed class GraftHosting : IGraftHosting
 
         // Prefer the runs that failed ("re-run failed jobs"); if none has
         // failed, fall back to the newest run as-is.
-        var failed = runs.Where(r => r.Status is PipelineStatus.Failed or PipelineStatus.Cancelled).ToList();
+        var failed = runs.Where(r => r.Status is PipelineStatus.Failed or PipelineStatus.Canceled).ToList();
         // runs[0] is taken to be the newest run, as the listing returns it.
         IEnumerable<PipelineRunInfo> targets = failed.Count > 0 ? failed : [runs[0]];
 
         foreach (PipelineRunInfo run in targets)
         {
-            // onlyFailed is true only when re-running failed runs; the fallback re-runs the newest
+            // failedOnly is true only when re-running failed runs; the fallback re-runs the newest
             // run in full.
-            HostingResult<bool> rerun = await connection.Provider.RerunAsync(connection.Token, connection.Remote, run, onlyFailed: failed.Count > 0, cancellationToken);
+            HostingResult<bool> rerun = await connection.Provider.RerunAsync(connection.Token, connection.Remote, run, failedOnly: failed.Count > 0, cancellationToken);
 
             if (!rerun.IsSuccess)
             {

@@ -37,3 +37,6 @@ public enum SyntaxTokenKind
     Key,
     Attribute,
 }
+
+/// <summary>A coloured span of one line: <paramref name="Length"/> characters from <paramref name="Start"/>.</summary>
+public readonly record struct SyntaxToken(int Start, int Length, SyntaxTokenKind Kind);

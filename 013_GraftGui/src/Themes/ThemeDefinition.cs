@@ -21,7 +21,7 @@ public sealed record ThemeDefinition(
     double Rounding,
     bool Glow,
     IReadOnlyDictionary<string, Color> Colors,
-    string Style = DefaultStyle)
+    string Style = ThemeDefinition.DefaultStyle)
 {
     /// <summary>Default chrome style.</summary>
     public const string DefaultStyle = "default";

@@ -19,7 +19,7 @@ public static partial class InstallerHandoff
         ArgumentNullException.ThrowIfNull(store);
         ArgumentNullException.ThrowIfNull(logger);
 
-        var path = Path.Combine(dataDirectory ?? UserSettingsStore.DefaultDataDirectory, ChoicesFile);
+        var path = Path.Combine(dataDirectory ?? UserSettingsStore.DefaultDirectory, ChoicesFile);
         if (!File.Exists(path))
         {
             return;

@@ -34,7 +34,7 @@ public sealed class AccountItem
     {
         get
         {
-            var kind = Account.Auth == AccountAuthKind.Browser
+            var kind = Account.Auth == AccountAuthKind.OAuth
                 ? Localizer.Current["Accounts.ViaBrowser"]
                 : Localizer.Current["Accounts.ViaToken"];
             var host = Account.Host;

@@ -182,7 +182,7 @@ public sealed partial class AccountsViewModel : ViewModelBase
         try
         {
             var server = string.IsNullOrWhiteSpace(_serverUrl) ? null : _serverUrl.Trim();
-            var result = await _accounts.AddAsync(new AddAccountRequest(_providers[_providerIndex], server, _token));
+            var result = await _accounts.AddAsync(new AddAccountRequest(_providers[_providerIndex], server!, _token, AccountAuthKind.Pat), CancellationToken.None);
             // Only the provider and the failure kind are logged, never the token or the server.
             LogAdded(_providers[_providerIndex], result.Failure?.Kind);
 
@@ -264,14 +264,14 @@ public sealed partial class AccountsViewModel : ViewModelBase
             // Cleared as soon as polling ends, so the code disappears even while the account is
             // still being stored.
             DeviceCode = null;
-            if (result.Status != DeviceFlowStatus.Approved)
+            if (result.Status != DeviceFlowStatus.Authorized)
             {
                 Show(result.Message ?? Localizer.Current["Accounts.BrowserFailed"], isError: true);
                 return;
             }
 
             var added = await _accounts.AddAsync(new AddAccountRequest(
-                provider, normalized.Value!, result.Token!, AccountAuthKind.Browser));
+                provider, normalized.Value!, result.Token!, AccountAuthKind.OAuth), CancellationToken.None);
             LogAdded(provider, added.Failure?.Kind);
 
             if (added.Failure is { } failure)
@@ -302,7 +302,7 @@ public sealed partial class AccountsViewModel : ViewModelBase
     private async Task SignOutAsync(AccountItem item)
     {
         // This makes no busy check, so a sign-out can run alongside an add.
-        var result = await _accounts.RemoveAsync(item.Account.Id);
+        var result = await _accounts.RemoveAsync(item.Account.Id, CancellationToken.None);
         LogRemoved(item.Account.Provider, result.Failure?.Kind);
 
         if (result.Failure is { } failure)

@@ -97,7 +97,7 @@ public sealed record AssetDiffCards(
         var changedGroup = diff.Exports.Where(e => e.HasContentChanges).ToList();
 
         var content = changedGroup
-            .Where(e => e.Change is ChangeKind.Modified)
+            .Where(e => e.Change is ChangeKind.Changed)
             .Select(e => Group(e, ChangeCategory.Content, false))
             .ToList();
 
@@ -109,7 +109,7 @@ public sealed record AssetDiffCards(
         {
             content.Add(new ExportCardItem(
                 Title: loc["Diff.Added" + noun],
-                Meta: null,
+                Detail: string.Empty,
                 Rows: added.Select(e => Row(
                     "+",
                     Short(AssetDiffRowItem.ExportName(e.Path)),
@@ -118,7 +118,7 @@ public sealed record AssetDiffCards(
                     loc["Diff.New"],
                     ChangeKind.Added,
                     false)).ToList(),
-                Added: true));
+                IsAdded: true, IsRemoved: false, IsChanged: false, IsLink: false, IsMuted: false));
         }
 
         // All removed exports share one card, created only when there is at least one. Old shows
@@ -128,7 +128,7 @@ public sealed record AssetDiffCards(
         {
             content.Add(new ExportCardItem(
                 Title: loc["Diff.Removed" + noun],
-                Meta: null,
+                Detail: string.Empty,
                 Rows: removed.Select(e => Row(
                     "−",
                     Short(AssetDiffRowItem.ExportName(e.Path)),
@@ -137,22 +137,22 @@ public sealed record AssetDiffCards(
                     null,
                     ChangeKind.Removed,
                     false)).ToList(),
-                Removed: true));
+                IsAdded: false, IsRemoved: true, IsChanged: false, IsLink: false, IsMuted: false));
         }
 
         // Placement is its own card rather than a section of Content: layout is
         // routinely half a diff on its own, and reading it as part of "what changed
         // in this object" is how editor noise gets mistaken for a real edit.
         var layout = diff.Exports
-            .Where(e => e.Has(ChangeCategory.Position) && e.Change is ChangeKind.Modified)
-            .Select(e => Group(e, ChangeCategory.Position, muted: false))
+            .Where(e => e.Has(ChangeCategory.Layout) && e.Change is ChangeKind.Changed)
+            .Select(e => Group(e, ChangeCategory.Layout, muted: false))
             .ToList();
 
         // Service cards come only from modified exports. Added or removed exports never get a
         // service card, even when they carry service changes.
         var service = diff.Exports
-            .Where(e => e.Has(ChangeCategory.Service) && e.Change is ChangeKind.Modified)
-            .Select(e => Group(e, ChangeCategory.Service, muted: true))
+            .Where(e => e.Has(ChangeCategory.EditorState) && e.Change is ChangeKind.Changed)
+            .Select(e => Group(e, ChangeCategory.EditorState, muted: true))
             .ToList();
 
         // Real renames of objects the native `=` line rewrote by folder move
@@ -161,7 +161,7 @@ public sealed record AssetDiffCards(
         if (!diff.RecreatedExports.IsEmpty)
             service.Add(new ExportCardItem(
                 Title: loc["Diff.Recreated"],
-                Meta: loc["Diff.RecreatedHint"],
+                Detail: loc["Diff.RecreatedHint"],
                 Rows: diff.RecreatedExports.Select(r => Row(
                     "=",
                     AssetDiffRowItem.ExportName(r.Old),
@@ -170,7 +170,7 @@ public sealed record AssetDiffCards(
                     AssetDiffRowItem.ExportName(r.New),
                     null,
                     true)).ToList(),
-                Muted: true));
+                IsAdded: false, IsRemoved: false, IsChanged: false, IsLink: false, IsMuted: true));
 
         // Objects a vocab hasn't taught the analyzer to read: their bytes are
         // real changes, but nothing here could be compared, so they must not
@@ -181,7 +181,7 @@ public sealed record AssetDiffCards(
         if (unanalyzed.Count > 0)
             service.Add(new ExportCardItem(
                 Title: loc["Diff.Unanalyzed"],
-                Meta: loc["Diff.UnanalyzedHint"],
+                Detail: loc["Diff.UnanalyzedHint"],
                 Rows: unanalyzed.Select(e => Row(
                     "?",
                     AssetDiffRowItem.ExportName(e.Path),
@@ -190,7 +190,7 @@ public sealed record AssetDiffCards(
                     null,
                     null,
                     true)).ToList(),
-                Muted: true));
+                IsAdded: false, IsRemoved: false, IsChanged: false, IsLink: false, IsMuted: true));
 
         // Graphs is set through init after construction, and NodeGraphItem builds it from the same
         // diff.
@@ -224,7 +224,7 @@ public sealed record AssetDiffCards(
         var real = diff.Exports.Where(e => e.HasContentChanges).ToList();
         // Added, removed and modified are counted from the same filtered list as the cards, so the
         // chip totals match the rows on the added, removed and modified cards.
-        var modified = real.Count(e => e.Change is ChangeKind.Modified);
+        var modified = real.Count(e => e.Change is ChangeKind.Changed);
         var added = real.Count(e => e.Change is ChangeKind.Added);
         var removed = real.Count(e => e.Change is ChangeKind.Removed);
         var properties = real.Sum(e => e.Properties.Count(p => p.Category is ChangeCategory.Content));
@@ -234,7 +234,7 @@ public sealed record AssetDiffCards(
         // Unlike the counts above, this counts every export that has a Position change, taken from
         // all of diff.Exports. That includes exports that are added, removed or have no content
         // change.
-        var moved = diff.Exports.Count(e => e.Has(ChangeCategory.Position));
+        var moved = diff.Exports.Count(e => e.Has(ChangeCategory.Layout));
 
         // The strip order is fixed: changed, added, removed, properties, links, layout. A chip is
         // added only when its count is above zero, so a diff with no changes gives an empty strip.
@@ -271,7 +271,7 @@ public sealed record AssetDiffCards(
                     null,
                     AssetDiffRowItem.FieldValue(export.Old, field),
                     AssetDiffRowItem.FieldValue(export.New, field),
-                    ChangeKind.Modified,
+                    ChangeKind.Changed,
                     muted));
 
         // Property paths under this export start with the export's property path plus one
@@ -309,13 +309,13 @@ public sealed record AssetDiffCards(
                 {
                     PinChangeKind.Link  => loc["Diff.PinLink"],
                     PinChangeKind.Type  => loc["Diff.PinType"],
-                    PinChangeKind.Value => loc["Diff.PinValue"],
+                    PinChangeKind.DefaultValue => loc["Diff.PinValue"],
                     PinChangeKind.Flags => loc["Diff.PinFlags"],
-                    PinChangeKind.Id    => loc["Diff.PinId"],
+                    PinChangeKind.Identity    => loc["Diff.PinId"],
                     _                   => loc["Diff.Pin"],
                 },
-                p.Part is PinChangeKind.Id ? null : Blank(p.Old),
-                p.Part is PinChangeKind.Id ? loc["Diff.New"] : Blank(p.New),
+                p.Part is PinChangeKind.Identity ? null : Blank(p.Old),
+                p.Part is PinChangeKind.Identity ? loc["Diff.New"] : Blank(p.New),
                 p.Change,
                 muted));
         }
@@ -331,11 +331,13 @@ public sealed record AssetDiffCards(
         // leaves it collapsed so its diagram carries the change, or expanded, never both.
         return new ExportCardItem(
             Title: Short(AssetDiffRowItem.ExportName(export.Path)),
-            Meta: AssetDiffRowItem.ClassOf(export),
+            Detail: AssetDiffRowItem.ClassOf(export) ?? string.Empty,
             Rows: rows,
-            Expanded: !muted && !wired,
-            Wired: !muted && wired,
-            Muted: muted);
+            IsAdded: false,
+            IsRemoved: false,
+            IsChanged: !muted && !wired,
+            IsLink: !muted && wired,
+            IsMuted: muted);
     }
 
     /// <summary>
@@ -383,7 +385,7 @@ public sealed record AssetDiffCards(
             @new,
             !muted && change == ChangeKind.Added,
             !muted && change == ChangeKind.Removed,
-            !muted && change == ChangeKind.Modified,
+            !muted && change == ChangeKind.Changed,
             muted,
             type);
 }

@@ -94,7 +94,7 @@ public sealed record AssetDiffRowItem
             return rows;
         // Shown muted, never removed: editor state swings pin layout and must stay visible
         // as a signal, it is only downgraded out of RebuildNeeded.
-        AddCategory(rows, diff, ChangeCategory.Service, Localizer.Current["Rows.EditorState"], muted: true);
+        AddCategory(rows, diff, ChangeCategory.EditorState, Localizer.Current["Rows.EditorState"], muted: true);
         // Recreated exports and unanalyzed exports are service-level output and are reached only
         // when showService is true.
         if (!diff.RecreatedExports.IsEmpty)
@@ -184,11 +184,11 @@ public sealed record AssetDiffRowItem
 
     private static string PinText(PinChange pin) => pin.Part switch
     {
-        PinChangeKind.Linked => Localizer.Current.Format("Rows.PinLink", pin.PinName, pin.New ?? pin.Old),
-        PinChangeKind.Renamed => Localizer.Current.Format("Rows.Pin", pin.PinName, pin.New ?? pin.Old),
-        PinChangeKind.TypeChanged => Localizer.Current.Format("Rows.PinType", pin.PinName, pin.Old, pin.New),
-        PinChangeKind.DefaultValueChanged => Localizer.Current.Format("Rows.PinDefault", pin.PinName, Empty(pin.Old), Empty(pin.New)),
-        PinChangeKind.DefaultFlagsChanged => Localizer.Current.Format("Rows.PinFlags", pin.PinName, pin.Old, pin.New),
+        PinChangeKind.Link => Localizer.Current.Format("Rows.PinLink", pin.PinName, pin.New ?? pin.Old),
+        PinChangeKind.Pin => Localizer.Current.Format("Rows.Pin", pin.PinName, pin.New ?? pin.Old),
+        PinChangeKind.Type => Localizer.Current.Format("Rows.PinType", pin.PinName, pin.Old, pin.New),
+        PinChangeKind.DefaultValue => Localizer.Current.Format("Rows.PinDefault", pin.PinName, Empty(pin.Old), Empty(pin.New)),
+        PinChangeKind.Flags => Localizer.Current.Format("Rows.PinFlags", pin.PinName, pin.Old, pin.New),
         _ => Localizer.Current.Format("Rows.PinGuid", pin.PinName),
     };
 
@@ -259,5 +259,5 @@ public sealed record AssetDiffRowItem
     };
 
     private static string Reference(ObjectReference reference)
-        => reference.Kind == ObjectReferenceKind.None ? "None" : string.Join("/", reference.Names);
+        => reference.Kind == ObjectReferenceKind.Null ? "None" : string.Join("/", reference.Names);
 }

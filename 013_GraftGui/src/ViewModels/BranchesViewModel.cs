@@ -471,7 +471,7 @@ public sealed partial class BranchesViewModel : ViewModelBase
 				Localizer.Current.Format("Op.CreatingBranch", name),
 				() => Localizer.Current.Format("Op.BranchCreated", name),
 				(r, ct) => r.CreateBranchAsync(name, start, ct)),
-			onClose: () => BranchDialog = null);
+			close: () => BranchDialog = null);
 	}
 
 	public void ShowBranchDialogAt(string hash, string label)
@@ -486,7 +486,7 @@ public sealed partial class BranchesViewModel : ViewModelBase
 				Localizer.Current.Format("History.CreatingBranch", name),
 				() => Localizer.Current.Format("History.BranchCreated", name),
 				(r, ct) => r.CreateBranchAtCommitAsync(name, hash, setUpstream: true, ct)),
-			onClose: () => BranchDialog = null);
+			close: () => BranchDialog = null);
 	}
 
 	public Task CheckoutCommitAsync(string hash, string label) =>
@@ -505,7 +505,7 @@ public sealed partial class BranchesViewModel : ViewModelBase
 			() => Localizer.Current.Format(keyDone, label),
 			async (session, ct) =>
 			{
-				GitApplyResult result = await session.ReplayCommitAsync(kind, hash, ct: ct);
+				GitApplyResult result = await session.ReplayCommitAsync(kind, hash, cancellationToken: ct);
 				// Conflicts get a counted message; any other failure passes git's own message
 				// through.
 				return result.Succeeded
@@ -550,7 +550,7 @@ public sealed partial class BranchesViewModel : ViewModelBase
 				() => Localizer.Current["Op.WorktreeCreated"],
 				(s, ct) => s.AddWorktreeAsync(request, ct)),
 			OnWorktreeCreated,
-			onClose: () => WorktreeDialog = null);
+			close: () => WorktreeDialog = null);
 
 		// A local branch that is free to check out here is preselected as the existing
 		// branch to use (git itself allows one checkout per branch).
@@ -742,7 +742,7 @@ public sealed partial class BranchesViewModel : ViewModelBase
 	{
 		// Staging, editing and reverting are the status tab's business; only the references,
 		// the remote-tracking refs and the worktree list are listed here.
-		if (!e.Affects(RepositoryChangeKinds.References | RepositoryChangeKinds.RemoteReferences | RepositoryChangeKinds.Worktrees))
+		if (!e.Affects(RepositoryChangeKinds.Refs | RepositoryChangeKinds.Config))
 			return;
 
 		// The refresh state flags are plain fields with no locking, so every refresh request is
@@ -797,7 +797,7 @@ public sealed partial class BranchesViewModel : ViewModelBase
 
 					// "Nothing to stash" (the changes vanished between the prompt and the
 					// click) is not a failure — carry along whatever is left.
-					if (!stashResult.Succeeded && stashResult.Status is not GitOperationStatus.NothingToDo)
+					if (!stashResult.Succeeded && stashResult.Status is not GitOperationStatus.NoChanges)
 						return stashResult;
 					// stashed is true only when something was actually stashed, so the messages
 					// mention a stash only if one exists.
@@ -808,7 +808,7 @@ public sealed partial class BranchesViewModel : ViewModelBase
 				if (result.Succeeded)
 					return result;
 
-				string blocked = result.Status == GitOperationStatus.Blocked
+				string blocked = result.Status == GitOperationStatus.BlockedByLocalChanges
 					? Localizer.Current.Format("Op.SwitchBlocked", target.Name)
 					: result.Message ?? Localizer.Current.Format("Op.SwitchFailed", target.Name);
 
@@ -860,7 +860,7 @@ public sealed partial class BranchesViewModel : ViewModelBase
 		// result.Message.
 		return result.Status switch
 		{
-			GitApplyStatus.Merged      => GitOperationResult.Success,
+			GitApplyStatus.Done      => GitOperationResult.Success,
 			GitApplyStatus.NothingToDo => new(GitOperationStatus.Succeeded, result.Message),
 			GitApplyStatus.Conflicts   => new(GitOperationStatus.Failed, Localizer.Current.Format("Sync.Conflicts", result.Conflicts.Count)),
 			_                          => new(GitOperationStatus.Failed, result.Message),

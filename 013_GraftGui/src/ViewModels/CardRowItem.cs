@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Graft.Application.Diff;
 using Graft.Gui.Localization;
 using Graft.Gui.Mvvm;
 

@@ -45,7 +45,7 @@ public sealed class ChangeItem : Mvvm.ViewModelBase
     public bool IsAsset { get; }
     public string StatusLetter => _entry.Kind switch
     {
-        StatusEntryKind.Conflict => "!",
+        StatusEntryKind.Unmerged => "!",
         StatusEntryKind.Untracked => "A",
         StatusEntryKind.Renamed => "R",
         _ => ChangeOf(_entry) switch   // plain entries store their letter on the side
@@ -66,8 +66,8 @@ public sealed class ChangeItem : Mvvm.ViewModelBase
     /// <summary>
     /// A conflict is never shown as deleted, even when its side change says Deleted.
     /// </summary>
-    public bool IsDeletedFile => _entry.Kind != StatusEntryKind.Conflict && ChangeOf(_entry) == StatusChange.Deleted;
-    public bool IsConflict => _entry.Kind == StatusEntryKind.Conflict;
+    public bool IsDeletedFile => _entry.Kind != StatusEntryKind.Unmerged && ChangeOf(_entry) == StatusChange.Deleted;
+    public bool IsConflict => _entry.Kind == StatusEntryKind.Unmerged;
 
     /// <summary>Stage checkbox; toggling asks the owner to stage or unstage the file.</summary>
     public bool IsStaged
@@ -92,7 +92,7 @@ public sealed class ChangeItem : Mvvm.ViewModelBase
     /// <summary>
     /// Update re-raises this because a refresh can turn a row into or out of a conflict.
     /// </summary>
-    public bool CanToggleStage => _entry.Kind != StatusEntryKind.Conflict;
+    public bool CanToggleStage => _entry.Kind != StatusEntryKind.Unmerged;
 
     /// <summary>
     /// Who holds the lock on this path (#101), or null when it is not locked.
@@ -153,19 +153,19 @@ public sealed class ChangeItem : Mvvm.ViewModelBase
 
     // Worktree change wins when unstaged; otherwise the staged one.
     private static StatusChange ChangeOf(StatusEntry entry)
-        => entry.Worktree != StatusChange.Unchanged ? entry.Worktree : entry.Index;
+        => entry.Worktree != StatusChange.Unmodified ? entry.Worktree : entry.Index;
 
     // Staged whenever the index side carries a change, so partially-staged files read as staged.
     private static bool IsStagedIn(StatusEntry entry)
-        => entry.Kind is not (StatusEntryKind.Conflict or StatusEntryKind.Untracked or StatusEntryKind.Unmerged)
-           && entry.Index != StatusChange.Unchanged;
+        => entry.Kind is not (StatusEntryKind.Unmerged or StatusEntryKind.Untracked or StatusEntryKind.Unmerged)
+           && entry.Index != StatusChange.Unmodified;
 
     private static string Describe(StatusEntry entry) => entry.Kind switch
     {
-        StatusEntryKind.Conflict => Gui.Localization.Localizer.Current["Status.Conflict"],
+        StatusEntryKind.Unmerged => Gui.Localization.Localizer.Current["Status.Conflict"],
         StatusEntryKind.Untracked => Gui.Localization.Localizer.Current["Status.New"],
         StatusEntryKind.Renamed => Gui.Localization.Localizer.Current["Status.Renamed"],
-        _ => (entry.Worktree != StatusChange.Unchanged ? entry.Worktree : entry.Index) switch
+        _ => (entry.Worktree != StatusChange.Unmodified ? entry.Worktree : entry.Index) switch
         {
             StatusChange.Added => Gui.Localization.Localizer.Current["Status.Added"],
             StatusChange.Deleted => Gui.Localization.Localizer.Current["Status.Deleted"],

@@ -130,7 +130,7 @@ public sealed partial class ChangesViewModel : ViewModelBase
     /// <summary>Whether the selected row is a changed file with separate staged and work-tree
     /// parts; the Part toggle shows when true.</summary>
     public bool HasBothParts
-        => _selectedEntry is { Entry.Kind: StatusEntryKind.Changed } entry && HasBothPartsOf(entry);
+        => _selectedEntry is { Entry.Kind: StatusEntryKind.Ordinary } entry && HasBothPartsOf(entry);
 
     /// <summary>The Part toggle's selection: 0 is the work tree, 1 the staged part. A negative
     /// index is ignored; a change reloads the diff.</summary>
@@ -581,7 +581,7 @@ public sealed partial class ChangesViewModel : ViewModelBase
         // A service row is an export with no analysed changes or with a service change, plus each
         // recreated export. Three such exports and one recreated export give 4.
         ServiceCount = diff is null ? 0
-            : diff.Exports.Count(e => !e.HasAnalyzedChanges || e.Has(ChangeCategory.Service))
+            : diff.Exports.Count(e => !e.HasAnalyzedChanges || e.Has(ChangeCategory.EditorState))
               + diff.RecreatedExports.Count;
         IReadOnlyList<AssetDiffRowItem> rows = diff is null
             ? []
@@ -867,7 +867,7 @@ public sealed partial class ChangesViewModel : ViewModelBase
             return;
         }
 
-        if (entry.Entry.Kind == StatusEntryKind.Unresolved)
+        if (entry.Entry.Kind == StatusEntryKind.Unmerged)
         {
             SetPatchSource(null);
             await ShowConflictAsync(session, entry, current);
@@ -891,7 +891,7 @@ public sealed partial class ChangesViewModel : ViewModelBase
             // A changed text file whose patch source resolved into hunks allows line picking;
             // its lines then come from the patch source, so picks map onto its hunks.
             Graft.Core.Git.Staging.GitPatchSource? source = null;
-            if (view.Kind == FileDiffViewKind.Text && entry.Entry.Kind == StatusEntryKind.Changed)
+            if (view.Kind == FileDiffViewKind.Text && entry.Entry.Kind == StatusEntryKind.Ordinary)
             {
                 // A file with both parts follows the Part toggle. Otherwise the diff follows the
                 // row's own staged state.
@@ -974,7 +974,7 @@ public sealed partial class ChangesViewModel : ViewModelBase
     {
         // Only dirty-tree and ref-list changes trigger a refresh, and the refresh is posted to the
         // UI dispatcher because it touches bound collections.
-        if (e.Affects(RepositoryChangeKinds.DirtyAndRefList))
+        if (e.Affects(RepositoryChangeKinds.WorkTree | RepositoryChangeKinds.Index | RepositoryChangeKinds.Refs))
             _ui.Post(() => RefreshAsync());
     }
 

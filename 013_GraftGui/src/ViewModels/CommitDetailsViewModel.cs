@@ -631,7 +631,7 @@ public sealed partial class CommitDetailsViewModel : ViewModelBase
             IsLoadingDiff = false;
             DiffMessage = diff.Message;
             DiffLines = diff.Hunks.Count == 0 ? [] : DiffLineItem.From(diff.Hunks);
-            IsAssetDiff = diff.Kind == FileDiffViewKind.AssetDiff;
+            IsAssetDiff = diff.Kind == FileDiffViewKind.Asset;
             // The terms are set before ApplyAssetDiff because the rows are built with them.
             _terms = diff.Asset?.Terms ?? DiffTerms.Generic;
             ApplyAssetDiff(diff.Asset?.Diff);
@@ -666,7 +666,7 @@ public sealed partial class CommitDetailsViewModel : ViewModelBase
         _assetDiff = diff;
         // Exports without analyzed changes count as service changes along with the tagged ones,
         // and every recreated export adds one more.
-        ServiceCount = diff is null ? 0 : diff.Exports.Count(export => !export.HasAnalyzedChanges || export.Has(ChangeCategory.Service)) + diff.RecreatedExports.Count;
+        ServiceCount = diff is null ? 0 : diff.Exports.Count(export => !export.HasAnalyzedChanges || export.Has(ChangeCategory.EditorState)) + diff.RecreatedExports.Count;
         // Rows are built from the stored diff and the toggle, so ShowService can rebuild them
         // without fetching again.
         AssetRows = diff is null ? [] : AssetDiffRowItem.Build(diff, _showService, _terms);

@@ -466,7 +466,7 @@ public sealed partial class ConflictViewModel : ViewModelBase
         // message falls back from the merge's reason to the result's message and then to a fixed
         // text.
         var merge = result?.Merge;
-        if (merge is null || merge.Kind == AssetMergeKind.Unsupported)
+        if (merge is null || merge.Kind == AssetMergeKind.Unmergeable)
         {
             FormatName = result?.FormatName;
             _canWrite = false;

@@ -195,7 +195,7 @@ public sealed partial class DiffWindowViewModel : ViewModelBase, IAsyncDisposabl
         IsLoading = true;
         try
         {
-            RepositoryOpenResult opened = await _opener.OpenAsync(_request.Repository, cancellationToken).ConfigureAwait(true);
+            Graft.Application.Repositories.RepositoryOpenResult opened = await _opener.OpenAsync(_request.Repository, cancellationToken).ConfigureAwait(true);
             RepositoryLocation? location = opened.Location;
             if (location is null)
             {
@@ -281,13 +281,12 @@ public sealed partial class DiffWindowViewModel : ViewModelBase, IAsyncDisposabl
                 Fail(Localizer.Current.Format("DiffWindow.NotFound", relative));
                 return;
             case FileDiffViewKind.Binary:
-            case FileDiffViewKind.Unchanged:
-                // Binary and unchanged diffs are shown as errors, so HasDiff stays false and
-                // neither diff body is drawn.
+                // Binary diffs are shown as errors, so HasDiff stays false and neither diff body
+                // is drawn.
                 Fail(view.Message ?? Localizer.Current["DiffWindow.NoChanges"]);
                 return;
-            // Structured data with no asset payload falls through to the text view.
-            case FileDiffViewKind.StructuredData when view.Asset is { } data:
+            // An asset view with no asset payload falls through to the text view.
+            case FileDiffViewKind.Asset when view.Asset is { } data:
                 ShowAsset(data, view.Message);
                 break;
             default:
@@ -302,7 +301,7 @@ public sealed partial class DiffWindowViewModel : ViewModelBase, IAsyncDisposabl
     {
         // An asset result that is not ready, or ready without a diff, is a failure; the engine's
         // summary is preferred as the reason.
-        if (result.Status != Graft.Application.Assets.AssetDiffStatus.Ready || result.Diff is null)
+        if (result.Status != Graft.Application.Assets.AssetDiffStatus.Diffed || result.Diff is null)
         {
             Fail(summary ?? Localizer.Current["DiffWindow.NoStructured"]);
             return;
@@ -340,8 +339,8 @@ public sealed partial class DiffWindowViewModel : ViewModelBase, IAsyncDisposabl
         var chips = new List<DiffChipItem>();
         // Invariant culture keeps the counts as plain digits whatever the UI locale; a zero count
         // adds no chip, so an empty diff has none.
-        if (added > 0) chips.Add(new(string.Create(CultureInfo.InvariantCulture, $"+{added}"), IsAdd: true, IsDelete: false, IsModify: false, IsConflict: false, IsStage: false));
-        if (removed > 0) chips.Add(new(string.Create(CultureInfo.InvariantCulture, $"−{removed}"), IsAdd: false, IsDelete: true, IsModify: false, IsConflict: false, IsStage: false));
+        if (added > 0) chips.Add(new(string.Create(CultureInfo.InvariantCulture, $"+{added}"), IsAdded: true, IsRemoved: false, IsChanged: false, IsLink: false, IsMuted: false));
+        if (removed > 0) chips.Add(new(string.Create(CultureInfo.InvariantCulture, $"−{removed}"), IsAdded: false, IsRemoved: true, IsChanged: false, IsLink: false, IsMuted: false));
         Chips = chips;
         // Raised by hand for the same reason as in ShowAsset.
         OnPropertyChanged(nameof(HasChips));

@@ -372,7 +372,7 @@ public sealed partial class HistoryViewModel : ViewModelBase
     private async Task RefreshAsync()
     {
         await _branches.RefreshAsync();
-        await _branches.RefreshWorktreeChangesAsync(previews: true);
+        await _branches.RefreshWorktreeChangesAsync(force: true);
         await ReloadAsync(keepSelection: false);
     }
 
@@ -462,7 +462,7 @@ public sealed partial class HistoryViewModel : ViewModelBase
                 {
                     return;
                 }
-                var page = await history.ReadPageAsync(PageSize);
+                var page = await history.ReadPageAsync(PageSize, CancellationToken.None);
                 if (generation != _generation || !ReferenceEquals(history, _history))
                 {
                     return;
@@ -579,7 +579,7 @@ public sealed partial class HistoryViewModel : ViewModelBase
 
     private bool IsRefShown(GitRefLabel label) => label.Kind switch
     {
-        GitRefKind.LocalBranch => !_hidden.Contains("L:" + label.Name)
+        GitRefKind.Branch => !_hidden.Contains("L:" + label.Name)
             && !(_groups?.IsBranchHidden(label.Name, false) ?? false),
         GitRefKind.RemoteBranch => !_hidden.Contains("R:" + label.Name)
             && !(_groups?.IsBranchHidden(label.Name, true) ?? false),
@@ -592,7 +592,7 @@ public sealed partial class HistoryViewModel : ViewModelBase
 
     private bool IsGrouped(GitRefLabel label) => label.Kind switch
     {
-        GitRefKind.LocalBranch => _groups?.GroupOf(label.Name, false) is not null,
+        GitRefKind.Branch => _groups?.GroupOf(label.Name, false) is not null,
         GitRefKind.RemoteBranch => _groups?.GroupOf(label.Name, true) is not null,
         _ => false
     };
@@ -644,7 +644,7 @@ public sealed partial class HistoryViewModel : ViewModelBase
                 {
                     return;
                 }
-                var page = await history.ReadPageAsync(PageSize);
+                var page = await history.ReadPageAsync(PageSize, CancellationToken.None);
                 if (!ReferenceEquals(session, _session)
                     || !ReferenceEquals(history, _history)
                     || generation != _generation)

@@ -18,7 +18,7 @@ public static class HostingSectionState
         // A missing remote host shows as "?" so the account prompts still read as a sentence.
         return connection.Status switch
         {
-            HostingConnectionStatus.Connected => null,
+            HostingConnectionStatus.Ready => null,
             HostingConnectionStatus.NoRemote => Localizer.Current["Hosting.NoRemote"],
             HostingConnectionStatus.UnsupportedRemote => Localizer.Current["Hosting.UnsupportedRemote"],
             HostingConnectionStatus.NoAccount => Localizer.Current.Format(

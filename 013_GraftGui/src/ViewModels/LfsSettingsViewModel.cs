@@ -190,7 +190,7 @@ public sealed partial class LfsSettingsViewModel : ViewModelBase
         // ConfigureAwait(true) resumes on the UI thread, since the properties set afterwards are
         // bound to the view.
         var version = await workspaceRepository.Session.Lfs
-            .ReadVersionAsync(workspaceRepository.Location.WorkTreeRoot)
+            .ReadVersionAsync(workspaceRepository.Location.WorkTreeRoot, CancellationToken.None)
             .ConfigureAwait(true);
         // A null version means LFS is not installed, which the state line says in words.
         this.StateText = version
@@ -282,7 +282,7 @@ public sealed partial class LfsSettingsViewModel : ViewModelBase
             var result = await workspaceRepository.Session.Lfs.PullAsync(
                     workspaceRepository.Location.WorkTreeRoot,
                     filter.Include,
-                    filter.Exclude)
+                    filter.Exclude, CancellationToken.None)
                 .ConfigureAwait(true);
             this.LogLfsOperation("pull", result.ExitCode);
 
@@ -327,7 +327,7 @@ public sealed partial class LfsSettingsViewModel : ViewModelBase
         try
         {
             var result = await workspaceRepository.Session.Lfs
-                .PruneAsync(workspaceRepository.Location.WorkTreeRoot, dryRun: true)
+                .PruneAsync(workspaceRepository.Location.WorkTreeRoot, dryRun: true, cancellationToken: CancellationToken.None)
                 .ConfigureAwait(true);
             this.LogLfsOperation("prune dry run", result.ExitCode);
 
@@ -372,7 +372,7 @@ public sealed partial class LfsSettingsViewModel : ViewModelBase
         {
             // Only this call deletes objects; the preview runs the same command with dryRun true.
             var result = await workspaceRepository.Session.Lfs
-                .PruneAsync(workspaceRepository.Location.WorkTreeRoot, dryRun: false)
+                .PruneAsync(workspaceRepository.Location.WorkTreeRoot, dryRun: false, cancellationToken: CancellationToken.None)
                 .ConfigureAwait(true);
             this.LogLfsOperation("prune", result.ExitCode);
 

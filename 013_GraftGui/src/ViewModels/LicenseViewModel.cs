@@ -62,7 +62,7 @@ public sealed class LicenseViewModel : ViewModelBase
     /// <summary>
     /// A new trial is offered only once locked because the last trial expired.
     /// </summary>
-    public bool CanStartTrial => this.Status is { Mode: LicenseMode.Locked, Reason: LockReason.TrialExpired };
+    public bool CanStartTrial => this.Status is { Mode: LicenseMode.Locked, Reason: LockReason.TrialEnded };
 
     /// <summary>The status line's wording.</summary>
     public string StatusText
@@ -141,11 +141,11 @@ public sealed class LicenseViewModel : ViewModelBase
     public bool IsBusy => _busy;
 
     /// <summary>Brings the section to what is in force right now, without reporting a picked-up key.</summary>
-    public Task RefreshAsync() => _manager.RefreshAsync(reportPickup: false);
+    public Task RefreshAsync() => _manager.RefreshAsync(force: false, CancellationToken.None);
 
     private async Task ActivateAsync()
     {
-        if (await this.RunAsync(() => _manager.ActivateAsync(LicenseKey.Normalize(_key)!)))
+        if (await this.RunAsync(() => _manager.ActivateAsync(LicenseKey.Normalize(_key)!, CancellationToken.None)))
         {
             // The key is cleared only after a successful activation, so a rejected one can be
             // corrected in place.
@@ -153,10 +153,10 @@ public sealed class LicenseViewModel : ViewModelBase
         }
     }
 
-    private Task<bool> StartTrialAsync() => this.RunAsync(() => _manager.StartTrialAsync());
+    private Task<bool> StartTrialAsync() => this.RunAsync(() => _manager.StartTrialAsync(CancellationToken.None));
 
     private Task<bool> DeactivateAsync() => this.RunAsync(
-        async () => await _manager.DeactivateAsync() ? null : "Offline");
+        async () => await _manager.DeactivateAsync(CancellationToken.None) ? null : "Offline");
 
     /// <returns>Whether the action went through.</returns>
     private async Task<bool> RunAsync(Func<Task<string?>> action)

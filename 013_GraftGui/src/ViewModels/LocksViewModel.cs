@@ -188,11 +188,11 @@ public sealed partial class LocksViewModel : ViewModelBase
         try
         {
             await LoadFilesAsync();
-            var result = await locks.RefreshAsync();
+            var result = await locks.RefreshAsync(CancellationToken.None);
             // The session may have been swapped by Attach while the refresh was awaited; a stale
             // result must not overwrite the message of the newly bound repository.
             if (ReferenceEquals(locks, _locks))
-                Message = result.Status == LockStatus.Succeeded ? null : Describe(result.Status, "Locks.ListFailed", null);
+                Message = result.Status == LockStatus.Ok ? null : Describe(result.Status, "Locks.ListFailed", null);
         }
         finally
         {
@@ -243,7 +243,7 @@ public sealed partial class LocksViewModel : ViewModelBase
             return;
         }
 
-        Message = await RunAllAsync(targets, path => locks.LockAsync(path), "lock", "Locks.Locked", "Locks.LockFailed");
+        Message = await RunAllAsync(targets, path => locks.LockAsync(path, CancellationToken.None), "lock", "Locks.Locked", "Locks.LockFailed");
     }
 
     private async Task UnlockAsync(bool force)
@@ -279,7 +279,7 @@ public sealed partial class LocksViewModel : ViewModelBase
         // Force goes through the force-confirm overlay.
         Message = await RunAllAsync(
             targets,
-            path => locks.UnlockAsync(path, force),
+            path => locks.UnlockAsync(path, force, CancellationToken.None),
             force ? "force-unlock" : "unlock",
             "Locks.Unlocked",
             force ? "Locks.ForceFailed" : "Locks.UnlockFailed");
@@ -341,7 +341,7 @@ public sealed partial class LocksViewModel : ViewModelBase
             {
                 var result = await action(path);
                 LogOperation(verb, path, result.Status);
-                if (result.Status == LockStatus.Succeeded)
+                if (result.Status == LockStatus.Ok)
                     done.Add(path);
                 else
                     failure ??= result;
@@ -373,7 +373,7 @@ public sealed partial class LocksViewModel : ViewModelBase
     {
         var last = _locks?.Last;
         var rows = new List<LockRowItem>();
-        if (last is { Status: LockStatus.Succeeded })
+        if (last is { Status: LockStatus.Ok })
         {
             // When ownership isn't known the Mine filter can't apply, so every lock stays listed.
             var filter = _mineOnly && last.OwnershipKnown;
@@ -430,8 +430,8 @@ public sealed partial class LocksViewModel : ViewModelBase
     /// </summary>
     private static string Describe(LockStatus status, string failureKey, string? detail) => Localizer.Current switch
     {
-        var c when status == LockStatus.GitMissing => c["Locks.NoLfs"],
-        var c when status == LockStatus.NoUpstream => c["Locks.NoRemote"],
+        var c when status == LockStatus.LfsNotInstalled => c["Locks.NoLfs"],
+        var c when status == LockStatus.NoRemote => c["Locks.NoRemote"],
         var c when status == LockStatus.TimedOut => c["Locks.TimedOut"],
         var c when !string.IsNullOrWhiteSpace(detail) => c.Format("Locks.FailedBecause", c[failureKey], detail.Trim()),
         var c => c.Format("Locks.FailedUnknown", c[failureKey]),

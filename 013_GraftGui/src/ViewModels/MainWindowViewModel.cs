@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using Graft.Application;
-using Graft.Application.Changes;
 using Graft.Application.Logging;
 using Graft.Application.Workspaces;
 using Graft.Gui.Localization;
@@ -295,7 +294,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         {
             // IsOpening is reset before syncing so the restored state is shown even if the restore
             // throws; the sync then runs only on success.
-            var restored = await _catalog.RestoreAsync();
+            var restored = await _catalog.RestoreAsync(CancellationToken.None);
             if (restored.Missing.Count > 0)
             {
                 Message = Localizer.Current.Format(
@@ -400,7 +399,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // The outgoing workspace went dormant on the core side; release
             // every view's stream subscriptions before the new one starts.
             AttachViews(null);
-            var result = await _catalog.SwitchAsync(id);
+            var result = await _catalog.SwitchAsync(id, CancellationToken.None);
             ReportMissing(result);
             SyncWithWorkspace();
             ReloadWorkspaces();
@@ -446,7 +445,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // old one's updates first (otherwise its stream overwrites the new
             // empty state), then adopt it immediately — no open needed.
             AttachViews(null);
-            await _catalog.CreateAsync(name);
+            await _catalog.CreateAsync(name, CancellationToken.None);
             Message = null;
             SyncWithWorkspace();
         }
@@ -465,7 +464,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
         AttachViews(null);
-        await _catalog.DeleteAsync(active.Id);
+        await _catalog.DeleteAsync(active.Id, CancellationToken.None);
         SyncWithWorkspace();
         ReloadWorkspaces();
         _welcome?.ReloadRecent();
@@ -503,7 +502,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         // The sync runs only when the workspace reports that the active repository actually
         // changed.
-        if (await _workspace.ActivateAsync(path))
+        if (await _workspace.ActivateAsync(path, CancellationToken.None))
         {
             SyncWithWorkspace();
         }
@@ -519,7 +518,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // locks are freed; the tab list then shows the next one's repo.
             AttachViews(null);
         }
-        await _workspace.CloseAsync(path);
+        await _workspace.CloseAsync(path, CancellationToken.None);
         SyncWithWorkspace();
     }
 

@@ -73,7 +73,7 @@ public sealed class ModuleItem : ViewModelBase
     /// <summary>
     /// Built-in modules count as official here, since only the Own origin is excluded.
     /// </summary>
-    public bool IsOfficial => Module.Origin != ParserOrigin.Own;
+    public bool IsOfficial => Module.Origin != ParserOrigin.Custom;
     public string? Folder => Module.Folder;
     public bool HasFolder => Module.Folder is not null;
     public string? Description => Module.Description;
@@ -86,7 +86,7 @@ public sealed class ModuleItem : ViewModelBase
     /// folder; only official modules and own modules added from elsewhere can.
     /// </summary>
     public bool CanRemove => Module.Origin == ParserOrigin.Official
-        || (Module.Origin == ParserOrigin.Own && !Module.IsInDataFolder);
+        || (Module.Origin == ParserOrigin.Custom && !Module.IsInDataFolder);
 
     public bool IsEnabled
     {
@@ -171,7 +171,7 @@ public sealed class ModulesViewModel : ViewModelBase
         IsLoadingCatalog = true;
         try
         {
-            var result = await _catalog.FetchAsync();
+            var result = await _catalog.FetchAsync(CancellationToken.None);
             // The list is cleared before the result is checked, so a failed refresh leaves no
             // stale entries beside the error text.
             Available.Clear();
@@ -206,9 +206,9 @@ public sealed class ModulesViewModel : ViewModelBase
         // The busy flag is cleared only after InstallAsync returns; if it throws, the item stays
         // busy and the lists are not refreshed.
         item.IsBusy = true;
-        var status = await _catalog.InstallAsync(item.Entry);
+        var status = await _catalog.InstallAsync(item.Entry, CancellationToken.None);
         item.IsBusy = false;
-        if (status == ParserCatalogStatus.Ok)
+        if (status == ParserCatalogStatus.Succeeded)
         {
             Message = Localizer.Current.Format("Modules.InstalledNow", item.Name, item.VersionText);
             MessageIsError = false;
@@ -266,7 +266,7 @@ public sealed class ModulesViewModel : ViewModelBase
 
     private async Task BrowseAsync()
     {
-        var picked = await _picker.PickFolderAsync(Localizer.Current["Modules.PickFolder"]);
+        var picked = await _picker.PickFolderAsync(Localizer.Current["Modules.PickFolder"], CancellationToken.None);
         if (picked is not null)
         {
             NewPath = picked;
@@ -335,7 +335,7 @@ public sealed class ModulesViewModel : ViewModelBase
         foreach (var module in _modules.Modules)
         {
             var item = new ModuleItem(module, SetEnabled, Remove);
-            (module.Origin == ParserOrigin.Own ? Own : Official).Add(item);
+            (module.Origin == ParserOrigin.Custom ? Own : Official).Add(item);
         }
         // Own changes do not raise HasOwn on their own, so it is raised after every rebuild.
         OnPropertyChanged(nameof(HasOwn));

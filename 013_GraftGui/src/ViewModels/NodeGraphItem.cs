@@ -38,7 +38,7 @@ public sealed record NodeGraphItem(
 
         var items = new List<NodeGraphItem>();
         var changedNodes = diff.Exports
-            .Where(e => e.HasContentChanges || e.Has(ChangeCategory.Connections))
+            .Where(e => e.HasContentChanges || e.Has(ChangeCategory.Content))
             .Where(e => IsNode(e.New ?? e.Old))
             .ToList();
 

@@ -16,7 +16,7 @@ public sealed partial class PipelinesViewModel : ViewModelBase
     private readonly ILogger<PipelinesViewModel> _logger;
 
     private RepositorySession? _session;
-    private HostingConnection _connection = new(HostingConnectionStatus.NoRepository, null, null, null, null, null);
+    private HostingConnection _connection = new(HostingConnectionStatus.NoRemote, null, null, null, null, null);
     private bool _allBranches;
     private bool _isLoading;
     private string? _problem;
@@ -276,7 +276,7 @@ public sealed partial class PipelinesViewModel : ViewModelBase
 
         if (session is null)
         {
-            _connection = new HostingConnection(HostingConnectionStatus.NoRepository, null, null, null, null, null);
+            _connection = new HostingConnection(HostingConnectionStatus.NoRemote, null, null, null, null, null);
             Problem = null;
             RaiseConnection();
             return;
@@ -286,7 +286,7 @@ public sealed partial class PipelinesViewModel : ViewModelBase
 
         try
         {
-            var connection = await _hosting.ConnectAsync(session);
+            var connection = await _hosting.ConnectAsync(session, CancellationToken.None);
             // A later refresh started during the await owns the view now; writing this connection
             // would mix repositories.
             if (generation != _generation)
@@ -305,7 +305,7 @@ public sealed partial class PipelinesViewModel : ViewModelBase
 
             // The branch the repository is on now, which is not necessarily the one the session was opened on.
             var branch = _allBranches ? null : _branches.CurrentBranchName;
-            var result = await connection.Provider.ListPipelineRunsAsync(connection.Token!, connection.Remote!, branch);
+            var result = await connection.Provider.ListPipelineRunsAsync(connection.Token!, connection.Remote!, branch!, commitSha: null, CancellationToken.None);
             if (generation != _generation)
             {
                 return;
@@ -362,7 +362,7 @@ public sealed partial class PipelinesViewModel : ViewModelBase
         // Copied before the await so the request and its arguments all come from one connection,
         // even if a refresh replaces the field.
         var connection = _connection;
-        var result = await connection.Provider.ListJobsAsync(connection.Token!, connection.Remote!, run.Run);
+        var result = await connection.Provider.ListJobsAsync(connection.Token!, connection.Remote!, run.Run, CancellationToken.None);
         if (generation != _jobGeneration)
         {
             return;
@@ -403,7 +403,7 @@ public sealed partial class PipelinesViewModel : ViewModelBase
 
         try
         {
-            var result = await connection.Provider.GetJobLogAsync(connection.Token!, connection.Remote!, run.Run, job.Job);
+            var result = await connection.Provider.GetJobLogAsync(connection.Token!, connection.Remote!, run.Run, job.Job, CancellationToken.None);
             if (generation != _logGeneration)
             {
                 return;
@@ -449,8 +449,8 @@ public sealed partial class PipelinesViewModel : ViewModelBase
 
         var connection = _connection;
         var result = act == Act.Cancel
-            ? await connection.Provider.CancelAsync(connection.Token!, connection.Remote!, run.Run)
-            : await connection.Provider.RerunAsync(connection.Token!, connection.Remote!, run.Run, failedOnly: act == Act.RerunFailed);
+            ? await connection.Provider.CancelAsync(connection.Token!, connection.Remote!, run.Run, CancellationToken.None)
+            : await connection.Provider.RerunAsync(connection.Token!, connection.Remote!, run.Run, failedOnly: act == Act.RerunFailed, cancellationToken: CancellationToken.None);
 
         LogActed(act, result.Failure is null);
         // Either the host's refusal or a localized confirmation; Notice is set even when the

@@ -40,7 +40,7 @@ public sealed partial class PullRequestsViewModel : ViewModelBase
     private bool _isLoadingDetails;
     private string? _detailProblem;
     private readonly List<PullRequestItem> _all = [];
-    private HostingConnection _connection = new(HostingConnectionStatus.NoRepository, null, null, null, null, null);
+    private HostingConnection _connection = new(HostingConnectionStatus.NoRemote, null, null, null, null, null);
     private string _reply = string.Empty;
     private AssetDiffCards _assetCards = AssetDiffCards.Empty;
     private string _newTitle = string.Empty;
@@ -263,7 +263,7 @@ public sealed partial class PullRequestsViewModel : ViewModelBase
         {
             // An asset whose content has not been fetched locally gets its own localized hint.
             // Every other case without a diff shows the message returned by the read.
-            AssetMessage = view.Kind == FileDiffViewKind.AssetNeedsFetch
+            AssetMessage = view.Kind == FileDiffViewKind.Lfs
                 ? Localizer.Current["PullRequests.AssetNotFetched"]
                 : view.Message;
         }
@@ -310,7 +310,7 @@ public sealed partial class PullRequestsViewModel : ViewModelBase
         try
         {
             var result = await connection.Provider.AddCommentAsync(
-                connection.Token, connection.Remote, item.Info.Number, _reply.Trim());
+                connection.Token, connection.Remote, item.Info.Number, _reply.Trim(), CancellationToken.None);
             if (result.Failure is { } failure)
             {
                 ReplyProblem = failure.Message; // 入力を残すので打ち直さずに済む (GO4 §4.3)。
@@ -480,7 +480,7 @@ public sealed partial class PullRequestsViewModel : ViewModelBase
         {
             // With no session the pane resets to the no-repository state without calling the
             // hosting service.
-            _connection = new HostingConnection(HostingConnectionStatus.NoRepository, null, null, null, null, null);
+            _connection = new HostingConnection(HostingConnectionStatus.NoRemote, null, null, null, null, null);
             Problem = null;
             RaiseConnection();
             return;
@@ -489,7 +489,7 @@ public sealed partial class PullRequestsViewModel : ViewModelBase
         IsLoading = true;
         try
         {
-            var connection = await _hosting.ConnectAsync(session);
+            var connection = await _hosting.ConnectAsync(session, CancellationToken.None);
             if (generation != _generation)
                 return;
             _connection = connection;
@@ -499,7 +499,7 @@ public sealed partial class PullRequestsViewModel : ViewModelBase
             Problem = HostingSectionState.Explain(connection);
             if (!connection.IsReady)
                 return;
-            var list = await connection.Provider.ListPullRequestsAsync(connection.Token, connection.Remote);
+            var list = await connection.Provider.ListPullRequestsAsync(connection.Token, connection.Remote, CancellationToken.None);
             if (generation != _generation)
                 return;
             // -1 marks a failed list read in the log, since there is no count.
@@ -541,8 +541,8 @@ public sealed partial class PullRequestsViewModel : ViewModelBase
         {
             if (generation != _generation)
                 return;
-            var checks = await connection.Provider.GetChecksAsync(connection.Token, connection.Remote, item.Info);
-            var reviews = await connection.Provider.GetReviewsAsync(connection.Token, connection.Remote, item.Info.Number);
+            var checks = await connection.Provider.GetChecksAsync(connection.Token, connection.Remote, item.Info, CancellationToken.None);
+            var reviews = await connection.Provider.GetReviewsAsync(connection.Token, connection.Remote, item.Info.Number, CancellationToken.None);
             if (generation != _generation)
                 return;
             // A failed lookup shows as no checks or zero reviews rather than leaving the row
@@ -572,8 +572,8 @@ public sealed partial class PullRequestsViewModel : ViewModelBase
         IsLoadingDetails = true;
         try
         {
-            var files = await connection.Provider.ListFilesAsync(connection.Token, connection.Remote, item.Info.Number);
-            var comments = await connection.Provider.ListCommentsAsync(connection.Token, connection.Remote, item.Info.Number);
+            var files = await connection.Provider.ListFilesAsync(connection.Token, connection.Remote, item.Info.Number, CancellationToken.None);
+            var comments = await connection.Provider.ListCommentsAsync(connection.Token, connection.Remote, item.Info.Number, CancellationToken.None);
             // Files and comments are both awaited before the check. A stale pair is dropped
             // together.
             if (generation != _detailGeneration)
@@ -667,7 +667,7 @@ public sealed partial class PullRequestsViewModel : ViewModelBase
         var request = new CreatePullRequestRequest(
             _newTitle.Trim(), _newBody, head, _newBase.Trim(), _newDraft);
         var result = await _connection.Provider.CreatePullRequestAsync(
-            _connection.Token, _connection.Remote, request);
+            _connection.Token, _connection.Remote, request, CancellationToken.None);
         LogCreated(result.Failure is null);
         if (result.Failure is { } failure)
         {

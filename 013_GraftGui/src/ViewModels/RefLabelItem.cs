@@ -13,7 +13,7 @@ public sealed class RefLabelItem
         Name = label.Name;
         IsHead = label.Kind == GitRefKind.Head;
         IsBranch = label.Kind == GitRefKind.Branch;
-        IsRemote = label.Kind == GitRefKind.Remote;
+        IsRemote = label.Kind == GitRefKind.RemoteBranch;
         IsTag = label.Kind == GitRefKind.Tag;
         IsStash = label.Kind == GitRefKind.Stash;
     }

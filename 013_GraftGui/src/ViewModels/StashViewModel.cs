@@ -354,8 +354,8 @@ public sealed partial class StashViewModel : ViewModelBase
             LogReplayed(pop ? "pop" : "apply", result.Status);
             return result.Status switch
             {
-                GitApplyStatus.Success => Localizer.Current.Format(pop ? "Stash.Popped" : "Stash.Applied", item.Title),
-                GitApplyStatus.Conflict =>
+                GitApplyStatus.Done => Localizer.Current.Format(pop ? "Stash.Popped" : "Stash.Applied", item.Title),
+                GitApplyStatus.Conflicts =>
                     Localizer.Current.Format("Stash.Conflicts", result.Conflicts.Count),
                 _ => result.Message ?? Localizer.Current["Stash.Failed"],
             };
@@ -391,7 +391,7 @@ public sealed partial class StashViewModel : ViewModelBase
         {
             var result = await session.PushStashAsync(message, null, _includeUntracked);
             LogCreated(result.Status);
-            if (!result.Succeeded) return result.Status == GitOperationStatus.NothingToCommit
+            if (!result.Succeeded) return result.Status == GitOperationStatus.NoChanges
                 ? Localizer.Current["Stash.NothingToStash"]
                 : result.Message ?? Localizer.Current["Stash.Failed"];
             // The composer closes and clears only on success, so a failed or empty stash keeps the
@@ -416,7 +416,7 @@ public sealed partial class StashViewModel : ViewModelBase
             LogCreated(result.Status);
             return result.Succeeded
                 ? Localizer.Current.Format("Stash.FileStashed", path)
-                : result.Status == GitOperationStatus.NothingToCommit
+                : result.Status == GitOperationStatus.NoChanges
                     ? Localizer.Current["Stash.NothingToStash"]
                     : result.Message ?? Localizer.Current["Stash.Failed"];
         });

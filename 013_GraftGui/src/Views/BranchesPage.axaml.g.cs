@@ -4,7 +4,7 @@ using Avalonia.Markup.Xaml;
 using Graft.Gui.ViewModels;
 namespace Graft.Gui.Views
 {
-    public class BranchesPage : UserControl
+    public partial class BranchesPage : UserControl
     {
         public BranchesPage()
         {
@@ -14,15 +14,6 @@ namespace Graft.Gui.Views
         {
             if (DataContext is BranchesPageViewModel vm && vm.SwitchCommand.CanExecute(null))
                 vm.SwitchCommand.Execute(null);
-        }
-        [global::System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "12.1.4.0")]
-        [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverageAttribute]
-        public void InitializeComponent(bool loadXaml = true)
-        {
-            if (loadXaml)
-            {
-                global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-            }
         }
     }
 }

@@ -16,15 +16,15 @@ public partial class HistoryView : UserControl
     /// Builds one row of the commit list: graph lane, subject with ref labels, and the
     /// author / date metadata (inline when narrow, in their own columns when wide).
     /// </summary>
-    private static Control BuildCommitRow()
+    private Control BuildCommitRow()
     {
         var rowPanel = new Panel();
         rowPanel.Bind(ToolTip.TipProperty, new Binding("Tooltip"));
         rowPanel.Bind(AutomationProperties.NameProperty, new Binding("Subject"));
         rowPanel.Classes.Add("crowpanel");
-        // The "lane" and "dimmed" classes follow IsLane and IsDimmed, so styles can restyle the
+        // The "lane" and "dimmed" classes follow IsOnHighlightedLane and IsDimmed, so styles can restyle the
         // whole row without rebuilding it.
-        rowPanel.BindClass("lane", new Binding("IsLane"), null);
+        rowPanel.BindClass("lane", new Binding("IsOnHighlightedLane"), null);
         rowPanel.BindClass("dimmed", new Binding("IsDimmed"), null);
 
         // The background border is added first so it sits beneath the grid in the panel and fills
@@ -64,11 +64,11 @@ public partial class HistoryView : UserControl
         DockPanel.SetDock(graph, Dock.Left);
         graph.Bind(CommitGraphRowControl.RowProperty, new Binding("GraphRow"));
         graph.Bind(CommitGraphRowControl.IsHeadProperty, new Binding("IsHead"));
-        graph.Bind(CommitGraphRowControl.ExtentProperty, new Binding("Graph.Extent"));
-        graph.Bind(CommitGraphRowControl.ColumnWidthProperty, new Binding("Graph.ColumnWidth"));
-        graph.Bind(CommitGraphRowControl.HighlightColorProperty, new Binding("Graph.HighlightColor"));
-        // The lane hides when Graph.IsVisible is false, and the text then starts at the left edge.
-        graph.Bind(Visual.IsVisibleProperty, new Binding("Graph.IsVisible"));
+        graph.Bind(CommitGraphRowControl.ExtentProperty, new Binding("Metrics.Extent"));
+        graph.Bind(CommitGraphRowControl.ColumnWidthProperty, new Binding("Metrics.ColumnWidth"));
+        graph.Bind(CommitGraphRowControl.HighlightColorProperty, new Binding("Metrics.HighlightColor"));
+        // The lane hides when Metrics.IsGraphVisible is false, and the text then starts at the left edge.
+        graph.Bind(Visual.IsVisibleProperty, new Binding("Metrics.IsGraphVisible"));
         main.Children.Add(graph);
 
         var text = new StackPanel
@@ -97,8 +97,8 @@ public partial class HistoryView : UserControl
         refLabels.VerticalAlignment = VerticalAlignment.Center;
         refLabels.Margin = new Thickness(0);
         refLabels.Bind(ToolTip.TipProperty, new Binding("RefLabelsTooltip"));
-        refLabels.ItemsPanel = new FuncTemplate<Panel?>(() => BuildRefLabelsItemsPanel());
-        refLabels.ItemTemplate = new FuncDataTemplate<RefLabelItem>((_, _) => BuildRefLabel());
+        refLabels.ItemsPanel = new FuncTemplate<Panel?>(() => CreateRefsPanel());
+        refLabels.ItemTemplate = new FuncDataTemplate<RefLabelItem>((_, _) => CreateRefBadge());
         headline.Children.Add(refLabels);
 
         var shortSha = new TextBlock

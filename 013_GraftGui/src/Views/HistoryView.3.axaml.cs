@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -8,9 +9,7 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
 using Graft.Gui;
-using Graft.Gui.Dialogs;
 using Graft.Gui.Localization;
-using Graft.Gui.Models;
 using Graft.Gui.ViewModels;
 using Graft.Core.Model;
 
@@ -21,14 +20,6 @@ namespace Graft.Gui.Views
     /// </summary>
     public partial class HistoryView : UserControl
     {
-        /// <summary>
-        /// Initializes a new instance of the HistoryView class.
-        /// </summary>
-        public HistoryView()
-        {
-            InitializeComponent();
-        }
-
         /// <summary>
         /// Creates the horizontal panel that holds the ref badges of a commit.
         /// </summary>

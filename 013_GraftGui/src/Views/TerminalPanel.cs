@@ -25,7 +25,7 @@ namespace Graft.Gui.Views
     public partial class TerminalPanel : UserControl
     {
         private TerminalViewModel? _model;
-        private Application? _application;
+        private Avalonia.Application? _application;
         private string? _launchedDirectory; // what the live process was opened in
 
         /// <summary>
@@ -85,7 +85,7 @@ namespace Graft.Gui.Views
             base.OnAttachedToVisualTree(e);
             // The application is kept so detaching unsubscribes from the same instance it
             // subscribed to.
-            if (Application.Current is { } app)
+            if (Avalonia.Application.Current is { } app)
             {
                 _application = app;
                 app.ResourcesChanged += OnResourcesChanged;
@@ -115,7 +115,7 @@ namespace Graft.Gui.Views
         /// </summary>
         private void ApplyPalette()
         {
-            if (Application.Current is not { } app)
+            if (Avalonia.Application.Current is not { } app)
                 return;
 
             var colours = new Dictionary<string, Avalonia.Media.Color>(ThemeTokens.Required.Count, StringComparer.Ordinal);
