@@ -161,7 +161,7 @@ internal static partial class Program
         return 2;
     }
 
-    private static AppStartup CreateMainStartup(ServiceProvider provider)
+    internal static AppStartup CreateMainStartup(ServiceProvider provider)
     {
         var shell = provider.GetRequiredService<MainWindowViewModel>();
         // A null saved scale means "never set" and falls back to 1.0, the unscaled size.
@@ -214,7 +214,7 @@ internal static partial class Program
             shell.CloseForExit);
     }
 
-    private static AppStartup CreateDiffStartup(ServiceProvider provider, DiffLaunchRequest request)
+    internal static AppStartup CreateDiffStartup(ServiceProvider provider, DiffLaunchRequest request)
     {
         var viewModel = new DiffWindowViewModel(
             request,
@@ -269,7 +269,7 @@ internal static partial class Program
         Avalonia.Threading.Dispatcher.UIThread.Post(() => shell.GitVersionText = $"Git {version}");
     }
 
-    private static void ConfigureServices(IServiceCollection services, GraftLoggingSetup logging)
+    internal static void ConfigureServices(IServiceCollection services, GraftLoggingSetup logging)
     {
         services.AddSingleton(_ => new UserSettingsStore(
             logging.DataDirectory,

@@ -1,0 +1,41 @@
+using Avalonia;
+using Avalonia.Headless;
+using Graft.Gui.Services;
+using Graft.Gui.Themes;
+using Graft.Logging;
+using Microsoft.Extensions.DependencyInjection;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Graft.Gui.Tests;
+
+/// <summary>
+/// The desktop program as Program.cs composes it, on Avalonia's headless platform: each test gets
+/// the services Program.ConfigureServices registers, over a data folder of its own, and runs its
+/// steps on the UI thread.
+/// </summary>
+public static class GuiHost
+{
+    private static readonly Lazy<HeadlessUnitTestSession> Session = new(() => HeadlessUnitTestSession.StartNew(typeof(GuiHost)));
+    private static ServiceProvider? _first;
+
+    /// <summary>The services of a fresh start, with <c>GRAFT_DATA_DIR</c> pointing at a new folder.</summary>
+    public static ServiceProvider NewServices()
+    {
+        Environment.SetEnvironmentVariable("GRAFT_DATA_DIR", Directory.CreateTempSubdirectory("graft-gui-data-").FullName);
+        var services = new ServiceCollection();
+        Program.ConfigureServices(services, GraftLogging.Configure(services, "gui", []));
+        return services.BuildServiceProvider();
+    }
+
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        _first = NewServices();
+        return AppBuilder.Configure(() => new App(() => Program.CreateMainStartup(_first),
+                _first.GetRequiredService<AvaloniaThemeApplier>(), _first.GetRequiredService<UnhandledExceptionHandler>()))
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    }
+
+    /// <summary>Runs the steps on the UI thread of the headless application.</summary>
+    public static Task Run(Func<Task> steps) => Session.Value.Dispatch(steps, CancellationToken.None);
+}
