@@ -9,6 +9,14 @@ namespace Graft.Gui;
 /// </summary>
 public sealed partial class AboutWindow : Window
 {
+    public AboutWindow()
+    {
+        InitializeComponent();
+        // The custom title bar drags the window; Escape closes it.
+        WindowChrome.Attach(this, TitleBar, TitleBarContent);
+        KeyDown += OnKeyDown;
+    }
+
     private void OnClose(object? sender, RoutedEventArgs e) => Close();
 
     /// <summary>

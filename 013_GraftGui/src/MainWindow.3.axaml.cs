@@ -29,15 +29,34 @@ public sealed partial class MainWindow : Window
         if (shell is null)
             return;
         shell.SettingsRequested += (_, index) => OpenSettings(index);
-        shell.AboutRequested += (_, _) => OpenSettings(SettingsViewModel.AboutSection);
+        shell.AboutRequested += (_, _) => OpenAbout();
+        shell.LicenseRequested += (_, _) => OpenLicense();
         shell.ExitRequested += (_, _) => Exit();
     }
 
     /// <summary>The rail, the sections and the commands of the window.</summary>
     public ShellViewModel Shell { get; }
 
+    /// <summary>
+    /// <see cref="ViewModel"/> as a property bindings can observe: the window's DataContext is set
+    /// after its markup is loaded, so <c>$parent[local:MainWindow].ViewModel...</c> bindings must
+    /// hear of the change.
+    /// </summary>
+    public static readonly Avalonia.DirectProperty<MainWindow, MainWindowViewModel?> ViewModelProperty =
+        Avalonia.AvaloniaProperty.RegisterDirect<MainWindow, MainWindowViewModel?>(nameof(ViewModel), window => window.ViewModel);
+
+    private MainWindowViewModel? _viewModel;
+
     /// <summary>The window's own view model (its <see cref="Avalonia.StyledElement.DataContext"/>).</summary>
     public MainWindowViewModel? ViewModel => DataContext as MainWindowViewModel;
+
+    protected override void OnDataContextChanged(EventArgs e)
+    {
+        base.OnDataContextChanged(e);
+        var old = _viewModel;
+        _viewModel = ViewModel;
+        RaisePropertyChanged(ViewModelProperty, old, _viewModel);
+    }
 
     /// <summary>Read on each close: true hides the window to the tray instead of ending the program.</summary>
     public Func<bool>? ClosesToTray { get; init; }
@@ -82,6 +101,25 @@ public sealed partial class MainWindow : Window
         settings.ShowDialog(this);
     }
 
+    /// <summary>The About window: version, details to copy, notices, the log and data folders, updates.</summary>
+    private void OpenAbout()
+    {
+        if (ViewModel is not { } model)
+            return;
+        new AboutWindow
+        {
+            DataContext = new AboutViewModel(AboutViewModel.CurrentEnvironment(), model.LogDirectory,
+                Graft.Application.Settings.AppDataDirectory.Current) { Updates = model.Updates },
+        }.ShowDialog(this);
+    }
+
+    /// <summary>The licence window over the shell's licence model.</summary>
+    private void OpenLicense()
+    {
+        if (ViewModel?.License is { } license)
+            new LicenseWindow(license).ShowDialog(this);
+    }
+
     private void OnOpenJournal(object? sender, RoutedEventArgs e) => OpenJournal();
 
     private void OnModuleSectionPicked(object? sender, SelectionChangedEventArgs e)
@@ -91,6 +129,16 @@ public sealed partial class MainWindow : Window
     }
 
     private void OnPaletteRun(object? sender, RoutedEventArgs e) => Shell.Palette.RunCommand.Execute(null);
+
+    /// <summary>The identity flyout reads the open repository's author and accounts each time it opens.</summary>
+    private void OnIdentityOpening(object? sender, EventArgs e)
+    {
+        if (sender is Flyout { Content: Control view } && ViewModel?.Identity is { } identity)
+        {
+            view.DataContext = identity;
+            _ = identity.LoadAsync();
+        }
+    }
 
     private void OnWorktreeClick(object? sender, RoutedEventArgs e)
     {

@@ -173,6 +173,10 @@ internal static partial class Program
         // updated whenever the report arrives.
         ShowGitVersionAsync(provider.GetRequiredService<GitInstallationChecker>(), viewModel);
 
+        // A downloaded release is applied after exit, so the restart it asks for ends the program.
+        if (shell.Updates is { } updates)
+            updates.RestartRequested += (_, _) => viewModel.ExitCommand.Execute(null);
+
         return new AppStartup(
             new MainWindow(
                 viewModel,
@@ -210,7 +214,13 @@ internal static partial class Program
                 ClosesToTray = () => provider.GetRequiredService<UserSettingsStore>().Load().ClosesToTray
             },
             shell.ReportError,
-            shell.InitializeAsync,
+            async () =>
+            {
+                await shell.InitializeAsync();
+                // Automatic update checks start once the window is up; each runs only while the
+                // settings' AutoCheck is on.
+                shell.Updates?.StartAutomaticChecks(TimeProvider.System, action => Avalonia.Threading.Dispatcher.UIThread.Post(action));
+            },
             shell.CloseForExit);
     }
 

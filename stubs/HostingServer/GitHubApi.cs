@@ -106,10 +106,10 @@ internal static class GitHubApi
         });
 
         api.MapGet("/repos/{owner}/{repo}/pulls/{number:long}/files", (string owner, string repo, long number) =>
-            WithPull(store, owner, repo, number, p => Results.Json(new[]
+            WithPull(store, owner, repo, number, p => Results.Json(p.Files.Select(f => new
             {
-                new { filename = p.FileName, previous_filename = (string?)null, status = "added", additions = 1, deletions = 0, changes = 1, patch = p.Patch },
-            })));
+                filename = f.Path, previous_filename = (string?)null, status = f.Status, additions = 1, deletions = 0, changes = 1, patch = f.Patch,
+            }).ToList())));
 
         api.MapGet("/repos/{owner}/{repo}/actions/runs", (HttpContext c, string owner, string repo) =>
         {

@@ -103,10 +103,10 @@ internal static class GitLabApi
         });
 
         api.MapGet("/projects/{id}/merge_requests/{iid:long}/diffs", (string id, long iid) =>
-            WithPull(store, id, iid, (_, p) => Results.Json(new[]
+            WithPull(store, id, iid, (_, p) => Results.Json(p.Files.Select(f => new
             {
-                new { old_path = p.FileName, new_path = p.FileName, new_file = true, renamed_file = false, deleted_file = false, diff = p.Patch },
-            })));
+                old_path = f.Path, new_path = f.Path, new_file = f.Status == "added", renamed_file = false, deleted_file = f.Status == "removed", diff = f.Patch,
+            }).ToList())));
 
         api.MapGet("/projects/{id}/merge_requests/{iid:long}/pipelines", (HttpContext c, string id, long iid) =>
             WithPull(store, id, iid, (repo, p) => Results.Json(repo.Runs.Where(r => r.Sha == p.HeadSha)
@@ -184,6 +184,7 @@ internal static class GitLabApi
     {
         var now = DateTimeOffset.UtcNow;
         var number = ++repo.LastNumber;
+        var git = store.ReadGit(repo, head, @base);
         var pull = new Pull
         {
             Id = store.NextId(),
@@ -194,7 +195,8 @@ internal static class GitLabApi
             Base = @base,
             Draft = draft,
             Author = author,
-            HeadSha = Store.FakeSha($"{repo.Path}:{head}:{number}"),
+            HeadSha = git?.Sha ?? Store.FakeSha($"{repo.Path}:{head}:{number}"),
+            Files = git?.Files ?? [new PullFile(head + ".txt", "added", "@@ -0,0 +1 @@\n+" + title)],
             Created = now,
             Updated = now,
         };

@@ -19,7 +19,8 @@
 // - Sign-in and CI are plain stand-ins: a device code's first poll answers pending, the next the
 //   token; each new pull request (and each new GitLab pipeline on a ref) records a pipeline run
 //   with a "build" job that passed and a "test" job that failed. A pull request's file list is one
-//   added file named after its head branch.
+//   added file named after its head branch; with --git-root <folder>, a bare repository
+//   <folder>/<owner>/<repo>.git (pushed to by a test) gives the head commit and the changed files instead.
 using System.Text;
 using System.Text.Json;
 
@@ -40,7 +41,7 @@ public static class StandInServer
         }
 
         var app = builder.Build();
-        var store = new Store();
+        var store = new Store { GitRoot = app.Configuration["git-root"] };
         DeviceFlowApi.Map(app, store);
         GitHubApi.Map(app.MapGroup("/api/v3").AddEndpointFilter(Authorize(store, "Bad credentials")), store);
         GitLabApi.Map(app.MapGroup("/api/v4").AddEndpointFilter(Authorize(store, "401 Unauthorized")), store);

@@ -1,4 +1,5 @@
 // Stand-in for the GitHub, GitLab and Git LFS servers: the in-memory state they share.
+using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -18,6 +19,9 @@ public sealed class Store
     public Dictionary<string, DeviceCode> DeviceCodes { get; } = new(StringComparer.Ordinal);
 
     public HashSet<string> IssuedTokens { get; } = new(StringComparer.Ordinal);
+
+    /// <summary>The folder of bare repositories (&lt;root&gt;/&lt;owner&gt;/&lt;repo&gt;.git) that give pull requests their real head and files (--git-root); null for none.</summary>
+    public string? GitRoot { get; init; }
 
     public long NextId() => ++_lastId;
 
@@ -63,6 +67,41 @@ public sealed class Store
         return run;
     }
 
+    /// <summary>The head commit of <paramref name="head"/> and the files it changes against <paramref name="base"/>, read from the bare repository under <see cref="GitRoot"/>; null when there is no such repository or branch.</summary>
+    public (string Sha, List<PullFile> Files)? ReadGit(Repo repo, string head, string @base)
+    {
+        var folder = GitRoot is null ? null : System.IO.Path.Combine(GitRoot, repo.Path + ".git");
+        if (folder is null || !Directory.Exists(folder) || Git(folder, "rev-parse", "--verify", "-q", "refs/heads/" + head) is not { } sha)
+        {
+            return null;
+        }
+
+        var files = new List<PullFile>();
+        foreach (var line in (Git(folder, "diff", "--name-status", "--no-renames", @base + "..." + head) ?? "").Split('\n', StringSplitOptions.RemoveEmptyEntries))
+        {
+            var path = line[(line.IndexOf('\t') + 1)..];
+            var patch = Git(folder, "diff", @base + "..." + head, "--", path) is { } text && text.IndexOf("@@", StringComparison.Ordinal) is >= 0 and var at ? text[at..] : null;
+            files.Add(new PullFile(path, line[0] switch { 'A' => "added", 'D' => "removed", _ => "modified" }, patch));
+        }
+
+        return (sha.Trim(), files);
+    }
+
+    private static string? Git(string folder, params string[] arguments)
+    {
+        var start = new ProcessStartInfo("git") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var argument in (string[])["-C", folder, .. arguments])
+        {
+            start.ArgumentList.Add(argument);
+        }
+
+        using var process = Process.Start(start)!;
+        var output = process.StandardOutput.ReadToEnd();
+        process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        return process.ExitCode == 0 ? output : null;
+    }
+
     public static string FakeSha(string text) =>
         Convert.ToHexStringLower(SHA1.HashData(Encoding.UTF8.GetBytes(text)));
 }
@@ -101,11 +140,11 @@ public sealed class Pull
     public string State { get; set; } = "open";
     public DateTimeOffset? MergedAt { get; set; }
     public List<Comment> Comments { get; } = [];
-
-    public string FileName => Head + ".txt";
-
-    public string Patch => "@@ -0,0 +1 @@\n+" + Title;
+    public required IReadOnlyList<PullFile> Files { get; init; }
 }
+
+/// <summary>A file a pull request changes; Status is GitHub's word (added, modified, removed).</summary>
+public sealed record PullFile(string Path, string Status, string? Patch);
 
 public sealed record Comment(long Id, string Author, string Body, DateTimeOffset Created);
 

@@ -4,6 +4,7 @@ using Graft.Gui.Services;
 using Graft.Gui.Themes;
 using Graft.Logging;
 using Microsoft.Extensions.DependencyInjection;
+using Velopack;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -18,6 +19,12 @@ public static class GuiHost
 {
     private static readonly Lazy<HeadlessUnitTestSession> Session = new(() => HeadlessUnitTestSession.StartNew(typeof(GuiHost)));
     private static ServiceProvider? _first;
+
+    static GuiHost()
+    {
+        // Program.Main starts Velopack before anything else; the updater reads the locator it sets.
+        VelopackApp.Build().SetArgs([]).Run();
+    }
 
     /// <summary>The services of a fresh start, with <c>GRAFT_DATA_DIR</c> pointing at a new folder.</summary>
     public static ServiceProvider NewServices()
@@ -37,5 +44,14 @@ public static class GuiHost
     }
 
     /// <summary>Runs the steps on the UI thread of the headless application.</summary>
-    public static Task Run(Func<Task> steps) => Session.Value.Dispatch(steps, CancellationToken.None);
+    /// <remarks>
+    /// The session has no overload for a plain <see cref="Task"/>: a <c>Func&lt;Task&gt;</c> would
+    /// bind to <c>Dispatch&lt;Task&gt;</c> and end at the steps' first await, so the steps are
+    /// wrapped into a <c>Task&lt;bool&gt;</c> that ends when they do.
+    /// </remarks>
+    public static Task Run(Func<Task> steps) => Session.Value.Dispatch(async () =>
+    {
+        await steps();
+        return true;
+    }, CancellationToken.None);
 }

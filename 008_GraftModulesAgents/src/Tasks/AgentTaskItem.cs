@@ -110,7 +110,7 @@ public sealed class AgentTaskItem : INotifyPropertyChanged
     /// <summary>Whether the assign prompt belongs on the card: only a waiting task can be assigned again.</summary>
     public bool CanAssign => Task.Status == AgentTaskStatus.Waiting;
 
-    /// <summary>The assign prompt's options — the installed profiles that are not plain shells.</summary>
+    /// <summary>The assign prompt's options — the installed profiles, the system shell last among them.</summary>
     public static IReadOnlyList<AgentProfile> Executors
     {
         get
@@ -118,7 +118,7 @@ public sealed class AgentTaskItem : INotifyPropertyChanged
             // The list is rebuilt on every read, so the options follow profiles as they are
             // installed or removed.
             var profiles = new List<AgentProfile>();
-            profiles.AddRange(AgentProfiles.All.Where(p => !p.IsShell && p.IsInstalled));
+            profiles.AddRange(AgentProfiles.ForMenu().Where(p => p.IsInstalled));
             return profiles.AsReadOnly();
         }
     }

@@ -52,6 +52,9 @@ public sealed class BranchesPageViewModel : ViewModelBase
         Localizer.Current.PropertyChanged += (_, _) => OnPropertyChanged(nameof(TrackingText));
     }
 
+    /// <summary>The branch panel behind the page: its fetch, pull and push run from the page's header.</summary>
+    public BranchesViewModel Branches => _branches;
+
     public AsyncRelayCommand SwitchCommand { get; }
     public AsyncRelayCommand MergeCommand { get; }
     public RelayCommand NewBranchCommand { get; }

@@ -55,12 +55,35 @@ public sealed partial class CommitDetailsViewModel : ViewModelBase
         _avatars = avatars;
         OpenDiffCommand = new RelayCommand(OpenDiff, () => _selectedFile is not null);
         CloseDiffCommand = new RelayCommand(CloseDiff);
+        InspectHistoryCommand = new RelayCommand(() => InspectShown(blame: false));
+        InspectBlameCommand = new RelayCommand(() => InspectShown(blame: true));
     }
 
     /// <summary>Opens the diff of the selected file.</summary>
     public RelayCommand OpenDiffCommand { get; }
 
     public RelayCommand CloseDiffCommand { get; }
+
+    /// <summary>Opens the file inspector's history of the shown file (the selected change or tree file).</summary>
+    public RelayCommand InspectHistoryCommand { get; }
+
+    /// <summary>Opens the file inspector's blame of the shown file.</summary>
+    public RelayCommand InspectBlameCommand { get; }
+
+    /// <summary>Opens the file inspector on a path, its blame when the flag is set; the window sets it.</summary>
+    public Action<string, bool>? Inspect { get; set; }
+
+    private void InspectShown(bool blame)
+    {
+        // A renamed change is inspected under its new path.
+        var path = _modeIndex == 1
+            ? _selectedTreeFile is { IsFile: true } row ? row.Path : null
+            : _selectedFile?.File.Path;
+        if (path is not null)
+        {
+            Inspect?.Invoke(path, blame);
+        }
+    }
 
     /// <summary>The two Files-page modes, the page slides between them.</summary>
     public int ModeIndex

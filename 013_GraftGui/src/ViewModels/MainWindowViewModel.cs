@@ -56,12 +56,19 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         Changes = changes;
         CommitPanel = commitPanel;
         History = history;
+        History.Details.Inspect = Inspector.Open;
         Branches = branches;
         Popover = new BranchPopoverViewModel(branches);
         // Fire-and-forget open requested by the branches panel; the result is handled inside
         // OpenPathAsync.
         Branches.OpenRepositoryRequested += (_, path) => _ = OpenPathAsync(path);
         Locks = locks;
+        // The workspace also changes beneath the window (a module closes a repository through it,
+        // a caller opens one directly): its events bring the tabs and views in step. They can be
+        // raised off the UI thread, so the sync is posted.
+        EventHandler<WorkspaceRepositoryEventArgs> follow = (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(SyncWithWorkspace);
+        _workspace.ActiveChanged += follow;
+        _workspace.RepositoryClosed += follow;
         OpenRepositoryCommand = new AsyncRelayCommand(PickAndOpenAsync);
         BeginCreateWorkspaceCommand = new RelayCommand(() => BeginWorkspaceNaming(renaming: false));
         BeginRenameWorkspaceCommand = new RelayCommand(
@@ -341,6 +348,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 Message = null;
                 SyncWithWorkspace();
                 _welcome?.CloseCommand.Execute(null);
+                // The open recorded the repository as recent; the welcome page lists it at once.
+                _welcome?.ReloadRecent();
                 LogOpened(result.Repository.Location.WorkTreeRoot);
             }
             else

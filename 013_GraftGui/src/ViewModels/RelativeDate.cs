@@ -34,10 +34,13 @@ public static class RelativeDate
 
     private static string Day(DateTimeOffset local, DateTimeOffset current)
     {
-        // Date.Months must hold twelve comma-separated names in calendar order. Month 1 maps to
-        // index 0.
+        // Date.Months holds twelve comma-separated names in calendar order; month 1 maps to index
+        // 0. Without such a table the key itself comes back, and the invariant short name is used.
         var months = Localizer.Current["Date.Months"].Split(',');
-        var day = local.Day.ToString(CultureInfo.InvariantCulture) + " " + months[local.Month - 1];
+        var month = months.Length == 12
+            ? months[local.Month - 1]
+            : CultureInfo.InvariantCulture.DateTimeFormat.GetAbbreviatedMonthName(local.Month);
+        var day = local.Day.ToString(CultureInfo.InvariantCulture) + " " + month;
         return local.Year != current.Year ? day + " " + local.Year.ToString(CultureInfo.InvariantCulture) : day;
     }
 }

@@ -315,15 +315,20 @@ public sealed class SettingsViewModel : ViewModelBase
     /// <summary>Logs the user can keep and send with a report (US24-U, §13.3.3).</summary>
     public string LogDirectory => _main.LogDirectory;
 
+    /// <summary>The diagnostic log level, raised for this session and saved as the level the next start logs at.</summary>
     public bool DiagnosticMode
     {
         get => _main.DiagnosticMode;
         set
         {
             _main.DiagnosticMode = value;
+            Save(s => s with { Logging = s.Logging with { MinimumLevel = value ? Microsoft.Extensions.Logging.LogLevel.Trace : Microsoft.Extensions.Logging.LogLevel.Information } });
             OnPropertyChanged(nameof(DiagnosticMode));
         }
     }
+
+    /// <summary>The self-updater: its feed address and automatic checks (the Advanced section).</summary>
+    public UpdatesViewModel? Updates => _main.Updates;
 
     private async Task DiscoverAsync()
     {

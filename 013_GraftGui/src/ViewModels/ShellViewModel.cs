@@ -92,6 +92,7 @@ public sealed class ShellViewModel : ViewModelBase
         OpenSettingsCommand = new RelayCommand(() => SettingsRequested?.Invoke(this, SettingsGeneralIndex));
         OpenAccountsCommand = new RelayCommand(() => SettingsRequested?.Invoke(this, SettingsAccountsIndex));
         OpenAboutCommand = new RelayCommand(() => AboutRequested?.Invoke(this, EventArgs.Empty));
+        OpenLicenseCommand = new RelayCommand(() => LicenseRequested?.Invoke(this, EventArgs.Empty));
         OpenLogsFolderCommand = new RelayCommand(() => OpenFolder(_main.LogDirectory));
         OpenRepositoryFolderCommand = new RelayCommand(
             () => OpenFolder(_main.RepositoryPath), () => _main.HasRepository);
@@ -120,6 +121,9 @@ public sealed class ShellViewModel : ViewModelBase
     /// <summary>Raised to open the About dialog.</summary>
     public event EventHandler? AboutRequested;
 
+    /// <summary>Raised to open the licence window.</summary>
+    public event EventHandler? LicenseRequested;
+
     /// <summary>Raised by the File menu's Exit command; the window owns the actual close.</summary>
     public event EventHandler? ExitRequested;
 
@@ -134,6 +138,18 @@ public sealed class ShellViewModel : ViewModelBase
     /// built-in slot then.</summary>
     public bool IsModuleSection => _selectedSectionIndex >= BuiltInSectionCount
         && _selectedSectionIndex - BuiltInSectionCount < ModuleSections.Count;
+
+    /// <summary>The active section's place in <see cref="ModuleSections"/>, -1 while a built-in one
+    /// shows, so the rail's module list lets go of its pick and the same section can be picked again.</summary>
+    public int SelectedModuleIndex
+    {
+        get => IsModuleSection ? _selectedSectionIndex - BuiltInSectionCount : -1;
+        set
+        {
+            if (value >= 0)
+                SelectedSectionIndex = BuiltInSectionCount + value;
+        }
+    }
 
     /// <summary>The active module section's root view, or null — the window's
     /// module-section host displays it.</summary>
@@ -174,6 +190,8 @@ public sealed class ShellViewModel : ViewModelBase
 
     public RelayCommand OpenAboutCommand { get; }
 
+    public RelayCommand OpenLicenseCommand { get; }
+
     public RelayCommand OpenLogsFolderCommand { get; }
 
     public RelayCommand OpenRepositoryFolderCommand { get; }
@@ -205,6 +223,7 @@ public sealed class ShellViewModel : ViewModelBase
             OnPropertyChanged(nameof(IsProSection));
             OnPropertyChanged(nameof(IsModuleSection));
             OnPropertyChanged(nameof(ModuleSectionView));
+            OnPropertyChanged(nameof(SelectedModuleIndex));
             // Record runs after the change notifications, so the history stores the newly selected
             // section.
             Record();
@@ -433,6 +452,10 @@ public sealed class ShellViewModel : ViewModelBase
             () => OpenRepositoryCommand.Execute(null)));
         items.Add(new PaletteItem(Localizer.Current["File.Settings"], command, "Ctrl ,",
             () => OpenSettingsCommand.Execute(null)));
+        items.Add(new PaletteItem(Localizer.Current["About.Title"], command, null,
+            () => OpenAboutCommand.Execute(null)));
+        items.Add(new PaletteItem(Localizer.Current["License.Title"], command, null,
+            () => OpenLicenseCommand.Execute(null)));
 
         if (_main.HasRepository)
         {

@@ -1,5 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.LogicalTree;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -21,6 +23,14 @@ public partial class BranchPopoverView : UserControl {
         // Arrow keys + Enter + Escape live on the search box so
         // they work regardless of which row holds logical focus.
         SearchBox.KeyDown += OnSearchKeyDown;
+
+        // The view model asks to close (Escape, or a row ran its action): the popup that hosts
+        // this view closes.
+        DataContextChanged += (_, _) =>
+        {
+            if (DataContext is BranchPopoverViewModel vm)
+                vm.CloseRequested += (_, _) => this.FindLogicalAncestorOfType<Popup>()?.Close();
+        };
     }
 
     // ── focus management ───────────────────────────────────────

@@ -15,6 +15,13 @@ public partial class DialogsOverlay : UserControl
 {
     private BranchesViewModel? _branches;
 
+    public DialogsOverlay()
+    {
+        InitializeComponent();
+        DataContextChanged += OnDataContextChanged;
+        KeyDown += OnKeyDown;
+    }
+
     private void OnDataContextChanged(object? sender, EventArgs e)
     {
         // Unhook the previous view model so a replaced DataContext no longer drives focus.
