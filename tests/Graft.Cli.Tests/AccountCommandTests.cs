@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.Text.Json;
 
+using Graft.Tests;
+
 namespace Graft.Cli.Tests;
 
 /// <summary>
@@ -11,28 +13,10 @@ namespace Graft.Cli.Tests;
 public sealed class AccountCommandTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("graft-accounts-").FullName;
-    private readonly Process _server;
-    private readonly string _url;
-
-    public AccountCommandTests()
-    {
-        // Out of process: in-process ASP.NET would drop the package assemblies graft.dll loads from
-        // the test output folder. The build output sits at the same configuration and framework.
-        var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-        var root = output.Parent!.Parent!.Parent!.Parent!.Parent!.FullName;
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-        foreach (var argument in new[] { Path.Combine(root, "stubs", "HostingServer", "bin", output.Parent.Name, output.Name, "HostingServer.dll"), "--urls", "http://127.0.0.1:0" })
-        {
-            start.ArgumentList.Add(argument);
-        }
-
-        _server = Process.Start(start)!;
-        _url = _server.StandardOutput.ReadLine()!.Split(' ').Last();
-    }
+    private readonly StandInServer _server = new();
 
     public void Dispose()
     {
-        _server.Kill();
         _server.Dispose();
         Directory.Delete(_folder, true);
     }
@@ -40,11 +24,11 @@ public sealed class AccountCommandTests : IDisposable
     private Graft.Run Account(string? input, params string[] args) => Graft.At(_folder, null, input, ["account", .. args]);
 
     private Graft.Run Add(string provider, string token) =>
-        Account(token + "\n", "add", "--provider", provider, "--server", _url, "--token-stdin", "--json");
+        Account(token + "\n", "add", "--provider", provider, "--server", _server.Url, "--token-stdin", "--json");
 
     /// <summary>The accounts on this test's server, by id, from <c>account list --json</c>.</summary>
     private Dictionary<string, JsonElement> Listed() => Account(null, "list", "--json").Json.GetProperty("accounts")
-        .EnumerateArray().Where(a => a.GetProperty("server").GetString() == _url)
+        .EnumerateArray().Where(a => a.GetProperty("server").GetString() == _server.Url)
         .ToDictionary(a => a.GetProperty("id").GetString()!);
 
     /// <summary>The token secret-tool finds for an account id, or null.</summary>
@@ -69,15 +53,15 @@ public sealed class AccountCommandTests : IDisposable
         Assert.Equal((0, "alice", "pat"), (github.Exit, github.Json.GetProperty("account").GetProperty("login").GetString(),
             github.Json.GetProperty("account").GetProperty("auth").GetString()));
         var githubId = github.Json.GetProperty("account").GetProperty("id").GetString()!;
-        var gitlab = Account("bob-1\n", "add", "--provider", "gitlab", "--server", _url, "--token-stdin");
+        var gitlab = Account("bob-1\n", "add", "--provider", "gitlab", "--server", _server.Url, "--token-stdin");
         Assert.Equal(0, gitlab.Exit);
         var gitlabId = Listed().Single(a => a.Value.GetProperty("provider").GetString() == "gitlab").Key;
         Assert.Equal("alice-1", StoredToken(githubId));
 
         var text = Account(null, "list");
         Assert.Equal(0, text.Exit);
-        Assert.Contains($"{githubId}  github  {_url}  alice  (pat)", text.Out);
-        Assert.Contains($"{gitlabId}  gitlab  {_url}  bob  (pat)", text.Out);
+        Assert.Contains($"{githubId}  github  {_server.Url}  alice  (pat)", text.Out);
+        Assert.Contains($"{gitlabId}  gitlab  {_server.Url}  bob  (pat)", text.Out);
 
         var test = Account(null, "test", gitlabId, "--json");
         Assert.Equal((0, true, "bob"), (test.Exit, test.Json.GetProperty("ok").GetBoolean(), test.Json.GetProperty("login").GetString()));
@@ -96,7 +80,7 @@ public sealed class AccountCommandTests : IDisposable
     [Fact]
     public void DeviceSignInShowsTheCodeOnStderrThenAddsAnOAuthAccount()
     {
-        var added = Account(null, "add", "--provider", "github", "--server", _url, "--device", "--client-id", "x", "--json");
+        var added = Account(null, "add", "--provider", "github", "--server", _server.Url, "--device", "--client-id", "x", "--json");
 
         Assert.Equal(0, added.Exit);
         Assert.Contains("Cli.CliRunner.Account.31", added.Err);
@@ -110,14 +94,14 @@ public sealed class AccountCommandTests : IDisposable
     [Fact]
     public void RefusedTokensUnsupportedSignInAndMissingSecretStoreAddNoAccount()
     {
-        Assert.Equal(2, Account(null, "add", "--provider", "github", "--server", _url, "--token", "alice-1").Exit);
+        Assert.Equal(2, Account(null, "add", "--provider", "github", "--server", _server.Url, "--token", "alice-1").Exit);
         Assert.Equal(2, Account(null, "add", "--provider", "bitbucket", "--device").Exit);
 
         var rejected = Add("gitlab", "bad-1");
         Assert.Equal((6, "hosting"), (rejected.Exit, rejected.Json.GetProperty("error").GetProperty("code").GetString()));
 
         var noStore = Graft.At(_folder, new Dictionary<string, string> { ["DBUS_SESSION_BUS_ADDRESS"] = "unix:path=/nonexistent" },
-            "carol-1\n", "account", "add", "--provider", "github", "--server", _url, "--token-stdin");
+            "carol-1\n", "account", "add", "--provider", "github", "--server", _server.Url, "--token-stdin");
         Assert.Equal(6, noStore.Exit);
         Assert.Empty(Listed());
     }

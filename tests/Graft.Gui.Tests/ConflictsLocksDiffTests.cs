@@ -15,6 +15,8 @@ using UAssetAPI.ExportTypes;
 using UAssetAPI.PropertyTypes.Objects;
 using UAssetAPI.UnrealTypes;
 
+using Graft.Tests;
+
 namespace Graft.Gui.Tests;
 
 /// <summary>
@@ -84,7 +86,8 @@ public sealed class ConflictsLocksDiffTests : IDisposable
     [Fact]
     public Task LocksTabListsLocksLocksUnlocksAndForceUnlocksWithThePromptAndFiltersTheTree() => GuiHost.Run(async () =>
     {
-        using var server = StartServer(out var url);
+        using var server = new StandInServer();
+        var url = server.Url;
         _repo.Commit("Content/Maps/Level.uasset", "level", "assets");
         _repo.Commit("Docs/readme.txt", "docs", "docs");
         _repo.Git("config", "lfs.url", Lfs(url, "bob"));
@@ -230,41 +233,6 @@ public sealed class ConflictsLocksDiffTests : IDisposable
 
     private static string Lfs(string url, string user) =>
         url.Replace("http://", $"http://{user}:pw@", StringComparison.Ordinal) + "/team/game.git/info/lfs";
-
-    /// <summary>stubs/HostingServer from its build output, on a free 127.0.0.1 port.</summary>
-    private static Process StartServer(out string url)
-    {
-        var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-        var root = output.Parent!.Parent!.Parent!.Parent!.Parent!.FullName;
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-        foreach (var argument in new[] { Path.Combine(root, "stubs", "HostingServer", "bin", output.Parent.Name, output.Name, "HostingServer.dll"), "--urls", "http://127.0.0.1:0" })
-        {
-            start.ArgumentList.Add(argument);
-        }
-
-        var server = new KilledOnDispose(start);
-        url = server.StandardOutput.ReadLine()!.Split(' ').Last();
-        return server;
-    }
-
-    private sealed class KilledOnDispose : Process
-    {
-        public KilledOnDispose(ProcessStartInfo start)
-        {
-            StartInfo = start;
-            Start();
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing && !HasExited)
-            {
-                Kill();
-            }
-
-            base.Dispose(disposing);
-        }
-    }
 
     private void CommitAsset(Edits edits, string message)
     {

@@ -14,6 +14,8 @@ using Graft.Hosting.Providers;
 using Graft.Modules.Unreal.Tests;
 using Microsoft.Extensions.DependencyInjection;
 
+using Graft.Tests;
+
 namespace Graft.Gui.Tests;
 
 /// <summary>
@@ -24,30 +26,9 @@ namespace Graft.Gui.Tests;
 /// </summary>
 public sealed class HostingTests : IDisposable
 {
-    private readonly string _gitRoot = Directory.CreateTempSubdirectory("graft-hosted-").FullName;
-    private readonly Process _server;
-    private readonly string _url;
+    private readonly StandInServer _server = new();
 
-    public HostingTests()
-    {
-        var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-        var root = output.Parent!.Parent!.Parent!.Parent!.Parent!.FullName;
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-        foreach (var argument in new[] { Path.Combine(root, "stubs", "HostingServer", "bin", output.Parent.Name, output.Name, "HostingServer.dll"), "--urls", "http://127.0.0.1:0", "--git-root", _gitRoot })
-        {
-            start.ArgumentList.Add(argument);
-        }
-
-        _server = Process.Start(start)!;
-        _url = _server.StandardOutput.ReadLine()!.Split(' ').Last();
-    }
-
-    public void Dispose()
-    {
-        _server.Kill();
-        _server.Dispose();
-        Directory.Delete(_gitRoot, true);
-    }
+    public void Dispose() => _server.Dispose();
 
     [Fact]
     public Task AccountsAreAddedWithATokenAndInTheBrowserListedAndSignedOut() => GuiHost.Run(async () =>
@@ -65,13 +46,13 @@ public sealed class HostingTests : IDisposable
         foreach (var (provider, token) in new[] { (0, "alice-1"), (1, "bob-1") })
         {
             accounts.OpenAddCommand.Execute(null);
-            (accounts.ProviderIndex, accounts.ServerUrl, accounts.Token) = (provider, _url, token);
+            (accounts.ProviderIndex, accounts.ServerUrl, accounts.Token) = (provider, _server.Url, token);
             await accounts.AddCommand.ExecuteAsync();
         }
 
         // The page opener finds xdg-open on PATH: a recording one stands in, so no browser starts.
-        var opened = Path.Combine(_gitRoot, "opened.txt");
-        var bin = Directory.CreateDirectory(Path.Combine(_gitRoot, "bin")).FullName;
+        var opened = Path.Combine(_server.GitRoot, "opened.txt");
+        var bin = Directory.CreateDirectory(Path.Combine(_server.GitRoot, "bin")).FullName;
         File.WriteAllText(Path.Combine(bin, "xdg-open"), $"#!/bin/sh\necho \"$1\" >> '{opened}'\n");
         File.SetUnixFileMode(Path.Combine(bin, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         var path = Environment.GetEnvironmentVariable("PATH");
@@ -80,7 +61,7 @@ public sealed class HostingTests : IDisposable
         {
             foreach (var provider in new[] { 0, 1 })
             {
-                (accounts.ProviderIndex, accounts.ServerUrl) = (provider, _url);
+                (accounts.ProviderIndex, accounts.ServerUrl) = (provider, _server.Url);
                 await accounts.BrowserSignInCommand.ExecuteAsync();
                 Assert.False(accounts.IsMessageError, accounts.Message);
             }
@@ -92,7 +73,7 @@ public sealed class HostingTests : IDisposable
             Environment.SetEnvironmentVariable("PATH", path);
         }
 
-        Assert.Equal([$"{_url}/login/device?user_code={codes[0]}", $"{_url}/oauth/device?user_code={codes[1]}"], File.ReadAllLines(opened));
+        Assert.Equal([$"{_server.Url}/login/device?user_code={codes[0]}", $"{_server.Url}/oauth/device?user_code={codes[1]}"], File.ReadAllLines(opened));
         Assert.Null(accounts.DeviceCode);
         Assert.Equal(
             [("alice", HostingProviderKind.GitHub, AccountAuthKind.Pat), ("bob", HostingProviderKind.GitLab, AccountAuthKind.Pat),
@@ -122,7 +103,7 @@ public sealed class HostingTests : IDisposable
         sources.Filter = "TOOLS";
         var tools = Assert.Single(sources.Repositories);
         sources.Selected = tools;
-        Assert.Equal(_url + "/team/tools.git", welcome.Url);
+        Assert.Equal(_server.Url + "/team/tools.git", welcome.Url);
 
         await services.GetRequiredService<AccountService>().RemoveAsync(account.Id, default);
     });
@@ -252,13 +233,13 @@ public sealed class HostingTests : IDisposable
         repo.Git("add", ".");
         repo.Git("commit", "-q", "-m", "hero");
         repo.Git("branch", "release");
-        repo.Git("remote", "add", "origin", _url + "/team/game.git");
+        repo.Git("remote", "add", "origin", _server.Url + "/team/game.git");
         repo.Git("checkout", "-q", "-b", "feature");
         File.WriteAllBytes(Path.Combine(repo.WorkTree, "Content", "Hero.uasset"), TestPackages.Write(new TestPackages.Edits(Answer: 43)));
         repo.Git("commit", "-q", "-am", "answer");
         if (bare)
         {
-            var folder = Path.Combine(_gitRoot, "team", "game.git");
+            var folder = Path.Combine(_server.GitRoot, "team", "game.git");
             repo.Git("init", "-q", "--bare", folder);
             repo.Git("remote", "set-url", "--push", "origin", folder);
             repo.Git("push", "-q", "origin", "main", "release", "feature");
@@ -285,7 +266,7 @@ public sealed class HostingTests : IDisposable
 
     private async Task<HostingAccount> AddAccount(ServiceProvider services, HostingProviderKind provider, string token)
     {
-        var added = await services.GetRequiredService<AccountService>().AddAsync(new AddAccountRequest(provider, _url, token, AccountAuthKind.Pat), default);
+        var added = await services.GetRequiredService<AccountService>().AddAsync(new AddAccountRequest(provider, _server.Url, token, AccountAuthKind.Pat), default);
         return added.Value ?? throw new InvalidOperationException(added.Failure?.Message);
     }
 
@@ -294,7 +275,7 @@ public sealed class HostingTests : IDisposable
     {
         using var http = new HttpClient();
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
-        using var answer = await http.PostAsJsonAsync($"{_url}/api/v3/repos/{repository}/pulls", new { title = head + " work", head, @base = target });
+        using var answer = await http.PostAsJsonAsync($"{_server.Url}/api/v3/repos/{repository}/pulls", new { title = head + " work", head, @base = target });
         answer.EnsureSuccessStatusCode();
     }
 

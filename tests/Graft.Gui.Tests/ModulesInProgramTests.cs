@@ -20,6 +20,8 @@ using UAssetAPI.ExportTypes;
 using UAssetAPI.PropertyTypes.Objects;
 using UAssetAPI.UnrealTypes;
 
+using Graft.Tests;
+
 namespace Graft.Gui.Tests;
 
 /// <summary>The Unreal and Agents modules as graft-gui loads them: through ModuleHost as Program.cs builds it.</summary>
@@ -247,7 +249,7 @@ public class ModulesInProgramTests
     [Fact]
     public Task ATaskBranchIsHandedInAsAPullRequestOnTheStandInCheckedAndMerged() => GuiHost.Run(async () =>
     {
-        using var server = StandIn.Start();
+        using var server = new StandInServer();
         var (url, hosted) = (server.Url, server.GitRoot);
         using var repo = new TempRepo();
         repo.Commit("a.txt", "one\n", "first");
@@ -303,32 +305,6 @@ public class ModulesInProgramTests
             await accounts.RemoveAsync(account.Id, default);
         }
     });
-
-    /// <summary>stubs/HostingServer (its build output) on a free 127.0.0.1 port, pull request heads read from the bare repositories under <see cref="GitRoot"/>.</summary>
-    private sealed record StandIn(Process Server, string Url, string GitRoot) : IDisposable
-    {
-        public static StandIn Start()
-        {
-            var gitRoot = Directory.CreateTempSubdirectory("graft-handin-").FullName;
-            var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-            var root = output.Parent!.Parent!.Parent!.Parent!.Parent!.FullName;
-            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-            foreach (var argument in new[] { Path.Combine(root, "stubs", "HostingServer", "bin", output.Parent.Name, output.Name, "HostingServer.dll"), "--urls", "http://127.0.0.1:0", "--git-root", gitRoot })
-            {
-                start.ArgumentList.Add(argument);
-            }
-
-            var server = Process.Start(start)!;
-            return new StandIn(server, server.StandardOutput.ReadLine()!.Split(' ').Last(), gitRoot);
-        }
-
-        public void Dispose()
-        {
-            Server.Kill();
-            Server.Dispose();
-            Directory.Delete(GitRoot, recursive: true);
-        }
-    }
 
     private static T Owned<T>(Window owner) where T : Window
     {
