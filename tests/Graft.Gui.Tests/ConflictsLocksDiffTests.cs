@@ -10,12 +10,11 @@ using Graft.Gui.Launch;
 using Graft.Gui.ViewModels;
 using Graft.Gui.Views;
 using Microsoft.Extensions.DependencyInjection;
-using UAssetAPI;
-using UAssetAPI.ExportTypes;
-using UAssetAPI.PropertyTypes.Objects;
-using UAssetAPI.UnrealTypes;
 
 using Graft.Tests;
+
+using Graft.Modules.Unreal.Tests;
+using Edits = Graft.Modules.Unreal.Tests.TestPackages.Edits;
 
 namespace Graft.Gui.Tests;
 
@@ -68,7 +67,7 @@ public sealed class ConflictsLocksDiffTests : IDisposable
         Assert.False(conflict.HasNotice, conflict.Notice);
         await Until(() => changes.Entries.Count(e => e.IsConflict) == 1);
         Assert.DoesNotContain(Asset, _repo.Git("diff", "--name-only", "--diff-filter=U"));
-        Assert.Equal(Package(new(Answer: 1, Greeting: "theirs")), File.ReadAllBytes(Path.Combine(_repo.WorkTree, Asset)));
+        Assert.Equal(TestPackages.Write(new Edits(Answer: 1, Greeting: "theirs")), File.ReadAllBytes(Path.Combine(_repo.WorkTree, Asset)));
 
         changes.SelectedEntry = changes.Entries.Single(e => e.Path == "notes.txt");
         await Until(() => conflict.IsText && conflict.TextLines.Count > 0);
@@ -238,37 +237,8 @@ public sealed class ConflictsLocksDiffTests : IDisposable
     {
         var full = Path.Combine(_repo.WorkTree, Asset);
         Directory.CreateDirectory(Path.GetDirectoryName(full)!);
-        File.WriteAllBytes(full, Package(edits));
+        File.WriteAllBytes(full, TestPackages.Write(edits));
         _repo.Git("add", "--", Asset);
         _repo.Git("commit", "-q", "-m", message);
-    }
-
-    private sealed record Edits(int Answer = 42, string Greeting = "hello");
-
-    /// <summary>An actor with two properties, written with the UAssetAPI stand-in.</summary>
-    private static byte[] Package(Edits edits)
-    {
-        var asset = new UAsset
-        {
-            LegacyFileVersion = -8,
-            ObjectVersion = (ObjectVersion)522,
-            ObjectVersionUE5 = (ObjectVersionUE5)1009,
-            CustomVersionContainer = [],
-            RecordedEngineVersion = new FEngineVersion { Major = 5, Minor = 4, Patch = 1, Branch = new FString("++UE5+Release-5.4") },
-        };
-        FName N(string text) => new(asset, text);
-        asset.Imports.Add(new Import(N("/Script/CoreUObject"), N("Package"), new FPackageIndex(0), N("/Script/Engine"), false));
-        asset.Imports.Add(new Import(N("/Script/CoreUObject"), N("Class"), new FPackageIndex(-1), N("Actor"), false));
-        asset.Exports.Add(new NormalExport
-        {
-            ObjectName = N("MyActor"),
-            ClassIndex = new(-2),
-            Data =
-            [
-                new IntPropertyData { Name = N("Answer"), Value = edits.Answer },
-                new StrPropertyData { Name = N("Greeting"), Value = new FString(edits.Greeting) },
-            ],
-        });
-        return asset.WriteData().ToArray();
     }
 }

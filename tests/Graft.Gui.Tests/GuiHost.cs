@@ -24,6 +24,13 @@ public static class GuiHost
     {
         // Program.Main starts Velopack before anything else; the updater reads the locator it sets.
         VelopackApp.Build().SetArgs([]).Run();
+
+        // The program's own git runs inherit this process's environment: like the test helper's,
+        // they read no global or system config.
+        var empty = Path.Combine(Directory.CreateTempSubdirectory("graft-gui-git-").FullName, "empty.gitconfig");
+        File.WriteAllText(empty, string.Empty);
+        Environment.SetEnvironmentVariable("GIT_CONFIG_GLOBAL", empty);
+        Environment.SetEnvironmentVariable("GIT_CONFIG_NOSYSTEM", "1");
     }
 
     /// <summary>The services of a fresh start, with <c>GRAFT_DATA_DIR</c> pointing at a new folder.</summary>

@@ -16,16 +16,6 @@ namespace Graft.Gui.Tests;
 /// </summary>
 public class RepositoryAndChangesTests
 {
-    static RepositoryAndChangesTests()
-    {
-        // The program's own git runs (its runner inherits this process's environment) read no
-        // global or system config, like the helper's.
-        var empty = Path.Combine(Directory.CreateTempSubdirectory("graft-gui-git-").FullName, "empty.gitconfig");
-        File.WriteAllText(empty, string.Empty);
-        Environment.SetEnvironmentVariable("GIT_CONFIG_GLOBAL", empty);
-        Environment.SetEnvironmentVariable("GIT_CONFIG_NOSYSTEM", "1");
-    }
-
     [Fact]
     public Task OpenFolderTakesARepositoryOrASubfolderAndRefusesAPlainFolder() => GuiHost.Run(async () =>
     {

@@ -26,15 +26,6 @@ namespace Graft.Gui.Tests;
 /// </summary>
 public class SettingsAndToolsTests
 {
-    static SettingsAndToolsTests()
-    {
-        // The program's own git runs inherit this process's environment: no global or system config.
-        var empty = Path.Combine(Directory.CreateTempSubdirectory("graft-gui-git-").FullName, "empty.gitconfig");
-        File.WriteAllText(empty, string.Empty);
-        Environment.SetEnvironmentVariable("GIT_CONFIG_GLOBAL", empty);
-        Environment.SetEnvironmentVariable("GIT_CONFIG_NOSYSTEM", "1");
-    }
-
     [Fact]
     public Task SettingsSectionsSaveEachChangeAndTheNextStartKeepsThem() => GuiHost.Run(async () =>
     {
