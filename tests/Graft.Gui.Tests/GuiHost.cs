@@ -11,9 +11,9 @@ using Velopack;
 namespace Graft.Gui.Tests;
 
 /// <summary>
-/// The desktop program as Program.cs composes it, on Avalonia's headless platform: each test gets
-/// the services Program.ConfigureServices registers, over a data folder of its own, and runs its
-/// steps on the UI thread.
+/// The desktop program as Program.cs composes it, on Avalonia's headless platform drawn by Skia:
+/// each test gets the services Program.ConfigureServices registers, over a data folder of its own,
+/// and runs its steps on the UI thread.
 /// </summary>
 public static class GuiHost
 {
@@ -47,7 +47,8 @@ public static class GuiHost
         _first = NewServices();
         return AppBuilder.Configure(() => new App(() => Program.CreateMainStartup(_first),
                 _first.GetRequiredService<AvaloniaThemeApplier>(), _first.GetRequiredService<UnhandledExceptionHandler>()))
-            .UseHeadless(new AvaloniaHeadlessPlatformOptions());
+            .UseSkia()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
     }
 
     /// <summary>Runs the steps on the UI thread of the headless application.</summary>

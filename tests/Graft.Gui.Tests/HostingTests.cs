@@ -146,10 +146,19 @@ public sealed class HostingTests : IDisposable
         using var repo = HostedRepo(bare: true);
         await Post("bob-1", "team/game", "release", "main");
         await using var services = GuiHost.NewServices();
+        // The branch listing is held back a second, so the branches load after the connection.
+        var git = Path.Combine(_server.GitRoot, "slow-git");
+        File.WriteAllText(git, $"#!/bin/sh\ncase \"$*\" in *--sort=refname*) sleep 1;; esac\nexec '{repo.Git("--exec-path").Trim()}/git' \"$@\"\n");
+        File.SetUnixFileMode(git, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        services.GetRequiredService<UserSettingsStore>().Update(s => s with { GitExecutablePath = git });
         var account = await AddAccount(services, HostingProviderKind.GitHub, "alice-1");
-        var (_, main, close) = await Open(services, repo);
+        var (window, main, close) = await Open(services, repo);
         var pulls = main.PullRequests!;
-        await Until(() => pulls.IsConnected && pulls.OpenComposerCommand.CanExecute(null) && pulls.OpenCount == 1);
+        window.Shell.SelectedSectionIndex = ShellViewModel.PullRequestsIndex;
+        Dispatcher.UIThread.RunJobs();
+        var compose = window.GetVisualDescendants().OfType<Button>().Single(b => b.Command == pulls.OpenComposerCommand);
+        // "New pull request" is enabled once the branches are in, with no refresh of the list.
+        await Until(() => pulls.IsConnected && pulls.OpenCount == 1 && compose.IsEffectivelyEnabled);
 
         foreach (var (target, title, draft) in new[] { ("main", "Hero answer", false), ("release", "Hero draft", true) })
         {
@@ -191,7 +200,7 @@ public sealed class HostingTests : IDisposable
         await Post("bob-1", "team/game", "release", "main");
         await using var services = GuiHost.NewServices();
         var account = await AddAccount(services, HostingProviderKind.GitHub, "alice-1");
-        var (_, main, close) = await Open(services, repo);
+        var (window, main, close) = await Open(services, repo);
         var pipelines = main.Pipelines!;
         await Until(() => services.GetRequiredService<BranchesViewModel>().CurrentBranchName == "feature");
         await pipelines.RefreshAsync();
@@ -201,6 +210,12 @@ public sealed class HostingTests : IDisposable
 
         var run = pipelines.SelectedRun!;
         await Until(() => pipelines.Jobs.Count == 2 && pipelines.LogLines.Count > 0);
+        // The selected run's jobs and log are shown beside the list.
+        window.Shell.SelectedSectionIndex = ShellViewModel.PipelinesIndex;
+        Dispatcher.UIThread.RunJobs();
+        var view = window.GetVisualDescendants().OfType<PipelineView>().Single();
+        Assert.True(view.IsEffectivelyVisible);
+        Assert.Equal(2, view.GetVisualDescendants().OfType<ListBox>().First().ItemCount);
         Assert.Equal("test", pipelines.SelectedJob!.Name);
         pipelines.LogQuery = "STATE";
         Assert.Equal("state: failed", Assert.Single(pipelines.LogLines).Text);

@@ -1,4 +1,6 @@
 using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Headless;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Graft.Application.Workspaces;
@@ -51,6 +53,14 @@ public class MainWindowTests
         Dispatcher.UIThread.RunJobs();
         Assert.True(window.Shell.IsModuleSection);
         Assert.NotNull(window.Shell.ModuleSectionView);
+
+        // Alt+← and Alt+→ walk the sections' history.
+        window.KeyPress(Key.Left, RawInputModifiers.Alt, PhysicalKey.ArrowLeft, null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(On<CommitPanel>());
+        window.KeyPress(Key.Right, RawInputModifiers.Alt, PhysicalKey.ArrowRight, null);
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(window.Shell.IsModuleSection);
 
         window.Close();
         startup.Closed();

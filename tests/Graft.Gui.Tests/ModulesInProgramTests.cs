@@ -1,4 +1,7 @@
 using System.Diagnostics;
+using System.Runtime.InteropServices;
+using Avalonia;
+using Avalonia.Headless;
 using System.Runtime.CompilerServices;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
@@ -54,6 +57,13 @@ public class ModulesInProgramTests
         AssetDiffShown(window);
         Assert.Contains(window.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "BP" && t.DataContext == entry && t.IsEffectivelyVisible);
 
+        // In either theme, the changed function node's title stands out from its header.
+        foreach (var theme in new[] { "dark", "light" })
+        {
+            window.Shell.Themes.SelectedItem = window.Shell.Themes.Items.Single(t => t.Id == theme);
+            Assert.InRange(TitleContrast(window), 4.5, 21);
+        }
+
         // Commit details: the last commit's asset.
         window.Shell.SelectedSectionIndex = ShellViewModel.HistoryIndex;
         var history = main.History;
@@ -87,6 +97,36 @@ public class ModulesInProgramTests
         Assert.Contains(shown, c => c is NodeGraphControl { Graph.Nodes.Count: > 0 });
         Assert.Contains(shown, c => c is ContentPresenter { ContentTemplate: not null } p && p.ContentTemplate == window.FindResource("PropertyTableHeader"));
         Assert.Contains(shown, c => c.DataContext is ExportCardItem);
+    }
+
+    /// <summary>
+    /// The contrast ratio, as the window draws it, between the first node's header fill (its most
+    /// common colour) and the header pixel that differs most from it: the title's.
+    /// </summary>
+    private static double TitleContrast(Window window)
+    {
+        Dispatcher.UIThread.RunJobs();
+        var graph = window.GetVisualDescendants().OfType<NodeGraphControl>().First(c => c.IsEffectivelyVisible);
+        var node = graph.Graph!.Nodes[0];
+        var origin = graph.TranslatePoint(new Point(node.X, node.Y), window)!.Value;
+        using var frame = window.CaptureRenderedFrame()!;
+        using var pixels = frame.Lock();
+        var header = new List<double>();
+        for (var y = (int)origin.Y + 2; y < origin.Y + NodeGraphNode.HeaderHeight - 2; y++)
+        {
+            for (var x = (int)origin.X + 2; x < origin.X + NodeGraphNode.Width - 2; x++)
+            {
+                var at = pixels.Address + y * pixels.RowBytes + x * 4;
+                header.Add(Luminance(Marshal.ReadByte(at, 2), Marshal.ReadByte(at, 1), Marshal.ReadByte(at)));
+            }
+        }
+
+        var fill = header.GroupBy(l => l).MaxBy(g => g.Count())!.Key;
+        var title = header.MaxBy(l => Math.Abs(l - fill));
+        return (Math.Max(fill, title) + 0.05) / (Math.Min(fill, title) + 0.05);
+
+        static double Luminance(byte r, byte g, byte b) => 0.2126 * Linear(r) + 0.7152 * Linear(g) + 0.0722 * Linear(b);
+        static double Linear(byte c) => c / 255.0 <= 0.03928 ? c / 255.0 / 12.92 : Math.Pow((c / 255.0 + 0.055) / 1.055, 2.4);
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Input;
@@ -41,6 +42,10 @@ public class SettingsAndToolsTests
 
         // General: scale, theme, language, a font tried, close to tray.
         settings.ScaleIndex = 3;
+        // The main window is drawn at the chosen scale at once.
+        Dispatcher.UIThread.RunJobs();
+        var back = window.GetVisualDescendants().OfType<Button>().First(b => b.Command == window.Shell.BackCommand);
+        Assert.Equal(1.25, back.TransformToVisual(window)!.Value.M11, 3);
         settings.Themes.SelectedItem = settings.Themes.Items.Single(t => t.Id == "dark");
         settings.Language = settings.Languages.Single(l => l.Code == "ru");
         settings.Fonts!.MonoFont = settings.Fonts.MonoFonts[^1];

@@ -141,8 +141,7 @@ public sealed class NodeGraphControl : Control
       context.FillRectangle(header, new Rect(rect.X, rect.Y, rect.Width, NodeGraphNode.HeaderHeight));
 
     context.DrawRectangle(null, ring, rect, Corner, Corner);
-    // The header text brush is fixed and does not follow the theme.
-    DrawText(context, node.Title, new Point(rect.X + 8, rect.Y + 4), _headerText, 11, FontWeight.SemiBold, rect.Width - 14, false);
+    DrawText(context, node.Title, new Point(rect.X + 8, rect.Y + 4), HeaderText(header), 11, FontWeight.SemiBold, rect.Width - 14, false);
 
     var small = Brush("Brush.TextDim", Brushes.Gray);
     for (var index = 0; index < node.Inputs.Count; index++)
@@ -192,6 +191,17 @@ public sealed class NodeGraphControl : Control
     // Row centres sit below the header. With HeaderHeight 22, PinHeight 18 and index 1, this is Y
     // + 22 + 18 + 9 + 2.
     return node.Y + NodeGraphNode.HeaderHeight + index * NodeGraphNode.PinHeight + NodeGraphNode.PinHeight / 2 + 2;
+  }
+
+  /// <summary>
+  /// The title is drawn near-black on a light header fill and white on a dark one, since the
+  /// themes' header fills run from light (dark theme) to dark (light theme).
+  /// </summary>
+  private static IBrush HeaderText(IBrush header)
+  {
+    return header is ISolidColorBrush { Color: var c } && 0.299 * c.R + 0.587 * c.G + 0.114 * c.B < 128
+      ? Brushes.White
+      : _headerText;
   }
 
   private IBrush KindBrush(NodeGraphKind kind)

@@ -61,6 +61,12 @@ public sealed partial class PullRequestsViewModel : ViewModelBase
         RefreshCommand = new AsyncRelayCommand(RefreshAsync, () => _session is not null);
         OpenComposerCommand = new RelayCommand(OpenComposer,
             () => _connection.IsReady && _branches.CurrentBranchName is not null);
+        // The branches often load after the connection, so the composer is re-checked when the current branch changes.
+        _branches.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(BranchesViewModel.CurrentBranchName))
+                OpenComposerCommand.RaiseCanExecuteChanged();
+        };
         CancelComposerCommand = new RelayCommand(() => IsComposerOpen = false);
         CreateCommand = new AsyncRelayCommand(CreateAsync,
             () => _connection.IsReady && !string.IsNullOrWhiteSpace(_newTitle));
