@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Headless;
+using Avalonia.Threading;
 using Graft.Gui.Services;
 using Graft.Gui.Themes;
 using Graft.Logging;
@@ -48,7 +49,12 @@ public static class GuiHost
         return AppBuilder.Configure(() => new App(() => Program.CreateMainStartup(_first),
                 _first.GetRequiredService<AvaloniaThemeApplier>(), _first.GetRequiredService<UnhandledExceptionHandler>()))
             .UseSkia()
-            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
+            // Each test sets the application up anew after Avalonia has let go of its UI thread. Work
+            // that a previous test left running (a lock refresh, say) may post to Dispatcher.UIThread
+            // meanwhile, and the first thread to ask becomes the UI thread: the test's own thread asks
+            // first, before the platform is set up.
+            .UseRuntimePlatformSubsystem(() => _ = Dispatcher.UIThread, "UiThreadFirst");
     }
 
     /// <summary>Runs the steps on the UI thread of the headless application.</summary>
