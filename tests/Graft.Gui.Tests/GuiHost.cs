@@ -46,15 +46,20 @@ public static class GuiHost
     public static AppBuilder BuildAvaloniaApp()
     {
         _first = NewServices();
-        return AppBuilder.Configure(() => new App(() => Program.CreateMainStartup(_first),
+        var builder = AppBuilder.Configure(() => new App(() => Program.CreateMainStartup(_first),
                 _first.GetRequiredService<AvaloniaThemeApplier>(), _first.GetRequiredService<UnhandledExceptionHandler>()))
             .UseSkia()
-            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false })
-            // Each test sets the application up anew after Avalonia has let go of its UI thread. Work
-            // that a previous test left running (a lock refresh, say) may post to Dispatcher.UIThread
-            // meanwhile, and the first thread to ask becomes the UI thread: the test's own thread asks
-            // first, before the platform is set up.
-            .UseRuntimePlatformSubsystem(() => _ = Dispatcher.UIThread, "UiThreadFirst");
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+        // Each test sets the application up anew after Avalonia has let go of its UI thread. Work that
+        // a previous test left running (a lock refresh, say) may post to Dispatcher.UIThread meanwhile,
+        // and the first thread to ask becomes the UI thread: the test's own thread asks first, before
+        // the platform is set up.
+        var runtime = builder.RuntimePlatformServicesInitializer;
+        return builder.UseRuntimePlatformSubsystem(() =>
+        {
+            _ = Dispatcher.UIThread;
+            runtime?.Invoke();
+        }, builder.RuntimePlatformServicesName ?? string.Empty);
     }
 
     /// <summary>Runs the steps on the UI thread of the headless application.</summary>
