@@ -202,9 +202,13 @@ public sealed class HostingTests : IDisposable
         var account = await AddAccount(services, HostingProviderKind.GitHub, "alice-1");
         var (window, main, close) = await Open(services, repo);
         var pipelines = main.Pipelines!;
-        await Until(() => services.GetRequiredService<BranchesViewModel>().CurrentBranchName == "feature");
-        await pipelines.RefreshAsync();
+        // Without a Refresh: the list follows the current branch once the branches have loaded.
+        await Until(() => !pipelines.IsLoading && pipelines.Runs.Count == 1);
         Assert.Equal("feature", Assert.Single(pipelines.Runs).Branch);
+        // And after a checkout, the new branch's runs.
+        var branches = services.GetRequiredService<BranchesViewModel>();
+        await branches.RequestSwitchAsync(branches.LocalBranches.Single(b => b.Name == "release"));
+        await Until(() => !pipelines.IsLoading && pipelines.Runs is [{ Branch: "release" }]);
         pipelines.AllBranches = true;
         await Until(() => pipelines.Runs.Count == 2);
 

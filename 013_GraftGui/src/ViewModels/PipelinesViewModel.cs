@@ -51,6 +51,15 @@ public sealed partial class PipelinesViewModel : ViewModelBase
             () => SelectedRun is { CanRerun: true });
         CancelCommand = new AsyncRelayCommand(() => ActAsync(Act.Cancel),
             () => SelectedRun is { CanCancel: true });
+        // The branches often load after Attach, and a checkout moves the current branch: the runs
+        // of the current branch are read again then.
+        _branches.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(BranchesViewModel.CurrentBranchName) && !_allBranches && _session is not null)
+            {
+                _ = RefreshAsync();
+            }
+        };
     }
 
     /// <summary>The runs, of the current branch or of all of them.</summary>
