@@ -8,6 +8,7 @@ namespace Graft.Cli.Tests;
 public sealed class AssetCommandTests : IDisposable
 {
     private const string Asset = "Content/BP_Test.uasset";
+    private const string Added = "Content/BP_Added.uasset";
     private readonly TempRepo _repo = new();
 
     public AssetCommandTests() => Commit(new(), "first");
@@ -67,10 +68,21 @@ public sealed class AssetCommandTests : IDisposable
     public void ConflictsMergeTakeAndSave()
     {
         _repo.Git("checkout", "-q", "-b", "other");
+        Write(new(Answer: 3), Added);
+        _repo.Git("add", "--", Added);
         Commit(new(Answer: 1, Greeting: "theirs"), "theirs");
         _repo.Git("checkout", "-q", "main");
+        Write(new(Answer: 4), Added);
+        _repo.Git("add", "--", Added);
         Commit(new(Answer: 2), "ours");
         _repo.GitAllowingFailure("merge", "-q", "other");
+
+        // Added on both sides: the merge has no base to read.
+        var added = Graft.In(_repo, "merge", Added, "--json");
+        Assert.Equal(1, added.Exit);
+        Assert.Contains("Answer", added.Out);
+        _repo.Git("checkout", "--theirs", "--", Added);
+        _repo.Git("add", "--", Added);
 
         var conflicts = Graft.In(_repo, "conflicts", "--json");
         Assert.Equal(1, conflicts.Exit);
@@ -110,9 +122,9 @@ public sealed class AssetCommandTests : IDisposable
         return path;
     }
 
-    private void Write(Edits edits)
+    private void Write(Edits edits, string path = Asset)
     {
-        var full = Path.Combine(_repo.WorkTree, Asset);
+        var full = Path.Combine(_repo.WorkTree, path);
         Directory.CreateDirectory(Path.GetDirectoryName(full)!);
         File.WriteAllBytes(full, TestPackages.Write(edits));
     }

@@ -253,8 +253,12 @@ public sealed partial class AssetDiffService
 		if (format is null)
 			return AssetMergeResult.Without(AssetDiffStatus.Unsupported, Texts.Get("App.AssetDiffService.7"));
 
-		var oldSide = await ReadRevisionAsync(baseRevision!, path, cancellationToken).ConfigureAwait(false);
-		var newSide = await ReadRevisionAsync(oursRevision!, path, cancellationToken).ConfigureAwait(false);
+		var oldSide = baseRevision is null
+			? Side.Absent
+			: await ReadRevisionAsync(baseRevision, path, cancellationToken).ConfigureAwait(false);
+		var newSide = oursRevision is null
+			? Side.Absent
+			: await ReadRevisionAsync(oursRevision, path, cancellationToken).ConfigureAwait(false);
 		var theirSide = await ReadRevisionAsync(theirsRevision, path, cancellationToken).ConfigureAwait(false);
 
 		// The order base, ours, theirs is fixed. The merger takes parsed[0], parsed[1] and
