@@ -512,7 +512,7 @@ public sealed partial class ModuleHost
 
 	/// <summary>
 	/// One module folder → its <see cref="ModuleInfo"/>, its format parsers,
-	/// and — when its manifest names an assembly — the module's code. A
+	/// and — when its manifest names an assembly and the module is not disabled — the module's code. A
 	/// <c>module.json</c> is read first: it is the richer manifest (parsers
 	/// plus code). Without it, the folder is loaded as a single parser
 	/// through its <c>plugin.json</c> — no code of its own. Never throws: a
@@ -556,7 +556,9 @@ public sealed partial class ModuleHost
 		}
 
 		IGraftModule? module = null;
-		if (moduleManifest.Assembly != null)
+		bool disabled = _store.Load().DisabledModules
+			.Contains(moduleManifest.Descriptor.Id, StringComparer.OrdinalIgnoreCase);
+		if (!disabled && moduleManifest.Assembly != null)
 		{
 			var (loaded, assemblyProblem) = ModuleAssemblies.Load(moduleManifest.Assembly);
 			module = loaded;
@@ -588,7 +590,7 @@ public sealed partial class ModuleHost
 				Describe(parsed), moduleManifest.Themes,
 				moduleManifest.Locales,
 				descriptor.Version, descriptor.Author, descriptor.Description,
-				null, false, module != null),
+				null, false, moduleManifest.Assembly != null),
 			parsed, null, module);
 
 		// A module that couldn't be loaded keeps its place, with the error
