@@ -89,8 +89,12 @@ public class SettingsAndToolsTests
         modules.Official.Single(m => m.Module.Id == agents.Module.Id).IsEnabled = true;
         Assert.Empty(store.Load().DisabledModules);
         var folder = Directory.CreateTempSubdirectory("graft-module-").FullName;
-        File.WriteAllText(Path.Combine(folder, "module.json"), """{ "sdk": 1, "id": "sample" }""");
+        File.WriteAllText(Path.Combine(folder, "module.json"), """{ "sdk": "1", "id": "sample" }""");
         modules.NewPath = folder;
+        modules.AddCommand.Execute(null);
+        modules.ConfirmAddCommand.Execute(null);
+        Assert.True(modules.MessageIsError);
+        File.WriteAllText(Path.Combine(folder, "module.json"), """{ "sdk": 1, "id": "sample" }""");
         modules.AddCommand.Execute(null);
         modules.ConfirmAddCommand.Execute(null);
         Assert.Equal("sample", Assert.Single(modules.Own).Module.Id);

@@ -54,6 +54,7 @@ public sealed record ModuleManifest(
 
             // Only sdk version 1 is understood; a manifest without a version is rejected.
             if (!root.TryGetProperty("sdk", out var sdk)
+                || sdk.ValueKind != JsonValueKind.Number
                 || !sdk.TryGetInt32(out var version)
                 || version != 1)
             {
