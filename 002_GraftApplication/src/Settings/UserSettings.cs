@@ -393,6 +393,7 @@ public sealed record UserSettings
         // entries, not by reference or type.
         return GitExecutablePath == other.GitExecutablePath
             && Logging == other.Logging
+            && Updates == other.Updates
             && LastOpenedRepository == other.LastOpenedRepository
             && Theme == other.Theme
             && Language == other.Language
