@@ -93,9 +93,9 @@ public static class BoxGlyphs
 		int offset = weight == 2 ? 1 : 0;
 		if (line.Up)
 		{
-			// The extra weight carries the stub past the centre, so a corner's vertical and
+			// The extra pixel carries the stub onto the centre row, so a corner's vertical and
 			// horizontal stubs overlap there instead of leaving a notch.
-			Fill(context, brush, x - offset, cell.Y, weight, y - cell.Y + weight);
+			Fill(context, brush, x - offset, cell.Y, weight, y - cell.Y + 1);
 		}
 		if (line.Down)
 		{
@@ -105,7 +105,7 @@ public static class BoxGlyphs
 		}
 		if (line.Left)
 		{
-			Fill(context, brush, cell.X, y - offset, (x - cell.X) + weight, weight);
+			Fill(context, brush, cell.X, y - offset, (x - cell.X) + 1, weight);
 		}
 		if (line.Right)
 		{
