@@ -342,12 +342,12 @@ public sealed partial class AgentTaskFolders
             return null;
         }
 
-        var segments = normalized.Split('/');
+        var segments = normalized.Split('/').Select(s => s.Trim()).ToArray();
         // Segments are trimmed for the check and for the result, so "a/ b" is stored as "a/b" and
         // "a/ /b" is refused. ".git" is compared case-insensitively at any depth.
-        return segments.Any(s => s.Trim().Length is 0 || s is "." or ".." || s.Equals(".git", StringComparison.OrdinalIgnoreCase))
+        return segments.Any(s => s.Length is 0 || s is "." or ".." || s.Equals(".git", StringComparison.OrdinalIgnoreCase))
             ? null
-            : string.Join('/', segments.Select(s => s.Trim()));
+            : string.Join('/', segments);
     }
 
     // The folder under the repository, null when it is the repository itself, the path
