@@ -299,15 +299,20 @@ public partial class AgentTaskWindow : Window
         noReply.Classes.Add("dim");
         noReply.Bind(IsVisibleProperty, new Binding("NoReport"));
 
-        // MaxHeight 260 caps how far a long reply can stretch the conversation card.
-        var reply = new SelectableTextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 13, MaxHeight = 260 };
+        // MaxHeight 260 caps how far a long reply can stretch the conversation card; the rest scrolls.
+        var reply = new SelectableTextBlock { TextWrapping = TextWrapping.Wrap, FontSize = 13 };
         reply.Bind(TextBlock.TextProperty, new Binding("Report"));
 
         var replyBox = new Border
         {
             CornerRadius = new CornerRadius(8),
             Padding = new Thickness(12),
-            Child = reply
+            Child = new ScrollViewer
+            {
+                MaxHeight = 260,
+                VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+                Content = reply
+            }
         };
         replyBox.Bind(Border.BackgroundProperty, replyBox.GetResourceObservable("Brush.Sunken"));
         // The report box and the "no report yet" text use separate flags, HasReport and NoReport,
