@@ -706,7 +706,9 @@ public sealed partial class AgentTasksViewModel : INotifyPropertyChanged, IDispo
 
         // Runs even on failure, so the view re-reads whatever folder is now tracked rather than
         // keeping a stale board.
+        var failure = Message;
         Attach();
+        Message = failure ?? Message;
     }
 
     private void RemoveTracking(bool deleteFiles)
@@ -728,7 +730,9 @@ public sealed partial class AgentTasksViewModel : INotifyPropertyChanged, IDispo
             Message ??= Texts.Get("Agents.TasksRemoveFailed");
         }
 
+        var removeFailure = removed ? null : Message;
         Attach();
+        Message = removeFailure ?? Message;
     }
 
     private void Create()
