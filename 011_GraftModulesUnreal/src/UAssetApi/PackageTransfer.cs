@@ -341,8 +341,15 @@ internal sealed class PackageTransfer
     // A name as this package carries it: the other side's text and number,
     // bound to this side's own name table.
     private FName? Name(FName? theirs)
-        => theirs?.Value is null ? null
-            : new FName(_ours, theirs.Value.Value, theirs.Number);
+    {
+        if (theirs?.Value is null)
+        {
+            return null;
+        }
+
+        _ours.AddNameReference(theirs.Value, false, false);
+        return new FName(_ours, theirs.Value.Value, theirs.Number);
+    }
 
     /// <summary>
     /// A pin id may differ between packages for the same pin, so ids are cleared before pins are
