@@ -41,7 +41,7 @@ internal static class UnrealTexts
             foreach (var property in document.RootElement.EnumerateObject())
             {
                 // Entries that are not strings (numbers, null) are skipped, not stored as text.
-                if (property.Value.GetString() is { } value)
+                if (property.Value.ValueKind == JsonValueKind.String && property.Value.GetString() is { } value)
                 {
                     entries[property.Name] = value;
                 }
