@@ -135,6 +135,7 @@ internal sealed class UiBenchmark
 
         TerminalViewModel terminal = model.Terminal;
         string proof = Path.Combine(Path.GetDirectoryName(_outputPath)!, "terminal-proof.txt");
+        File.Delete(proof);
 
         terminal.IsOpen = true;
         TerminalPanel panel = _window.TerminalPanel;
@@ -280,6 +281,7 @@ internal sealed class UiBenchmark
         // Then the lifecycle around an actual command: a session that runs one
         // and is removed with the worktree gone.
         string proof = Path.Combine(Path.GetDirectoryName(_outputPath)!, "agent-proof.txt").Replace('\\', '/');
+        File.Delete(proof);
         AgentProfile fake = new(
             "bench", "Bench",
             $"git --version > '{proof}'");
