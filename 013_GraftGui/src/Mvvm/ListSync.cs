@@ -80,7 +80,8 @@ public static class ListSync
                 continue;
             }
 
-            if (owned.Add(item))
+            int from = owned.Add(item) ? -1 : IndexFrom(target, item, index);
+            if (from < 0)
             {
                 target.Insert(index, item);
                 continue;
@@ -95,8 +96,26 @@ public static class ListSync
             }
 
             // Already in the list further on: move it here.
-            target.Move(target.IndexOf(item), index);
+            target.Move(from, index);
         }
+
+        while (target.Count > wanted.Count)
+        {
+            target.RemoveAt(target.Count - 1);
+        }
+    }
+
+    private static int IndexFrom<T>(RangeObservableCollection<T> target, T item, int start)
+    {
+        for (int index = start; index < target.Count; index++)
+        {
+            if (EqualityComparer<T>.Default.Equals(target[index], item))
+            {
+                return index;
+            }
+        }
+
+        return -1;
     }
 
     private static bool SameSequence<T>(RangeObservableCollection<T> target, IReadOnlyList<T> wanted)
