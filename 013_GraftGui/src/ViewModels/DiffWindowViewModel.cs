@@ -193,6 +193,7 @@ public sealed partial class DiffWindowViewModel : ViewModelBase, IAsyncDisposabl
         // Set again here because the constructor's true is lost once a load has finished; the
         // finally below always clears it, also after an early return through Fail.
         IsLoading = true;
+        ErrorMessage = null;
         try
         {
             Graft.Application.Repositories.RepositoryOpenResult opened = await _opener.OpenAsync(_request.Repository, cancellationToken).ConfigureAwait(true);
