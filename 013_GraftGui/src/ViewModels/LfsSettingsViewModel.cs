@@ -255,6 +255,11 @@ public sealed partial class LfsSettingsViewModel : ViewModelBase
                 this.MessageIsError = true;
             }
         }
+        catch (ArgumentException)
+        {
+            // A pattern that cannot be used.
+            this.ReportBadPatterns("save filter");
+        }
         catch (System.ComponentModel.Win32Exception)
         {
             this.ReportGitFailed("save filter");
