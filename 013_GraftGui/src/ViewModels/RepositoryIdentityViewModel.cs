@@ -126,7 +126,7 @@ public sealed class RepositoryIdentityViewModel : ViewModelBase
         }
 
         GitIdentity identity = await session.ReadIdentityAsync(CancellationToken.None).ConfigureAwait(true);
-        _remote = await RepositoryHosting.ReadRemoteAsync(session, CancellationToken.None).ConfigureAwait(true);
+        RemoteRepositoryRef? readRemote = await RepositoryHosting.ReadRemoteAsync(session, CancellationToken.None).ConfigureAwait(true);
         // Both reads await, so another repository may have been attached meanwhile; a stale result
         // must not overwrite the fields of the newer session.
         if (!ReferenceEquals(session, _session))
@@ -134,6 +134,7 @@ public sealed class RepositoryIdentityViewModel : ViewModelBase
             return;
         }
 
+        _remote = readRemote;
         UseOwnIdentity = identity.HasLocal;
         Name = identity.EffectiveName ?? string.Empty;
         Email = identity.EffectiveEmail ?? string.Empty;
