@@ -215,10 +215,10 @@ public sealed class SettingsViewModel : ViewModelBase
             string? chosen = _selectedGit?.Path;
             // Paths are compared as full paths, ignoring case only on Windows, so "git.exe" and
             // its absolute form count as the same.
-            return chosen is not null && !string.Equals(
+            return chosen is not null && (CurrentGitPath is null || !string.Equals(
                 System.IO.Path.GetFullPath(chosen),
-                System.IO.Path.GetFullPath(CurrentGitPath!),
-                System.OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
+                System.IO.Path.GetFullPath(CurrentGitPath),
+                System.OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal));
         }
     }
 
@@ -379,9 +379,9 @@ public sealed class SettingsViewModel : ViewModelBase
     }
 
     /// <summary>Whether the path differs from the running Git's (full-path comparison).</summary>
-    private bool RestartNeededFor(string? path) => !string.Equals(
+    private bool RestartNeededFor(string? path) => CurrentGitPath is null || !string.Equals(
         System.IO.Path.GetFullPath(path!),
-        System.IO.Path.GetFullPath(CurrentGitPath!),
+        System.IO.Path.GetFullPath(CurrentGitPath),
         System.OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
 
     /// <summary>Close hides to the tray instead of exiting (US05); persisted so the
