@@ -330,7 +330,7 @@ namespace Graft.Gui.ViewModels
             string trimmed = url.TrimEnd('/', '\\');
             // Splitting on ':' as well handles the "git@host:app.git" form, giving "app.git"
             // before the suffix is removed.
-            int separator = Math.Max(trimmed.LastIndexOf('/'), trimmed.LastIndexOf(':'));
+            int separator = Math.Max(Math.Max(trimmed.LastIndexOf('/'), trimmed.LastIndexOf('\\')), trimmed.LastIndexOf(':'));
             string name = separator >= 0 ? trimmed[(separator + 1)..] : trimmed;
             // The ".git" suffix is matched in any case, so "App.GIT" becomes "App".
             return name.EndsWith(".git", StringComparison.OrdinalIgnoreCase)
