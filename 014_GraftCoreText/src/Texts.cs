@@ -13,7 +13,7 @@ public static class Texts
     private static readonly Dictionary<string, IReadOnlyDictionary<string, string>> _tables = Load();
     private static volatile IReadOnlyDictionary<string, string> _current = _tables[DefaultLanguage];
     private static volatile string _language = DefaultLanguage;
-    // Extra languages, loaded on demand by the host. Only Get() reads these.
+    // Extra languages, loaded on demand by the host. Get() and the Language setter read these.
     private static readonly Lock _extraGate = new();
     private static volatile Dictionary<string, IReadOnlyDictionary<string, string>> _extra = new(StringComparer.Ordinal);
     /// <summary>
@@ -26,10 +26,10 @@ public static class Texts
         set
         {
             // A null or unknown id selects the default language rather than throwing.
-            var normalized = value != null && _tables.ContainsKey(value) ? value : DefaultLanguage;
+            var normalized = value != null && (_tables.ContainsKey(value) || _extra.ContainsKey(value)) ? value : DefaultLanguage;
             // The table is written before the name, so a reader may briefly see the new table
             // together with the old name.
-            _current = _tables[normalized];
+            _current = _tables.TryGetValue(normalized, out var table) ? table : _tables[DefaultLanguage];
             _language = normalized;
         }
     }
