@@ -71,7 +71,7 @@ public sealed partial class GitIndexWriter
         // drops the entries instead, and --force lets that happen even when the index and working
         // tree both differ from each other.
         string[] arguments = await GitHeadProbe.IsUnbornAsync(_runner, workingDirectory, cancellationToken).ConfigureAwait(false)
-            ? ["--literal-pathspecs", "rm", "--cached", "--force", "--quiet", "--", .. paths]
+            ? ["--literal-pathspecs", "rm", "--cached", "--force", "--quiet", "-r", "--", .. paths]
             : ["--literal-pathspecs", "restore", "--staged", "--", .. paths];
         return await RunAsync("unstage", workingDirectory, arguments, cancellationToken).ConfigureAwait(false);
     }
