@@ -12,7 +12,7 @@ using System.Text;
 /// </para>
 /// <para>
 /// A second pass classifies every candidate through
-/// <c>git check-ignore --no-index --</c>, given each folder's relative path, and keeps only
+/// <c>git check-ignore --no-index -z --</c>, given each folder's relative path, and keeps only
 /// those that git reports as ignored. A timeout or an exit code above 1 is a failure. The
 /// answer comes from git's matcher rather than a second interpretation of the ignore files;
 /// <c>--no-index</c> keeps the lookup to the ignore rules, since a candidate can be tracked
@@ -160,7 +160,7 @@ internal sealed class RepositoryIgnoreList
         string[] pathspecs = candidates.Select(candidate => candidate.Relative).ToArray();
         GitCommand command = new()
         {
-            Arguments = ["check-ignore", "--no-index", "--", .. pathspecs],
+            Arguments = ["check-ignore", "--no-index", "-z", "--", .. pathspecs],
             WorkingDirectory = collapsed._root,
             IsBackgroundRead = true,
         };
@@ -178,10 +178,10 @@ internal sealed class RepositoryIgnoreList
         }
 
         HashSet<string> handled = new(_comparer);
-        foreach (string line in result.StandardOutputText.Split('\n', StringSplitOptions.RemoveEmptyEntries))
+        foreach (string line in Encoding.UTF8.GetString(result.StandardOutput.Span).Split('\0', StringSplitOptions.RemoveEmptyEntries))
         {
-            // Output is newline-separated without -z, so any '\r' is trimmed before comparing.
-            handled.Add(line.TrimEnd('\r'));
+            // Output is NUL-separated because of -z, so paths arrive verbatim and unquoted.
+            handled.Add(line);
         }
 
         HashSet<string> retained = new(_comparer);
