@@ -54,8 +54,15 @@ public sealed partial class GitSubmoduleOperations
             arguments.Add("--recursive");
         }
 
+        // Status paths are relative to the working directory and `-f .gitmodules` is resolved
+        // against it, so both run from the top of the working tree, where the two agree.
+        var top = await _runner.RunAsync(
+            new GitCommand { Arguments = ["rev-parse", "--show-toplevel"], WorkingDirectory = repositoryPath, IsBackgroundRead = true },
+            cancellationToken).ConfigureAwait(false);
+        var root = top.Succeeded ? top.StandardOutputText.TrimEnd('\r', '\n') : repositoryPath;
+
         var status = await _runner.RunAsync(
-            new GitCommand { Arguments = arguments, WorkingDirectory = repositoryPath, IsBackgroundRead = true },
+            new GitCommand { Arguments = arguments, WorkingDirectory = root, IsBackgroundRead = true },
             cancellationToken).ConfigureAwait(false);
 
         if (!status.Succeeded)
@@ -71,7 +78,7 @@ public sealed partial class GitSubmoduleOperations
         // `.gitmodules` declares name, url and branch per path. A missing or unreadable file is not an
         // error — a repository may have a submodule directory without ever declaring it — it just means
         // those fields stay null.
-        var config = await ReadGitmodulesAsync(repositoryPath, cancellationToken).ConfigureAwait(false);
+        var config = await ReadGitmodulesAsync(root, cancellationToken).ConfigureAwait(false);
 
         var submodules = new List<GitSubmoduleInfo>();
         // Empty entries are dropped, so no submodules means no lines and an empty successful
