@@ -3,7 +3,7 @@ using Graft.Core.Model;
 
 namespace Graft.Core.Merge;
 
-/// <summary>The detection families of conflict (docs §4).</summary>
+/// <summary>The detection families of conflict.</summary>
 public enum ConflictKind
 {
     /// <summary>

@@ -22,7 +22,7 @@ public enum MergeSide
 
 /// <summary>
 /// The file-level disposition of merging one asset (or one unrecognized file). Orthogonal to
-/// <see cref="ConflictKind"/>. See docs §4.
+/// <see cref="ConflictKind"/>.
 /// </summary>
 public enum AssetMergeKind
 {

@@ -106,9 +106,9 @@ public sealed class ThreeWayMerger
                 // Ours is preferred for the path, then theirs, then base, so an export removed on
                 // one side is still reported under the name it last had.
                 ModelPath path = ModelPath.ForExport( o ?? t ?? b );
-                AssetExport? head = MergeExport( path, b, o, t );
-                if ( head != null )
-                    list.Add( (head,
+                AssetExport? merged = MergeExport( path, b, o, t );
+                if ( merged != null )
+                    list.Add( (merged,
                         o == null && b == null ? MergeSide.Theirs : MergeSide.Ours) );
             }
 
@@ -216,9 +216,9 @@ public sealed class ThreeWayMerger
             // difference in that bit alone never shows as a change or conflict; the result takes
             // the bit from ours only. Example: base 0x1, ours 0x9, theirs 0x3 merges as 0x3 with
             // the bit from ours, giving 0xB.
-            uint objectFlags = MergeField( path.Member( "$ObjectFlags" ), hasBase, (uint)( ( b?.ObjectFlags ?? 0U ) & 4294967287U ),
-                         o.ObjectFlags & 4294967287U, t.ObjectFlags & 4294967287U, ScalarValue.UInt32 ) |
-                     o.ObjectFlags & 8U;
+            uint objectFlags = MergeField( path.Member( "$ObjectFlags" ), hasBase, ( b?.ObjectFlags ?? 0U ) & ~TransactionalFlag,
+                         o.ObjectFlags & ~TransactionalFlag, t.ObjectFlags & ~TransactionalFlag, ScalarValue.UInt32 ) |
+                     o.ObjectFlags & TransactionalFlag;
             EquatableArray<AssetProperty> properties =
                 MergeFields( path.Properties, b?.Properties, o.Properties, t.Properties, true, ChangeCategory.Content );
             EquatableArray<GraphPin> pins = MergePins( path.Pins, b?.Pins, o.Pins, t.Pins );
@@ -309,19 +309,19 @@ public sealed class ThreeWayMerger
             var list = new List<AssetProperty>();
             foreach ( (string Name, int ArrayIndex) key in keys )
             {
-                string item = key.Name;
+                string name = key.Name;
                 int arrayIndex = key.ArrayIndex;
                 // Category and the unordered flag are looked up only for top-level properties;
                 // nested struct fields inherit the category of the property that holds them.
-                ChangeCategory category = topLevel ? _categories.Of( item ) : inherited;
-                bool unordered = topLevel && _categories.IsUnordered( item );
-                PropertyValue propertyValue = MergeValue( path.Member( item, arrayIndex ),
-                    baseValues.GetValueOrDefault( (item, arrayIndex) ), ourValues.GetValueOrDefault( (item, arrayIndex) ), theirValues.GetValueOrDefault( (item, arrayIndex) ),
+                ChangeCategory category = topLevel ? _categories.Of( name ) : inherited;
+                bool unordered = topLevel && _categories.IsUnordered( name );
+                PropertyValue propertyValue = MergeValue( path.Member( name, arrayIndex ),
+                    baseValues.GetValueOrDefault( (name, arrayIndex) ), ourValues.GetValueOrDefault( (name, arrayIndex) ), theirValues.GetValueOrDefault( (name, arrayIndex) ),
                     category, unordered );
                 // A null result means the property was removed or the Base choice had no value, so
                 // the property is left out.
                 if ( propertyValue != null )
-                    list.Add( new(item, propertyValue, arrayIndex) );
+                    list.Add( new(name, propertyValue, arrayIndex) );
             }
 
             return list.ToEquatableArray();
@@ -424,17 +424,16 @@ public sealed class ThreeWayMerger
         /// </summary>
         private EquatableArray<T> MergeSet<T>( ModelPath path, EquatableArray<T>? b, EquatableArray<T> o, EquatableArray<T> t ) where T : IEquatable<T>
         {
-            EquatableArray<T> @base = b ?? EquatableArray.Create<T>();
-            HashSet<T> bases = @base.ToHashSet();
+            HashSet<T> baseSet = ( b ?? EquatableArray.Create<T>() ).ToHashSet();
             HashSet<T> ourSet = o.ToHashSet();
             HashSet<T> theirSet = t.ToHashSet();
-            EquatableArray<T> merged = o.Where( ( item ) => theirSet.Contains( item ) || !bases.Contains( item ) )
-                .Concat( t.Where( ( item ) => !ourSet.Contains( item ) && !bases.Contains( item ) ) ).ToEquatableArray();
+            EquatableArray<T> merged = o.Where( ( item ) => theirSet.Contains( item ) || !baseSet.Contains( item ) )
+                .Concat( t.Where( ( item ) => !ourSet.Contains( item ) && !baseSet.Contains( item ) ) ).ToEquatableArray();
             // Each side that differs from base as a set is recorded, so a set changed on both
             // sides gives two change entries.
-            if ( !ourSet.SetEquals( bases ) )
+            if ( !ourSet.SetEquals( baseSet ) )
                 Changes.Add( new( path, MergeSide.Ours ) );
-            if ( !theirSet.SetEquals( bases ) )
+            if ( !theirSet.SetEquals( baseSet ) )
                 Changes.Add( new( path, MergeSide.Theirs ) );
             return merged;
         }

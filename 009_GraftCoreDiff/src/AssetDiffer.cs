@@ -90,10 +90,10 @@ public sealed class AssetDiffer
         var remaining = new Dictionary<string, Queue<AssetExport>>(StringComparer.Ordinal);
         foreach (var e in newExports)
         {
-            var sig = ModelPath.ForExport(e).Value;
-            if (!remaining.TryGetValue(sig, out var q))
+            var path = ModelPath.ForExport(e).Value;
+            if (!remaining.TryGetValue(path, out var q))
             {
-                remaining[sig] = q = new Queue<AssetExport>();
+                remaining[path] = q = new Queue<AssetExport>();
             }
             q.Enqueue(e);
         }

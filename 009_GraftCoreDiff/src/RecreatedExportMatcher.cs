@@ -79,7 +79,7 @@ internal static partial class RecreatedExportMatcher {
         ObjectReference id = Rewrite(ObjectReference.Export(Chain(export)), chains);
         // The last name of the rewritten chain becomes the object name, because the export itself
         // may be one of the renamed ones.
-        AssetExport rewritten = export with {
+        return export with {
             ObjectName = id.Names[id.Names.Count - 1],
             Outer = export.Outer.Kind == ObjectReferenceKind.Null ? export.Outer : Rewrite(export.Outer, chains),
             Class = Rewrite(export.Class, chains),
@@ -92,7 +92,6 @@ internal static partial class RecreatedExportMatcher {
                 LinkedTo = p.LinkedTo.Select(l => l with { Node = Rewrite(l.Node, chains) }).ToEquatableArray()
             }).ToEquatableArray()
         };
-        return rewritten;
     }
 
     private static PropertyValue Rewrite(PropertyValue value, List<(string[] From, string[] To)> chains) =>
