@@ -4,7 +4,7 @@ using Microsoft.Extensions.Logging;
 
 namespace Graft.Core.Git;
 
-/// <summary>Reads the files changed by a commit for design §A.12's
+/// <summary>Reads the files changed by a commit for the
 /// commit log. It uses
 /// <c>diff-tree -r</c> rather than <c>diff</c> because diff-tree
 /// neither expands renames into add/delete pairs nor is affected by

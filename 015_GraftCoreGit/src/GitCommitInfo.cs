@@ -1,9 +1,8 @@
 namespace Graft.Core.Git;
 
 /// <summary>A commit, as printed by <c>git log</c> with the marked
-/// format produced by <see cref="GitCommitReader"/> (design §A.12:
-/// "PARSEABLE OUTPUT FORMAT" — the NUL- and record-separated
-/// format).</summary>
+/// format produced by <see cref="GitCommitReader"/> (the NUL- and
+/// record-separated format).</summary>
 /// <param name="Parents">One hash for a normal commit, two or more
 /// for a merge, none for a root commit.</param>
 /// <param name="AuthorDate">The author's time with the author's own
@@ -37,7 +36,7 @@ public sealed record GitCommitInfo(
 
     /// <summary>Whether the committer is recorded as someone other
     /// than the author, which is what the committer fields are for
-    /// (<c>Pretty-Formats</c>, design section A.12).</summary>
+    /// (<c>Pretty-Formats</c>).</summary>
     public bool HasSeparateCommitter =>
         CommitterName.Length > 0
         && (!string.Equals(CommitterEmail, AuthorEmail, StringComparison.OrdinalIgnoreCase)

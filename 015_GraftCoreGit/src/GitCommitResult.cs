@@ -2,7 +2,7 @@ namespace Graft.Core.Git;
 
 /// <summary>The outcome of running <c>git commit</c>, classified
 /// from git's exit code and diagnostics rather than inferred by the
-/// UI (design §A.5.9, §A.11).</summary>
+/// UI.</summary>
 public sealed record GitCommitResult
 {
     /// <summary>How the commit ended.</summary>

@@ -1,7 +1,7 @@
 namespace Graft.Core.Git;
 
 /// <summary>One stage of a conflicted path in the index, from
-/// <c>git ls-files --unmerged</c> (design section A.2): the object
+/// <c>git ls-files --unmerged</c>: the object
 /// id of that stage's content and the Git file mode it was staged
 /// with, which a resolution or an editor writing the file back
 /// needs.</summary>
@@ -17,8 +17,7 @@ public sealed record GitConflictEntry(
     GitConflictStage? Ours,
     GitConflictStage? Theirs)
 {
-    /// <summary>The resolution kind the stages imply (design A.5.6
-    /// keys off these names).</summary>
+    /// <summary>The resolution kind the stages imply.</summary>
     public GitConflictKind Kind => (Base, Ours, Theirs) switch
     {
         (null, not null, not null) => GitConflictKind.BothAdded,

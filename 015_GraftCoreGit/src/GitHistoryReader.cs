@@ -7,12 +7,12 @@ namespace Graft.Core.Git;
 /// <summary>
 /// Reads the commit history of a repository in pages and feeds the lanes layout: a commit stream
 /// that is parsed, bounded and cancellable record-wise, distinct from the status/porcelain probes
-/// in <see cref="GitRepositoryProbe"/> and from the FS90 status exchange.
+/// in <see cref="GitRepositoryProbe"/> and from the status exchange.
 /// </summary>
 public sealed partial class GitHistoryReader
 {
     /// <summary>
-    /// Opens an incremental history reader (R10.3): git is started right away, and that one
+    /// Opens an incremental history reader: git is started right away, and that one
     /// process serves the consumer across its <see cref="GitHistorySession.ReadMoreAsync"/> calls.
     /// </summary>
     public GitHistorySession OpenSession(string repositoryPath, IReadOnlyList<string>? startRevisions,
@@ -60,7 +60,7 @@ public sealed partial class GitHistoryReader
     }
 
     /// <summary>
-    /// Reads one page of the merged history reachable from several start revisions (R4.1): the
+    /// Reads one page of the merged history reachable from several start revisions: the
     /// union of the commits reachable from any of them, newest first in topological order,
     /// branch orientation included, parents not collapsed. An empty or absent set falls back to
     /// the HEAD history.
@@ -75,7 +75,7 @@ public sealed partial class GitHistoryReader
 
     /// <summary>
     /// Reads one page of the history reachable from the start revisions and restricted to a
-    /// filter (R4.2/3.3/5.1): author and grep are case-insensitive fixed strings, since and until
+    /// filter: author and grep are case-insensitive fixed strings, since and until
     /// bound the commit time, follow (with a path) tracks renames of exactly that file. The page
     /// math is the same as for unfiltered reads.
     /// </summary>
@@ -104,7 +104,7 @@ public sealed partial class GitHistoryReader
         if (!result.Succeeded)
         {
             // git reports an unborn HEAD (freshly inited repository, no commit yet) as a
-            // non-zero exit with the ambiguous-argument message (R2.4 empty history). The
+            // non-zero exit with the ambiguous-argument message. The
             // probe only runs after the failure, so no healthy read pays an extra git spawn.
             bool empty = starts is null && !result.TimedOut
                 && await GitHeadProbe.IsUnbornAsync(_runner, repositoryPath, cancellationToken).ConfigureAwait(false);
@@ -131,9 +131,9 @@ public sealed partial class GitHistoryReader
         return page;
     }
 
-    // Guards the filter (R4.2/3.3/5.1 defense): a dash-prefixed argument would be parsed by git
+    // Guards the filter: a dash-prefixed argument would be parsed by git
     // as a flag (argument smuggling), follow needs exactly one plain pathspec. The start rule is
-    // the same one the lanes graph uses (R10.2): a revision that starts with a dash could be
+    // the same one the lanes graph uses: a revision that starts with a dash could be
     // read as a git option.
     private static IReadOnlyList<string>? Validate(string repositoryPath,
         IReadOnlyList<string>? startRevisions, GitHistoryFilter filter, out IReadOnlyList<string> paths)
@@ -220,7 +220,7 @@ public sealed partial class GitHistoryReader
 
     /// <summary>
     /// Commits of the repository that are reachable from no remote-tracking branch (local-only
-    /// work, unique heads and merge-only commits included) as an oid set (R07b.5); the caller
+    /// work, unique heads and merge-only commits included) as an oid set; the caller
     /// intersects it with the visible rows. A failed probe or a repository without remotes
     /// yields an empty set.
     /// </summary>
@@ -229,7 +229,7 @@ public sealed partial class GitHistoryReader
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(repositoryPath);
         // the remote list gate: one robustness-retry ladder shared with the status exchange's
-        // detection (R1.1), which is skipped entirely without remotes
+        // detection, which is skipped entirely without remotes
         IReadOnlyList<string> remoteNames = remotes is null
             ? await GitRepositoryProbe.ListRemotesAsync(_runner, repositoryPath, cancellationToken).ConfigureAwait(false)
             : await remotes.GetAsync(cancellationToken).ConfigureAwait(false);

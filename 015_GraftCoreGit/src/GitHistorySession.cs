@@ -77,7 +77,7 @@ public sealed partial class GitHistorySession : IAsyncDisposable
     public async Task<GitHistoryPage> ReadPageAsync(int pageSize, CancellationToken cancellationToken)
     {
         ArgumentOutOfRangeException.ThrowIfLessThan(pageSize, 1);
-        ArgumentOutOfRangeException.ThrowIfGreaterThan(pageSize, 1000);
+        ArgumentOutOfRangeException.ThrowIfGreaterThan(pageSize, GitHistoryReader.MaxPageSize);
         ObjectDisposedException.ThrowIf(Volatile.Read(ref _disposed) != 0, this);
 
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
@@ -92,7 +92,7 @@ public sealed partial class GitHistorySession : IAsyncDisposable
 
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _disposing.Token);
 
-            var stopwatch = Stopwatch.GetTimestamp();
+            var pageStarted = Stopwatch.GetTimestamp();
             // The capacity never exceeds 1000 because pageSize is range-checked above.
             var commits = new List<GitCommitInfo>(pageSize);
             Exception? readFailure = null;
@@ -156,8 +156,7 @@ public sealed partial class GitHistorySession : IAsyncDisposable
                 {
                     // The time is measured from the start of this page, not the session, so it
                     // shows how long the cancelled read ran.
-                    var cancelled = Stopwatch.GetElapsedTime(stopwatch).TotalMilliseconds;
-                    LogPageCancelled(_repositoryPath, _pages, cancelled);
+                    LogPageCancelled(_repositoryPath, _pages, Stopwatch.GetElapsedTime(pageStarted).TotalMilliseconds);
                     var cancellation = new OperationCanceledException("Reading the history page was cancelled.", readFailure, cancellationToken);
                     _failure = ExceptionDispatchInfo.Capture(cancellation);
                     throw cancellation;
@@ -177,7 +176,7 @@ public sealed partial class GitHistorySession : IAsyncDisposable
             _pages++;
             _commitsRead += commits.Count;
 
-            var elapsed = Stopwatch.GetElapsedTime(stopwatch).TotalMilliseconds;
+            var elapsed = Stopwatch.GetElapsedTime(pageStarted).TotalMilliseconds;
             LogPageRead(_pages, pageSize, commits.Count, page.HasMore, elapsed);
 
             return page;

@@ -246,8 +246,7 @@ public sealed partial class GitIndexWriter
         };
         try
         {
-            GitResult result = await _runner.RunAsync(command, timeout.Token).ConfigureAwait(false);
-            return result;
+            return await _runner.RunAsync(command, timeout.Token).ConfigureAwait(false);
         }
         catch (OperationCanceledException exception) when (!cancellationToken.IsCancellationRequested &&
                                                             timeout.IsCancellationRequested)

@@ -266,9 +266,7 @@ public sealed partial class GitReplayOperations
 
     private GitApplyResult Finish(GitReplayKind kind, string step, GitApplyResult result)
     {
-        var command = CommandName(kind);
-        var details = result.Details ?? string.Empty;
-        LogStep(command, step, result.Status, details);
+        LogStep(CommandName(kind), step, result.Status, result.Details ?? string.Empty);
         return result;
     }
 

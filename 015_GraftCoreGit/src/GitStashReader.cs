@@ -152,23 +152,23 @@ public sealed partial class GitStashReader
         // "On main: fix" gives branch "main" and message "fix"; "WIP on main: abc123 msg" gives
         // branch "main" with the whole subject kept as message, since that subject is made by git
         // rather than typed.
-        var prefix = subject.StartsWith("On ", StringComparison.Ordinal)
+        var rest = subject.StartsWith("On ", StringComparison.Ordinal)
             ? subject["On ".Length..]
             : subject.StartsWith("WIP on ", StringComparison.Ordinal)
                 ? subject["WIP on ".Length..]
                 : null;
 
-        var separator = prefix?.IndexOf(": ", StringComparison.Ordinal) ?? -1;
+        var separator = rest?.IndexOf(": ", StringComparison.Ordinal) ?? -1;
 
         // A separator at 0 would leave an empty branch name, so that subject is returned whole
         // with no branch.
-        if (prefix is null || separator <= 0)
+        if (rest is null || separator <= 0)
         {
             return (null, subject);
         }
 
-        var branch = prefix[..separator];
-        var message = subject.StartsWith("On ", StringComparison.Ordinal) ? prefix[(separator + 2)..] : subject;
+        var branch = rest[..separator];
+        var message = subject.StartsWith("On ", StringComparison.Ordinal) ? rest[(separator + 2)..] : subject;
 
         // "(no branch)" is the detached-HEAD spelling, reported as no branch.
         return (branch is "(no branch)" ? null : branch, message);

@@ -177,18 +177,18 @@ internal sealed class RepositoryIgnoreList
                 result);
         }
 
-        HashSet<string> handled = new(_comparer);
+        HashSet<string> ignored = new(_comparer);
         foreach (string line in Encoding.UTF8.GetString(result.StandardOutput.Span).Split('\0', StringSplitOptions.RemoveEmptyEntries))
         {
             // Output is NUL-separated because of -z, so paths arrive verbatim and unquoted.
-            handled.Add(line);
+            ignored.Add(line);
         }
 
         HashSet<string> retained = new(_comparer);
         foreach ((string Full, string Relative) candidate in candidates)
         {
             // Candidates that git does not echo back are dropped from the result.
-            if (handled.Contains(candidate.Relative))
+            if (ignored.Contains(candidate.Relative))
             {
                 retained.Add(candidate.Full);
             }

@@ -260,13 +260,12 @@ public sealed partial class AccountService : System.IDisposable
             return HostingResult.Ok(token);
         }
         this.LogSecretFailed(accountId, result.Status);
-        var kind = HostingFailureKind.SecretStore;
         // NotFound gets its own message because the account row exists but has no token; other
         // statuses use the store's message or a generic text.
         var message = result.Status == SecretStatus.NotFound
             ? Texts.Get("Hosting.AccountService.6")
             : result.Message ?? Texts.Get("Hosting.AccountService.2");
-        return HostingResult.Fail<string>(kind, message);
+        return HostingResult.Fail<string>(HostingFailureKind.SecretStore, message);
     }
 
     /// <summary>Повторная проверка токена учётки у провайдера.</summary>

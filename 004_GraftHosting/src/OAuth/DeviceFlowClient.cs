@@ -156,8 +156,7 @@ public sealed partial class DeviceFlowClient(HttpClient http, ILogger<DeviceFlow
             }
         } while (waited < code.ExpiresIn);
         // Otherwise the codes run out, mirroring the explicit `expired_token`.
-        DeviceFlowResult expired = new(DeviceFlowStatus.Expired, Message: Texts.Get("Hosting.DeviceFlowClient.9"));
-        return expired;
+        return new DeviceFlowResult(DeviceFlowStatus.Expired, Message: Texts.Get("Hosting.DeviceFlowClient.9"));
     }
 
     // --- transport ---

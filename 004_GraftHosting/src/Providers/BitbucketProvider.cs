@@ -90,9 +90,8 @@ public sealed class BitbucketProvider : IHostingProvider
 		// newest runs first, at most 30 per call. With neither branch nor commit, no q parameter
 		// is sent at all.
 		var q = "sort=-created_on&pagelen=30" + (query.Count == 0 ? string.Empty : "&q=" + Uri.EscapeDataString(string.Join(" AND ", query)));
-		var workspaceAndRepo = repoPath;
 		return _client.SendAsync(CreateRequest(HttpMethod.Get, $"/repositories/{repoPath}/pipelines/?{q}", token),
-			root => (IReadOnlyList<PipelineRunInfo>)[.. JsonValues.Array(root, "values").Select(run => MapPipeline(run, workspaceAndRepo))], cancellationToken);
+			root => (IReadOnlyList<PipelineRunInfo>)[.. JsonValues.Array(root, "values").Select(run => MapPipeline(run, repoPath))], cancellationToken);
 	}
 
 	public async Task<HostingResult<ChecksSummary>> GetChecksAsync(string token, RemoteRepositoryRef repository, PullRequestInfo pullRequest, CancellationToken cancellationToken)

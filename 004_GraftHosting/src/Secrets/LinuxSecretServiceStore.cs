@@ -56,7 +56,7 @@ public sealed partial class LinuxSecretServiceStore : ISecretStore
         {
             LogToolFailed("write", outcome.ExitCode);
             return SecretResult.Failed(
-                Texts.Format("Hosting.LinuxSecretServiceStore.31", new object[] { outcome.ExitCode }));
+                Texts.Format("Hosting.LinuxSecretServiceStore.31", outcome.ExitCode));
         }
 
         return SecretResult.Ok();
@@ -82,7 +82,7 @@ public sealed partial class LinuxSecretServiceStore : ISecretStore
 
             LogToolFailed("read", outcome.ExitCode);
             return SecretResult.Failed(
-                Texts.Format("Hosting.LinuxSecretServiceStore.32", new object[] { outcome.ExitCode }));
+                Texts.Format("Hosting.LinuxSecretServiceStore.32", outcome.ExitCode));
         }
 
         // The output is returned exactly as read, with no trimming, matching the raw write in
@@ -118,7 +118,7 @@ public sealed partial class LinuxSecretServiceStore : ISecretStore
         {
             LogToolFailed("delete", outcome.ExitCode);
             return SecretResult.Failed(
-                Texts.Format("Hosting.LinuxSecretServiceStore.33", new object[] { outcome.ExitCode }));
+                Texts.Format("Hosting.LinuxSecretServiceStore.33", outcome.ExitCode));
         }
 
         return SecretResult.Ok();

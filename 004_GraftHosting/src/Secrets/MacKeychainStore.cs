@@ -78,7 +78,7 @@ public sealed partial class MacKeychainStore : ISecretStore
         {
             LogToolFailed(Tool, "write", outcome.ExitCode);
             return SecretResult.Failed(
-                Texts.Format("Hosting.MacKeychainStore.36", new object[] { outcome.ExitCode }));
+                Texts.Format("Hosting.MacKeychainStore.36", outcome.ExitCode));
         }
 
         return SecretResult.Ok();
@@ -103,7 +103,7 @@ public sealed partial class MacKeychainStore : ISecretStore
         {
             LogToolFailed(Tool, "read", outcome.ExitCode);
             return SecretResult.Failed(
-                Texts.Format("Hosting.MacKeychainStore.37", new object[] { outcome.ExitCode }));
+                Texts.Format("Hosting.MacKeychainStore.37", outcome.ExitCode));
         }
 
         // -w prints the secret followed by a single newline; that separator is not part of the
@@ -128,7 +128,7 @@ public sealed partial class MacKeychainStore : ISecretStore
         {
             LogToolFailed(Tool, "delete", outcome.ExitCode);
             return SecretResult.Failed(
-                Texts.Format("Hosting.MacKeychainStore.38", new object[] { outcome.ExitCode }));
+                Texts.Format("Hosting.MacKeychainStore.38", outcome.ExitCode));
         }
 
         return SecretResult.Ok();

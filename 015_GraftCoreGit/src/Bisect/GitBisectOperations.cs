@@ -81,8 +81,8 @@ public sealed partial class GitBisectOperations
     }, cancellationToken).ConfigureAwait(false);
     string current = head.Succeeded ? head.StandardOutputText.Trim() : null;
 
-    int? remaining = null, examined = null;
-    string currentBad = null;
+    int? remaining = null, candidates = null;
+    string firstBad = null;
     // rev-list needs a bad revision and at least one good one to compute steps, so step counts
     // stay null until both are marked.
     if (bad != null && good.Count > 0) {
@@ -94,15 +94,15 @@ public sealed partial class GitBisectOperations
       if (vars.Succeeded) {
         Dictionary<string, string> readings = ParseVariables(vars.StandardOutputText);
         remaining = Number(readings, "bisect_steps");
-        examined = Number(readings, "bisect_all");
+        candidates = Number(readings, "bisect_all");
         // bisect_rev names the next revision to test. When that revision is the bad ref itself,
         // nothing is left to test, so the bad ref is reported as the first bad revision. Otherwise
         // this stays null.
-        currentBad = readings.TryGetValue("bisect_rev", out string revision) && revision == bad ? bad : null;
+        firstBad = readings.TryGetValue("bisect_rev", out string revision) && revision == bad ? bad : null;
       }
     }
 
-    return new GitBisectState(true, bad, good, skipped, initial, current, remaining, examined, currentBad);
+    return new GitBisectState(true, bad, good, skipped, initial, current, remaining, candidates, firstBad);
   }
 
   public async Task<GitBisectResult> StartAsync(string repositoryPath, string bad, IReadOnlyList<string> good, CancellationToken cancellationToken)

@@ -362,7 +362,7 @@ public static class GitPatchBuilder
             // misplaced if any line of the same side follows it. Context belongs to both sides.
             var trailing = lines.Skip(i + 1).Select(l => l.Kind).ToList();
 
-            var forwardBlobPositional = lines[i].Kind switch
+            var misplaced = lines[i].Kind switch
             {
                 GitDiffLineKind.Context => trailing.Count > 0,
                 GitDiffLineKind.Removed =>
@@ -370,7 +370,7 @@ public static class GitPatchBuilder
                 _ => trailing.Any(k => k is GitDiffLineKind.Context or GitDiffLineKind.Added),
             };
 
-            if (forwardBlobPositional)
+            if (misplaced)
             {
                 return true;
             }

@@ -176,22 +176,22 @@ public sealed partial class GitSubmoduleOperations
 
         // Update and sync use the ten-minute timeout rather than the default, because they may
         // fetch.
-        var status = await _runner.RunAsync(
+        var result = await _runner.RunAsync(
             new GitCommand { Arguments = arguments, WorkingDirectory = repositoryPath, Timeout = _updateTimeout },
             cancellationToken).ConfigureAwait(false);
 
-        if (!status.Succeeded)
+        if (!result.Succeeded)
         {
-            LogFailed(operation, status.ExitCode, status.StandardError);
+            LogFailed(operation, result.ExitCode, result.StandardError);
             // Git's standard error is returned alongside the localised message so callers can show
             // what git reported.
             return new GitOperationResult(
                 GitOperationStatus.Failed,
                 Texts.Format("Git.SubmoduleOperations.121", operation),
-                status.StandardError);
+                result.StandardError);
         }
 
-        LogDone(operation, status.Elapsed.TotalMilliseconds);
+        LogDone(operation, result.Elapsed.TotalMilliseconds);
         return GitOperationResult.Success;
     }
 
