@@ -11,7 +11,7 @@ using Avalonia.Controls;
 /// first). Owned vocabulary but advisory: the compiled core cannot price it (its
 /// decode admits only this nominal record), and a bad value cannot license
 /// anything, since the produced section merely rides the replacement list, bound
-/// to the view already on screen (Graft.Sdk.Ui.md Decision 31; git.md Decision 26).
+/// to the view already on screen.
 /// </summary>
 /// <param name="Id">An identifier stable across refreshes, which is what lets a
 /// collapsed state survive one.</param>

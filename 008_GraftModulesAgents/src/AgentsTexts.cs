@@ -44,10 +44,10 @@ internal static class AgentsTexts
                 }
             }
 
-            // The interface tag is the resource name between the prefix and ".json":
+            // The language is the resource name between the prefix and ".json":
             // "Graft.Modules.Agents.Texts.de.json" gives "de".
-            var interfaceTag = name[Prefix.Length..^".json".Length];
-            Texts.Add(interfaceTag, entries);
+            var language = name[Prefix.Length..^".json".Length];
+            Texts.Add(language, entries);
         }
 
         return true;

@@ -30,8 +30,7 @@ internal static class LfsApi
             return Lfs(new { message = "Credentials needed" }, 401);
         }
 
-        var method = c.Request.Method;
-        return (method, rest) switch
+        return (c.Request.Method, rest) switch
         {
             ("POST", "objects/batch") => Batch(c, store, repoPath, await ReadJsonAsync(c.Request)),
             ("PUT", _) when rest.StartsWith("objects/", StringComparison.Ordinal) => await UploadAsync(c, store, repoPath, rest[8..]),

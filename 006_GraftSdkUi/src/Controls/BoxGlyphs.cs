@@ -8,7 +8,7 @@ using Avalonia.Media;
 /// The ruling lines of the box-drawing set, drawn rather than shaped for the same reason
 /// as the Braille set: a shaper is permitted to synthesise box-drawing for any face, so
 /// the same glyph with the same metrics diverges by deployment environment, and the shared location grid is
-/// where that error surfaces (Graft.Sdk.Ui.md Decision 10). Every line here reaches every
+/// where that error surfaces. Every line here reaches every
 /// side of its cell along the same scan, so the lines an adjacent cell draws meet
 /// regardless of the cell's width, which no font guarantees. The set is the sharp rules
 /// and corners in their light, heavy and double weights, which is what Unicode dressed a

@@ -319,7 +319,7 @@ public class FrameBorder : Border
 
         var columns = (int)Math.Floor(width / cellWidth);
         // Side stripes are a short run of slashes on every row.
-        var slash3 = new string('/', SlashColumns);
+        var sideRun = new string('/', SlashColumns);
 
         switch (frame)
         {
@@ -336,7 +336,7 @@ public class FrameBorder : Border
 
                 // Only whole rows are added; a partial row at the bottom is left empty.
                 for (double y = 0; y + cellHeight <= height; y += cellHeight)
-                    rows.Add((x, y, slash3));
+                    rows.Add((x, y, sideRun));
                 break;
             // A surface lower than one cell gets a single row centred vertically, which places it
             // partly above the top edge.

@@ -357,8 +357,7 @@ public sealed partial class AgentHandInViewModel : INotifyPropertyChanged
         {
             // Shell execute hands the URL to the system's default browser; the process handle is
             // not needed.
-            Process? process = Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
-            process?.Dispose();
+            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
         }
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
         {

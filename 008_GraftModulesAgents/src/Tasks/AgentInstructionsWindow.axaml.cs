@@ -66,7 +66,7 @@ public partial class AgentInstructionsWindow : Window
             _watcher.Deleted += changed;
             // RenamedEventArgs derives from FileSystemEventArgs, so renames reuse the same
             // handler.
-            _watcher.Renamed += (_, ea) => changed(_, ea);
+            _watcher.Renamed += (sender, e) => changed(sender, e);
             _watcher.EnableRaisingEvents = true;
         }
         catch (Exception ex) when (ex is IOException or ArgumentException or UnauthorizedAccessException)

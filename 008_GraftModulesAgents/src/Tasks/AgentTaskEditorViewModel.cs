@@ -46,9 +46,7 @@ public sealed class AgentTaskEditorViewModel : INotifyPropertyChanged
         _branch = task.Branch ?? string.Empty;
         _pullRequest = task.PullRequest ?? string.Empty;
         _report = board.ReadReport(task.Id);
-        List<AgentTaskStatusOption> statuses = [];
-        statuses.AddRange(Enum.GetValues<AgentTaskStatus>().Select(s => new AgentTaskStatusOption(s)));
-        Statuses = statuses;
+        Statuses = [.. Enum.GetValues<AgentTaskStatus>().Select(s => new AgentTaskStatusOption(s))];
         // Save's return value is dropped here; failures show up through Message instead.
         SaveCommand = new AgentCommand(() => Save(), () => _title.Trim().Length > 0);
         SendAnswerCommand = new AgentCommand(SendAnswer, () => CanAnswer && _answer.Trim().Length > 0);
@@ -192,7 +190,7 @@ public sealed class AgentTaskEditorViewModel : INotifyPropertyChanged
         try
         {
             var saved = _board.Save(_task.Id, _title, _description, _status,
-                Blank(_assignee), Blank(_branch), Blank(_pullRequest));
+                NullIfBlank(_assignee), NullIfBlank(_branch), NullIfBlank(_pullRequest));
             // Null means the folder or task.md vanished, for example deleted by an Agent or
             // another window; the edits stay in the fields.
             if (saved is null)
@@ -321,7 +319,7 @@ public sealed class AgentTaskEditorViewModel : INotifyPropertyChanged
     /// <summary>
     /// Blank fields become null so the file's header loses the key instead of storing whitespace.
     /// </summary>
-    private static string? Blank(string text) => string.IsNullOrWhiteSpace(text) ? null : text.Trim();
+    private static string? NullIfBlank(string text) => string.IsNullOrWhiteSpace(text) ? null : text.Trim();
 
     private bool Edit<T>(ref T field, T value, [System.Runtime.CompilerServices.CallerMemberName] string? property = null)
     {

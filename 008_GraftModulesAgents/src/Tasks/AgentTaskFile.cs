@@ -138,8 +138,8 @@ public static class AgentTaskFile
         var lines = body.ReplaceLineEndings("\n").Split('\n').ToList();
         // Uses the same "# " rule as Parse but removes only the first heading; later headings stay
         // in the description.
-        int t = lines.FindIndex(l => l.TrimStart().StartsWith("# ", StringComparison.Ordinal));
-        if (t >= 0) lines.RemoveAt(t);
+        int titleLine = lines.FindIndex(l => l.TrimStart().StartsWith("# ", StringComparison.Ordinal));
+        if (titleLine >= 0) lines.RemoveAt(titleLine);
         // Trims only newlines and spaces, so tabs or indentation inside the text survive.
         return string.Join('\n', lines).Trim('\n', ' ');
     }

@@ -324,7 +324,7 @@ public sealed partial class AgentTaskFolders
             all[repositoryPath] = autoAssign with
             {
                 // Between one session and eight.
-                MaxSessions = Math.Clamp(autoAssign.MaxSessions, 1, 8),
+                MaxSessions = Math.Clamp(autoAssign.MaxSessions, 1, AgentAutoAssign.MaxSessionsLimit),
             };
             SaveAuto(all);
         }

@@ -117,9 +117,7 @@ public sealed class AgentTaskItem : INotifyPropertyChanged
         {
             // The list is rebuilt on every read, so the options follow profiles as they are
             // installed or removed.
-            var profiles = new List<AgentProfile>();
-            profiles.AddRange(AgentProfiles.ForMenu().Where(p => p.IsInstalled));
-            return profiles.AsReadOnly();
+            return AgentProfiles.ForMenu().Where(p => p.IsInstalled).ToList().AsReadOnly();
         }
     }
 

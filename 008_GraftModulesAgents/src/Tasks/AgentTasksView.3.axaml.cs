@@ -215,14 +215,14 @@ public partial class AgentTasksView : UserControl
         var buttonContent = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto") };
         profileButton.Content = buttonContent;
 
-        var profileName = new TextBlock
+        var assignLabel = new TextBlock
         {
             HorizontalAlignment = HorizontalAlignment.Center,
             FontWeight = FontWeight.SemiBold,
         };
         // The same label on every card; the flyout below lists the agents to pick from.
-        profileName.Bind(TextBlock.TextProperty, FromView("DataContext.Strings[Assign]"));
-        buttonContent.Children.Add(profileName);
+        assignLabel.Bind(TextBlock.TextProperty, FromView("DataContext.Strings[Assign]"));
+        buttonContent.Children.Add(assignLabel);
 
         var chevron = new Path();
         Grid.SetColumn(chevron, 1);

@@ -102,7 +102,7 @@ public partial class AgentTasksView : UserControl
     }
 
     /// <summary>An agent in the auto-assign picker: its tile and name.</summary>
-    private static Control BuildReviewerItem()
+    private static Control BuildProfileTile()
     {
         var monogram = new TextBlock();
         monogram.Bind(TextBlock.TextProperty, new Binding("DisplayName") { Converter = AgentsConverters.Monogram });
@@ -122,7 +122,7 @@ public partial class AgentTasksView : UserControl
             HorizontalAlignment = HorizontalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Left,
             Padding = new Thickness(8, 6, 8, 6),
-            Content = BuildReviewerItem(),
+            Content = BuildProfileTile(),
         };
         button.Bind(TagProperty, new Binding());
         button.Click += OnExecutorPicked;

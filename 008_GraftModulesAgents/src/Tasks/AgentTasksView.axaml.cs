@@ -61,15 +61,15 @@ public partial class AgentTasksView : UserControl
         nameScope.Register("Root", Root);
         Content = Root;
 
-        var noProfile = new TextBlock
+        var noRepository = new TextBlock
         {
             Classes = { "dim" },
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        BindTo(noProfile, TextBlock.TextProperty, "Strings[NoRepository]");
-        BindTo(noProfile, Visual.IsVisibleProperty, "NoRepository");
-        Root.Children.Add(noProfile);
+        BindTo(noRepository, TextBlock.TextProperty, "Strings[NoRepository]");
+        BindTo(noRepository, Visual.IsVisibleProperty, "NoRepository");
+        Root.Children.Add(noRepository);
 
         Root.Children.Add(BuildSetupCard());
         Root.Children.Add(BuildBoard(nameScope));
@@ -83,7 +83,7 @@ public partial class AgentTasksView : UserControl
     }
 
     /// <summary>
-    /// The setup form shown while ShowSetup is true: a folder path, a create-if-missing option, the
+    /// The setup form shown while NeedsSetup is true: a folder path, an ignore-folder option, the
     /// error line and the setup command.
     /// </summary>
     private Control BuildSetupCard()
@@ -143,19 +143,19 @@ public partial class AgentTasksView : UserControl
         var folderLabel = new TextBlock { Classes = { "caps" } };
         BindTo(folderLabel, TextBlock.TextProperty, "Strings[TasksFolderLabel]");
         var folderBox = new TextBox { PlaceholderText = "docs/tasks" };
-        // The setup form edits SetupTasksPath, which is kept separate from TasksPath used by the
+        // The setup form edits NewFolderText, which is kept separate from MoveFolderText used by the
         // path editor on the board.
         BindTo(folderBox, TextBox.TextProperty, "NewFolderText");
         BindResource(folderBox, TextBox.FontFamilyProperty, "Font.Mono");
         body.Children.Add(new StackPanel { Spacing = 4, Children = { folderLabel, folderBox } });
 
-        var createFolder = new CheckBox();
-        BindTo(createFolder, CheckBox.IsCheckedProperty, "IgnoreFolder");
-        BindTo(createFolder, ContentControl.ContentProperty, "Strings[IgnoreFolder]");
-        body.Children.Add(createFolder);
+        var ignoreFolder = new CheckBox();
+        BindTo(ignoreFolder, CheckBox.IsCheckedProperty, "IgnoreFolder");
+        BindTo(ignoreFolder, ContentControl.ContentProperty, "Strings[IgnoreFolder]");
+        body.Children.Add(ignoreFolder);
 
-        // The setup card and the board each bind their own error line to the same ErrorText and
-        // HasError.
+        // The setup card and the board each bind their own error line to the same Message and
+        // HasMessage.
         var error = new TextBlock { Classes = { "hint", "bad" }, TextWrapping = TextWrapping.Wrap };
         BindTo(error, TextBlock.TextProperty, "Message");
         BindTo(error, Visual.IsVisibleProperty, "HasMessage");
@@ -207,7 +207,7 @@ public partial class AgentTasksView : UserControl
 
         board.Children.Add(BuildToolbar());
         board.Children.Add(BuildPathEditor());
-        board.Children.Add(BuildMissingFolderWarning());
+        board.Children.Add(BuildRemoveTrackingConfirmation());
         board.Children.Add(BuildNewTaskCard());
 
         // Columns come from the Columns collection; each item is expected to be an
@@ -229,7 +229,7 @@ public partial class AgentTasksView : UserControl
 
     /// <summary>
     /// One row of settings. The grid has eleven columns; column 7 is the only star column and holds
-    /// nothing, so it pushes the folder button, the separator and the hints checkbox to the right
+    /// nothing, so it pushes the folder button, the separator and the ignore-folder checkbox to the right
     /// edge.
     /// </summary>
     private Control BuildSettingsStrip()
@@ -276,37 +276,37 @@ public partial class AgentTasksView : UserControl
         grid.Children.Add(separator);
 
         // Reviewer picker.
-        var reviewerLabel = new TextBlock
+        var autoProfileLabel = new TextBlock
         {
             Classes = { "dim" },
             VerticalAlignment = VerticalAlignment.Center,
         };
-        Grid.SetColumn(reviewerLabel, 3);
-        BindTo(reviewerLabel, TextBlock.TextProperty, "Strings[Reviewer]");
-        grid.Children.Add(reviewerLabel);
+        Grid.SetColumn(autoProfileLabel, 3);
+        BindTo(autoProfileLabel, TextBlock.TextProperty, "Strings[Reviewer]");
+        grid.Children.Add(autoProfileLabel);
 
-        var reviewers = new ComboBox
+        var autoProfiles = new ComboBox
         {
             MinWidth = 160,
             VerticalAlignment = VerticalAlignment.Center,
-            ItemTemplate = new FuncDataTemplate<AgentProfile>((_, _) => BuildReviewerItem()),
+            ItemTemplate = new FuncDataTemplate<AgentProfile>((_, _) => BuildProfileTile()),
         };
-        Grid.SetColumn(reviewers, 4);
-        BindTo(reviewers, ItemsControl.ItemsSourceProperty, "Executors");
-        BindTo(reviewers, ComboBox.SelectedItemProperty, "AutoProfile");
-        grid.Children.Add(reviewers);
+        Grid.SetColumn(autoProfiles, 4);
+        BindTo(autoProfiles, ItemsControl.ItemsSourceProperty, "Executors");
+        BindTo(autoProfiles, ComboBox.SelectedItemProperty, "AutoProfile");
+        grid.Children.Add(autoProfiles);
 
-        var reviewerHint = new TextBlock
+        var autoProfileHint = new TextBlock
         {
             Classes = { "dim" },
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(8, 0, 0, 0),
         };
-        Grid.SetColumn(reviewerHint, 5);
-        BindTo(reviewerHint, TextBlock.TextProperty, "Strings[ReviewerHint]");
-        grid.Children.Add(reviewerHint);
+        Grid.SetColumn(autoProfileHint, 5);
+        BindTo(autoProfileHint, TextBlock.TextProperty, "Strings[ReviewerHint]");
+        grid.Children.Add(autoProfileHint);
 
-        // Column count stepper.
+        // Session count stepper.
         var decrease = new Button { Classes = { "ghost", "icon" } };
         BindTo(decrease, Button.CommandProperty, "FewerSessionsCommand");
         var minusIcon = new Path { Classes = { "icon" } };
@@ -314,14 +314,14 @@ public partial class AgentTasksView : UserControl
         decrease.Content = minusIcon;
 
         // MinWidth keeps the stepper from shifting when the count label changes width.
-        var columnCount = new TextBlock
+        var maxSessions = new TextBlock
         {
             MinWidth = 22,
             TextAlignment = TextAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
             FontWeight = FontWeight.SemiBold,
         };
-        BindTo(columnCount, TextBlock.TextProperty, "MaxSessions");
+        BindTo(maxSessions, TextBlock.TextProperty, "MaxSessions");
 
         var increase = new Button { Classes = { "ghost", "icon" } };
         BindTo(increase, Button.CommandProperty, "MoreSessionsCommand");
@@ -334,7 +334,7 @@ public partial class AgentTasksView : UserControl
             Orientation = Orientation.Horizontal,
             Spacing = 2,
             VerticalAlignment = VerticalAlignment.Center,
-            Children = { decrease, columnCount, increase },
+            Children = { decrease, maxSessions, increase },
         };
         Grid.SetColumn(stepper, 6);
         grid.Children.Add(stepper);
@@ -371,19 +371,19 @@ public partial class AgentTasksView : UserControl
         Grid.SetColumn(separator2, 9);
         grid.Children.Add(separator2);
 
-        var showHints = new CheckBox { VerticalAlignment = VerticalAlignment.Center };
-        Grid.SetColumn(showHints, 10);
-        BindTo(showHints, CheckBox.IsCheckedProperty, "IsIgnored");
-        BindTo(showHints, ContentControl.ContentProperty, "Strings[IgnoreFolder]");
-        BindTo(showHints, ToolTip.TipProperty, "Strings[ShowHintsTip]");
-        grid.Children.Add(showHints);
+        var ignoreFolder = new CheckBox { VerticalAlignment = VerticalAlignment.Center };
+        Grid.SetColumn(ignoreFolder, 10);
+        BindTo(ignoreFolder, CheckBox.IsCheckedProperty, "IsIgnored");
+        BindTo(ignoreFolder, ContentControl.ContentProperty, "Strings[IgnoreFolder]");
+        BindTo(ignoreFolder, ToolTip.TipProperty, "Strings[ShowHintsTip]");
+        grid.Children.Add(ignoreFolder);
 
         return strip;
     }
 
     /// <summary>
-    /// Inline editor for the tasks folder, shown while IsEditingPath is true; Browse fills
-    /// TasksPath, and Save or Cancel go through the view model.
+    /// Inline editor for the tasks folder, shown while IsFolderEditorOpen is true; Browse fills
+    /// MoveFolderText, and Save or Cancel go through the view model.
     /// </summary>
     private Control BuildPathEditor()
     {
@@ -421,10 +421,10 @@ public partial class AgentTasksView : UserControl
         pathRow.Children.Add(browse);
         body.Children.Add(pathRow);
 
-        var createFolder = new CheckBox();
-        BindTo(createFolder, CheckBox.IsCheckedProperty, "MoveFiles");
-        BindTo(createFolder, ContentControl.ContentProperty, "Strings[MoveFiles]");
-        body.Children.Add(createFolder);
+        var moveFiles = new CheckBox();
+        BindTo(moveFiles, CheckBox.IsCheckedProperty, "MoveFiles");
+        BindTo(moveFiles, ContentControl.ContentProperty, "Strings[MoveFiles]");
+        body.Children.Add(moveFiles);
 
         var save = new Button { Classes = { "primary" } };
         BindTo(save, Button.CommandProperty, "ApplyFolderCommand");
@@ -445,10 +445,10 @@ public partial class AgentTasksView : UserControl
     }
 
     /// <summary>
-    /// Warning shown when the configured folder is missing, with create, forget and dismiss
-    /// actions. The dismiss button reuses the Cancel text.
+    /// Confirmation shown before the tasks folder stops being tracked, with forget, delete and
+    /// dismiss actions. The dismiss button reuses the Cancel text.
     /// </summary>
-    private Control BuildMissingFolderWarning()
+    private Control BuildRemoveTrackingConfirmation()
     {
         var warning = new Border
         {
@@ -475,17 +475,17 @@ public partial class AgentTasksView : UserControl
         BindTo(message, TextBlock.TextProperty, "Strings[RemoveTrackingConfirm]");
         grid.Children.Add(message);
 
-        var create = new Button { Classes = { "outline" } };
-        Grid.SetColumn(create, 1);
-        BindTo(create, Button.CommandProperty, "ForgetTrackingCommand");
-        BindTo(create, ContentControl.ContentProperty, "Strings[ForgetTracking]");
-        grid.Children.Add(create);
-
-        var forget = new Button { Classes = { "outline", "danger" } };
-        Grid.SetColumn(forget, 2);
-        BindTo(forget, Button.CommandProperty, "DeleteTrackingCommand");
-        BindTo(forget, ContentControl.ContentProperty, "Strings[DeleteTracking]");
+        var forget = new Button { Classes = { "outline" } };
+        Grid.SetColumn(forget, 1);
+        BindTo(forget, Button.CommandProperty, "ForgetTrackingCommand");
+        BindTo(forget, ContentControl.ContentProperty, "Strings[ForgetTracking]");
         grid.Children.Add(forget);
+
+        var delete = new Button { Classes = { "outline", "danger" } };
+        Grid.SetColumn(delete, 2);
+        BindTo(delete, Button.CommandProperty, "DeleteTrackingCommand");
+        BindTo(delete, ContentControl.ContentProperty, "Strings[DeleteTracking]");
+        grid.Children.Add(delete);
 
         var dismiss = new Button { Classes = { "ghost" } };
         Grid.SetColumn(dismiss, 3);
@@ -497,7 +497,7 @@ public partial class AgentTasksView : UserControl
     }
 
     /// <summary>
-    /// New-task form shown while IsAddingTask is true; the title and body are bound to the view
+    /// New-task form shown while IsComposerOpen is true; the title and body are bound to the view
     /// model until it is created or cancelled.
     /// </summary>
     private Control BuildNewTaskCard()

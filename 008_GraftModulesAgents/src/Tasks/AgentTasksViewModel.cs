@@ -37,7 +37,7 @@ public sealed partial class AgentTasksViewModel : INotifyPropertyChanged, IDispo
     private bool _isComposerOpen;
     private bool _isRemoveConfirmOpen;
     private bool _autoRunning;
-    private string _folderText = "docs/tasks";
+    private string _newFolderText = "docs/tasks";
     private bool _ignoreFolder = true;
     private string _newTitle = string.Empty;
     private string _newDescription = string.Empty;
@@ -86,7 +86,7 @@ public sealed partial class AgentTasksViewModel : INotifyPropertyChanged, IDispo
         CancelRemoveTrackingCommand = new AgentCommand(() => IsRemoveConfirmOpen = false);
         ForgetTrackingCommand = new AgentCommand(() => RemoveTracking(deleteFiles: false));
         DeleteTrackingCommand = new AgentCommand(() => RemoveTracking(deleteFiles: true));
-        MoreSessionsCommand = new AgentCommand(() => MaxSessions++, () => MaxSessions < 8);
+        MoreSessionsCommand = new AgentCommand(() => MaxSessions++, () => MaxSessions < AgentAutoAssign.MaxSessionsLimit);
         FewerSessionsCommand = new AgentCommand(() => MaxSessions--, () => MaxSessions > 1);
 
         app.RepositoryChanged += (_, _) => Attach();
@@ -162,8 +162,8 @@ public sealed partial class AgentTasksViewModel : INotifyPropertyChanged, IDispo
     /// <summary>The tasks folder that setup creates, relative to the repository.</summary>
     public string NewFolderText
     {
-        get => _folderText;
-        set => Set(ref _folderText, value ?? string.Empty);
+        get => _newFolderText;
+        set => Set(ref _newFolderText, value ?? string.Empty);
     }
 
     public bool IsFolderEditorOpen
@@ -267,7 +267,7 @@ public sealed partial class AgentTasksViewModel : INotifyPropertyChanged, IDispo
         get => _auto.MaxSessions;
         set
         {
-            var clamped = Math.Clamp(value, 1, 8);
+            var clamped = Math.Clamp(value, 1, AgentAutoAssign.MaxSessionsLimit);
             if (clamped != _auto.MaxSessions)
             {
                 SaveAuto(_auto with { MaxSessions = clamped });
@@ -660,7 +660,7 @@ public sealed partial class AgentTasksViewModel : INotifyPropertyChanged, IDispo
         AgentTaskBoard? board = null;
         // Try turns IO and access errors into Message; a null board with Message still unset means
         // Create itself refused the folder.
-        Try(() => board = _folders.Create(repository, _folderText, _ignoreFolder, Texts.Get("Agents.Instructions")));
+        Try(() => board = _folders.Create(repository, _newFolderText, _ignoreFolder, Texts.Get("Agents.Instructions")));
         if (board is null)
         {
             // ??= keeps a more specific IO message set by Try.
