@@ -23,15 +23,15 @@ namespace Graft.Cli;
 internal sealed partial class CliRunner
 {
     /// <summary>
-    /// Exit codes are the tool's contract with scripts. RestoreFailed and NotWritable share 4, so a
-    /// script cannot tell a failed restore from an unwritable save by the code alone; the JSON
+    /// Exit codes are the tool's contract with scripts. NotDiffable and NotWritable share 4, so a
+    /// script cannot tell an asset that cannot be compared from an unwritable save by the code alone; the JSON
     /// "code" field carries the difference.
     /// </summary>
     private const int Success = 0;
     private const int GenericFailure = 1;
     private const int UsageError = 2;
     private const int RepositoryError = 3;
-    private const int RestoreFailed = 4;
+    private const int NotDiffable = 4;
     private const int NotWritable = 4;
     private const int Internal = 5;
     private const int HostingError = 6;
@@ -79,7 +79,7 @@ internal sealed partial class CliRunner
                 var accounts = services.Accounts.List();
                 WriteReport(
                     json,
-                    new AccountListReport(1, "account list",
+                    new AccountListReport(ReportSchema.Version, "account list",
                         [.. accounts.Select(ToDto)]),
                     static c => c.AccountListReport,
                     () =>
@@ -110,7 +110,7 @@ internal sealed partial class CliRunner
 
                 WriteReport(
                     json,
-                    new AccountReport(1, "account remove", ToDto(removed.Value)),
+                    new AccountReport(ReportSchema.Version, "account remove", ToDto(removed.Value)),
                     static c => c.AccountReport,
                     () => _output.WriteLine(Texts.Format(
                         "Cli.CliRunner.Account.25", removed.Value.Login,
@@ -127,7 +127,7 @@ internal sealed partial class CliRunner
                 var user = verified.Value;
                 WriteReport(
                     json,
-                    new AccountTestReport(1, "account test", request.AccountId!, true,
+                    new AccountTestReport(ReportSchema.Version, "account test", request.AccountId!, true,
                         user.Login, user.DisplayName),
                     static c => c.AccountTestReport,
                     () => _output.WriteLine(Texts.Format(
@@ -192,7 +192,7 @@ internal sealed partial class CliRunner
         var account = added.Value;
         WriteReport(
             json,
-            new AccountReport(1, "account add", ToDto(account)),
+            new AccountReport(ReportSchema.Version, "account add", ToDto(account)),
             static c => c.AccountReport,
             () => _output.WriteLine(Texts.Format(
                 "Cli.CliRunner.Account.28", account.Login, account.ServerUrl, account.Id)));
@@ -502,7 +502,7 @@ internal sealed partial class CliRunner
             case CliCommandKind.Version:
                 WriteReport(
                     command.Json,
-                    new VersionReport(1, "version", _version),
+                    new VersionReport(ReportSchema.Version, "version", _version),
                     static c => c.VersionReport,
                     () => _output.WriteLine("graft " + _version));
                 return Success;
@@ -650,7 +650,7 @@ internal sealed partial class CliRunner
         }
 
         var report = new CloneReport(
-            1, "clone", result.TargetDirectory, result.LfsAvailable,
+            ReportSchema.Version, "clone", result.TargetDirectory, result.LfsAvailable,
             (long)result.Elapsed.TotalMilliseconds);
 
         // A missing LFS warning goes to stderr, so the clone still succeeds and the JSON stays a
@@ -851,7 +851,7 @@ internal sealed partial class CliRunner
         ArgumentNullException.ThrowIfNull(report);
         if (report.Status != "ok" || report.Kind == "unmergeable")
         {
-            return RestoreFailed;
+            return NotDiffable;
         }
 
         return report.UnresolvedCount > 0 ? GenericFailure : Success;
@@ -1065,13 +1065,13 @@ internal sealed partial class CliRunner
         // A failed type means git could not be asked and exits 3; any other non-ok status exits 4.
         if (report.Status != "ok")
         {
-            return report.Type == "failed" ? RepositoryError : RestoreFailed;
+            return report.Type == "failed" ? RepositoryError : NotDiffable;
         }
 
         // A side that is not a package (read as unparsed) cannot be compared structurally.
         if (report.Asset?.Kind == "unparsed")
         {
-            return RestoreFailed;
+            return NotDiffable;
         }
 
         return report.HasDifferences ? GenericFailure : Success;
@@ -2122,14 +2122,14 @@ internal sealed partial class CliRunner
             : await session.SyncSubmodulesAsync(
                 feature.Recursive, feature.Operands, cancellationToken).ConfigureAwait(false);
 
-        var report2 = new Application.Reports.FeatureOperationReport(
-            1, "submodule " + feature.Action, Application.Reports.EnumNames.Of(result.Status),
+        var operationReport = new Application.Reports.FeatureOperationReport(
+            Application.Reports.ReportSchema.Version, "submodule " + feature.Action, Application.Reports.EnumNames.Of(result.Status),
             result.Message);
 
         // Text mode prints a failure on stdout as well, and stderr repeats it.
         WriteReport(
             command.Json,
-            report2,
+            operationReport,
             static c => c.FeatureOperationReport,
             () => _output.WriteLine(result.Succeeded
                 ? (feature.Action == "update" ? Texts.Get(

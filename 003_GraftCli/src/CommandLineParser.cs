@@ -30,8 +30,8 @@ internal static class CommandLineParser
         // Dispatch on the actual command word, not presence in args: flag values may take
         // any shape (a path equal to a command name, a '.', even a malformed option), and
         // routing on presence would swallow every generic failure into the git parser.
-        var findCommand = GitClientCommandParser.FindCommand(args);
-        if (findCommand != null && GitClientCommandParser.Commands.Contains(findCommand))
+        var commandWord = GitClientCommandParser.FindCommand(args);
+        if (commandWord != null && GitClientCommandParser.Commands.Contains(commandWord))
         {
             return GitClientCommandParser.Parse(args);
         }
@@ -264,11 +264,11 @@ internal static class CommandLineParser
 
         // Paths are compared with ordinal case-sensitive matching, so "A.asset" and "a.asset" can
         // each have their own side.
-        var seen = takes.GroupBy(t => t.Key, StringComparer.Ordinal).FirstOrDefault(g => g.Count() > 1);
-        if (seen is not null)
+        var duplicate = takes.GroupBy(t => t.Key, StringComparer.Ordinal).FirstOrDefault(g => g.Count() > 1);
+        if (duplicate is not null)
         {
             return fail(
-                Texts.Format("Cli.CommandLineParser.84", seen.Key));
+                Texts.Format("Cli.CommandLineParser.84", duplicate.Key));
         }
 
         return CliParseResult.Success(new CliCommand(CliCommandKind.Merge, json, all, repository, target, null, null, pretty, Takes: takes, Save: save));

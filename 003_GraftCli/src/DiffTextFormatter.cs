@@ -107,14 +107,14 @@ internal static class DiffTextFormatter
         int quietByEditorState = diff.Exports.Count(static e => e.Has(ChangeCategory.EditorState));
         // Exports with no analyzed change are counted or listed separately, since their change is
         // not explained by any category.
-        List<ExportDiff> quietly = diff.Exports.Where(static e => e.HasAnalyzedChanges == false).ToList();
+        List<ExportDiff> unanalyzed = diff.Exports.Where(static e => e.HasAnalyzedChanges == false).ToList();
 
         if (showAll == false)
         {
             // Without showAll, editor-state changes, recreated exports and unexplained exports collapse
             // into one total; an export with an editor-state change that is also unexplained counts in
             // both terms.
-            int quiet = quietByEditorState + diff.RecreatedExports.Count + quietly.Count;
+            int quiet = quietByEditorState + diff.RecreatedExports.Count + unanalyzed.Count;
 
             if (quiet > 0)
             {
@@ -140,12 +140,12 @@ internal static class DiffTextFormatter
             }
         }
 
-        if (quietly.Count > 0)
+        if (unanalyzed.Count > 0)
         {
             writer.WriteLine();
-            writer.WriteLine(Texts.FormatInvariant("Cli.DiffTextFormatter.106", quietly.Count));
+            writer.WriteLine(Texts.FormatInvariant("Cli.DiffTextFormatter.106", unanalyzed.Count));
 
-            foreach (ExportDiff export in quietly)
+            foreach (ExportDiff export in unanalyzed)
             {
                 writer.WriteLine($"  ? {export.Path}{ClassSuffix(export)}");
             }

@@ -18,13 +18,13 @@ internal static class LocksTextFormatter
             return;
         }
 
-        foreach (LockDto holder in report.Locks)
+        foreach (LockDto lockEntry in report.Locks)
         {
             // IsMine is compared to true, so both null and false leave the row unflagged.
-            string mine = holder.IsMine == true
+            string mine = lockEntry.IsMine == true
                 ? Texts.Get("Cli.LocksTextFormatter.187")
                 : string.Empty;
-            output.WriteLine($"{holder.Path}\t{holder.Owner}\t{holder.Id}{mine}");
+            output.WriteLine($"{lockEntry.Path}\t{lockEntry.Owner}\t{lockEntry.Id}{mine}");
         }
     }
 }

@@ -183,8 +183,7 @@ public sealed partial class AssetDiffService
 
 		// The count includes only present sides. An absent side adds 0, so an added asset counts
 		// its new bytes alone.
-		var sourceBytes = oldSide.Content.Length + newSide.Content.Length;
-		return sourceBytes;
+		return oldSide.Content.Length + newSide.Content.Length;
 	}
 
 	/// <returns>
@@ -253,17 +252,17 @@ public sealed partial class AssetDiffService
 		if (format is null)
 			return AssetMergeResult.Without(AssetDiffStatus.Unsupported, Texts.Get("App.AssetDiffService.7"));
 
-		var oldSide = baseRevision is null
+		var baseSide = baseRevision is null
 			? Side.Absent
 			: await ReadRevisionAsync(baseRevision, path, cancellationToken).ConfigureAwait(false);
-		var newSide = oursRevision is null
+		var ourSide = oursRevision is null
 			? Side.Absent
 			: await ReadRevisionAsync(oursRevision, path, cancellationToken).ConfigureAwait(false);
 		var theirSide = await ReadRevisionAsync(theirsRevision, path, cancellationToken).ConfigureAwait(false);
 
 		// The order base, ours, theirs is fixed. The merger takes parsed[0], parsed[1] and
 		// parsed[2] in that order.
-		var sides = new[] { oldSide, newSide, theirSide };
+		var sides = new[] { baseSide, ourSide, theirSide };
 		// The first side with a problem, in base, ours, theirs order, is the one reported.
 		var problem = sides.Select(s => s.Problem).FirstOrDefault(p => p is not null);
 		if (problem is not null)

@@ -192,10 +192,10 @@ public sealed partial class StandaloneFileService
             path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete,
             bufferSize: 81920, useAsync: true);
         // The limit is 512 MiB, 536870912 bytes; a 600 MiB file is reported as 600 against 512.
-        if (stream.Length > 512L * 1024 * 1024)
+        if (stream.Length > AssetDiffService.MaxAssetBytes)
         {
             return new FileRead(ReadOnlyMemory<byte>.Empty, IsAbsent: false,
-                Texts.Format("App.StandaloneFileService.59", stream.Length / (1024 * 1024), 512L));
+                Texts.Format("App.StandaloneFileService.59", stream.Length / (1024 * 1024), AssetDiffService.MaxAssetBytes / (1024 * 1024)));
         }
 
         // The length read earlier sizes the buffer, and ReadExactlyAsync throws if the file ends

@@ -27,7 +27,7 @@ public sealed class GitJournal : IDisposable
     private bool _disposed;
 
     public GitJournal(GitProcessRunner runner, string dataDirectory, ILoggerFactory loggerFactory)
-        : this(runner, dataDirectory, loggerFactory, 4L * 1024 * 1024, 5)
+        : this(runner, dataDirectory, loggerFactory, GitJournalFile.DefaultMaxBytes, GitJournalFile.DefaultRetainedFiles)
     {
     }
 

@@ -425,10 +425,8 @@ public sealed partial class ModuleHost
 	private static IReadOnlyList<ModuleFormatInfo> Describe(
 		IEnumerable<IFileFormat> formats)
 	{
-		var described = new List<ModuleFormatInfo>();
-		described.AddRange(formats.Select(f => new ModuleFormatInfo(
-					f.Id, f.DisplayName, f.Extensions)));
-		return [.. described];
+		return [.. formats.Select(f => new ModuleFormatInfo(
+					f.Id, f.DisplayName, f.Extensions))];
 	}
 
 	/// <summary>
@@ -519,7 +517,7 @@ public sealed partial class ModuleHost
 	/// failure is the returned problem, the module still gets a place in
 	/// the list, and the code is returned as <c>null</c>.
 	/// </summary>
-	private (ModuleInfo Info, IReadOnlyList<IFileFormat> Formats, string? Problem, IGraftModule? Assembly)
+	private (ModuleInfo Info, IReadOnlyList<IFileFormat> Formats, string? Problem, IGraftModule? Code)
 		LoadFolder(string folder, ParserOrigin origin)
 	{
 		string name = NameOf(folder);

@@ -157,11 +157,11 @@ public sealed record ModuleManifest(
         try
         {
             var full = Path.GetFullPath(relative, directory);
-            var escaped = Path.GetRelativePath(directory, full);
+            var fromFolder = Path.GetRelativePath(directory, full);
             // The folder itself (".") is refused as well as anything outside it. Resolving /m with
             // "a/../../x" gives /x, which is relative "../x" and so null. A rooted result means
             // another drive or root.
-            return escaped != "." && !escaped.StartsWith("..", StringComparison.Ordinal) && !Path.IsPathRooted(escaped)
+            return fromFolder != "." && !fromFolder.StartsWith("..", StringComparison.Ordinal) && !Path.IsPathRooted(fromFolder)
                 ? full
                 : null;
         }

@@ -37,11 +37,11 @@ public static class AssetChangeReport {
         text.Append(CultureInfo.InvariantCulture, $"### Assets: {modified.Count} changed").AppendLine();
 
         foreach ((GitCommitFile File, AssetDiffResult Result) Entry in modified) {
-            (GitCommitFile Commit, AssetDiffResult Diff) = Entry;
+            (GitCommitFile ChangedFile, AssetDiffResult Result) = Entry;
 
             // Entries in modified were filtered on a non-null Diff, so the forced access cannot be
             // null here.
-            AppendFile(text, Commit, Diff.Diff!);
+            AppendFile(text, ChangedFile, Result.Diff!);
         }
 
         if (quiet.Count > 0) {
@@ -55,9 +55,9 @@ public static class AssetChangeReport {
             _ = text.AppendLine().AppendLine("Not compared:");
 
             foreach ((GitCommitFile File, AssetDiffResult Result) Entry in unreadable) {
-                (GitCommitFile Commit, AssetDiffResult Diff) = Entry;
+                (GitCommitFile ChangedFile, AssetDiffResult Result) = Entry;
 
-                _ = text.Append(CultureInfo.InvariantCulture, $"- {Code(Commit.Path)}: {Diff.Message}").AppendLine();
+                _ = text.Append(CultureInfo.InvariantCulture, $"- {Code(ChangedFile.Path)}: {Result.Message}").AppendLine();
             }
         }
 
@@ -119,14 +119,14 @@ public static class AssetChangeReport {
                         });
                     }
 
-                    List<PinChange> ValueEdits = [.. Export.Pins.Where(
+                    List<PinChange> LinkEdits = [.. Export.Pins.Where(
                         (PinChange) => PinChange.Category is ChangeCategory.Content
                                        && PinChange.Part is PinChangeKind.Link)];
 
                     // Value-part pin edits are reported as link changes, all other pin parts as
                     // pin changes, each as one counted line rather than per pin.
-                    if (ValueEdits.Count > 0) {
-                        lines.Add($"- {Name}: links changed ({ValueEdits.Count})");
+                    if (LinkEdits.Count > 0) {
+                        lines.Add($"- {Name}: links changed ({LinkEdits.Count})");
                     }
 
                     int PinEdits = Export.Pins.Count(

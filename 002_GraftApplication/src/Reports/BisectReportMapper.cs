@@ -15,7 +15,7 @@ public static class BisectReportMapper {
         // Schema version and command are fixed; every subcommand shares this shape and differs in
         // action and status.
         return new BisectReport(
-            1,
+            ReportSchema.Version,
             "bisect",
             action,
             EnumNames.Of(result.Status),
@@ -29,7 +29,7 @@ public static class BisectReportMapper {
 
         // A status query runs no operation, so it always reports Succeeded with no message.
         return new BisectReport(
-            1,
+            ReportSchema.Version,
             "bisect",
             "status",
             EnumNames.Of(GitOperationStatus.Succeeded),

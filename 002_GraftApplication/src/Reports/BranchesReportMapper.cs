@@ -30,7 +30,7 @@ public static class BranchesReportMapper
         // Schema version 1 and the "branches" command name identify this report shape to consuming
         // tools.
         return new BranchesReport(
-            SchemaVersion: 1,
+            SchemaVersion: ReportSchema.Version,
             Command: "branches",
             Current: snapshot.CurrentBranch,
             Detached: snapshot.IsDetached,

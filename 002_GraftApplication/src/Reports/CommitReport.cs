@@ -4,7 +4,7 @@ namespace Graft.Application.Reports;
 /// Outcome of a finished commit (<c>graft.commit/v1</c>). Carries the new commit's <c>Oid</c>, whether the amend flag was
 /// set, and the committed message.
 /// </summary>
-/// <param name="SchemaVersion">Schema version (epic #1005); currently 1.</param>
+/// <param name="SchemaVersion">Schema version; currently 1.</param>
 /// <param name="Command">Command discriminator, e.g. <c>"commit"</c>.</param>
 /// <param name="Status">Outcome of the commit operation as a stable name.</param>
 /// <param name="Oid">New commit OID.</param>

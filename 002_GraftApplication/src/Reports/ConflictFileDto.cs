@@ -1,7 +1,7 @@
 namespace Graft.Application.Reports;
 
 /// <summary>
-/// One conflicted file in <c>graft.conflicts/v1</c> (schema is the epic #1005 DTO + versioning
+/// One conflicted file in <c>graft.conflicts/v1</c> (schema is the DTO + versioning
 /// contract). Mapped from <see cref="Graft.Core.Git.GitConflictEntry"/>, which carries the
 /// unmerged-entry rows read from the Git index.
 /// </summary>

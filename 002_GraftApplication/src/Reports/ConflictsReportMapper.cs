@@ -24,7 +24,7 @@ public static class ConflictsReportMapper
         ArgumentNullException.ThrowIfNull(isStructured);
         // Files keeps entry order, and isStructured runs once per entry on its path.
         return new ConflictsReport(
-            1,
+            ReportSchema.Version,
             "conflicts",
             repositoryRoot,
             HasConflicts: entries.Count > 0,

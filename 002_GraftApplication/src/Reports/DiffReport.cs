@@ -1,11 +1,11 @@
 namespace Graft.Application.Reports;
 
 /// <summary>
-/// Hunk-aware single-file text diff (<c>graft.diff/v1</c>, epic #1005). Top-level <c>hunks</c> (non-null only for a
+/// Hunk-aware single-file text diff (<c>graft.diff/v1</c>). Top-level <c>hunks</c> (non-null only for a
 /// text diff with changes) carry the changed range plus every context line so the GUI can render an expandable hunk and, via
 /// <c>oldLineNumber</c>/<c>newLineNumber</c>, address line ranges.
 /// </summary>
-/// <param name="SchemaVersion">Schema version (epic #1005); currently 1.</param>
+/// <param name="SchemaVersion">Schema version; currently 1.</param>
 /// <param name="Command">Command discriminator, e.g. <c>"diff"</c> or <c>"show"</c>.</param>
 /// <param name="Path">Posix path of the changed file relative to the repository root.</param>
 /// <param name="Type">Detected kind: <c>"asset"</c> for an asset diff, otherwise the view kind's stable name

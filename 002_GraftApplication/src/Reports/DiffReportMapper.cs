@@ -66,7 +66,7 @@ public static class DiffReportMapper
         };
         // The view's own message wins; only when it is null does an Asset view with an asset fall
         // back to the summary.
-        return new DiffReport(1, command, path, type, status, hasDifferences, view.Message ?? (view.Kind == FileDiffViewKind.Asset && asset is not null ? AssetDiffSummary.Describe(asset) : null), hasAssetDiff ? AssetDiffDtoMapper.Map(asset!.Diff!) : null, hunks);
+        return new DiffReport(ReportSchema.Version, command, path, type, status, hasDifferences, view.Message ?? (view.Kind == FileDiffViewKind.Asset && asset is not null ? AssetDiffSummary.Describe(asset) : null), hasAssetDiff ? AssetDiffDtoMapper.Map(asset!.Diff!) : null, hunks);
     }
 
     /// <summary>

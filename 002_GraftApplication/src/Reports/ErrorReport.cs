@@ -6,5 +6,5 @@ public sealed record ErrorReport(int SchemaVersion, ErrorDto Error)
     /// Every error report is stamped with schema version 1, whatever the code.
     /// </summary>
     public static ErrorReport Create(string code, int exitCode, string message) =>
-        new(SchemaVersion: 1, new ErrorDto(code, exitCode, message));
+        new(SchemaVersion: ReportSchema.Version, new ErrorDto(code, exitCode, message));
 }

@@ -19,7 +19,7 @@ public static class GitClientReportMapper
     {
         ArgumentNullException.ThrowIfNull(entries);
         // Every report here is stamped with schema version 1.
-        return new StashListReport(1, "stash", "list",
+        return new StashListReport(ReportSchema.Version, "stash", "list",
             entries.Select(Map).ToList());
     }
 
@@ -30,7 +30,7 @@ public static class GitClientReportMapper
         ArgumentNullException.ThrowIfNull(isStructured);
         // Map rejects a null entry, so this method needs no check of its own for it; isStructured
         // is called once per file path.
-        return new StashShowReport(1, "stash", "show", Map(entry),
+        return new StashShowReport(ReportSchema.Version, "stash", "show", Map(entry),
             files.Select(f => new StashFileDto(f.File.Path, f.File.OldPath, EnumNames.Of(f.File.Kind), f.IsUntracked,
                 isStructured(f.File.Path))).ToList());
     }
@@ -40,7 +40,7 @@ public static class GitClientReportMapper
     {
         ArgumentNullException.ThrowIfNull(tags);
         // An untagged date, as on a lightweight tag, maps to null instead of a formatted string.
-        return new TagListReport(1, "tag", "list",
+        return new TagListReport(ReportSchema.Version, "tag", "list",
             tags.Select(t => new TagDto(t.Name, t.IsAnnotated, t.TargetHash, t.Message, t.TaggerName,
                 t.TaggerDate is { } d ? ShowReportMapper.FormatDate(d) : null)).ToList());
     }
@@ -52,7 +52,7 @@ public static class GitClientReportMapper
         // Reflog dates are written in UTC with a literal Z and the invariant culture, so the text
         // does not follow the host's time zone or locale; other dates go through the shared
         // formatter.
-        return new ReflogReport(1, "reflog", reference,
+        return new ReflogReport(ReportSchema.Version, "reflog", reference,
             entries.Select(e => new ReflogEntryDto(e.Index, e.Selector, e.Hash, e.Message,
                 e.Date.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture))).ToList(), hasMore);
     }
@@ -61,7 +61,7 @@ public static class GitClientReportMapper
     public static BlameReport MapBlame(string path, string revision, GitBlameResult result)
     {
         ArgumentNullException.ThrowIfNull(result);
-        return new BlameReport(1, "blame", path, revision, result.Truncated,
+        return new BlameReport(ReportSchema.Version, "blame", path, revision, result.Truncated,
             result.Lines.Select(l => new BlameLineDto(l.LineNumber, l.Hash, l.OriginalLine, l.OriginalPath,
                 l.AuthorName, l.AuthorEmail, ShowReportMapper.FormatDate(l.AuthorDate), l.Summary, l.Content,
                 l.IsUncommitted)).ToList());
@@ -74,7 +74,7 @@ public static class GitClientReportMapper
         // The next-skip value is the caller's skip plus the commits on this page, so a caller at
         // skip 40 with a 20-commit page is told to ask next from 60; a page of zero commits
         // returns the same skip.
-        return new LogReport(1, "log",
+        return new LogReport(ReportSchema.Version, "log",
             page.Commits.Select(c => new CommitDto(c.Hash, c.Parents, c.AuthorName, c.AuthorEmail,
                 ShowReportMapper.FormatDate(c.AuthorDate), c.Subject, c.Message)).ToList(),
             page.HasMore, skip + page.Commits.Count);
@@ -86,7 +86,7 @@ public static class GitClientReportMapper
         ArgumentNullException.ThrowIfNull(result);
         // A successful mutation always reports "done" instead of its status name, and this
         // overload never carries conflicts or a new head.
-        return new OperationReport(1, command, action,
+        return new OperationReport(ReportSchema.Version, command, action,
             result.Succeeded ? "done" : EnumNames.Of(result.Status), result.Message, Array.Empty<string>(), null);
     }
 
@@ -94,7 +94,7 @@ public static class GitClientReportMapper
     public static OperationReport MapOperation(string command, string action, GitApplyResult result)
     {
         ArgumentNullException.ThrowIfNull(result);
-        return new OperationReport(1, command, action,
+        return new OperationReport(ReportSchema.Version, command, action,
             EnumNames.Of(result.Status), result.Message, result.Conflicts, result.NewHead);
     }
 
@@ -105,7 +105,7 @@ public static class GitClientReportMapper
         GitUndoPlan? plan = result.Plan;
         // The undo report always sets its fourth field to false here, and every plan field is null
         // when the result has no plan.
-        return new UndoReport(1, "undo", EnumNames.Of(result.Status), false,
+        return new UndoReport(ReportSchema.Version, "undo", EnumNames.Of(result.Status), false,
             result.Message, plan?.Branch, plan?.FromHash, plan?.ToHash, plan?.UndoneOperation,
             plan is null ? null : EnumNames.Of(plan.Mode));
     }

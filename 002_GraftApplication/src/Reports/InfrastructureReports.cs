@@ -14,7 +14,7 @@ public sealed record GitInstancesReport(int SchemaVersion, string Command, strin
 {
     /// <summary>Builds the report from discovery results.</summary>
     public static GitInstancesReport Create(IReadOnlyList<GitInstance> instances)
-        => new(1, "git-instances", GitRequirements.MinimumVersion.ToString(),
+        => new(ReportSchema.Version, "git-instances", GitRequirements.MinimumVersion.ToString(),
             [.. instances.Select(i => new GitInstanceDto(
                 i.Path, EnumNames.Of(i.Origin), i.Version?.ToString(),
                 EnumNames.Of(i.Installation.Status), i.MeetsMinimum, i.Installation.Message))]);

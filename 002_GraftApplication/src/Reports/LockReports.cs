@@ -21,7 +21,7 @@ public static class LocksReportMapper
         ArgumentNullException.ThrowIfNull(result);
         // Lock times pass through the show report's date format, and a missing time stays null.
         return new LocksReport(
-            SchemaVersion: 1,
+            SchemaVersion: ReportSchema.Version,
             Command: "locks",
             Status: EnumNames.Of(result.Status),
             OwnershipKnown: result.OwnershipKnown,

@@ -18,7 +18,7 @@ public static class MergeReportMapper
         if (merge is null)
         {
             return new MergeReport(
-                1,
+                ReportSchema.Version,
                 "merge",
                 path,
                 EnumNames.Of(result.Status),
@@ -38,7 +38,7 @@ public static class MergeReportMapper
         // Once a merge exists the status is "ok" even when it is unmergeable; the outcome is
         // carried by Kind.
         return new MergeReport(
-            1,
+            ReportSchema.Version,
             "merge",
             path,
             "ok",

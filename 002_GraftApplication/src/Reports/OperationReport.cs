@@ -52,7 +52,7 @@ public static class PartialReportMapper
         // Schema version 1 and command "hunks" are fixed here; consumers reading the output rely
         // on both.
         return new PatchSourceReport(
-            1,
+            ReportSchema.Version,
             "hunks",
             source.Path,
             source.IsStaged,
@@ -69,7 +69,7 @@ public static class PartialReportMapper
         ArgumentNullException.ThrowIfNull(command);
         ArgumentNullException.ThrowIfNull(result);
         return new FeatureOperationReport(
-            1,
+            ReportSchema.Version,
             command,
             EnumNames.Of(result.Status),
             result.Message,
@@ -85,7 +85,7 @@ public static class PartialReportMapper
         ArgumentNullException.ThrowIfNull(command);
         ArgumentNullException.ThrowIfNull(result);
         return new FeatureOperationReport(
-            1,
+            ReportSchema.Version,
             command,
             EnumNames.Of(result.Status),
             result.Message,

@@ -25,7 +25,7 @@ public static class RebaseReportMapper
     public static RebasePlanReport MapPlan(string upstream, string? onto, IReadOnlyList<GitRebaseCommit> commits)
     {
         ArgumentNullException.ThrowIfNull(upstream); ArgumentNullException.ThrowIfNull(commits);
-        return new RebasePlanReport(1, "rebase", upstream, onto,
+        return new RebasePlanReport(ReportSchema.Version, "rebase", upstream, onto,
             [.. commits.Select(c => new RebasePlanEntryDto(c.Oid, c.Subject, EnumNames.Of(GitRebaseAction.Pick), null))]);
     }
 
@@ -56,7 +56,7 @@ public static class RebaseReportMapper
     public static RebaseReport Map(string action, GitRebaseResult result)
     {
         ArgumentNullException.ThrowIfNull(action); ArgumentNullException.ThrowIfNull(result);
-        return new RebaseReport(1, "rebase", action,
+        return new RebaseReport(ReportSchema.Version, "rebase", action,
             EnumNames.Of(result.Outcome), result.Message, MapState(result.State));
     }
 
@@ -64,7 +64,7 @@ public static class RebaseReportMapper
     {
         ArgumentNullException.ThrowIfNull(state);
         // A status query has no action outcome, so both fields carry the fixed word status.
-        return new RebaseReport(1, "rebase", "status", "status", null, MapState(state));
+        return new RebaseReport(ReportSchema.Version, "rebase", "status", "status", null, MapState(state));
     }
 
     private static RebaseStateDto MapState(GitRebaseState state) =>

@@ -29,7 +29,7 @@ public static class ShowReportMapper
         // The date goes through FormatDate, so an author at +02:00 stays "…T10:00:00+02:00"
         // instead of being shifted to UTC.
         return new ShowReport(
-            1, "show",
+            ReportSchema.Version, "show",
             new CommitDto(
                 commit.Hash, commit.Parents, commit.AuthorName, commit.AuthorEmail,
                 FormatDate(commit.AuthorDate), commit.Subject, commit.Message),

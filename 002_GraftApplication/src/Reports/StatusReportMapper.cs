@@ -25,7 +25,7 @@ public static class StatusReportMapper
         // Clean is taken from the entry list rather than recomputed, so it is true exactly when
         // Files is empty.
         return new StatusReport(
-            1, "status", repositoryRoot,
+            ReportSchema.Version, "status", repositoryRoot,
             snapshot.Branch, snapshot.IsDetached, snapshot.Oid,
             snapshot.Upstream, snapshot.Ahead, snapshot.Behind,
             snapshot.Entries.IsEmpty,

@@ -3,13 +3,13 @@ using Graft.Core.Git.Submodules;
 namespace Graft.Application.Reports;
 
 /// <summary>
-///     Stable JSON envelope for the Phase-33 <c>submodule</c> parent.
+///     Stable JSON envelope for the <c>submodule</c> parent.
 ///     <c>Action</c> ∈ {<c>list</c>, <c>add</c>, <c>sync</c>, <c>update</c>}; the same envelope is
-///     reused by every subcommand and the per-row shape matches Phase-32's <c>GitSubmoduleInfo</c>
+///     reused by every subcommand and the per-row shape matches <c>GitSubmoduleInfo</c>
 ///     so <c>submodule list</c>, <c>submodule add</c>'s post-add scan, and the per-row entries in
 ///     <c>submodule update</c> all share one schema.
 /// </summary>
-/// <param name="SchemaVersion">Always <c>1</c> for this phase's envelope, co-versioned with the existing latest-only schemas.</param>
+/// <param name="SchemaVersion">Always <c>1</c>, co-versioned with the existing latest-only schemas.</param>
 /// <param name="Command">Always <c>"submodule"</c>.</param>
 /// <param name="Action">One of <c>"list"</c>, <c>"add"</c>, <c>"sync"</c>, <c>"update"</c>.</param>
 /// <param name="Submodules">Per-submodule rows, in the order of the source lookup.</param>
@@ -36,7 +36,6 @@ public static class SubmodulesReportMapper
 
         // Wire constants for the list envelope; add, sync and update callers must build their own
         // record with a different Action.
-        const int schemaVersion = 1;
         const string command = "submodule";
         const string action = "list";
 
@@ -55,6 +54,6 @@ public static class SubmodulesReportMapper
 
         // Exposes the list through a read-only wrapper so consumers of the report cannot add or
         // remove rows.
-        return new SubmodulesReport(schemaVersion, command, action, items.AsReadOnly());
+        return new SubmodulesReport(ReportSchema.Version, command, action, items.AsReadOnly());
     }
 }

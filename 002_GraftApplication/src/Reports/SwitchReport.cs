@@ -5,7 +5,7 @@ namespace Graft.Application.Reports;
 ///     (<c>switch --json --remote</c>) outcomes. The same record covers every <c>IsRemote</c>
 ///     status since the fields overlap.
 /// </summary>
-/// <param name="SchemaVersion">Always <c>1</c> for this phase's envelope, co-versioned with the existing latest-only schemas.</param>
+/// <param name="SchemaVersion">Always <c>1</c>, co-versioned with the existing latest-only schemas.</param>
 /// <param name="Command">Always <c>"switch"</c>.</param>
 /// <param name="Name">The local branch name (<c>IsRemote = false</c>) or fully-qualified remote ref (<c>"origin/feature"</c>, <c>IsRemote = true</c>).</param>
 /// <param name="IsRemote">Mirrors whether the handler was invoked for a remote branch (<c>--remote</c>).</param>

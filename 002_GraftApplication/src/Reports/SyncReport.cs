@@ -1,7 +1,7 @@
 namespace Graft.Application.Reports;
 
 /// <summary>
-///     Stable JSON envelope for <c>graft sync</c> per Roadmap.md Phase 36. Consumed by agents
+///     Stable JSON envelope for <c>graft sync</c>. Consumed by agents
 ///     and editor integrations to act on the round-trip outcome without scraping interactive
 ///     text.
 /// </summary>
@@ -14,7 +14,7 @@ namespace Graft.Application.Reports;
 ///     (clean tree, skip-dirty, conflict) leave both fields <c>null</c> so consumers can
 ///     distinguish "not measured" from "measured zero".
 /// </remarks>
-/// <param name="SchemaVersion">Always <c>1</c> for this phase's envelope, co-versioned with the existing latest-only schemas.</param>
+/// <param name="SchemaVersion">Always <c>1</c>, co-versioned with the existing latest-only schemas.</param>
 /// <param name="Command">Always <c>"sync"</c>.</param>
 /// <param name="Status">
 ///     Wire value: <c>"clean"</c>, <c>"pushed"</c>, <c>"skipped"</c>, <c>"conflicts"</c>, or

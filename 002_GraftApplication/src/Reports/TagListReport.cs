@@ -3,14 +3,14 @@ namespace Graft.Application.Reports;
 /// <summary>
 ///     Stable JSON envelope for <c>graft tag --json</c>. Lives next to the rest of the per-command
 ///     reports under <c>Graft.Application.Reports</c>, follows the <see cref="BranchListReport" />
-///     pattern from Phase 25, and the <see cref="TagDto" /> entries are sorted by <c>Name</c>
+///     pattern, and the <see cref="TagDto" /> entries are sorted by <c>Name</c>
 ///     case-sensitive ordinal asc to match the underlying <c>IGitTagStore.ListAsync</c> ordering.
 /// </summary>
-/// <param name="SchemaVersion">Always <c>1</c> for this phase's envelope, co-versioned with the existing latest-only schemas.</param>
+/// <param name="SchemaVersion">Always <c>1</c>, co-versioned with the existing latest-only schemas.</param>
 /// <param name="Command">Always <c>"tag"</c>.</param>
 /// <param name="Action">
 ///     One of <c>"list"</c>, <c>"create"</c>, <c>"show"</c>, <c>"delete"</c> — voice-natural
-///     action wire names per Roadmap.md Phase 28's "voice-natural action names" decision.
+///     action wire names.
 /// </param>
 /// <param name="Tags">Per-tag rows, sorted by <c>Name</c> case-sensitive ordinal asc.</param>
 public sealed record TagListReport(

@@ -14,20 +14,20 @@ public static class WriteReportMapper
     {
         ArgumentNullException.ThrowIfNull(result);
         var committed = result.Status == GitCommitStatus.Committed;
-        return new CommitReport(1, "commit", committed ? "committed" : EnumNames.Of(result.Status),
+        return new CommitReport(ReportSchema.Version, "commit", committed ? "committed" : EnumNames.Of(result.Status),
             committed ? result.Oid : null, amended, message);
     }
 
     public static BranchReport MapBranch(string action, string name, string? startPoint, GitOperationResult result)
     {
         ArgumentNullException.ThrowIfNull(result);
-        return new BranchReport(1, "branch", action, name, startPoint, StatusOf(result), result.Message);
+        return new BranchReport(ReportSchema.Version, "branch", action, name, startPoint, StatusOf(result), result.Message);
     }
 
     public static SwitchReport MapSwitch(string name, bool isRemote, GitOperationResult result)
     {
         ArgumentNullException.ThrowIfNull(result);
-        return new SwitchReport(1, "switch", name, isRemote, StatusOf(result), result.Message);
+        return new SwitchReport(ReportSchema.Version, "switch", name, isRemote, StatusOf(result), result.Message);
     }
 
     public static SyncReport MapSync(string command, GitOperationResult result, StatusSnapshot? snapshot)
@@ -36,7 +36,7 @@ public static class WriteReportMapper
         // Branch, upstream and ahead/behind counts are filled only when the operation succeeded
         // and a snapshot exists; otherwise all four are null.
         var ok = result.Succeeded && snapshot != null;
-        return new SyncReport(1, command, StatusOf(result),
+        return new SyncReport(ReportSchema.Version, command, StatusOf(result),
             ok ? snapshot!.Branch : null, ok ? snapshot!.Upstream : null,
             ok ? snapshot!.Ahead : null, ok ? snapshot!.Behind : null, result.Message);
     }

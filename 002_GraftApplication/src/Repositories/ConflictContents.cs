@@ -7,7 +7,7 @@ namespace Graft.Application.Repositories;
 /// The three resolved sides of a conflicted repo file — ancestor, ours,
 /// theirs — each materialised verbatim if it exists. A missing side is
 /// <see cref="ConflictSideContent.None"/>, not an error: applied delete /
-/// modify on either side is a real cell shape [#5].
+/// modify on either side is a real cell shape.
 /// </summary>
 public sealed record ConflictContents(
     GitConflictEntry Entry,
@@ -19,7 +19,7 @@ public sealed record ConflictContents(
 /// The base→ours and base→theirs diffs for a conflicted file whose format has
 /// a comparer, so the resolver has something to compare against beyond the raw
 /// conflict. Null when the format does not; then the three contents are all
-/// there is [#135, #32].
+/// there is.
 /// </summary>
 public sealed record ConflictDiffView(
     GitConflictEntry Entry,

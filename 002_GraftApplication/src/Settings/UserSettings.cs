@@ -332,7 +332,7 @@ public sealed record UserSettings
 
         // A stale or null selection is pinned to the first workspace's ID. For example,
         // ActiveWorkspace "x" with workspaces ["main"] gives "main".
-        var active2 = workspaces.Any(w => w.Id == ActiveWorkspace)
+        var activeWorkspace = workspaces.Any(w => w.Id == ActiveWorkspace)
             ? ActiveWorkspace
             : workspaces[0].Id;
         // Returns a copy. This instance is unchanged, so calling this again on the result changes
@@ -340,7 +340,7 @@ public sealed record UserSettings
         return this with
         {
             Workspaces = workspaces,
-            ActiveWorkspace = active2,
+            ActiveWorkspace = activeWorkspace,
         };
     }
 

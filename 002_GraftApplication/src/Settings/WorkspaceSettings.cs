@@ -14,7 +14,7 @@ public sealed record WorkspaceSettings
     /// The permanent project with no filter — which, to the user, is exactly what
     /// a project on its own is. Hence "main": it is not a fixed set of projects,
     /// it is just the one that cannot be removed. It was the migration's
-    /// prepopulated workspace [#125] and is now the workspace every install has.
+    /// prepopulated workspace and is now the workspace every install has.
     /// The spelling stays so a stored file naming it still means the same thing.
     /// </summary>
     public const string MainId = "main";

@@ -21,7 +21,7 @@ internal static class FormatMapper
                 .Select(c => new CustomVersion(c.Key, c.Version))
                 .ToEquatableArray(),
             SavedByEngineVersion = new EngineVersion(
-                (int)version.Major, (int)version.Minor, (int)version.Patch,
+                version.Major, version.Minor, version.Patch,
                 version.Changelist, version.Branch?.Value ?? string.Empty),
             UsesUnversionedProperties = asset.HasUnversionedProperties,
         };

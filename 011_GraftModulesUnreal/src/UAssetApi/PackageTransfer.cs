@@ -173,12 +173,12 @@ internal sealed class PackageTransfer
                 continue;
             }
 
-            var theirsIndex = theirList?.Find(p => KeyOf(p) == key);
+            var theirProperty = theirList?.Find(p => KeyOf(p) == key);
             // When the chosen value is the other package's own, take that very
             // property.
-            if (theirsIndex is not null && Equals(stock.GetValueOrDefault(key), newValue))
+            if (theirProperty is not null && Equals(stock.GetValueOrDefault(key), newValue))
             {
-                var copy = Copy(theirsIndex);
+                var copy = Copy(theirProperty);
                 if (index >= 0)
                 {
                     ourList[index] = copy;
@@ -195,7 +195,7 @@ internal sealed class PackageTransfer
             if (index >= 0
                 && ourList[index] is StructPropertyData mineStruct
                 && mineStruct.Value is { } mineFields
-                && theirsIndex is StructPropertyData theirsStruct
+                && theirProperty is StructPropertyData theirsStruct
                 && theirsStruct.Value is { } theirsFields
                 && ourValue is StructValue ourStruct
                 && newValue is StructValue merging

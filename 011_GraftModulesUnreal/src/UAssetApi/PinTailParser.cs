@@ -184,7 +184,7 @@ internal ref struct PinTailParser
             ReadBool();
         }
 
-        var reference = ReadBool();
+        var isReference = ReadBool();
         var isConst = ReadBool();
         var memberParent = ReadInt32();
         var memberName = ReadName();
@@ -193,16 +193,16 @@ internal ref struct PinTailParser
         var uObjectWrapper = ReadBool();
         ReadBool(); // bSerializeAsSinglePrecisionFloat
         return new RawPinType(category, subCategory, subCategoryObject, container, valueCategory, valueSubCategory,
-            valueSubCategoryObject, reference, weakPointer, memberParent, memberName, memberGuid, isConst, uObjectWrapper);
+            valueSubCategoryObject, isReference, weakPointer, memberParent, memberName, memberGuid, isConst, uObjectWrapper);
     }
 
     (int Node, Guid Pin)? ReadPinRef()
     {
-        var node = ReadInt32();
+        var nullFlag = ReadInt32();
         // The leading int32 is a null flag: 1 means no pin follows, 0 means a node index and GUID
         // follow.
-        if (node == 1 /* nullptr node */) return null;
-        if (node != 0) throw new FormatException("Pin reference null flag is not 0 or 1.");
+        if (nullFlag == 1 /* nullptr node */) return null;
+        if (nullFlag != 0) throw new FormatException("Pin reference null flag is not 0 or 1.");
         return (ReadInt32(), ReadGuid());
     }
 
