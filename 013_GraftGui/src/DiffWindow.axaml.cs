@@ -6,7 +6,7 @@ public sealed partial class DiffWindow : Window
 {
     public DiffWindow()
     {
-        // Loads the markup; compiled bindings expect a DiffViewModel as DataContext.
+        // Loads the markup; compiled bindings expect a DiffWindowViewModel as DataContext.
         InitializeComponent();
     }
 }

@@ -75,17 +75,17 @@ internal static partial class Program
         // One window per executable and data folder: a second start brings
         // the running one forward instead, unless --new-instance (or
         // GRAFT_NEW_INSTANCE) asks for another.
-        var brings = command.Mode == LaunchMode.Main && SingleInstance.IsWanted(command.NewInstance);
+        var singleInstance = command.Mode == LaunchMode.Main && SingleInstance.IsWanted(command.NewInstance);
         // Only the main mode takes the lock. A diff window never takes it and is never redirected,
         // so it can open beside a running main window.
-        var instance = brings
+        var instance = singleInstance
             ? SingleInstance.TryAcquire(Environment.ProcessPath ?? AppContext.BaseDirectory, logging.DataDirectory)
             : null;
 
         try
         {
             // Another instance already owns this executable and data folder.
-            if (brings && instance is null)
+            if (singleInstance && instance is null)
             {
                 // Exit code 0: handing over to the running window counts as a normal start, not an
                 // error.
@@ -158,34 +158,34 @@ internal static partial class Program
         Console.Error.WriteLine();
         Console.Error.WriteLine(HelpText);
         // Exit code 2 marks wrong arguments, matching the codes listed in the help text.
-        return 2;
+        return LaunchCommand.UsageExitCode;
     }
 
     internal static AppStartup CreateMainStartup(ServiceProvider provider)
     {
-        var shell = provider.GetRequiredService<MainWindowViewModel>();
+        var main = provider.GetRequiredService<MainWindowViewModel>();
         // A null saved scale means "never set" and falls back to 1.0, the unscaled size.
-        shell.UiScale = provider.GetRequiredService<UserSettingsStore>().Load().UiScale ?? 1.0;
-        var viewModel = provider.GetRequiredService<ShellViewModel>();
+        main.UiScale = provider.GetRequiredService<UserSettingsStore>().Load().UiScale ?? 1.0;
+        var shell = provider.GetRequiredService<ShellViewModel>();
         var journal = provider.GetRequiredService<GitJournal>();
 
         // Not awaited, so the main window does not wait on a git process. The status bar is
         // updated whenever the report arrives.
-        ShowGitVersionAsync(provider.GetRequiredService<GitInstallationChecker>(), viewModel);
+        ShowGitVersionAsync(provider.GetRequiredService<GitInstallationChecker>(), shell);
 
         // A downloaded release is applied after exit, so the restart it asks for ends the program.
-        if (shell.Updates is { } updates)
-            updates.RestartRequested += (_, _) => viewModel.ExitCommand.Execute(null);
+        if (main.Updates is { } updates)
+            updates.RestartRequested += (_, _) => shell.ExitCommand.Execute(null);
 
         return new AppStartup(
             new MainWindow(
-                viewModel,
+                shell,
                 () => new SettingsWindow
                 {
                     DataContext = new SettingsViewModel(
                         provider.GetRequiredService<UserSettingsStore>(),
                         provider.GetRequiredService<ThemesViewModel>(),
-                        shell,
+                        main,
                         new GitInstanceDiscovery(provider.GetRequiredService<ILoggerFactory>()),
                         provider.GetRequiredService<GitProcessRunner>().GitExecutablePath)
                     {
@@ -207,21 +207,21 @@ internal static partial class Program
                         provider.GetRequiredService<IUiDispatcher>())
                 })
             {
-                DataContext = shell,
+                DataContext = main,
 
                 // The tray entry leaves the process running, so the close button
                 // has to move it too rather than destroy the shell.
                 ClosesToTray = () => provider.GetRequiredService<UserSettingsStore>().Load().ClosesToTray
             },
-            shell.ReportError,
+            main.ReportError,
             async () =>
             {
-                await shell.InitializeAsync();
+                await main.InitializeAsync();
                 // Automatic update checks start once the window is up; each runs only while the
                 // settings' AutoCheck is on.
-                shell.Updates?.StartAutomaticChecks(TimeProvider.System, action => Avalonia.Threading.Dispatcher.UIThread.Post(action));
+                main.Updates?.StartAutomaticChecks(TimeProvider.System, action => Avalonia.Threading.Dispatcher.UIThread.Post(action));
             },
-            shell.CloseForExit);
+            main.CloseForExit);
     }
 
     internal static AppStartup CreateDiffStartup(ServiceProvider provider, DiffLaunchRequest request)
@@ -281,9 +281,9 @@ internal static partial class Program
 
     internal static void ConfigureServices(IServiceCollection services, GraftLoggingSetup logging)
     {
-        services.AddSingleton(_ => new UserSettingsStore(
+        services.AddSingleton(sp => new UserSettingsStore(
             logging.DataDirectory,
-            _.GetRequiredService<ILogger<UserSettingsStore>>()));
+            sp.GetRequiredService<ILogger<UserSettingsStore>>()));
 
         services.AddSingleton(sp =>
         {
@@ -638,15 +638,14 @@ internal static partial class Program
     /// </summary>
     private static RepositoryIdentityViewModel CreateIdentity(IServiceProvider services)
     {
-        var hosting = services.GetRequiredService<RepositoryHosting>();
-        var context = new RepositoryIdentityViewModel(hosting);
-        context.Saved += (_, _) =>
+        var identity = new RepositoryIdentityViewModel(services.GetRequiredService<RepositoryHosting>());
+        identity.Saved += (_, _) =>
         {
             services.GetRequiredService<PullRequestsViewModel>().RefreshAsync();
             services.GetRequiredService<PipelinesViewModel>().RefreshAsync();
         };
 
-        return context;
+        return identity;
     }
 
     // Plain strings on purpose: this runs before any logging setup, on a

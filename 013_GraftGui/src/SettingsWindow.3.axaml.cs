@@ -12,9 +12,9 @@ namespace Graft.Gui;
 
 public sealed partial class SettingsWindow : Window
 {
-    private partial class XamlClosure_5
+    private partial class RowBuilders
     {
-        public static object Build_6(IServiceProvider serviceProvider)
+        public static object BuildAccountCard(IServiceProvider serviceProvider)
         {
             var card = new FrameBorder
             {
@@ -51,7 +51,7 @@ public sealed partial class SettingsWindow : Window
             // colour stays paired with it.
             initials.Bind(TextBlock.ForegroundProperty, initials.GetResourceObservable("Brush.Accent"));
             // Binding paths resolve against the inherited DataContext. nameof only keeps the path
-            // text in step with the SettingsWindow member names.
+            // text in step with the AccountItem member names.
             initials.Bind(TextBlock.TextProperty, new Binding(nameof(AccountItem.Initial)));
             avatar.Child = initials;
 
@@ -71,28 +71,28 @@ public sealed partial class SettingsWindow : Window
             };
             details.Children.Add(header);
 
-            var displayName = new TextBlock
+            var login = new TextBlock
             {
                 FontWeight = FontWeight.SemiBold
             };
-            displayName.Bind(TextBlock.TextProperty, new Binding(nameof(AccountItem.Login)));
-            header.Children.Add(displayName);
+            login.Bind(TextBlock.TextProperty, new Binding(nameof(AccountItem.Login)));
+            header.Children.Add(login);
 
-            var modeChip = new Border();
-            modeChip.Classes.Add("chip");
-            header.Children.Add(modeChip);
+            var hostChip = new Border();
+            hostChip.Classes.Add("chip");
+            header.Children.Add(hostChip);
 
-            var modeLabel = new TextBlock();
-            modeLabel.Bind(TextBlock.TextProperty, new Binding(nameof(AccountItem.Host)));
-            modeChip.Child = modeLabel;
+            var hostLabel = new TextBlock();
+            hostLabel.Bind(TextBlock.TextProperty, new Binding(nameof(AccountItem.Host)));
+            hostChip.Child = hostLabel;
 
-            var identity = new TextBlock
+            var detailsText = new TextBlock
             {
                 FontSize = 12
             };
-            identity.Classes.Add("dim");
-            identity.Bind(TextBlock.TextProperty, new Binding(nameof(AccountItem.Details)));
-            details.Children.Add(identity);
+            detailsText.Classes.Add("dim");
+            detailsText.Bind(TextBlock.TextProperty, new Binding(nameof(AccountItem.Details)));
+            details.Children.Add(detailsText);
 
             var signOut = new Button
             {
@@ -110,33 +110,33 @@ public sealed partial class SettingsWindow : Window
             return card;
         }
 
-        public static object Build_7(IServiceProvider serviceProvider)
+        public static object BuildGitInstanceRow(IServiceProvider serviceProvider)
         {
             var grid = new Grid
             {
                 ColumnDefinitions = new ColumnDefinitions("*,Auto,Auto")
             };
 
-            var account = new TextBlock
+            var path = new TextBlock
             {
                 FontSize = 12,
                 VerticalAlignment = VerticalAlignment.Center,
                 TextTrimming = TextTrimming.PrefixCharacterEllipsis
             };
-            account.Bind(TextBlock.FontFamilyProperty, account.GetResourceObservable("Font.Mono"));
-            account.Bind(TextBlock.TextProperty, new Binding(nameof(GitInstanceItem.Path)));
-            account.Bind(ToolTip.TipProperty, new Binding(nameof(GitInstanceItem.Path)));
-            grid.Children.Add(account);
+            path.Bind(TextBlock.FontFamilyProperty, path.GetResourceObservable("Font.Mono"));
+            path.Bind(TextBlock.TextProperty, new Binding(nameof(GitInstanceItem.Path)));
+            path.Bind(ToolTip.TipProperty, new Binding(nameof(GitInstanceItem.Path)));
+            grid.Children.Add(path);
 
-            var capabilities = new TextBlock
+            var version = new TextBlock
             {
                 Margin = new Thickness(12, 0, 12, 0),
                 VerticalAlignment = VerticalAlignment.Center
             };
-            capabilities.Classes.Add("dim");
-            Grid.SetColumn(capabilities, 1);
-            capabilities.Bind(TextBlock.TextProperty, new Binding(nameof(GitInstanceItem.Version)));
-            grid.Children.Add(capabilities);
+            version.Classes.Add("dim");
+            Grid.SetColumn(version, 1);
+            version.Bind(TextBlock.TextProperty, new Binding(nameof(GitInstanceItem.Version)));
+            grid.Children.Add(version);
 
             var gitTooOld = new TextBlock
             {
@@ -148,7 +148,7 @@ public sealed partial class SettingsWindow : Window
             ApplyLocalized(gitTooOld, TextBlock.TextProperty,
                 new T("Settings.GitTooOld").ProvideValue(serviceProvider));
             // The "!" prefix negates the bound value, so this warning shows only while
-            // GitVersionSufficient is false.
+            // IsSupported is false.
             gitTooOld.Bind(Visual.IsVisibleProperty, new Binding("!" + nameof(GitInstanceItem.IsSupported)));
             grid.Children.Add(gitTooOld);
 

@@ -29,22 +29,22 @@ public sealed partial class SettingsWindow : Window
         // Only IconButtons already in the visual tree when the constructor runs are hooked;
         // buttons created later, such as those in rows from BuildParserRow, get no tooltip sync
         // from here.
-        foreach (var ib in this.GetVisualDescendants().OfType<IconButton>())
+        foreach (var button in this.GetVisualDescendants().OfType<IconButton>())
         {
             // A local function per button, so each button holds its own handler; it reads the
             // sender instead of the captured variable.
-            void sink(object? s, AvaloniaPropertyChangedEventArgs e)
+            void SyncTipWithName(object? sender, AvaloniaPropertyChangedEventArgs e)
             {
                 if (e.Property == AutomationProperties.NameProperty
-                    && s is IconButton i)
-                    ToolTip.SetTip(i, AutomationProperties.GetName(i));
+                    && sender is IconButton source)
+                    ToolTip.SetTip(source, AutomationProperties.GetName(source));
             }
-            ib.PropertyChanged += sink;
+            button.PropertyChanged += SyncTipWithName;
 
             // Seeds the tooltip once, because PropertyChanged fires only on later changes to the
             // name. A button with no name keeps whatever tip it had.
-            if (AutomationProperties.GetName(ib) is { } name)
-                ToolTip.SetTip(ib, name);
+            if (AutomationProperties.GetName(button) is { } name)
+                ToolTip.SetTip(button, name);
         }
     }
 

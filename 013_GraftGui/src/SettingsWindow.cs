@@ -13,13 +13,13 @@ namespace Graft.Gui;
 
 public sealed partial class SettingsWindow : Window
 {
-    private partial class XamlClosure_5
+    private partial class RowBuilders
     {
         /// <summary>
         /// Builds one module row whose bindings read from the row's data context; the service
         /// provider is used for localized strings and the icon resource.
         /// </summary>
-        public static object Build_10(IServiceProvider serviceProvider)
+        public static object BuildModuleRow(IServiceProvider serviceProvider)
         {
             var row = new Border();
             row.Classes.Add("parserrow");

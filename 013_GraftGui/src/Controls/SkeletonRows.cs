@@ -71,10 +71,10 @@ public class SkeletonRows : UserControl
 
         for (int i = 0; i < ItemCount; i++)
         {
-            // These bars and col are built on every pass but only the flat branch uses them.
-            var bar0 = new Border { Classes = { "skel" }, Height = 11, Width = 180 };
-            var bar1 = new Border { Classes = { "skel" }, Height = 9, Width = 300 };
-            var col = new StackPanel { Spacing = 8, Children = { bar0, bar1 } };
+            // These bars and lines are built on every pass but only the flat branch uses them.
+            var titleBar = new Border { Classes = { "skel" }, Height = 11, Width = 180 };
+            var detailBar = new Border { Classes = { "skel" }, Height = 9, Width = 300 };
+            var lines = new StackPanel { Spacing = 8, Children = { titleBar, detailBar } };
 
             if (card)
             {
@@ -105,7 +105,7 @@ public class SkeletonRows : UserControl
                     Children =
                     {
                         new Border { Classes = { "skel" }, Width = 44, Height = 44 },
-                        col,
+                        lines,
                     },
                 });
             }

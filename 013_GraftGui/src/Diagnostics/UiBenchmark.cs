@@ -43,7 +43,7 @@ internal sealed class UiBenchmark
         Shot("start");
 
         // Nothing on the UI thread is ever late: no busy-waiting, no synchronous
-        // git, no file watcher waking the window (BENCH.md).
+        // git, no file watcher waking the window.
         List<string> pauses = [];
         List<double> settle = await WatchUiThreadAsync(TimeSpan.FromSeconds(6), pauses);
 
@@ -79,8 +79,8 @@ internal sealed class UiBenchmark
         }
         _json.Append("},");
 
-        Frames("scrollChanges", await ScrollSectionAsync(0));
-        Frames("scrollHistory", await ScrollSectionAsync(1));
+        Frames("scrollChanges", await ScrollSectionAsync(ShellViewModel.ChangesIndex));
+        Frames("scrollHistory", await ScrollSectionAsync(ShellViewModel.HistoryIndex));
 
         await ShootHistoryAsync();
 
@@ -171,10 +171,10 @@ internal sealed class UiBenchmark
         if (index < 0)
             return "no agents section";
 
-        // Module sections follow the seven built-in names, so a module's index in ModuleSections
-        // is offset by 7; adding a built-in section means changing this and _sectionNames
-        // together.
-        await SwitchSectionAsync(7 + index);
+        // Module sections follow the built-in names, so a module's index in ModuleSections
+        // is offset by BuiltInSectionCount; adding a built-in section means changing it and
+        // _sectionNames together.
+        await SwitchSectionAsync(ShellViewModel.BuiltInSectionCount + index);
         AgentsViewModel? agents = _window.GetVisualDescendants().OfType<AgentsView>().FirstOrDefault()?.DataContext as AgentsViewModel;
         if (agents is null)
             return "the section has no view";
@@ -459,12 +459,12 @@ internal sealed class UiBenchmark
             Shot(names[i].Replace('/', '-'));
         }
 
-        await SwitchSectionAsync(0);
+        await SwitchSectionAsync(ShellViewModel.ChangesIndex);
         Shot("changes");
 
         await SelectAndShootAsync("tree", 1, "changes-selected");  // opens the diff
 
-        await SwitchSectionAsync(1);
+        await SwitchSectionAsync(ShellViewModel.HistoryIndex);
         Shot("history");
         await SelectAndShootAsync("commits", 2, "history-selected");  // loads the diff
 
@@ -509,8 +509,7 @@ internal sealed class UiBenchmark
         // The About page.
         if (settings.DataContext is SettingsViewModel panel)
         {
-            // 8 is the About page's index in the settings sections.
-            panel.SectionIndex = 8;
+            panel.SectionIndex = SettingsViewModel.AboutSection;
             await Task.Delay(600);
             Shot("settings-about", settings);
         }

@@ -15,7 +15,7 @@ public sealed class GraftApp : IGraftApp
     /// <summary>
     /// Assigned by the shell once the repository service exists, since the host
     /// is built before the services that can back it - see
-    /// <see cref="App.ConfigureServices"/>.
+    /// <see cref="Program.ConfigureServices"/>.
     /// </summary>
     public IGraftHosting? Hosting { get; set; }
 

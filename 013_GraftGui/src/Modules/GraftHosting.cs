@@ -98,9 +98,9 @@ public sealed class GraftHosting : IGraftHosting
         // The checks are a second call; if they are unavailable the status
         // still says how the pull request itself got on, which is the part that
         // decides what there is to do next.
-        HostingResult<ChecksSummary> checked_ = await connection.Provider.GetChecksAsync(connection.Token, connection.Remote, info, cancellationToken);
+        HostingResult<ChecksSummary> checksResult = await connection.Provider.GetChecksAsync(connection.Token, connection.Remote, info, cancellationToken);
         // A failed checks call counts as ChecksSummary.None instead of failing the whole status.
-        ChecksSummary checks = checked_.IsSuccess && checked_.Value is { } summary ? summary : ChecksSummary.None;
+        ChecksSummary checks = checksResult.IsSuccess && checksResult.Value is { } summary ? summary : ChecksSummary.None;
 
         // Every state other than Merged or Closed is shown as Open.
         PullRequestPhase phase = info.State switch

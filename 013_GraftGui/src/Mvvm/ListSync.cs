@@ -66,7 +66,7 @@ public static class ListSync
         // After the removals the list holds only wanted items; owned tells an item that has to be
         // moved apart from one that has to be inserted.
         HashSet<T> owned = new(target);
-        int written = 0;
+        int moves = 0;
 
         for (int index = 0; index < wanted.Count; index++)
         {
@@ -89,7 +89,7 @@ public static class ListSync
 
             // Moves are counted separately because the first threshold check only saw removals and
             // inserts; a heavy reorder still falls back to a Reset.
-            if (++written > BulkThreshold)
+            if (++moves > BulkThreshold)
             {
                 target.ReplaceAll(wanted);
                 return;

@@ -1,7 +1,7 @@
 namespace Graft.Gui.Updates;
 
 /// <summary>Velopack-shaped update seam — the GUI talks to this, never to Velopack directly.
-/// <see cref="VelopackAppUpdater"/> is the production implementation; tests substitute a fake.</summary>
+/// <see cref="VelopackUpdater"/> is the production implementation; tests substitute a fake.</summary>
 public interface IAppUpdater
 {
     /// <summary>True when the running copy is a real Velopack install (there's something to update).</summary>

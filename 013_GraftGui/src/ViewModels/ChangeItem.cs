@@ -8,10 +8,10 @@ namespace Graft.Gui.ViewModels;
 /// </summary>
 public sealed class ChangeItem : Mvvm.ViewModelBase
 {
-    private Core.Git.Status.StatusEntry _entry;   // mutable: a refresh can rewrite the entry (#97)
+    private Core.Git.Status.StatusEntry _entry;   // mutable: a refresh can rewrite the entry
     private readonly Action<ChangeItem, bool>? _stageToggled;
     private string _label;                        // field-backed + OnPropertyChanged (it changes with the entry)
-    private Core.Git.LockInfo? _lock;             // first lock on this change's path, if any (#101)
+    private Core.Git.LockInfo? _lock;             // first lock on this change's path, if any
 
     public ChangeItem(StatusEntry entry, Action<ChangeItem, bool>? stageToggled = null,
         bool? isStructured = null)
@@ -20,7 +20,7 @@ public sealed class ChangeItem : Mvvm.ViewModelBase
         _stageToggled = stageToggled;
         _label = Describe(entry);
         // Default off TypeTag — a post-rename .uasset/.umap must count as structured
-        // even though its displayed Path/FileName no longer say so (#92, #62)
+        // even though its displayed Path/FileName no longer say so
         IsAsset = isStructured ?? TypeTag is "BP" or "MAP";
     }
 
@@ -60,7 +60,7 @@ public sealed class ChangeItem : Mvvm.ViewModelBase
     /// and type changes.
     /// </summary>
     public bool IsModifiedFile => !IsAddedFile && !IsDeletedFile && !IsConflict;
-    /// <summary>Human-readable status descriptor — rewritten when a refresh changes the entry (#97).</summary>
+    /// <summary>Human-readable status descriptor — rewritten when a refresh changes the entry.</summary>
     public string Label { get => _label; private set => SetProperty(ref _label, value); }
     public bool IsAddedFile => _entry.Kind == StatusEntryKind.Untracked || ChangeOf(_entry) == StatusChange.Added;
     /// <summary>
@@ -95,7 +95,7 @@ public sealed class ChangeItem : Mvvm.ViewModelBase
     public bool CanToggleStage => _entry.Kind != StatusEntryKind.Unmerged;
 
     /// <summary>
-    /// Who holds the lock on this path (#101), or null when it is not locked.
+    /// Who holds the lock on this path, or null when it is not locked.
     /// </summary>
     public string LockText => _lock is null
         ? null
@@ -123,10 +123,10 @@ public sealed class ChangeItem : Mvvm.ViewModelBase
     }
 
     /// <summary>
-    /// The change list is reconciled IN PLACE (session finding): swap-for-a-new-one on every
+    /// The change list is reconciled IN PLACE: swap-for-a-new-one on every
     /// refresh reset the scroll and lost in-flight row state. A refresh can also reclassify a
     /// row — a staged new file becomes a staged modification, "added" becomes a tracked
-    /// change — so every derived property re-raises (#97). Returns true when the entry
+    /// change — so every derived property re-raises. Returns true when the entry
     /// changed, so the reconciler can re-bucket the item.
     /// </summary>
     public bool Update(StatusEntry entry)

@@ -50,11 +50,11 @@ public sealed class CommitGraphMetrics : ViewModelBase
     {
         get
         {
-            var maximum = LaneCount * 22d;
+            var maximum = LaneCount * CommitItem.LaneWidth;
             // Each lane is 22 units wide. The lower bound is one lane, or less when the lanes
             // reach less; example: extent 2 gives 5 lanes and a maximum of 110, so the default of
             // 286 shows as 110.
-            return Math.Clamp(Math.Min(_chosenWidth ?? DefaultLanes * 22d, _availableWidth), Math.Min(maximum, 22d), maximum);
+            return Math.Clamp(Math.Min(_chosenWidth ?? DefaultLanes * CommitItem.LaneWidth, _availableWidth), Math.Min(maximum, CommitItem.LaneWidth), maximum);
         }
     }
 
@@ -78,10 +78,10 @@ public sealed class CommitGraphMetrics : ViewModelBase
     // The width chosen with the drag handle, clamped to what the lanes reach.
     public void Resize(double width)
     {
-        var maximum = LaneCount * 22d;
+        var maximum = LaneCount * CommitItem.LaneWidth;
         // The chosen width is clamped against the current lanes and not clamped again later, so
         // ColumnWidth also clamps it when the extent changes.
-        _chosenWidth = Math.Clamp(width, 22d, Math.Max(22d, maximum));
+        _chosenWidth = Math.Clamp(width, CommitItem.LaneWidth, Math.Max(CommitItem.LaneWidth, maximum));
         OnPropertyChanged(nameof(ColumnWidth));
     }
 

@@ -8,7 +8,7 @@ namespace Graft.Gui.ViewModels;
 /// Eine Zeile des eingebetteten Diff-Viewers: je eine Spalte für alte und neue
 /// Zeilennummer, die Zeile selbst mit vorangestelltem Diff-Zeichen (<c>+</c>, <c>-</c>,
 /// Leerzeichen) – so sind hinzugefügte und entfernte Zeilen auch ohne
-/// Hintergrundfarben unterscheidbar (NFR-3) – sowie die Flags, nach denen die
+/// Hintergrundfarben unterscheidbar – sowie die Flags, nach denen die
 /// Oberfläche einfärbt. Nicht gesetzte Spalten bleiben leer.
 /// </summary>
 public sealed record DiffLineItem

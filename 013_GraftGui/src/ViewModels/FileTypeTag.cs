@@ -40,7 +40,6 @@ public static class FileTypeTag
         ArgumentNullException.ThrowIfNull(path);
         // Runs the host callback again instead of comparing For's result, since the extension tag
         // can never be told apart from a format tag.
-        string? named = FormatTag?.Invoke(path);
-        return named is { Length: > 0 };
+        return FormatTag?.Invoke(path) is { Length: > 0 };
     }
 }

@@ -4,7 +4,7 @@ using Graft.Application.Journal;
 namespace Graft.Gui.ViewModels;
 
 /// <summary>
-/// One journal entry for the GitJournalView — a git call.
+/// One journal entry for the GitJournalWindow — a git call.
 /// </summary>
 public sealed class GitJournalItem
 {

@@ -7,7 +7,7 @@ using Graft.Gui.Services;
 namespace Graft.Gui.ViewModels;
 
 /// <summary>
-/// The GitJournalView's list: every call the journal keeps, filterable by text and by
+/// The GitJournalWindow's list: every call the journal keeps, filterable by text and by
 /// repository. Fed live from GitJournal.Added on the UI thread; read-only.
 /// </summary>
 public sealed class GitJournalViewModel : ViewModelBase, IDisposable

@@ -95,7 +95,7 @@ public sealed record NodeGraphItem(
             title,
             nodes,
             links.OrderBy(l => l.Change is not null).ToList(),
-            nodes.Count == 0 ? 0 : nodes.Max(n => n.X + 150) + Margin,
+            nodes.Count == 0 ? 0 : nodes.Max(n => n.X + NodeGraphNode.Width) + Margin,
             nodes.Count == 0 ? 0 : nodes.Max(n => n.Y + n.Height) + Margin);
     }
 
@@ -166,9 +166,9 @@ public sealed record NodeGraphItem(
                 moved = false;
                 foreach (var other in arranged)
                 {
-                    // Boxes are treated as 150 wide, plus Gap on each side; height comes from each
+                    // Boxes are treated as NodeGraphNode.Width wide, plus Gap on each side; height comes from each
                     // node.
-                    if (x < other.X + 150 + Gap && other.X < x + 150 + Gap &&
+                    if (x < other.X + NodeGraphNode.Width + Gap && other.X < x + NodeGraphNode.Width + Gap &&
                         y < other.Y + other.Height + Gap && other.Y < y + node.Height + Gap)
                     {
                         // Only y is changed, so an overlapping node keeps its column and drops

@@ -15,7 +15,7 @@ using Microsoft.Extensions.Logging;
 
 namespace Graft.Gui.ViewModels;
 
-/// <summary>GitHubのプルリクエスト節 (GitK タブ左縁の最下部スタック)。取得 → フィルター → 選択して変更を見る → 返信(リモートスペック §6.2)。</summary>
+/// <summary>GitHubのプルリクエスト節 (GitK タブ左縁の最下部スタック)。取得 → フィルター → 選択して変更を見る → 返信。</summary>
 public sealed partial class PullRequestsViewModel : ViewModelBase
 {
     private readonly RepositoryHosting _hosting;
@@ -76,7 +76,7 @@ public sealed partial class PullRequestsViewModel : ViewModelBase
 
     public AsyncRelayCommand RefreshCommand { get; }
 
-    /// <summary>新規プルリクエストの書式を開く (GO4 §3.2 / GO8 §5)。連携済みのときだけ。</summary>
+    /// <summary>新規プルリクエストの書式を開く。連携済みのときだけ。</summary>
     public RelayCommand OpenComposerCommand { get; }
 
     /// <summary>書式を閉じて一覧に戻す。</summary>
@@ -108,10 +108,10 @@ public sealed partial class PullRequestsViewModel : ViewModelBase
         }
     }
 
-    /// <summary>サインイン済みのアカウント名 (GO6 §30 準拠)。未サインインなら空。</summary>
+    /// <summary>サインイン済みのアカウント名。未サインインなら空。</summary>
     public string? AccountLogin => _connection.Account?.Login;
 
-    /// <summary>サインイン先のリポジトリ。「どのアカウントでどのリポジトリに見えているか」を画面に残す (GO1 §8.3 / GO8 §10 / GO9 §13)。</summary>
+    /// <summary>サインイン先のリポジトリ。「どのアカウントでどのリポジトリに見えているか」を画面に残す。</summary>
     public string? AccountRepository
     {
         get
@@ -124,7 +124,7 @@ public sealed partial class PullRequestsViewModel : ViewModelBase
     /// <summary>サインイン済みかどうか。サインインしていないときはリポジトリ行自体を出さない。</summary>
     public bool HasAccount => _connection.Account is not null;
 
-    /// <summary>サインイン済みであることを示す表示文。未サインインなら空。読み取り専用なので、ここGUIから「サインアウト」などのケアには触らない (GO4 §2.3)。</summary>
+    /// <summary>サインイン済みであることを示す表示文。未サインインなら空。読み取り専用なので、ここGUIから「サインアウト」などのケアには触らない。</summary>
     public string SignedInText
     {
         get
@@ -143,7 +143,7 @@ public sealed partial class PullRequestsViewModel : ViewModelBase
         private set => SetProperty(ref _isLoading, value);
     }
 
-    /// <summary>取得で分かった理由。正常 / 未測定と分け (§5)、未取得・料理なし・Fork 元不存在などを、ふりをした結果ではなく名前で返す。</summary>
+    /// <summary>取得で分かった理由。正常 / 未測定と分け、未取得・料理なし・Fork 元不存在などを、ふりをした結果ではなく名前で返す。</summary>
     public string? Problem
     {
         get => _problem;
@@ -161,15 +161,15 @@ public sealed partial class PullRequestsViewModel : ViewModelBase
 
     public bool HasProblem => _problem is not null;
 
-    /// <summary>理由があるときは結果ふうの一覧を出さない (§5)。</summary>
+    /// <summary>理由があるときは結果ふうの一覧を出さない。</summary>
     public bool IsListVisible => _problem is null;
 
-    /// <summary>連携はあるが、プルリクエスト料理の資格証明が要る (HSEC-1)。</summary>
+    /// <summary>連携はあるが、プルリクエスト料理の資格証明が要る。</summary>
     public bool NeedsAccount => HostingSectionState.NeedsAccount(_connection);
 
     public bool IsEmpty => _problem is null && !_isLoading && Items.Count == 0;
 
-    /// <summary>ここでの操作の結果・失敗。書き込み系は受け取った本文を出さず、件数・識別番号に留める (GO4 §4.1)。</summary>
+    /// <summary>ここでの操作の結果・失敗。書き込み系は受け取った本文を出さず、件数・識別番号に留める。</summary>
     public string? Notice
     {
         get => _notice;
@@ -319,7 +319,7 @@ public sealed partial class PullRequestsViewModel : ViewModelBase
                 connection.Token, connection.Remote, item.Info.Number, _reply.Trim(), CancellationToken.None);
             if (result.Failure is { } failure)
             {
-                ReplyProblem = failure.Message; // 入力を残すので打ち直さずに済む (GO4 §4.3)。
+                ReplyProblem = failure.Message; // 入力を残すので打ち直さずに済む。
                 return;
             }
 
@@ -327,7 +327,7 @@ public sealed partial class PullRequestsViewModel : ViewModelBase
             Reply = string.Empty;
             // Append the new comment only if the same request is still selected. Otherwise it
             // would land in another request's comment list.
-            if (ReferenceEquals(item, _selected)) // 取得済みの再取得を待たず、GO4 が運用で確認するときの即時性 (§3.7)。
+            if (ReferenceEquals(item, _selected)) // 取得済みの再取得を待たず、GO4 が運用で確認するときの即時性。
                 Comments.Add(new PullRequestCommentItem(result.Value, DateTimeOffset.Now));
         }
         finally
@@ -449,10 +449,8 @@ public sealed partial class PullRequestsViewModel : ViewModelBase
     {
         get
         {
-            var names = new List<string>();
-            names.AddRange(_branches.LocalBranches.Select(b => b.Name)
-                .Where(n => n != _branches.CurrentBranchName));
-            return names;
+            return [.. _branches.LocalBranches.Select(b => b.Name)
+                .Where(n => n != _branches.CurrentBranchName)];
         }
     }
 
@@ -538,7 +536,7 @@ public sealed partial class PullRequestsViewModel : ViewModelBase
         }
     }
 
-    /// <summary>チェック欄・レビュー欄は一覧を出した後で、行ごとに取る (GO2 参照 GO2-5)。マージが遅い料理でも一覧を止めない。</summary>
+    /// <summary>チェック欄・レビュー欄は一覧を出した後で、行ごとに取る。マージが遅い料理でも一覧を止めない。</summary>
     private async Task LoadStatusesAsync(HostingConnection connection, int generation)
     {
         // Iterates a snapshot, because a new refresh clears _all while this loop is awaiting. The
@@ -584,7 +582,7 @@ public sealed partial class PullRequestsViewModel : ViewModelBase
             // together.
             if (generation != _detailGeneration)
                 return;
-            // 手がかり行で括って返り、読める名前では返さない (GO1 §15.3.4)。差分と課題は独立に取れるので、
+            // 手がかり行で括って返り、読める名前では返さない。差分と課題は独立に取れるので、
             // 差分まで隠さない。
             DetailProblem = files.Failure?.Message ?? comments.Failure?.Message;
             foreach (var file in files.Value ?? [])
@@ -677,7 +675,7 @@ public sealed partial class PullRequestsViewModel : ViewModelBase
         LogCreated(result.Failure is null);
         if (result.Failure is { } failure)
         {
-            // 句の中の変数は署名付きキー渡し (GO8 §8.2)。受け取った本文を出さない (GO4 §4.1)。
+            // 句の中の変数は署名付きキー渡し。受け取った本文を出さない。
             Notice = Localizer.Current.Format("PullRequests.CreateFailed", failure.Message);
             return;
         }

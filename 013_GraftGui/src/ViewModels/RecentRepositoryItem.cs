@@ -5,7 +5,7 @@ using Graft.Gui.Mvvm;
 
 namespace Graft.Gui.ViewModels;
 
-/// <summary>最近開いたリポジトリ 1 行 (GO1 §2.4)。名前と格納先、開く操作をまとめる。</summary>
+/// <summary>最近開いたリポジトリ 1 行。名前と格納先、開く操作をまとめる。</summary>
 public sealed class RecentRepositoryItem
 {
     /// <summary>

@@ -2,7 +2,7 @@ using Graft.Core.Git;
 
 namespace Graft.Gui.ViewModels;
 
-/// <summary>コミット行に添える名前ラベル (GO1 §2.2, GO6 §21.4)。原本の意味 (HEAD / 枝 / 遠隔 / タグ / 退避) ごとに書体・色を分ける。</summary>
+/// <summary>コミット行に添える名前ラベル。原本の意味 (HEAD / 枝 / 遠隔 / タグ / 退避) ごとに書体・色を分ける。</summary>
 public sealed class RefLabelItem
 {
     /// <summary>

@@ -4,8 +4,8 @@ using Graft.Gui.Localization;
 
 namespace Graft.Gui.ViewModels;
 
-/// <summary>相対日付の表示。卓上 GitHub クライアント流 — リストは一行に収める短い形 (§1.1 / GO1 §6.9.1)、
-/// 詳細は絶対日時で出す。文言の形・言語はローカライザー (GO8 §6.4) に置き、ここでは日付の分解だけ行う。</summary>
+/// <summary>相対日付の表示。卓上 GitHub クライアント流 — リストは一行に収める短い形、
+/// 詳細は絶対日時で出す。文言の形・言語はローカライザーに置き、ここでは日付の分解だけ行う。</summary>
 public static class RelativeDate
 {
     /// <summary>

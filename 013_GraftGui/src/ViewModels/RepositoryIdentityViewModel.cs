@@ -14,10 +14,10 @@ using Graft.Hosting.Remotes;
 
 namespace Graft.Gui.ViewModels;
 
-/// <summary>The repository's own author and account (US36): for the open repository,
+/// <summary>The repository's own author and account: for the open repository,
 /// never the global setting. Writes only this repository's <c>user.name</c>,
-/// <c>user.email</c> and account binding — AGENTS.md "Hard boundaries" keeps global and
-/// system Git configuration away from the owner's machine.</summary>
+/// <c>user.email</c> and account binding — global and
+/// system Git configuration are never written.</summary>
 public sealed class RepositoryIdentityViewModel : ViewModelBase
 {
     private readonly RepositoryHosting _hosting;
@@ -83,7 +83,7 @@ public sealed class RepositoryIdentityViewModel : ViewModelBase
     private string _email = string.Empty;
 
     /// <summary>The global identity shown for reference: Graft never falls back to it
-    /// silently (US36), so the effective value must always be visible and overridable.</summary>
+    /// silently, so the effective value must always be visible and overridable.</summary>
     public string GlobalText
     {
         get => _globalText;

@@ -5,7 +5,7 @@ using Graft.Gui.Mvvm;
 
 namespace Graft.Gui.ViewModels;
 
-/// <summary>One open repository shown in the left list (US43): its name/path plus the
+/// <summary>One open repository shown in the left list: its name/path plus the
 /// select and close commands.</summary>
 public sealed class RepositoryListItem : ViewModelBase
 {

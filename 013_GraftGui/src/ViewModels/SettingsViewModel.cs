@@ -28,7 +28,7 @@ public sealed class SettingsViewModel : ViewModelBase
 
     public IReadOnlyList<string> Scales { get; } = new[] { "90%", "100%", "110%", "125%", "150%" };
 
-    /// <summary>Every application shortcut bound on the main window (US41) — shown in
+    /// <summary>Every application shortcut bound on the main window — shown in
     /// the Shortcuts tab so the bindings are discoverable, with no remapping yet.</summary>
     public IReadOnlyList<ShortcutItem> Shortcuts { get; } =
     [
@@ -312,7 +312,7 @@ public sealed class SettingsViewModel : ViewModelBase
         System.IO.Path.GetFullPath(b),
         System.OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
 
-    /// <summary>Logs the user can keep and send with a report (US24-U, §13.3.3).</summary>
+    /// <summary>Logs the user can keep and send with a report.</summary>
     public string LogDirectory => _main.LogDirectory;
 
     /// <summary>The diagnostic log level, raised for this session and saved as the level the next start logs at.</summary>
@@ -384,7 +384,7 @@ public sealed class SettingsViewModel : ViewModelBase
         System.IO.Path.GetFullPath(CurrentGitPath),
         System.OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal);
 
-    /// <summary>Close hides to the tray instead of exiting (US05); persisted so the
+    /// <summary>Close hides to the tray instead of exiting; persisted so the
     /// choice survives restart. Read at toggle time — nothing to apply live.</summary>
     public bool CloseToTray
     {

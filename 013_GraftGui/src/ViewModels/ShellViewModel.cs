@@ -411,17 +411,17 @@ public sealed class ShellViewModel : ViewModelBase
         string section = Localizer.Current["Palette.Section"];
         BranchesViewModel? branches = _main.Branches;
 
-        void command1(string label, string? shortcut, ICommand target) =>
+        void AddCommand(string label, string? shortcut, ICommand target) =>
             items.Add(new PaletteItem(label, command, shortcut, () => target.Execute(null)));
 
         if (_main.HasRepository)
         {
-            command1(Localizer.Current["Repository.Fetch"], null, branches.FetchCommand);
-            command1(Localizer.Current["Repository.Pull"], null, branches.PullCommand);
-            command1(Localizer.Current["Repository.Push"], null, branches.PushCommand);
-            command1(Localizer.Current["Sync.FastForward"], null, branches.FastForwardCommand);
-            command1(Localizer.Current["Branch.New"], null, branches.NewBranchCommand);
-            command1(Localizer.Current["Branch.NewWorktree"], null, branches.NewWorktreeCommand);
+            AddCommand(Localizer.Current["Repository.Fetch"], null, branches.FetchCommand);
+            AddCommand(Localizer.Current["Repository.Pull"], null, branches.PullCommand);
+            AddCommand(Localizer.Current["Repository.Push"], null, branches.PushCommand);
+            AddCommand(Localizer.Current["Sync.FastForward"], null, branches.FastForwardCommand);
+            AddCommand(Localizer.Current["Branch.New"], null, branches.NewBranchCommand);
+            AddCommand(Localizer.Current["Branch.NewWorktree"], null, branches.NewWorktreeCommand);
             if (_main.Stash is { } stash)
             {
                 // Selects the Stash section first so the composer opens in view.
@@ -432,18 +432,18 @@ public sealed class ShellViewModel : ViewModelBase
                         stash.OpenComposerCommand.Execute(null);
                     }));
             }
-            command1(Localizer.Current["Terminal.Toggle"], "Ctrl `", ToggleConsoleCommand);
-            command1(Localizer.Current["Repository.OpenTerminal"], null, OpenTerminalCommand);
-            command1(Localizer.Current["Repository.OpenFolder"], null, OpenRepositoryFolderCommand);
+            AddCommand(Localizer.Current["Terminal.Toggle"], "Ctrl `", ToggleConsoleCommand);
+            AddCommand(Localizer.Current["Repository.OpenTerminal"], null, OpenTerminalCommand);
+            AddCommand(Localizer.Current["Repository.OpenFolder"], null, OpenRepositoryFolderCommand);
         }
 
         // Module commands, each gated by its own CanExecute.
-        foreach (CommandContribution module in _modules?.Commands ?? Array.Empty<CommandContribution>())
+        foreach (CommandContribution contribution in _modules?.Commands ?? Array.Empty<CommandContribution>())
         {
             // A contribution without CanExecute is always listed.
-            if (module.CanExecute?.Invoke() ?? true)
+            if (contribution.CanExecute?.Invoke() ?? true)
             {
-                items.Add(new PaletteItem(module.Title(), command, null, module.Execute));
+                items.Add(new PaletteItem(contribution.Title(), command, null, contribution.Execute));
             }
         }
 

@@ -217,10 +217,10 @@ namespace Graft.Gui.ViewModels
             Show(UpdateState.Downloading, release);
             // Reports are clamped to 0..100. For example, 120 shows as 100 and -5 shows as 0.
             IProgress<int> progress = new Progress<int>(percent => Progress = Math.Clamp(percent, 0, 100));
-            string? failure2 = await _updater.DownloadAsync(release, progress.Report, cancellationToken);
-            if (failure2 is not null)
+            string? downloadError = await _updater.DownloadAsync(release, progress.Report, cancellationToken);
+            if (downloadError is not null)
             {
-                Show(UpdateState.Failed, error: failure2);
+                Show(UpdateState.Failed, error: downloadError);
                 return;
             }
             // Only the Ready state stores the release, which is what enables RestartCommand.

@@ -39,7 +39,7 @@ public partial class DialogsOverlay : UserControl
         if (e.PropertyName is not ("BranchDialog" or "WorktreeDialog")) return;
         var input = e.PropertyName == "BranchDialog"
             ? (_branches?.BranchDialog is not null ? BranchNameBox : null)
-            : (_branches?.WorktreeDialog is not null ? WorktreeNameBox : (TextBox?)null);
+            : (_branches?.WorktreeDialog is not null ? WorktreeNameBox : null);
         if (input is not null)
             Dispatcher.UIThread.Post(() => input.Focus(Avalonia.Input.NavigationMethod.Unspecified), DispatcherPriority.Input);
     }

@@ -7,7 +7,7 @@ namespace Graft.Gui.Views;
 public partial class PipelineView : UserControl
 {
     /// <summary>
-    /// Loads PipelineView.axaml, whose compiled bindings expect a PipelineViewModel data context.
+    /// Loads PipelineView.axaml, whose compiled bindings expect a PipelinesViewModel data context.
     /// </summary>
     public PipelineView() => InitializeComponent();
 }

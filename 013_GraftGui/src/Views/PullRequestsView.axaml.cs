@@ -25,14 +25,14 @@ namespace Graft.Gui.Views
     /// </summary>
     public partial class PullRequestsView : UserControl
     {
-        private partial class XamlClosure_26
+        private partial class RowBuilders
         {
             /// <summary>
             /// Builds one pull-request row. Every Binding here has no source, so it resolves
             /// against the row's DataContext; a missing property name fails silently and leaves
             /// that element empty or unstyled.
             /// </summary>
-            public static object Build_1(IServiceProvider serviceProvider)
+            public static object BuildPullRequestRow(IServiceProvider serviceProvider)
             {
                 // Column 0 is a fixed 26 px icon gutter, column 1 takes the remaining width for
                 // the details, and column 2 sizes to the timestamp and comment count, so long

@@ -197,8 +197,8 @@ namespace Graft.Gui.Views
         /// </summary>
         private void Sync()
         {
-            var open = _model is { IsOpen: true, Directory: { } d } ? d : null;
-            if (open == null)
+            var directory = _model is { IsOpen: true, Directory: { } d } ? d : null;
+            if (directory == null)
             {
                 // A panel closed while a directory is still offered keeps its shell running; only
                 // losing the directory ends it.
@@ -208,13 +208,13 @@ namespace Graft.Gui.Views
             }
             // Re-raising IsOpen or an unchanged Directory must not restart a live shell; only a
             // dead process or a different folder does.
-            if (Terminal.IsLive && string.Equals(_launchedDirectory, open, StringComparison.Ordinal))
+            if (Terminal.IsLive && string.Equals(_launchedDirectory, directory, StringComparison.Ordinal))
                 return; // already the thing asked for
             End();
-            _launchedDirectory = open;
+            _launchedDirectory = directory;
             // Clearing the directory here keeps the Ordinal check above from treating a killed or
             // failed shell as still running in the requested folder.
-            Terminal.LaunchProcess(open, _model!.Shell.Executable, _model.Shell.Arguments.ToArray());
+            Terminal.LaunchProcess(directory, _model!.Shell.Executable, _model.Shell.Arguments.ToArray());
         }
 
         private void End()
