@@ -188,6 +188,17 @@ public sealed class HostingTests : IDisposable
         Assert.Equal("Looks right", Assert.Single(pulls.Comments).Body);
         Assert.Equal(string.Empty, pulls.Reply);
 
+        // A refresh while the details load, then detaching while it awaits the service, leaves
+        // neither spinner on and raises the emptied counts.
+        var raised = new List<string?>();
+        pulls.PropertyChanged += (_, e) => raised.Add(e.PropertyName);
+        pulls.SelectedPullRequest = pulls.Items.Single(p => p.Title == "Hero draft");
+        var refresh = pulls.RefreshAsync();
+        pulls.Attach(null);
+        await refresh;
+        Assert.Equal((false, false), (pulls.IsLoading, pulls.IsLoadingDetails));
+        Assert.Contains(nameof(pulls.OpenCount), raised);
+
         close();
         await services.GetRequiredService<AccountService>().RemoveAsync(account.Id, default);
     });

@@ -8,7 +8,7 @@ namespace Graft.Application.Hosting;
 /// The outcome of resolving a repository's hosting connection: where it points, which account it
 /// uses there, and a fetch client aimed at it - or an explanation of why that could not be
 /// established. The non-ready statuses are user-facing states, not errors:
-/// <see cref="HostingConnectionStatus.AmbiguousAccount"/>, for one, asks the user to pick an
+/// <see cref="HostingConnectionStatus.ChooseAccount"/>, for one, asks the user to pick an
 /// account rather than guessing one.
 /// </summary>
 public sealed record HostingConnection(

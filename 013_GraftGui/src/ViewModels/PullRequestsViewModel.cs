@@ -483,10 +483,16 @@ public sealed partial class PullRequestsViewModel : ViewModelBase
         if (session is null)
         {
             // With no session the pane resets to the no-repository state without calling the
-            // hosting service.
+            // hosting service. This refresh is the newest, so it clears the loading flag and raises
+            // the emptied counts that an older refresh, still awaiting, no longer will.
             _connection = new HostingConnection(HostingConnectionStatus.NoRemote, null, null, null, null, null);
             Problem = null;
+            IsLoading = false;
             RaiseConnection();
+            OnPropertyChanged(nameof(IsEmpty));
+            OnPropertyChanged(nameof(OpenCount));
+            OnPropertyChanged(nameof(MineCount));
+            OnPropertyChanged(nameof(DraftCount));
             return;
         }
 
@@ -569,9 +575,12 @@ public sealed partial class PullRequestsViewModel : ViewModelBase
         DetailProblem = null;
         var item = _selected;
         // Clearing happens before this check, so deselecting or losing the connection always
-        // leaves empty detail lists.
+        // leaves empty detail lists, and no busy flag from an older load that is still awaiting.
         if (item is null || !_connection.IsReady)
+        {
+            IsLoadingDetails = false;
             return;
+        }
         var connection = _connection;
         IsLoadingDetails = true;
         try
